@@ -1,0 +1,9 @@
+namespace Velvovio.Uni.Devices
+{
+    /// <summary>
+    /// This class has no members.
+    /// </summary>
+    public class NFC
+    {
+    }
+}

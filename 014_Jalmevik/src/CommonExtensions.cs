@@ -1,0 +1,32 @@
+using System;
+using Core;
+using System.Data;
+using System.Data.Common;
+
+namespace Jalmevik;
+
+public static class CommonExtensions 
+{
+    [Obsolete]
+    public static string GetText(this JsonDictionary dic, string name) => dic.GetString(name);
+    [Obsolete]
+    public static int GetInt(this JsonDictionary dic, string name) => dic.GetInt32(name);
+
+    public static System.Collections.Generic.List<JsonDictionary> GetSQLJsonxxx(this SqlBaseConnection data, string sql, params object[] args)
+    {
+        System.Collections.Generic.List<JsonDictionary> list = new System.Collections.Generic.List<Core.JsonDictionary>();
+        using (DataTable dt = data.get_table(sql,args)) 
+        {
+        	var cols = dt.Columns;
+        	foreach(DataRow row in dt.Rows)
+            {
+        		list.Add(row.to_dic(cols));
+            }
+        }
+        return list;
+    }
+    
+	public static void to_QrCode(this string code,string as_path,int width)
+    {
+    }
+} 

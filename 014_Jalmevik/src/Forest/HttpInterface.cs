@@ -1,0 +1,13 @@
+using System;
+using Core;
+
+namespace Jalmevik.Forest
+{
+    /// <summary>
+    /// Holds the system token dictionary used by HTTP-based connections.
+    /// </summary>
+    public interface HttpInterface : IDisposable
+    {
+        JsonDictionary sys_token { get; set; }
+    }
+}
