@@ -593,6 +593,11 @@ namespace g
         {
             return request("POST", url, null, content, contenttype, headers, cert, allowredirect);
         }
+
+        /// <summary>
+        /// 把 dic 以 json 提交到 api 服务的 path，返回应答；出错时应答只有 return_msg
+        /// </summary>
+        public static Task<xdic> req(string path, xdic dic) => Data.Extensions.ApiClient.RequestAsync(path, dic);
         #endregion
 
         #region package

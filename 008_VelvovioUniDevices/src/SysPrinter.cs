@@ -7,7 +7,7 @@ namespace Velvovio.Uni.Devices {
   /// <summary>
   /// 打印机设备。
   /// </summary>
-  public abstract class SysPrinter : IDisposable {
+  public abstract class SysPrinter : TALLEBEX.SysPrinter, IDisposable {
     /// <summary>
     /// 要求的字符编码。
     /// </summary>
@@ -49,7 +49,7 @@ namespace Velvovio.Uni.Devices {
     /// <summary>
     /// 关闭打印机。
     /// </summary>
-    public virtual void Close() {
+    public override void Close() {
       // Closing is the same as disposing; subclasses release resources in Dispose(bool).
       Dispose();
     }
@@ -69,6 +69,22 @@ namespace Velvovio.Uni.Devices {
     public Task PrintAsync(string text) {
       // Uses the shared static Encoding, so changing it affects text printed by every printer.
       return PrintAsync(Encoding.GetBytes(text));
+    }
+
+    /// <summary>
+    /// 打开打印机（等待完成）。
+    /// </summary>
+    public override void Open(string name) {
+      OpenAsync(name).Wait();
+    }
+
+    /// <summary>
+    /// 指定打印文本（等待完成），失败返回-1。
+    /// </summary>
+    public override int Print(string text) {
+      var task = PrintAsync(text);
+      task.Wait();
+      return task is Task<int> result ? result.Result : 0;
     }
 
     /// <summary>

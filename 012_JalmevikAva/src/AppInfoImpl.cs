@@ -1,3 +1,5 @@
+using Velvovio.Uni;
+
 namespace Jalmevik.Ava;
 
 /// <summary>

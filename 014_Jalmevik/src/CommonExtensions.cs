@@ -1,5 +1,4 @@
 using System;
-using Core;
 using System.Data;
 using System.Data.Common;
 
@@ -14,13 +13,13 @@ public static class CommonExtensions
 
     public static System.Collections.Generic.List<JsonDictionary> GetSQLJsonxxx(this SqlBaseConnection data, string sql, params object[] args)
     {
-        System.Collections.Generic.List<JsonDictionary> list = new System.Collections.Generic.List<Core.JsonDictionary>();
+        System.Collections.Generic.List<JsonDictionary> list = new System.Collections.Generic.List<JsonDictionary>();
         using (DataTable dt = data.get_table(sql,args)) 
         {
         	var cols = dt.Columns;
         	foreach(DataRow row in dt.Rows)
             {
-        		list.Add(row.to_dic(cols));
+        		list.Add(global::Data.Extensions.DataAdapterExtensions.ToDictionary(row, cols));
             }
         }
         return list;
@@ -28,5 +27,12 @@ public static class CommonExtensions
     
 	public static void to_QrCode(this string code,string as_path,int width)
     {
+        // Writes a BMP of about width x width pixels; each module takes a whole number of pixels.
+        using (var generator = new QRCoder.QRCodeGenerator())
+        using (var data = generator.CreateQrCode(code, QRCoder.QRCodeGenerator.ECCLevel.M))
+        using (var qr = new QRCoder.BitmapByteQRCode(data))
+        {
+            System.IO.File.WriteAllBytes(as_path, qr.GetGraphic(Math.Max(1, width / data.ModuleMatrix.Count)));
+        }
     }
 } 

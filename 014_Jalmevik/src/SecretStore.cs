@@ -1,6 +1,5 @@
 using System.Text;
 using System.Security.Cryptography;
-using Core;
 using Microsoft.Win32;
 
 namespace Jalmevik;

@@ -8,7 +8,7 @@ using System.IO;
 using System.Text;
 using System.Security.Cryptography;
 using System.Threading;
-using Core;
+using g;
 
 namespace Jalmevik
 {

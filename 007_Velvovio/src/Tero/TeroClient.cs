@@ -26,8 +26,17 @@ namespace Tero
         public void Connect(IPAddress address, int port)
         {
             var sck = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+            // Head and body go out in separate sends; without NoDelay each request waits on the peer's delayed ACK.
+            sck.NoDelay = true;
             sck.Connect(address, port);
             this._socket = sck;
+        }
+        /// <summary>
+        /// Uses a socket opened elsewhere (e.g. a relay pipe) for the following requests.
+        /// </summary>
+        internal void Attach(Socket socket)
+        {
+            this._socket = socket;
         }
         public IPAddress? checkip(string host)
         {

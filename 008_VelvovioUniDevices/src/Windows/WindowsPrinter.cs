@@ -50,6 +50,8 @@ namespace Velvovio.Uni.Devices.Windows
         }
         public static string GetDefaultPrinterName()//获取默认打印机
         {
+            // No Windows printers here: the spooler stand-in's default queue.
+            if (!System.OperatingSystem.IsWindows()) return xprint_spool.DefaultPrinterName;
             // A new PrintDocument's settings point to the default printer.
             PrintDocument pd = new PrintDocument();
             string sFindDfPrt = pd.PrinterSettings.PrinterName;

@@ -196,6 +196,8 @@ class xprint: IDisposable
 	/// <returns>成功返回 true 否则 false</returns>
 	public static bool write(string printername, byte[] data, int length, string? docname = null, string datatype = "RAW")
 	{
+		// No Windows spooler here: the document goes to the stand-in (stubs/PrintSpool).
+		if (!OperatingSystem.IsWindows()) return xprint_spool.write(printername, data, length);
 		// This one-shot path closes every stage it opened, in the reverse order it opened them.
 		bool success = false;
 		IntPtr hPrinter = new IntPtr(0);

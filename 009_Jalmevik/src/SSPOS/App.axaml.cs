@@ -29,27 +29,25 @@ namespace SSPOS
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
-            AutoUpdate();
+            // EntryMain also runs AutoUpdate and AppSettings.Init.
+            var cur = await new EntryMain().getmainpage();
 
-            var cur = await Init();
-
-            AppSettings.Init();
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
                 BindingPlugins.DataValidators.RemoveAt(0);
                 desktop.ShutdownMode = Avalonia.Controls.ShutdownMode.OnLastWindowClose;
-                cur.Show();
+                new Jalmevik.Ava.MainWindow(cur).Show();
             }
             else
             if (ApplicationLifetime is ISingleViewApplicationLifetime singleViewPlatform)
             {
-                singleViewPlatform.MainView = cur;
+                singleViewPlatform.MainView = new Jalmevik.Ava.MainView(cur);
             }
 
             base.OnFrameworkInitializationCompleted();
         }
 
-        public async Task<BaseWindow> Init()
+        public async Task<Jalmevik.Ava.IIIView> Init()
         {
             string ls_file = Jalmevik.NoName.ApplicationPath + "\\Settings\\SSPOSSetting.json";
             for (int li_index = 0; li_index < 20; li_index++)
@@ -89,12 +87,12 @@ namespace SSPOS
                         Port = SessionInfo.sInfo.GetString("Port") == string.Empty ? "3306" : SessionInfo.sInfo.GetString("Port"),
                         Database = "maxpos",
                         Logid = "root",
-                        LogPass = "DB_PASSWORD_PLACEHOLDER"
+                        LogPass = AppSettings.__default_db_pwd
                     };
                     break;
             }
 
-            BaseWindow MainPage = null;
+            Jalmevik.Ava.IIIView MainPage = null;
 
             string ls_path = g.Utils.EnsurePath(new string[] { Velvovio.Platform.ExDiskPath, "Jalmevik/Touch/PrnStyle/" });
             if (!Directory.Exists(ls_path)) Directory.CreateDirectory(ls_path);

@@ -6,17 +6,17 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using g;
 using Velvovio;
-using Velvovio.Devices.Windows;
 using System;
 using System.IO.Ports;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Jalmevik;
+using Jalmevik.Forest;
 
-namespace SSPOS;
+namespace Jalmevik.Ava;
 
-public partial class IIIDialog : UserControl
+public partial class IIIDialog : IIIView
 {
     public event Action<xdic> Closed;
 
@@ -40,7 +40,7 @@ public partial class IIIDialog : UserControl
     public IIIDialog()
     {
         // Each new dialog replaces the one registered in AppSettings.
-        AppSettings.DialogPage = this;
+        AppSettings.DialogPage = this as DialogMode;
     }
     public ContentControl iw_parent = null;
     public bool ResetMode = true;
@@ -65,12 +65,12 @@ public partial class IIIDialog : UserControl
         kkk = this.FindControl<OperationKeyView>("keymap");
         if (kkk != null)
         {
-            kkk.KeyPressed += OperationKeyPress;
+            // DialogMode hooks the keypad to its own OperationKeyPress and bf.
             kkk.CurrentEntry = CurrentEntry;
         }
     }
  
-    public virtual void OnKeyDown(KeyEventArgs e)
+    protected override void OnKeyDown(KeyEventArgs e)
     {
         // 调用基类的 OnKeyDown 方法，确保事件继续正常处理
         base.OnKeyDown(e);
@@ -89,6 +89,13 @@ public partial class IIIDialog : UserControl
             AppSettings.IsDialogMode = false;
         // Listeners get null on cancel or Escape, and bf on confirm.
         Closed?.Invoke(xdic);
+    }
+
+    /// <summary>
+    /// Called before the navigation pops this dialog; setting state.Cancel keeps it open.
+    /// </summary>
+    public virtual void OnClosing(CancelState state)
+    {
     }
 
     /// <summary>

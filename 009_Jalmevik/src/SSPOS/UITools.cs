@@ -7,9 +7,9 @@ using Avalonia.Controls;
 
 namespace SSPOS
 {
-    public static class ext2
+    public static class KeyEventArgsExtensions
     {
-        public static string abc(this KeyEventArgs e)
+        public static string Identify(this KeyEventArgs e)
         {
             // One field per line. A null KeySymbol is shown as <NULL>.
             var s = $"Key: {e.Key}\r\n" +
@@ -23,16 +23,6 @@ namespace SSPOS
             return s;
         }
 
-    }
-    public class ImageHelper
-    {
-        public static Bitmap Load(string path)
-        {
-            // The path is appended straight after the assembly name, so it must start with "/",
-            // e.g. "/Assets/logo.png".
-            var stream = AssetLoader.Open(new Uri("avares://SSPOS.Core" + path), null);
-            return new Bitmap(stream);
-        }
     }
 
     /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using SSPOS.ViewModels;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 

@@ -13,8 +13,8 @@ namespace SSPOS
         {
             // The next window is shown before Close, so one window always stays open.
             this.Hide();
-            w_sspos_main win = new w_sspos_main();
-            win.Show();
+            w_sspos_main win = new w_sspos_main(null);
+            new Jalmevik.Ava.MainWindow(win).Show();
             Close();
         }
     }

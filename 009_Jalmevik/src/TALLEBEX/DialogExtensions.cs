@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using System;
 using System.Threading.Tasks;
+using Jalmevik.Ava;
 
 namespace TALLEBEX
 {

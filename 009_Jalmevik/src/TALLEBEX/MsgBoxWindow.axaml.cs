@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using SSPOS;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 

@@ -1,5 +1,3 @@
-using Forest;
-using Forest.UI;
 using System.Drawing.Imaging;
 using System.Drawing.Printing;
 using System.Drawing.Text;

@@ -1,3 +1,10 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using g;
+using Jalmevik;
+using Jalmevik.Forest;
+using Maxpos = Jalmevik.Forest.Maxpos;
+
 namespace TALLEBEX;
 
 

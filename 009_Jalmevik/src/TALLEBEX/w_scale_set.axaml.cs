@@ -1,3 +1,10 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using g;
+using Jalmevik;
+using Jalmevik.Forest;
+using Maxpos = Jalmevik.Forest.Maxpos;
+
 namespace TALLEBEX;
 
 public partial class w_scale_set : DialogMode {
@@ -5,7 +12,7 @@ public partial class w_scale_set : DialogMode {
   /// Writes through to the app-wide scale, so a test replaces the device the rest of the till uses.
   /// </summary>
   Maxpos.DeviceInterface.n_device_scale n_scale { get => Jalmevik.AppSettings.Fun.n_scale; set => Jalmevik.AppSettings.Fun.n_scale = value; }
-  xobsdic ReadingInfo { get; } = [];
+  public xobsdic ReadingInfo { get; } = [];
   public w_scale_set(List<xdic> list) : base(list) {
     InitializeComponent();
     foreach (var lnv_db in list) {

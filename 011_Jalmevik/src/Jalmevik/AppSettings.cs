@@ -23,7 +23,7 @@ namespace Jalmevik
             {
                 // Falls back to a fixed password only when the config holds no "default_db_pwd"
                 // entry.
-                return ForestApp.GetConfigString("default_db_pwd") ?? "<default-db-password>";
+                return ForestApp.GetConfigString("default_db_pwd") ?? "maxpos";
             }
         }
         private static string __Certificate

@@ -115,7 +115,7 @@ namespace SSPOS
 			return ls_value.Replace("\\", "\\\\").Replace("'", "''");
 		}
 
-		public virtual async Task<bool> ScanBarcode_Completed(object sender, EventArgs e)
+		public virtual async Task<bool> ScanBarcode_Completed(object sender, EventArgs e = null)
 		{
 			string ls_sql = string.Empty, ls_txtinfo = string.Empty, ls_where = string.Empty, ls_code = string.Empty, ls_value = string.Empty,
 				ls_provider = string.Empty, ls_filter = string.Empty;

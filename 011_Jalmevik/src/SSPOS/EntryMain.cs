@@ -161,6 +161,7 @@ group_concat_max_len = 102400
 					System.Diagnostics.Trace.WriteLine("aaa->" + li_x);
 					Jalmevik.AppSettings.sqlca = sqlca;
 					sqlca.Open();
+					if (sqlca is Jalmevik.Forest.SQLDbConnection sqldb) Jalmevik.Forest.ExData_Function.CreateTables(sqldb);
 					var ls_value = string.Empty;
 					ls_sql = "select 1 from information_schema.SCHEMATA where schema_name='mysql'";
 					ls_value = sqlca.GetString(ls_sql);

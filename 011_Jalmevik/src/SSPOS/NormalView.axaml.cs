@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Jalmevik.Forest.Ava;
 using Jalmevik.Forest;
 using Jalmevik.Ava;
 using Jalmevik;
@@ -8,7 +7,6 @@ using Avalonia.Input;
 using System.Threading.Tasks;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using Receipts;
 using System.Linq;
 using SSPOS.Windows;
 using Jalmevik.Forest.Controls;

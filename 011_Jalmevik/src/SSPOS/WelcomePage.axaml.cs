@@ -1,14 +1,10 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Receipts;
 using SSPOS.Windows;
 using System.Linq;
 using Jalmevik;
 using Jalmevik.Ava;
-using Jalmevik.AvaFusion;
 using Jalmevik.Forest;
-using Jalmevik.Forest.Ava;
-using Jalmevik.Forest.Avafusion;
 using Jalmevik.Forest.Maxpos;
 using Avalonia.Input;
 using System;
@@ -129,7 +125,7 @@ public partial class WelcomePage : MaxposBasePage
 				{
 					string ls_receid = string.Empty;
 					string ls_password = string.Empty;
-					var page = new w_authen();
+					var page = new w_authen(null);
 					var rs1 = await this.Navigation.ShowDialog(page, 800, 520);
 					if (rs1 == null)
 					{

@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
-using Receipts;
 using System;
 using System.Threading.Tasks;
 using Jalmevik.Forest;

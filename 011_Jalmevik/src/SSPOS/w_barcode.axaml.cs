@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using Receipts;
 using Jalmevik.Forest;
 
 namespace SSPOS

@@ -9,8 +9,8 @@ namespace SSPOS
 {
     public partial class w_basic_choose : Jalmevik.Forest.DialogMode
     {
-        List<Receipts.ExtendedDictionary> list = null;
-        public w_basic_choose(List<Receipts.ExtendedDictionary> __list) : base(__list)
+        List<ExtendedDictionary> list = null;
+        public w_basic_choose(List<ExtendedDictionary> __list) : base(__list)
         {
             int line = 1;
             InitializeComponent();
@@ -46,7 +46,7 @@ namespace SSPOS
         private void Grid_Tapped(object sender, TappedEventArgs e)
         {
             // The tapped row dictionary becomes the dialog result; cancel returns null.
-            this.Close((sender as Control).DataContext as Receipts.ExtendedDictionary);
+            this.Close((sender as Control).DataContext as ExtendedDictionary);
         }
 
         private void MoreItem_Tapped(object sender, TappedEventArgs e)

@@ -6,19 +6,18 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using MySqlConnector;
-using SSPOS.Def;
 using Jalmevik.Forest;
 namespace SSPOS;
 
 public partial class w_bill_accept : w_basic_bill
 {
-	List<Receipts.ObservableFieldDictionary> sort = new List<Receipts.ObservableFieldDictionary>();
+	List<ObservableFieldDictionary> sort = new List<ObservableFieldDictionary>();
 
 	public w_bill_accept()
     {
         this.InitializeComponent();
-		Receipts.ObservableFieldDictionary dic;
-		dic = new Receipts.ObservableFieldDictionary();
+		ObservableFieldDictionary dic;
+		dic = new ObservableFieldDictionary();
         // The single category entry has an empty code. Tapping it loads the current bill's
         // products.
         dic["code"] = "";
@@ -118,7 +117,7 @@ public partial class w_bill_accept : w_basic_bill
 	public async void CommodityList_DoubleTapped(object sender, TappedEventArgs e)
     {
         string ls_txtInfo = string.Empty;
-        Receipts.ObservableFieldDictionary rs = (sender as Control).DataContext as Receipts.ObservableFieldDictionary;
+        ObservableFieldDictionary rs = (sender as Control).DataContext as ObservableFieldDictionary;
         string ls_sql = string.Empty;
 		string ls_provider = String.Empty;
 		string ls_value = String.Empty;
@@ -144,7 +143,7 @@ public partial class w_bill_accept : w_basic_bill
             // The supplier menu always sets provider together with client, so both hold the same
             // code here.
             bf["CLIENT"] = bf["provider"];
-            bf["MAC"] = Receipts.ApiHelper.hostname();
+            bf["MAC"] = ApiHelper.hostname();
             bf["RECDATE"] = System.DateTime.Now;
             bf["operator"] = SYS.name;
             bf["bill_type"] = "商品验收单";
@@ -168,7 +167,7 @@ public partial class w_bill_accept : w_basic_bill
             // bill has no lines, the value is not numeric and lastrow keeps its old value.
             ls_sql = String.Format("select max(line_no) from datachange_chi where id='{0}'", SqlText(bf["id"]));
             ls_value = sqlca.GetString(ls_sql);
-            if (Receipts.ApiHelper.IsNumber(ls_value)) bf["lastrow"] = ls_value;
+            if (ApiHelper.IsNumber(ls_value)) bf["lastrow"] = ls_value;
         }
         bf["cName"] = rs["name"];
         bf["oName"] = SYS.posetup["organ_name"];
@@ -185,11 +184,11 @@ public partial class w_bill_accept : w_basic_bill
         }
         // Lines already entered for this product are passed to the dialog, in entry order.
         ls_sql = String.Format("select * from datachange_chi where id='{0}' and code='{1}' order by line_no,moditime", SqlText(bf["id"]), SqlText(rs["code"]));
-        List<Receipts.ExtendedDictionary> dw=sqlca.GetSQLJSon(ls_sql);
+        List<ExtendedDictionary> dw=sqlca.GetSQLJSon(ls_sql);
         //打开对话框
 
         DialogMode page = new w_operation(bf, rs, dw);
-        Task<Receipts.ExtendedDictionary> rs1 = this.Navigation.ShowDialog(page, 720, 640);
+        Task<ExtendedDictionary> rs1 = this.Navigation.ShowDialog(page, 720, 640);
     }
 	
 	/*快捷功能菜单*/
@@ -212,8 +211,8 @@ public partial class w_bill_accept : w_basic_bill
         {
             case "设置":
             case "更多功能":
-				DialogMode page1 = new w_picker_set();
-				Receipts.ExtendedDictionary rs1 = await this.Navigation.ShowDialog(page1, 9999, 9999);
+				DialogMode page1 = new TALLEBEX.w_picker_set(null);
+				ExtendedDictionary rs1 = await this.Navigation.ShowDialog(page1, 9999, 9999);
 				if(rs1== null )
 				{
 					return;
@@ -222,9 +221,9 @@ public partial class w_bill_accept : w_basic_bill
 				break;
 			case "供应商":
 				ls_sql = "select code,concat('[',code,']',name) as name,spell from provider where state='正常' order by code asc";
-				List<Receipts.ExtendedDictionary> dw = sqlca.GetSQLJSon(ls_sql);
+				List<ExtendedDictionary> dw = sqlca.GetSQLJSon(ls_sql);
 				DialogMode page = new w_basic_choose(dw);
-				Receipts.ExtendedDictionary rs = await this.Navigation.ShowDialog(page, 9999, 9999);
+				ExtendedDictionary rs = await this.Navigation.ShowDialog(page, 9999, 9999);
 				if(rs == null) return;
 				ls_provider = rs.GetString("code");
 				bf["client"] = ls_provider;
@@ -260,7 +259,7 @@ public partial class w_bill_accept : w_basic_bill
 				break;
         }
 	}
-	private async Task DisplayBillInfo(Receipts.ObservableFieldDictionary __bf)
+	private async Task DisplayBillInfo(ObservableFieldDictionary __bf)
     {
 		string ls_sql = String.Empty;
         if (__bf.GetString("id") == String.Empty) return;
@@ -284,7 +283,7 @@ public partial class w_bill_accept : w_basic_bill
 			order by
 				datachange_chi.line_no,
 				datachange_chi.moditime", SqlText(__bf["id"]));
-        List<Receipts.ExtendedDictionary> o_dw = sqlca.GetSQLJSon(ls_sql);
+        List<ExtendedDictionary> o_dw = sqlca.GetSQLJSon(ls_sql);
         var page = new w_bill_detailmx(__bf, o_dw);
         var rs = await Navigation.ShowDialog(page, 9999, 9999);
         {
@@ -310,7 +309,7 @@ public partial class w_bill_accept : w_basic_bill
     {
         string ls_sql = String.Empty;
         string ls_billid = String.Empty;
-        List<Receipts.ExtendedDictionary> o_dw = null;
+        List<ExtendedDictionary> o_dw = null;
         ls_billid = bf.GetString("id");
         // Without a bill there are no lines to show.
         if (ls_billid == string.Empty) return;

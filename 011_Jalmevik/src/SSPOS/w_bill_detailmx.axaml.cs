@@ -9,11 +9,11 @@ namespace SSPOS;
 
 public partial class w_bill_detailmx : w_basic_bill
 {
-    private List<Receipts.ExtendedDictionary> list = null;
+    private List<ExtendedDictionary> list = null;
 
-    private Receipts.ObservableFieldDictionary bf { get; set; } = new Receipts.ObservableFieldDictionary();
+    private ObservableFieldDictionary bf { get; set; } = new ObservableFieldDictionary();
 
-    public w_bill_detailmx(Receipts.ObservableFieldDictionary __bf, List<Receipts.ExtendedDictionary> __detail)
+    public w_bill_detailmx(ObservableFieldDictionary __bf, List<ExtendedDictionary> __detail)
     {
         InitializeComponent();
 
@@ -58,7 +58,7 @@ public partial class w_bill_detailmx : w_basic_bill
         switch (ls_text)
         {
             case "确认提交":
-                ls_billid = ((Receipts.ExtendedDictionary)bf).GetString("id");
+                ls_billid = ((ExtendedDictionary)bf).GetString("id");
                 // With no bill id the window stays open and nothing is sent.
                 if (ls_billid == string.Empty) return;
 
@@ -76,7 +76,7 @@ public partial class w_bill_detailmx : w_basic_bill
                 // The caller receives the bill with id and client emptied.
                 bf["id"] = "";
                 bf["client"] = "";
-                Close((Receipts.ExtendedDictionary)bf);
+                Close((ExtendedDictionary)bf);
                 break;
 
             case "取消":

@@ -12,7 +12,7 @@ namespace SSPOS
 {
     public partial class w_cashstore : Jalmevik.Forest.DialogMode
     {
-        public w_cashstore(Receipts.ExtendedDictionary rs) : base(rs)
+        public w_cashstore(ExtendedDictionary rs) : base(rs)
         {
             InitializeComponent();
         }
@@ -23,7 +23,7 @@ namespace SSPOS
             await Task.Delay(50);
             // Speaks the error_message entry 50 ms after load; when __n_speech is null, nothing is
             // spoken and no exception is thrown.
-            Jalmevik.AppSettings.__n_speech?.Speak(((Receipts.ExtendedDictionary)bf).GetString("error_message"));
+            Jalmevik.AppSettings.__n_speech?.Speak(((ExtendedDictionary)bf).GetString("error_message"));
         }
     }
 }

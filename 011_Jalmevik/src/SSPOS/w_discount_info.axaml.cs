@@ -13,7 +13,7 @@ namespace SSPOS
     /// </summary>
     public partial class w_discount_info : Jalmevik.Forest.DialogMode
     {
-        public w_discount_info(Receipts.ExtendedDictionary rs) : base(rs)
+        public w_discount_info(ExtendedDictionary rs) : base(rs)
         {
             InitializeComponent();
         }
@@ -26,7 +26,7 @@ namespace SSPOS
             await Task.Delay(50);
 
             // With no speech service set, the message is shown but not spoken.
-            Jalmevik.AppSettings.__n_speech?.Speak((rs as Receipts.ExtendedDictionary).GetString("error_message"), "");
+            Jalmevik.AppSettings.__n_speech?.Speak((bf as ExtendedDictionary).GetString("error_message"), "");
         }
     }
 }

@@ -5,7 +5,6 @@ using Avalonia.Threading;
 using System;
 using System.Text;
 using System.Threading.Tasks;
-using Jalmevik.Avalonia;
 
 
 namespace SSPOS
@@ -15,7 +14,7 @@ namespace SSPOS
     /// </summary>
     public partial class w_display_alert : Jalmevik.Forest.DialogMode
     {
-        public w_display_alert(Receipts.ExtendedDictionary rs) : base(rs)
+        public w_display_alert(ExtendedDictionary rs) : base(rs)
         {
             InitializeComponent();
         }
@@ -30,7 +29,7 @@ namespace SSPOS
 
             await Task.Delay(50);
 
-            ls_text = (rs as Receipts.ExtendedDictionary).GetString("error_message");
+            ls_text = (bf as ExtendedDictionary).GetString("error_message");
             // Speech stops at the first newline at or after index 5, and earlier newlines are
             // ignored. "Stock\nlow" speaks "Stock". Text of five characters or fewer is spoken
             // whole.

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
-using static Receipts;
 using Touch.Dialogs;
 
 namespace SSPOS;

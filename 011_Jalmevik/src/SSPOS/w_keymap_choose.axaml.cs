@@ -12,7 +12,7 @@ namespace SSPOS
     /// </summary>
     public partial class w_keymap_choose : Jalmevik.Forest.DialogMode
     {
-        public w_keymap_choose(List<Receipts.ExtendedDictionary> list) : base(list)
+        public w_keymap_choose(List<ExtendedDictionary> list) : base(list)
         {
             int li_index = 0;
 
@@ -32,7 +32,7 @@ namespace SSPOS
         private void Grid_Tapped(object sender, TappedEventArgs e)
         {
             // Closes with the tapped row's dictionary as the dialog result.
-            this.Close((sender as Control).DataContext as Receipts.ExtendedDictionary);
+            this.Close((sender as Control).DataContext as ExtendedDictionary);
         }
     }
 }

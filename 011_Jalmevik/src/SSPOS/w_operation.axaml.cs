@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
-using Receipts;
 using Jalmevik.Forest;
 using System.Collections.ObjectModel;
 using Avalonia.Interactivity;

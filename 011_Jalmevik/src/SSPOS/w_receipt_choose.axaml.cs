@@ -8,11 +8,11 @@ namespace SSPOS
 {
     public partial class w_receipt_choose : DialogMode
     {
-        public w_receipt_choose(List<Receipts.ExtendedDictionary> list) : base(list)
+        public w_receipt_choose(List<ExtendedDictionary> list) : base(list)
         {
             int t = 1;
             InitializeComponent();
-            foreach (Receipts.ExtendedDictionary dic in list)
+            foreach (ExtendedDictionary dic in list)
             {
                 // Writes 1-based row numbers into the caller's dictionaries for the [line_no]
                 // binding.
@@ -26,7 +26,7 @@ namespace SSPOS
         private void Grid_Tapped(object? sender, Avalonia.Input.TappedEventArgs e)
         {
             // The tapped row Grid's DataContext is its receipt, which becomes the dialog result.
-            var dic = (sender as Control).DataContext as Receipts.ExtendedDictionary;
+            var dic = (sender as Control).DataContext as ExtendedDictionary;
             Close(dic);
         }
 

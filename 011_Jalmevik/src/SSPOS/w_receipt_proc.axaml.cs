@@ -19,7 +19,7 @@ namespace SSPOS
     public partial class w_receipt_proc : Jalmevik.Forest.DialogMode
     {
 
-        public w_receipt_proc(List<Receipts.ExtendedDictionary> list) : base(list)
+        public w_receipt_proc(List<ExtendedDictionary> list) : base(list)
         {
             int no = 1;
             InitializeComponent();
@@ -38,7 +38,7 @@ namespace SSPOS
         {
             // The tapped row's DataContext is its receipt dictionary, which becomes the dialog
             // result.
-            base.Close((sender as Avalonia.Controls.Control).DataContext as Receipts.ExtendedDictionary);
+            base.Close((sender as Avalonia.Controls.Control).DataContext as ExtendedDictionary);
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)

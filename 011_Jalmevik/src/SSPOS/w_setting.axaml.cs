@@ -6,10 +6,10 @@ namespace SSPOS
 {
     public partial class w_setting : Jalmevik.Forest.DialogMode
     {
-        public w_setting(Receipts.ExtendedDictionary rs)
+        public w_setting(ExtendedDictionary rs)
         {
             InitializeComponent();
-            if (bf.GetString("posid") == string.Empty) bf["posid"] = Receipts.ApiHelper.host_name;
+            if (bf.GetString("posid") == string.Empty) bf["posid"] = ApiHelper.host_name;
             if (bf.GetString("Server") == string.Empty) bf["Server"] = "127.0.0.1";
             if (bf.GetString("pType") == string.Empty) bf["pType"] = "自助收银机";
 
@@ -65,10 +65,10 @@ namespace SSPOS
                         sqlca.Database = "maxpos";
                         sqlca.Open();
                         ls_sql = "select * from poslist";
-                        System.Collections.Generic.List<Receipts.ExtendedDictionary> dt = sqlca.GetSQLJSon(ls_sql);
+                        System.Collections.Generic.List<ExtendedDictionary> dt = sqlca.GetSQLJSon(ls_sql);
                         if (dt.Count == 1)
                         {
-                            Receipts.ExtendedDictionary dic = dt.FirstOrDefault();
+                            ExtendedDictionary dic = dt.FirstOrDefault();
                             if (bf.GetString("corpid") == string.Empty) bf["corpid"] = dic["corpid"];
                             if (bf.GetString("posid") == string.Empty) bf["posid"] = dic["posid"];
                             // Derives a login from the store code by replacing its first character
@@ -107,7 +107,7 @@ namespace SSPOS
                     break;
             }
 
-            Receipts.ExtendedDictionary dic = new Receipts.ExtendedDictionary
+            ExtendedDictionary dic = new ExtendedDictionary
             {
                 ["corpid"] = bf.GetString("corpid"),
                 ["logid"] = bf.GetString("LogID"),
@@ -122,7 +122,7 @@ namespace SSPOS
             // Falls back to "Touch" when fillbindinfo leaves appname empty.
             dic["appname"] = dic.GetString("appname") == string.Empty ? "Touch" : dic["appname"];
 
-            Receipts.ExtendedDictionary rs = await Receipts.xhttp.req("/ant/user/BindDevice", dic);
+            ExtendedDictionary rs = await g.xhttp.req("/ant/user/BindDevice", dic);
 
             if (rs.str("ReturnCode") == "OK")
             {
@@ -140,7 +140,7 @@ namespace SSPOS
                 {
                     ls_server = bf.GetString("Server");
                     string[] sss = ls_server.Split(':');
-                    if (Receipts.ApiHelper.IsNumber(sss[1]))
+                    if (ApiHelper.IsNumber(sss[1]))
                     {
                         ls_server = sss[0];
                         Jalmevik.SessionInfo.sInfo["Port"] = sss[1];
@@ -212,7 +212,7 @@ namespace SSPOS
                 try
                 {
                     // An empty dictionary marks success, while Cancel closes with null.
-                    Close(new Receipts.ExtendedDictionary());
+                    Close(new ExtendedDictionary());
                 }
                 catch
                 {

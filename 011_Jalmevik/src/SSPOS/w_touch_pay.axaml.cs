@@ -11,7 +11,7 @@ using Avalonia.VisualTree;
 using Avalonia.Data;
 using SSPOS;
 using Touch.Dialogs;
-using s = Receipts.ApiHelper;
+using s = g.xapi;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 
@@ -19,7 +19,7 @@ namespace SSPOS
 {
     public partial class w_touch_pay : w_pay
     {
-        public w_touch_pay(Receipts.ExtendedDictionary rs, string ls_barcode) : base(rs, ls_barcode)
+        public w_touch_pay(ExtendedDictionary rs, string ls_barcode) : base(rs, ls_barcode)
         {
             this.InitializeComponent();
 
@@ -74,7 +74,7 @@ namespace SSPOS
             // entries do nothing here.
             if (ls_barcode.Length > 6)
             {
-                await StartPay(ls_barcode, null);
+                await StartPay(ls_barcode);
             }
         }
 

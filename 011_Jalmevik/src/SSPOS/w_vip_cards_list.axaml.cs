@@ -6,7 +6,6 @@ using Jalmevik.Forest;
 namespace SSPOS
 {
     using global::Avalonia.Controls;
-    using Receipts;
     using global::Avalonia.Input;
     using System.Collections.Generic;
     public partial class w_vip_cards_list : DialogMode

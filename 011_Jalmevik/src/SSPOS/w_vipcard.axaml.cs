@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
-using Receipts;
 using System;
 using Jalmevik.Forest;
 

@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 using g;
 using Jalmevik.Forest;
+using SSPOS;
 
 namespace TALLEBEX
 {

@@ -1,4 +1,4 @@
-using Avalonia; using Avalonia.Controls; using Avalonia.Interactivity; using System; using System.Collections.Generic; using System.Data; using System.IO;  using System.Diagnostics; using System.Threading; using Jalmevik.Forest; using Jalmevik.Forest.Ava; using Velvovio.Uni.Devices;  using System.Dynamic; using TTS; using Avalonia.Input; using Avalonia.Threading; using Avalonia.Data; using Avalonia.Markup.Xaml;
+using Avalonia; using Avalonia.Controls; using Avalonia.Interactivity; using System; using System.Collections.Generic; using System.Data; using System.IO;  using System.Diagnostics; using System.Threading; using Jalmevik.Forest; using Velvovio.Uni.Devices;  using System.Dynamic; using TTS; using Avalonia.Input; using Avalonia.Threading; using Avalonia.Data; using Avalonia.Markup.Xaml;
 
 namespace TALLEBEX;
 
@@ -7,10 +7,10 @@ public partial class w_payment_choose : DialogMode {
 	/// Each entry gets a 1-based row number, written into the caller's dictionaries before binding,
 	/// so the [line_no] binding shows 1, 2, 3 in list order.
 	/// </summary>
-	public w_payment_choose(List<Receipts.ExtendedDictionary> list) : base(list) {
+	public w_payment_choose(List<ExtendedDictionary> list) : base(list) {
 		int line_no = 1;
 		this.InitializeComponent();
-		foreach (Receipts.ExtendedDictionary dic in list) {
+		foreach (ExtendedDictionary dic in list) {
 			dic["line_no"] = line_no;
 			line_no++;
 			dic["ri_width"] = 18;
@@ -20,7 +20,7 @@ public partial class w_payment_choose : DialogMode {
 
 	void Grid_Tapped(object sender, TappedEventArgs e) {
 		// The tapped row's data context is its own dictionary, which becomes the dialog result.
-		var data = (sender as Control).DataContext as Receipts.ExtendedDictionary;
+		var data = (sender as Control).DataContext as ExtendedDictionary;
 		this.Close(data);
 	}
 

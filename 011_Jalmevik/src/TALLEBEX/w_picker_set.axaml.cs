@@ -7,19 +7,17 @@ using System.Data;
 using System.Linq;
 using Avalonia.Threading;
 using Jalmevik.Forest;
-using Jalmevik.Forest.Ava;
 using System.Data.Common;
 using Velvovio.Uni.Devices;
 using TALLEBEX;
 using System.Dynamic;
-using TTS;
 using MySqlConnector;
 
 namespace TALLEBEX;
 
 public partial class w_picker_set : DialogMode {
-	Receipts.ObservableFieldDictionary ReadingInfo { get; } = new();
-	public w_picker_set(List<Receipts.ExtendedDictionary> list) : base(list) {
+	ObservableFieldDictionary ReadingInfo { get; } = new();
+	public w_picker_set(List<ExtendedDictionary> list) : base(list) {
 		this.InitializeComponent();
 		// These strings must match the saved global_spfw values exactly, because the saved value
 		// is restored only when the list contains it.

@@ -1,6 +1,5 @@
 using System;
 using Avalonia.Data.Converters;
-using Core;
 
 namespace Jalmevik.Converters
 {

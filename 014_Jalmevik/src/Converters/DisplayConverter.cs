@@ -1,7 +1,6 @@
 using System;
 using Avalonia.Data.Converters;
 using System.Linq;
-using Core;
 
 namespace Jalmevik.Converters
 {

@@ -4,8 +4,8 @@ using System.Net.Sockets;
 using Microsoft.Win32;
 
 namespace Jalmevik.Forest {
-	class ForestC1ient {
-		public string Result { get; private set; }
+	class ForestClient {
+		public string Result { get; private set; } = string.Empty;
 		public string ErrorType { get; private set; }
 		public string ErrorMessage { get; set; }
 		public string ErrorStack { get; private set; }
@@ -17,14 +17,15 @@ namespace Jalmevik.Forest {
 		private string _host;
 		private int _port;
 
-		public event Action<Core.xdicstring> Authen;
+		public delegate void AuthenDelegate(xdicstring dic);
+		public event AuthenDelegate Authen;
 
 		/// <summary>
 		/// Builds the request fields for fetching a file; the "_local_file_name_" entry carries the
 		/// local target path alongside the server-side type and name.
 		/// </summary>
-		private Core.xdicstring get_file_form(string filetype,string filename,string localfilename) {
-			Core.xdicstring dic = new Core.xdicstring();
+		private xdicstring get_file_form(string filetype,string filename,string localfilename) {
+			xdicstring dic = new xdicstring();
 			dic["zip"] = "deflate1";
 			dic["type"] = filetype;
 			dic["name"] = filename;
@@ -37,7 +38,7 @@ namespace Jalmevik.Forest {
 			_port = port;
 		}
 
-		public bool ForestGetString(string method,Core.xdicstring dic) {
+		public bool ForestGetString(string method,xdicstring dic) {
 			return false;
 		}
 
@@ -47,6 +48,16 @@ namespace Jalmevik.Forest {
 
 		public bool UploadFile(string LocalFile,string as_type,object parm) {
 			return false;
+		}
+
+		/// <summary>
+		/// Splits a failure text (type, message, then stack lines) into the Error properties.
+		/// </summary>
+		public void split(string text) {
+			string[] lines = (text ?? string.Empty).Split('\n');
+			ErrorType = lines[0].Trim();
+			ErrorMessage = lines.Length > 1 ? lines[1].Trim() : ErrorType;
+			ErrorStack = lines.Length > 2 ? string.Join("\n", lines, 2, lines.Length - 2) : string.Empty;
 		}
 
 	}

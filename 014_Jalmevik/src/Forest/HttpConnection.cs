@@ -36,7 +36,7 @@ namespace Jalmevik.Forest
       _http = new ForestClient();
       // Runs before each authorised request, adding key, database, module name and executable
       // write time to the request fields.
-      _http.Authen += new ForestClient.AuthenDelegate((Core.xdicstring dic) =>
+      _http.Authen += new ForestClient.AuthenDelegate((xdicstring dic) =>
       { //授权之前检查
         dic["ApplicationKey"] = ApplicationKey;
         dic["Database"] = Database;
@@ -121,7 +121,7 @@ namespace Jalmevik.Forest
       } catch(System.Exception ex)
       {
         ErrorMessage = ex.Message;
-				Core.ErrorLog.save_exception(ex);
+				ErrorLog.save_exception(ex);
 				rslt=false;
 			}
 
@@ -142,14 +142,14 @@ namespace Jalmevik.Forest
 			rslt.Version = this.Version;
 			return rslt;
 		}
-		public override string PostRequest( string action , Core.xdicstring dic) 
+		public override string PostRequest( string action , xdicstring dic) 
 		{
 			bool rslt = false;
 			rslt = ForestGetString(action, dic);
 			return rslt ? _http.Result : string.Empty;
 		}
 		
-		public override bool ForestGetString(string method, Core.xdicstring dic) {
+		public override bool ForestGetString(string method, xdicstring dic) {
 			System.Exception ex = null;
 			ErrorMessage = string.Empty;
 
@@ -168,7 +168,7 @@ namespace Jalmevik.Forest
 						// ServerWarningException is left out of the log; all other error types are
 						// saved with the type and stack.
 						ex = new System.Exception(ErrorMessage+"\n"+_http.ErrorType+"\n"+_http.ErrorStack+"\n\n\n");
-						Core.ErrorLog.save_exception(ex);
+						ErrorLog.save_exception(ex);
 						break;
 				}
         IsShowAlert = true;
@@ -183,7 +183,7 @@ namespace Jalmevik.Forest
       //发现返回文件形式，应该有服务器端决定文件形式
       if (_http.Result.Length < 200 && _http.Result.StartsWith("{\"File\":"))
       {
-        Core.JsonDictionary fileDic = Core.JsonHelper.to_object(_http.Result) as Core.JsonDictionary;
+        JsonDictionary fileDic = JsonHelper.to_object(_http.Result) as JsonDictionary;
         // Ticks keep the temp name unique per call; the file is removed in finally even if reading
         // fails.
         string localfilename = NoName.ApplicationPath + "\\temp\\" + System.DateTime.Now.Ticks.ToString()+".txt";

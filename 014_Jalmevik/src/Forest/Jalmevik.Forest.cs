@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Core;
 using Tero;
 
 namespace Jalmevik.Forest
@@ -64,6 +63,14 @@ namespace Jalmevik.Forest
 		public Exception LastException
 		{
 			set;get;
+		}
+		/// <summary>
+		/// 最近一次执行失败的异常(同LastException)
+		/// </summary>
+		public Exception ex
+		{
+			set { LastException = value; }
+			get { return LastException; }
 		}
 
         /// <summary>
@@ -207,6 +214,17 @@ namespace Jalmevik.Forest
             {
                 Open(constr.Substring(0, li_port), constr.Substring(li_port + 1));
             }
+		}
+		/// <summary>
+		/// 根据指定的参数，开启连接。基类无通讯链路，只记下地址。
+		/// </summary>
+		/// <param name="host">服务器地址</param>
+		/// <param name="port">端口号</param>
+        public virtual void Open(string host, int port)
+		{
+			Server = host;
+			Port = port.ToString();
+			IsConnected = true;
 		}
 		/// <summary>
 		/// 根据指定的参数，开启连接。<br/>
@@ -501,6 +519,56 @@ namespace Jalmevik.Forest
 		}
 
         #endregion
+        #region --通讯------------------
+        /// <summary>
+        /// 向服务器发送请求，结果存于Result。基类无通讯链路，返回false。
+        /// </summary>
+        /// <param name="method">服务功能名</param>
+        /// <param name="dic">请求字段</param>
+        /// <returns></returns>
+        public virtual bool ForestGetString(string method, xdicstring dic)
+        {
+            this.Result = string.Empty;
+            this.ErrorMessage = "连接未提供通讯功能:" + method;
+            IsCompleted = 0;
+            return false;
+        }
+        /// <summary>
+        /// 向服务器发送请求，返回结果字符串，失败时返回空串
+        /// </summary>
+        /// <param name="method">服务功能名</param>
+        /// <param name="dic">请求字段</param>
+        /// <returns></returns>
+        public virtual string PostRequest(string method, xdicstring dic)
+        {
+            bool lb_return = false;
+            lb_return = ForestGetString(method, dic);
+            return lb_return ? this.Result : string.Empty;
+        }
+        /// <summary>
+        /// 取服务器端文件到本地。基类无通讯链路，返回false。
+        /// </summary>
+        public virtual bool ForestGetFile(string filetype, string filename, string localfilename, Action<TeroResponse.ProgressStage, long> progress = null)
+        {
+            this.ErrorMessage = "连接未提供文件下载功能";
+            return false;
+        }
+        /// <summary>
+        /// 异步取服务器端文件到本地，返回服务器回应
+        /// </summary>
+        public virtual System.Threading.Tasks.Task<TeroResponse> GetFileAsync(string filetype, string serverfilename, string localfilename, Action<TeroResponse.ProgressStage, long> progress = null)
+        {
+            throw new NotSupportedException("连接未提供文件下载功能");
+        }
+        /// <summary>
+        /// 客户端向服务器上传文件。基类无通讯链路，返回false。
+        /// </summary>
+        public virtual bool UploadFile(string LocalFile, string as_type, object parm)
+        {
+            this.ErrorMessage = "连接未提供文件上传功能";
+            return false;
+        }
+        #endregion
         #region --fetching------------------
         /// <summary>
         /// 判断服务器端某表是否存在选定的记录
@@ -517,6 +585,23 @@ namespace Jalmevik.Forest
 			ls_response = GetString(ls_str);
 			return !string.IsNullOrEmpty(ls_response);
 		}
+        /// <summary>
+        /// 取提醒数量
+        /// </summary>
+        /// <param name="op_code">操作员</param>
+        /// <param name="obj">提醒项目列表</param>
+        /// <returns>服务器返回的列表，失败时原样返回</returns>
+        public virtual object GetAlertNum(string op_code, object obj)
+        {
+            bool lb_return = false;
+            xdicstring rq = NewRequestDic();
+            rq["op_code"] = op_code;
+            rq["parm"] = JsonHelper.to_string(obj);
+            lb_return = ForestGetString("GetAlertNum", rq);
+            if (lb_return && Result != string.Empty)
+                return JsonHelper.to_object(Result);
+            return obj;
+        }
         public virtual string GetApplicationBaseinfo(JsonDictionary js)
         {
             bool lb_return = false;

@@ -4,11 +4,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.Data.Common;
-using Ice.Data;
 using System.Reflection;
 using System.IO;
 using System.Text;
-using Core;
 using System.Linq;
 using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
@@ -1316,8 +1314,27 @@ column(band=detail id={1} alignment='0' tabsequence=10 border='0' color='3355443
             bool ok = true;
 
             Row = exec(as_sql);
+            ok = Row >= 0;
 
             return ok;
+        }
+
+        /// <summary>
+        /// 以事务方式执行SQL，返回受影响行数；失败时已回滚，异常存于ex，返回-1
+        /// </summary>
+        protected int exec(string sql)
+        {
+            try
+            {
+                ex = null;
+                return ExecuteTransaction(sql);
+            }
+            catch (Exception err)
+            {
+                ex = err;
+                ErrorMessage = err.Message;
+                return -1;
+            }
         }
 
         /// <summary>
@@ -2668,6 +2685,39 @@ where system_config.corpid = 'jalmevik'
             return GetTableColumns(Database, as_tbname, as_without);
         }
 
+        /// <summary>
+        /// 取表的字段名列表(逗号分隔)，去掉as_without中列出的字段
+        /// </summary>
+        public string GetTableColumns(string as_dbname, string as_tbname, string as_without)
+        {
+            List<string> cols = new List<string>();
+            as_without = ("," + as_without + ",").ToLower();
+            using (DbCommand cmd = this.BaseConnection.CreateCommand())
+            {
+                cmd.Transaction = this.Transaction;
+                cmd.CommandType = CommandType.Text;
+                cmd.CommandText = "select column_name from information_schema.columns where table_schema=@db and table_name=@tb order by ordinal_position";
+                DbParameter p1 = cmd.CreateParameter();
+                p1.ParameterName = "@db";
+                p1.Value = as_dbname;
+                cmd.Parameters.Add(p1);
+                DbParameter p2 = cmd.CreateParameter();
+                p2.ParameterName = "@tb";
+                p2.Value = as_tbname;
+                cmd.Parameters.Add(p2);
+                using (DbDataReader dr = cmd.ExecuteReader())
+                {
+                    while (dr.Read())
+                    {
+                        string col = dr.GetString(0).Trim();
+                        if (as_without.IndexOf("," + col.ToLower() + ",") < 0)
+                            cols.Add(col);
+                    }
+                }
+            }
+            return string.Join(",", cols);
+        }
+
         public virtual string GetTableKeycolumn(string ls_table, string firstcol)
         {
             return GetTableKeycolumn(ls_table, firstcol, Database);
@@ -3177,6 +3227,11 @@ where system_config.corpid = 'jalmevik'
         public string AppSecrect { get; set; }
 
         public Exception LastException { get; set; }
+
+        /// <summary>
+        /// 最近一次执行失败的异常(同LastException)
+        /// </summary>
+        public Exception ex { get => LastException; set => LastException = value; }
 
         public bool IsWorking { get; set; } = false;
 
@@ -3967,6 +4022,138 @@ SET GLOBAL group_concat_max_len=102400;");
         public virtual bool UpdataToServer(object obj)
         {
             return this.UpdataToServer(obj, "");
+        }
+
+        /// <summary>
+        /// 直连数据库时，SQL语句直接在本库以事务方式执行
+        /// </summary>
+        public bool UpdataToServer(object obj, string item)
+        {
+            if (obj is string)
+                return ExecuteSQLTransaction(obj as string);
+            throw new NotSupportedException("直连数据库不支持此上传:" + item);
+        }
+
+        /// <summary>
+        /// 本地目录下是否有符合过滤器、且在最后修订时间之后的文件
+        /// </summary>
+        public bool GetDirectoryFileList(string as_path)
+        {
+            return GetDirectoryFileList(as_path, "*.*");
+        }
+
+        public bool GetDirectoryFileList(string as_path, string as_filter)
+        {
+            return GetDirectoryFileList(as_path, as_filter, "1970-01-01");
+        }
+
+        public bool GetDirectoryFileList(string as_path, string as_filter, string as_lastdate)
+        {
+            if (!Directory.Exists(as_path)) return false;
+            DateTime lastdate = DateTime.Parse(as_lastdate);
+            return new DirectoryInfo(as_path).GetFiles(as_filter).Any(fi => fi.LastWriteTime >= lastdate);
+        }
+
+        public bool GetExcelTemplate(string as_corpid)
+        {
+            return GetExcelTemplate(as_corpid, "");
+        }
+
+        public bool GetExcelTemplate(string as_corpid, string as_lastdate)
+        {
+            return GetExcelTemplate(as_corpid, as_lastdate, "");
+        }
+
+        public bool GetExcelTemplate(string as_corpid, string as_lastdate, string as_path)
+        {
+            bool lb_return = false;
+            return lb_return;
+        }
+
+        public string GetRetrieveFile(string as_window_name, string as_Library, string as_dwname, string as_database, string as_parm)
+        {
+            return GetRetrieveFile(as_window_name, as_Library, as_dwname, as_database, as_parm, "");
+        }
+
+        public string GetRetrieveFile(string as_window_name, string as_Library, string as_dwname, string as_database, string as_parm, string as_target_file)
+        {
+            return as_target_file;
+        }
+
+        public string GetRetrieveFile(string as_window_name, string as_Library, string as_dwname, string as_database, JsonDictionary rq)
+        {
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// 直连数据库没有文件服务
+        /// </summary>
+        public System.Threading.Tasks.Task<Tero.TeroResponse> GetFileAsync(string filetype, string serverfilename, string localfilename, Action<Tero.TeroResponse.ProgressStage, long> progress = null)
+        {
+            throw new NotSupportedException("直连数据库不支持GetFileAsync");
+        }
+
+        /// <summary>
+        /// 以下功能由服务器提供，直连数据库时不可用
+        /// </summary>
+        public bool PrintBill(string ls_window_name, string ls_tbname, string ls_dataobjects, string ls_corpid, string ls_billid, string as_database)
+        {
+            throw new NotSupportedException("直连数据库不支持PrintBill");
+        }
+
+        public string GetCardMoney(string jsstr)
+        {
+            throw new NotSupportedException("直连数据库不支持GetCardMoney");
+        }
+
+        public string GetCommodityInfo(JsonDictionary js)
+        {
+            throw new NotSupportedException("直连数据库不支持GetCommodityInfo");
+        }
+
+        public string GetCommodityList(JsonDictionary js)
+        {
+            throw new NotSupportedException("直连数据库不支持GetCommodityList");
+        }
+
+        public string GetVipCardsList(JsonDictionary rq)
+        {
+            throw new NotSupportedException("直连数据库不支持GetVipCardsList");
+        }
+
+        public string MobileRequest(JsonDictionary rq)
+        {
+            throw new NotSupportedException("直连数据库不支持MobileRequest");
+        }
+
+        public string OnlinePay(string jsstr)
+        {
+            throw new NotSupportedException("直连数据库不支持OnlinePay");
+        }
+
+        public string OnlinePayCancel(string jsstr)
+        {
+            throw new NotSupportedException("直连数据库不支持OnlinePayCancel");
+        }
+
+        public string GetOnlinePayResult(string jsstr)
+        {
+            throw new NotSupportedException("直连数据库不支持GetOnlinePayResult");
+        }
+
+        public string GetServiceProperty(string as_item)
+        {
+            return GetServiceProperty(as_item, "");
+        }
+
+        public string GetServiceProperty(string as_item, string as_key)
+        {
+            throw new NotSupportedException("直连数据库不支持GetServiceProperty");
+        }
+
+        public object ServiceInvoke(string func, object obj = null)
+        {
+            throw new NotSupportedException("直连数据库不支持ServiceInvoke:" + func);
         }
 
         public bool UploadFile(string filename)

@@ -9,6 +9,11 @@ namespace Data.Extensions
 	{
 		public static bool IsDebugMode { get; set; }
 
+		/// <summary>
+		/// api 服务的地址，由设置给出
+		/// </summary>
+		public static string BaseUrl { get; set; } = "http://127.0.0.1";
+
 		public static ObjectDictionary reqSync(string path, ObjectDictionary dicreq)
 		{
 			using (WebClient wc = new WebClient())
@@ -22,7 +27,7 @@ namespace Data.Extensions
 				ObjectDictionary dicret;
 				try
 				{
-					string ret = wc.UploadString($"http://api.example" + path, data);
+					string ret = wc.UploadString(BaseUrl + path, data);
 					if (IsDebugMode)
 					{
 						Console.WriteLine("API/ " + path + " RES: " + ret);
@@ -51,7 +56,7 @@ namespace Data.Extensions
 			using (WebClient wc = new WebClient())
 			{
 				wc.Encoding = Encoding.UTF8;
-				return await wc.UploadStringTaskAsync($"http://api.example" + path, data);
+				return await wc.UploadStringTaskAsync(BaseUrl + path, data);
 			}
 		}
 

@@ -5,11 +5,16 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 
-namespace Data.Extensions
+namespace g
 {
-	public static class ErrorLogger
+	public static class xerr
 	{
 		public static bool UseHttp { get; set; }
+
+		/// <summary>
+		/// UseHttp 时异常报告提交到的地址，由设置给出
+		/// </summary>
+		public static string HttpUrl { get; set; } = "http://127.0.0.1:3001/803.aspx";
 
 		/// <summary>
 		/// Defaults to a "logs" folder beside the application; the folder is made on first write if
@@ -25,7 +30,7 @@ namespace Data.Extensions
 		/// <summary>
 		/// Runs when the class is first used, so only handlers added before that moment are called.
 		/// </summary>
-		static ErrorLogger()
+		static xerr()
 		{
 			Init?.Invoke();
 		}
@@ -86,7 +91,7 @@ namespace Data.Extensions
 					savelocal(e1.Error);
 				}
 			};
-			wc.UploadStringAsync(new Uri("http://logs.example:3001/803.aspx"), content);
+			wc.UploadStringAsync(new Uri(HttpUrl), content);
 		}
 
 		/// <summary>
@@ -139,7 +144,21 @@ namespace Data.Extensions
 			SaveMessage(content);
 		}
 
-		private static string get_ex_text(Exception ex)
+		/// <summary>
+		/// 记录异常；local 为 true 时只存本地，不经 http
+		/// </summary>
+		public static void save(Exception ex, bool local = false)
+		{
+			if (local) savelocal(ex);
+			else SaveException(ex);
+		}
+
+		/// <summary>
+		/// 异常的文本，同 get_ex_text
+		/// </summary>
+		public static string text(Exception ex) => get_ex_text(ex);
+
+		public static string get_ex_text(Exception ex)
 		{
 			StringBuilder sb = new StringBuilder();
 			get_ex_text(ex, sb);

@@ -3,12 +3,12 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
 
-namespace Data.Extensions
+namespace g
 {
 	/// <summary>
 	/// IO 相关的的 x api
 	/// </summary>
-	public static class StreamExtensions
+	public static class xapi_io_ext
 	{
 		#region Stream.read
 

@@ -5,12 +5,12 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
-namespace Data.Extensions
+namespace g
 {
 	/// <summary>
 	/// 因历史原因，并非标准的json，特注明
 	/// </summary>
-	public static class JsonCodec
+	public static class xjson
 	{
 		/// <summary>把 dictionary/list 转为 json 字符串</summary>
 		public static string stringify(object obj)
@@ -23,7 +23,7 @@ namespace Data.Extensions
 			return sb.ToString();
 		}
 
-		public static string to_string(object obj) => stringify(obj);
+		public static string to_string(this object obj) => stringify(obj);
 
 		public static void to_string(StringBuilder sb, object obj)
 		{

@@ -2,17 +2,17 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 
-namespace Data.Extensions
+namespace g
 {
 	/// <summary>
 	/// 基于字符串的KV表
 	/// </summary>
-	public class ObjectDictionary : Dictionary<string, object>
+	public class xdic : Dictionary<string, object>
 	{
 		/// <summary>
 		/// 创建一个 ignore case 的 ObjectDictionary
 		/// </summary>
-		public ObjectDictionary() : this(true)
+		public xdic() : this(true)
 		{
 		}
 
@@ -21,7 +21,7 @@ namespace Data.Extensions
 		/// ignoreCase = true 时，key 为 ignore case
 		/// </summary>
 		/// <param name="ignoreCase">是否把 key 设置为忽略大小写。</param>
-		public ObjectDictionary(bool ignoreCase)
+		public xdic(bool ignoreCase)
 			: base(ignoreCase ? StringComparer.CurrentCultureIgnoreCase : StringComparer.CurrentCulture)
 		{
 		}
@@ -30,9 +30,9 @@ namespace Data.Extensions
 		/// Takes alternating key, value pairs, e.g. ("a", 1, "b", 2); keys use the current culture
 		/// and ignore case.
 		/// </summary>
-		public ObjectDictionary(params object[] args) : this(true, args) { }
+		public xdic(params object[] args) : this(true, args) { }
 
-		public ObjectDictionary(bool ignoreCase, params object[] args) : this(ignoreCase)
+		public xdic(bool ignoreCase, params object[] args) : this(ignoreCase)
 		{
 			// An odd count means a key without a value.
 			if (args.Length % 2 != 0) throw new ArgumentOutOfRangeException();
@@ -99,5 +99,17 @@ namespace Data.Extensions
 		public decimal GetDecimal(string name) => ParseDecimal(name);
 
 		public DateTime GetDateTime(string name) => ParseDateTime(name);
+
+		public long GetLong(string name) => GetValue(name, 0L, long.TryParse);
+
+		public string GetItem(string name) => GetText(name);
+
+		public void SetItem(string name, object value) => this[name] = value;
+
+		public string str(string name) => GetText(name);
+
+		public int int32(string name) => ParseInt32(name);
+
+		public decimal dec(string name) => ParseDecimal(name);
 	}
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-namespace Data.Extensions
+namespace g
 {
 	/// <summary>
 	/// ObjectDictionary 的扩展方法
@@ -100,6 +100,11 @@ namespace Data.Extensions
 		/// 读取一个bool数据
 		/// </summary>
 		public static bool booln(this ObjectDictionary dic, string name, bool defval = false) => xapi.sbool(dic[name], defval);
+
+		/// <summary>
+		/// 读取一个double数据，缺少或不能解析时为 0
+		/// </summary>
+		public static double GetDouble(this ObjectDictionary dic, string name) => dic.GetValue(name, 0d, double.TryParse);
 
 		/// <summary>
 		/// 把当前盒子的数据copy到另一个盒子中

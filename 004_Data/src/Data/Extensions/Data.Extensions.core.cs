@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 
-namespace Data.Extensions
+namespace g
 {
 	/// <summary>
 	/// 用于标记一个类型或成员的出处，或备注许可协议等

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Data.Extensions
+namespace g
 {
 	/// <summary>
 	/// 基于字符串的KV表
@@ -42,5 +42,7 @@ namespace Data.Extensions
 			}
 			set => base[key] = value ?? string.Empty;
 		}
+
+		public string GetString(string key) => this[key];
 	}
 }

@@ -3,10 +3,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using Data.Extensions;
 
-namespace Data.Extensions
+namespace g
 {
-	public abstract class DataAccess
+	public abstract class xda
 	{
 		private DbConnection? __BaseConnection = null;
 
@@ -29,7 +30,7 @@ namespace Data.Extensions
 		public virtual int CommandTimeout { get; set; }
 		public DbTransaction? Transaction { get; protected set; }
 
-		~DataAccess()
+		~xda()
 		{
 			Close();
 		}
@@ -303,6 +304,6 @@ namespace Data.Extensions
 			}
 		}
 
-		protected DataAccess() { }
+		protected xda() { }
 	}
 }

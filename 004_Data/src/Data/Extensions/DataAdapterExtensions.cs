@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
+using DataAccess = g.xda;
 
 namespace Data.Extensions
 {

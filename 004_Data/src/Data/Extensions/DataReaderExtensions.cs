@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using g;
 
 namespace Data.Extensions
 {

@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 
-namespace Data.Extensions;
-public class ObservableDictionary:
+namespace g;
+public class xobsdic:
     ObjectDictionary,
     System.ComponentModel.INotifyPropertyChanged,
     System.Collections.Specialized.INotifyCollectionChanged

@@ -1,4 +1,5 @@
 using System;
+using DataAccess = g.xda;
 
 namespace Data.Extensions
 {

@@ -46,7 +46,7 @@ public class JsonConfig
         }
 
         string text = File.ReadAllText(filename);
-        _dic_cfg = xjson2.dic(text);
+        _dic_cfg = xjson.dictify(text);
     }
     public xdic Find(string path, Func<xdic, bool> predicate)
     {

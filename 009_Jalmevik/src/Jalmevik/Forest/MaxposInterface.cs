@@ -46,7 +46,12 @@ namespace Jalmevik.Forest
         /// <summary>
         /// Takes an exception or a plain message; aHide defaults to false in both.
         /// </summary>
-        void uf_errorwait(Exception ex, bool aHide = false);
-        void uf_errorwait(string as_msg, bool aHide = false);
+        Task uf_errorwait(Exception ex, bool aHide = false);
+        Task uf_errorwait(string as_msg, bool aHide = false);
+
+        Task<g.xdic> ShowDialog(Jalmevik.Ava.IIIDialog dialog, int width = 0, int height = 0, decimal ad_zoom = 0);
+        Task<g.xdic> ShowDialog<T>(int width = 0, int height = 0, decimal ad_zoom = 0) where T : Jalmevik.Ava.IIIDialog, new();
+        void SetMain(Jalmevik.Ava.IIIView dialog);
+        g.xdic GetCurrentItem();
     }
 }

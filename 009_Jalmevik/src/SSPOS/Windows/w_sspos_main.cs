@@ -11,10 +11,10 @@ using System.Linq;
 using System.Speech.Synthesis;
 using System.Text;
 using System.Threading.Tasks;
-using TTS;
 using Jalmevik;
 using Jalmevik.Forest;
 using Jalmevik.Forest.base_component;
+using TALLEBEX;
 namespace SSPOS.Windows;
 
 public partial class w_sspos_main : w_pos_main
@@ -101,7 +101,7 @@ public partial class w_sspos_main : w_pos_main
         } else
         {
             // A barcode handed in by the caller is scanned right away, without waiting for input.
-            await ScanBarcode_Completed(barcode);
+            await ScanBarcode_Completed(barcode, null);
         }
     }
 
@@ -116,7 +116,7 @@ public partial class w_sspos_main : w_pos_main
         //当前是对话框模式  委托给对话框处理
         if (AppSettings.IsDialogMode)
         {
-            DialogPage.OnKeyDown(e);
+            DialogPage.RaiseEvent(e);
             return;
         }
         if (e.Key == Key.Enter)
@@ -180,12 +180,12 @@ public partial class w_sspos_main : w_pos_main
                 // finally block still restarts the service.
                 if (AppSettings.IsDialogMode) return;
                 ReturnTimer.Reset();
-                t = ScanBarcode_Completed(ls_data);
+                t = ScanBarcode_Completed(ls_data, null);
                 // IsFaulted is true only if the task had already failed by the time it returned. A
                 // failure after its first await is not seen by this catch.
                 if (t.IsFaulted) throw t.Exception.InnerException;
                 rs["plu"] = Bill.plu;
-                AppSettings._aiface?.AutoDetect(rs);
+                AppSettings._aiface?.AutoDetect(rs, true);
             }
             catch (Exception ex)
             {
@@ -247,10 +247,12 @@ public partial class w_sspos_main : w_pos_main
         // replaces this window with the welcome page.
         string ls_sql = "delete from operator_log where oprtime<date_format(date_add(now(),interval -2 month),'%Y-%m-%d');";
         Fun.uf_operator_log(ls_sql, "sql");
-        Hide();
-        WelcomePage W = new WelcomePage();
-        W.Show();
-        this.Close();
+        // Reached runs on the timer thread; the page change is made on the UI thread.
+        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            WelcomePage W = new WelcomePage();
+            SetMain(W);
+        });
     }
 
     private void ReturnTimerTicked(int current)
@@ -288,19 +290,19 @@ public partial class w_sspos_main : w_pos_main
     /// <summary>
     /// These handlers are async void. Callers carry on without waiting for the alert to close.
     /// </summary>
-    public override async void uf_errorwait(Exception ex, bool aHide = false)
+    public override async Task uf_errorwait(Exception ex, bool aHide = false)
     {
         g.xdic rs = new g.xdic();
         rs["error_message"] = ex.Message;
         DialogMode page = new w_display_alert(rs);
-        g.xdic w = await page.ShowDialog(this);
+        g.xdic w = await ShowDialog(page);
     }
-    public async override void uf_errorwait(string as_msg, bool aHide = false)
+    public async override Task uf_errorwait(string as_msg, bool aHide = false)
     {
         g.xdic rs=new g.xdic();
         rs["error_message"]=as_msg;
         DialogMode page=new w_display_alert(rs);
-        g.xdic w= await page.ShowDialog(this);
+        g.xdic w= await ShowDialog(page);
     }
     /// <summary>
     /// vip卡 会员卡功能
@@ -346,10 +348,8 @@ public partial class w_sspos_main : w_pos_main
         if (Bill.id <= 0)
         {
             ReturnTimer.Stop();
-            Hide();
             WelcomePage W = new WelcomePage();
-            W.Show();
-            this.Close();
+            SetMain(W);
         }
     }
 
@@ -366,7 +366,7 @@ public partial class w_sspos_main : w_pos_main
             // The entry is logged as a manual barcode before it is scanned like a normal scan.
             rs["tips"] = "输入商品编号/条码";
             DialogMode page = new w_invoice(rs);
-            g.xdic w = await page.ShowDialog(this);
+            g.xdic w = await ShowDialog(page);
             if (w is not null)
             {
                 ls_data = w.GetString("txtInfo");
@@ -384,7 +384,7 @@ public partial class w_sspos_main : w_pos_main
                 rs["cmdname"] = "手工输入条码";
                 rs["oprinfo"] = "";
                 Fun.uf_operator_log(rs);
-                await ScanBarcode_Completed(ls_data);
+                await ScanBarcode_Completed(ls_data, null);
             }
         }
         finally
@@ -411,12 +411,12 @@ public partial class w_sspos_main : w_pos_main
             if (list.Count > 0)
             {
                 DialogMode page = new w_commodity_list(list);
-                g.xdic w = await page.ShowDialog(this);
+                g.xdic w = await ShowDialog(page);
                 if (w is not null)
                 {
                     ls_data = w.GetString("code");
                     if (ls_data == string.Empty) return;
-                    Task ttt = ScanBarcode_Completed(ls_data);
+                    Task ttt = ScanBarcode_Completed(ls_data, null);
                 }
             } else
             {
@@ -446,7 +446,7 @@ public partial class w_sspos_main : w_pos_main
         g.xdic rs = list.FirstOrDefault() ?? new g.xdic();
         DialogMode page = new w_result(rs);
         ((w_result)page).Fun = Fun;
-        rs = await page.ShowDialog(this);
+        rs = await ShowDialog(page);
         // Closing the result dialog with no value drops the list and the bill id, which lets a
         // cancel leave the screen.
         if (rs == null)
@@ -522,7 +522,7 @@ public partial class w_sspos_main : w_pos_main
                             if (IsRetailer && (SYS.posetup["sspos_jjsq"].ToLower().Equals("yes") || SYS.posetup["sspos_jjsq"].ToLower().Equals("true") || SYS.posetup["sspos_sqjj"].ToLower().Equals("yes") || SYS.posetup["sspos_sqjj"].ToLower().Equals("true")))
                             {
                                 DialogMode page = new w_authen(null);
-                                g.xdic? rs1 = await page.ShowDialog(this);
+                                g.xdic? rs1 = await ShowDialog(page);
                                 if (rs1 is null) return;
                                 if (!Fun.uf_checkpur(sqlca, rs1, "B2"))
                                 {
@@ -608,7 +608,7 @@ public partial class w_sspos_main : w_pos_main
         rs["txtInfo"] = rs.GetDecimal("amount").ToString();
         DialogMode page = new w_invoice(rs);
         page.ResetMode = false;
-        g.xdic w = await page.ShowDialog(this);
+        g.xdic w = await ShowDialog(page);
         if (w == null) return;
         ls_txtInfo = w.GetString("txtInfo");
         if (!g.xapi.IsNumber(ls_txtInfo)) return;
@@ -617,7 +617,7 @@ public partial class w_sspos_main : w_pos_main
             AppSettings.IsDialogMode = true;
             page = new w_authen(null);
             page.ResetMode = true;
-            g.xdic? rs1 = await page.ShowDialog(this);
+            g.xdic? rs1 = await ShowDialog(page);
             // 这个非常关键  为什么授权界面返回 对话框非要延迟100ms才能继续用
             await Task.Delay(100);
             if (rs1 == null) return;
@@ -683,7 +683,7 @@ public partial class w_sspos_main : w_pos_main
             if (SYS.posetup["sspos_cancelauth"].ToUpper().Equals("YES"))
             {
                 DialogMode page = new w_authen(null);
-                g.xdic? w = await page.ShowDialog(this);
+                g.xdic? w = await ShowDialog(page);
                 if (w is not null)
                 {
                     if (!Fun.uf_checkpur(sqlca, w, "B2"))
@@ -723,7 +723,7 @@ public partial class w_sspos_main : w_pos_main
             if (operator_pur == null)
             {
                 DialogMode page = new w_authen(null);
-                li_authorize = await page.ShowDialog(this);
+                li_authorize = await ShowDialog(page);
                 if (li_authorize is null) return 0;
                 if (!Fun.uf_checkpur(sqlca, li_authorize, "B2"))
                 {

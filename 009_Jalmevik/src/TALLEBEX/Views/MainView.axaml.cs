@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Input;
+using SSPOS;
 
 namespace TALLEBEX.Views;
 

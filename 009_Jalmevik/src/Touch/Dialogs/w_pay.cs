@@ -16,6 +16,7 @@ using Microsoft.Win32;
 using Jalmevik;
 using Jalmevik.Forest;
 using TALLEBEX;
+using Velvovio.Uni.Devices;
 
 namespace Touch.Dialogs;
 
@@ -23,9 +24,9 @@ public class w_pay : DialogMode
 {
     bool cancelquery = false;
 
-    Jalmevik.Forest.Maxpos.bill_status Bill => Fun?.Bill;
+    protected Jalmevik.Forest.Maxpos.bill_status Bill => Fun?.Bill;
     Jalmevik.Forest.Maxpos.sys_profile SYS => Fun?.SYS;
-    Jalmevik.Forest.Maxpos.key_function Fun = null;
+    protected Jalmevik.Forest.Maxpos.key_function Fun = null;
 
     public string ScanType = string.Empty, as_barcode = string.Empty;
     bool IsFinished = false;
@@ -84,7 +85,7 @@ public class w_pay : DialogMode
         _ = StartPay(obj);
     }
 
-    public override void OnKeyDown(KeyEventArgs e)
+    protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);
         lock(txtInput)
@@ -123,7 +124,7 @@ public class w_pay : DialogMode
     /// payment and count down to close. The IsPayWorking and IsFinished flags drop scans that
     /// arrive while a payment runs or after the bill is settled.
     /// </summary>
-    private async Task StartPay(string ls_cardid)
+    protected async Task StartPay(string ls_cardid)
     {
         string ls_billid = string.Empty, ls_payment = string.Empty, sProvider = string.Empty, ls_subject = string.Empty;
         string ls_barcode = string.Empty;

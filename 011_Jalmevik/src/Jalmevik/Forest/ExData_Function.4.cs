@@ -94,6 +94,19 @@ public partial class ExData_Function
     }
 
     /// <summary>
+    /// Creates the tables of DBTableList("MAXPOS") that the database lacks, from TBCreateSQL.
+    /// </summary>
+    public static void CreateTables(SQLDbConnection sqlconn)
+    {
+        ExData_Function ex = new ExData_Function("MAXPOS");
+        foreach (string tbname in ex.DBTableList("MAXPOS"))
+        {
+            if (!sqlconn.ExistsTable(tbname))
+                sqlconn.Execute(ex.TBCreateSQL(tbname));
+        }
+    }
+
+    /// <summary>
     /// 删除记录
     /// </summary>
     public static StringBuilder d_datadel(SQLDbConnection sqlca, string ls_lastdate, string as_type = "")

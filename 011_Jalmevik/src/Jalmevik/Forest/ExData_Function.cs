@@ -6,7 +6,7 @@ namespace Jalmevik.Forest
     /// Builds the names of the data sets to export. DataList is filled once, in the constructor,
     /// and a new instance is needed for a different type.
     /// </summary>
-    public class ExData_Function //导表数据准备
+    public partial class ExData_Function //导表数据准备
     {
         /// <summary>
         /// Starts empty and is not set anywhere in this class.
@@ -193,6 +193,7 @@ namespace Jalmevik.Forest
                 ls_databaselist.Add("ACCOUNT_WKQ_BAK");
                 ls_databaselist.Add("ACCOUNT_COUP_BAK");
                 ls_databaselist.Add("WKQ_PROCESS");
+                ls_databaselist.Add("WKQ_LIST");
 
                 ls_databaselist.Add("OPERATOR_LOG");
 

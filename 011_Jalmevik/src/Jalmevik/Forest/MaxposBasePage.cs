@@ -304,7 +304,7 @@ namespace Jalmevik.Forest
 					sqlca.Port = ((SessionInfo.sInfo.GetString("Port") == string.Empty) ? "3306" : SessionInfo.sInfo.GetString("Port"));
 					sqlca.Database = "maxpos";
 					sqlca.Logid = "root";
-					sqlca.LogPass = "<db-password>";
+					sqlca.LogPass = Jalmevik.AppSettings.__default_db_pwd;
 					sqlca.Open();
 				}
 			}

@@ -13,7 +13,6 @@ using Avalonia.Threading;
 using Avalonia.Input;
 using Avalonia.Media.Imaging;
 
-using Receipts;
 
 namespace Jalmevik.Forest;
 

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 
 using Avalonia.Controls;
 
-using Receipts;
-using static Receipts.xlinq;
 
 using Avalonia;
 using Avalonia.Controls;

@@ -109,7 +109,7 @@ namespace Jalmevik.Forest
         public Dictionary<string, Func<object, object>> sFunc { get=>__sFunc; set=>__sFunc = value; }
         private Dictionary<string, Func<object, object>> __sFunc = null;
 
-        public TitleBar titlebar = null;
+        public SSPOS.TitleBar titlebar = null;
 
         public bool ResetMode = true;
 

@@ -21,7 +21,7 @@ namespace SSPOS.Windows
 	public partial class w_mobile_main : w_pos_touch
 	{
 		private readonly Jalmevik.Forest.Controls.CountDown ReturnTimer = new Jalmevik.Forest.Controls.CountDown();
-		public w_mobile_main(Receipts.ExtendedDictionary _receid, string __barcode = "") : base(_receid, __barcode) {
+		public w_mobile_main(ExtendedDictionary _receid, string __barcode = "") : base(_receid, __barcode) {
 			InitializeComponent();
 			xlist.ItemsSource 		= listdata;
 			listdata.CollectionChanged += (s1, e1) => {xview.ScrollToEnd();};
@@ -65,7 +65,7 @@ namespace SSPOS.Windows
 
 					if(ls_barcode == string.Empty)return;
 
-					Receipts.ExtendedDictionary dicS = new();
+					ExtendedDictionary dicS = new();
 					// Input is cleared before processing, so keys typed during a slow lookup start
 					// a new code.
 					txtInput	= "";
@@ -165,7 +165,7 @@ namespace SSPOS.Windows
 			}
 
 			DialogMode page;
-			Receipts.ExtendedDictionary rs;
+			ExtendedDictionary rs;
 
 			if(ls_text == "查找") {
 				rs 			= new ("tips", "请输入商品编号/名称/拼音");
@@ -186,7 +186,7 @@ namespace SSPOS.Windows
 				return;
 			}
 		}
-		private async Task<Receipts.ExtendedDictionary> GetCommodityList(string as_barcode) {
+		private async Task<ExtendedDictionary> GetCommodityList(string as_barcode) {
 			bool 		ab_choose 	= false;
 			string 		ls_sql 		=  string.Empty;
 			string 		ls_value 	= string.Empty;
@@ -220,7 +220,7 @@ namespace SSPOS.Windows
 					return data.FirstOrDefault();
 				}
 				var page 			= new w_commodity_list(data);
-				Receipts.ExtendedDictionary rs 			= await ShowDialog(page, 0, 0);
+				ExtendedDictionary rs 			= await ShowDialog(page, 0, 0);
 				return rs;
 			}
 			return null;

@@ -2,14 +2,10 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using Jalmevik.AvaDialogHelper;
 using Jalmevik.Forest;
 using Jalmevik.Forest.base_component;
 using Jalmevik.Forest.Controls;
-using Jalmevik.Forest.DialogHeaded;
 using Jalmevik.Forest.Maxpos;
-using Jalmevik.Forest.Popolo;
-using Receipts;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
@@ -18,6 +14,7 @@ using System.Threading.Tasks;
 using Jalmevik;
 using Jalmevik.Ava;
 using Jalmevik.Forest.Maxpos.DeviceInterface;
+using TALLEBEX;
 namespace SSPOS.Windows
 {
 

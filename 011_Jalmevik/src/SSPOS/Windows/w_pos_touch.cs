@@ -7,14 +7,12 @@ using Avalonia.Threading;
 using g;
 using Velvovio;
 using SSPOS;
-using SSPOS.Classes.Bills;
 using System;
 using System.Data.Common;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Jalmevik;
-using Jalmevik.Classes;
 using Jalmevik.Forest.base_component;
 using static Avalonia.Input.KeyModifiers;
 

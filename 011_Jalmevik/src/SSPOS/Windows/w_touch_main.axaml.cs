@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using Receipts;
 using MySqlConnector;
 using System;
 using System.CodeDom.Compiler;
@@ -17,38 +16,13 @@ using System.Text;
 using System.Threading.Tasks;
 using Jalmevik.Forest;
 using static Jalmevik.Forest.base_global;
-using static Receipts.ApiHelper;
+using static g.xapi;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace SSPOS.Windows;
 
-public class w_touch_main : w_pos_touch
+public partial class w_touch_main : w_pos_touch
 {
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
-    internal ScrollViewer __xview;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
-    internal ItemsControl __xlist;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
-    internal ItemsControl xGroup;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
-    internal Button MoreButton1;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
-    internal ScrollViewer xview2;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
-    internal ItemsControl xlist1;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
-    internal TextBox __EntryBarcode;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
-    internal KeyBoardFullView KeyBoardFullmap;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
-    internal KeyBoardFullNumber KeyBoardNumber;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
-    internal ItemsControl xkey;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
-    internal Button MoreButton;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
-    internal NumberKeymap kbs;
-
     public ObservableCollection<ObservableFieldDictionary> sGroup { get; } = new ObservableCollection<ObservableFieldDictionary>();
 
     public w_touch_main(ExtendedDictionary _receid, string __barcode = "") : base(_receid, __barcode)
@@ -77,28 +51,6 @@ public class w_touch_main : w_pos_touch
         bf["suspend_info"] = "挂单";
         bf["vip_info"] = "";
         bf["display_zq"] = true;
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        INameScope nameScope = this.FindNameScope();
-        __xview = nameScope?.Find<ScrollViewer>("__xview");
-        __xlist = nameScope?.Find<ItemsControl>("__xlist");
-        xGroup = nameScope?.Find<ItemsControl>("xGroup");
-        MoreButton1 = nameScope?.Find<Button>("MoreButton1");
-        xview2 = nameScope?.Find<ScrollViewer>("xview2");
-        xlist1 = nameScope?.Find<ItemsControl>("xlist1");
-        __EntryBarcode = nameScope?.Find<TextBox>("__EntryBarcode");
-        KeyBoardFullmap = nameScope?.Find<KeyBoardFullView>("KeyBoardFullmap");
-        KeyBoardNumber = nameScope?.Find<KeyBoardFullNumber>("KeyBoardNumber");
-        xkey = nameScope?.Find<ItemsControl>("xkey");
-        MoreButton = nameScope?.Find<Button>("MoreButton");
-        kbs = nameScope?.Find<NumberKeymap>("kbs");
     }
 
     protected override async void OnLoaded(RoutedEventArgs e)

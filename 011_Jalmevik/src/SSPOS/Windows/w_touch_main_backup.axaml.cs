@@ -5,7 +5,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Velvovio;
 using SSPOS;
-using SSPOS.Forms;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace SSPOS.Windows
@@ -15,7 +14,7 @@ namespace SSPOS.Windows
 
 
 
-        public w_touch_main_backup(Receipts.ExtendedDictionary _receid, string __barcode = "") : base(_receid, __barcode)
+        public w_touch_main_backup(ExtendedDictionary _receid, string __barcode = "") : base(_receid, __barcode)
         {
             InitializeComponent();
             // Must follow InitializeComponent, which fills __xlist and __EntryBarcode from the

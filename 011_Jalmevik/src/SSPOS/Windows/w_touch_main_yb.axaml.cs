@@ -8,7 +8,6 @@ using Jalmevik.Forest;
 using Jalmevik.Forest.base_component;
 using Jalmevik.Forest.Controls;
 
-using static Velvovio.yzfunctions;
 
 namespace SSPOS.Windows;
 
@@ -16,7 +15,7 @@ public partial class w_touch_main_yb : w_pos_main
 {
     private readonly CountDown ReturnTimer = new();
 
-    public w_touch_main_yb(Receipts.ExtendedDictionary _receid,
+    public w_touch_main_yb(ExtendedDictionary _receid,
     string __barcode = ""
     ) : base(_receid, __barcode)
     {
@@ -75,7 +74,7 @@ public partial class w_touch_main_yb : w_pos_main
             // 商品条码
 
 
-            Receipts.ExtendedDictionary cdl = new();
+            ExtendedDictionary cdl = new();
 
 
             txtInput = "";

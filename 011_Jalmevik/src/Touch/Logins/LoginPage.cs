@@ -74,7 +74,7 @@ namespace Touch.Logins
                     sqlca.Port = ((Jalmevik.SessionInfo.sInfo.GetString("Port") == string.Empty)? "3306" : Jalmevik.SessionInfo.sInfo.GetString("Port"));
                     sqlca.Database = "maxpos";
                     sqlca.Logid = "root";
-                    sqlca.LogPass = "<db-password>";
+                    sqlca.LogPass = Jalmevik.AppSettings.__default_db_pwd;
                     sqlca.Open();
                 }
             }

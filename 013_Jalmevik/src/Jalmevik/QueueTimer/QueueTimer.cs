@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Linq;
 using g;
+using Data.Extensions;
 
 namespace Jalmevik.QueueTimer
 {

@@ -84,7 +84,7 @@ namespace Jalmevik.StatusServer
 				var dic = new JsonDict {
 					["host"] = hostparts[0] + ":" + (__this_port+1)
 				};
-				var buffer = System.Text.Encoding.UTF8.GetBytes( g.Json.stringify( dic ) );
+				var buffer = System.Text.Encoding.UTF8.GetBytes( Json.stringify( dic ) );
 				response.ContentLength64 = buffer.Length;
 				response.OutputStream.Write( buffer, 0, buffer.Length );
 				return;

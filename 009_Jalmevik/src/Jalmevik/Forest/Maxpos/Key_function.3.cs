@@ -3,7 +3,6 @@ using System.Text;
 using System.Collections.Generic;
 
 using g;
-using Jalmevik.WX;
 using Velvovio;
 
 namespace Jalmevik.Forest.Maxpos
@@ -369,15 +368,6 @@ namespace Jalmevik.Forest.Maxpos
             return iList;
         }
 
-        /// <summary>
-        /// Doubles backslashes and single quotes for use inside a quoted MySQL literal; null is
-        /// passed through unchanged.
-        /// </summary>
-        private static string uf_sqltext(string value)
-        {
-            if (value == null) return value;
-            return value.Replace("\\", "\\\\").Replace("'", "''");
-        }
 
         /// <summary>
         /// Wraps a table name in backticks, doubling any backtick inside it; null becomes an empty

@@ -4,12 +4,7 @@ using System.Dynamic;
 using System.Linq;
 using System.Reflection.Metadata;
 using System.Text;
-using Gbpos;
-using g = Gbpos.gHelper;
-using t = Gbpos.tHelper;
-using x = Gbpos.gHelper.xdic;
-using Jalmevik.Devices.Accepter;
-using Jalmevik.Forest.Network;
+using x = g.xdic;
 
 namespace Jalmevik.Forest.Maxpos
 {
@@ -217,12 +212,12 @@ namespace Jalmevik.Forest.Maxpos
             return 0;
         }
 
-        public int ue_key_xj()
+        public async Task<int> ue_key_xj()
         {
             int liRc = 0;
             // The discount prompt blocks on the result; CANCEL aborts the cash key unless ab_yh is
             // set, in which case the prompt's result is ignored.
-            g.xdic ld_return = this.uf_get_discount(true).Result as g.xdic;
+            g.xdic ld_return = await this.uf_get_discount(true) as g.xdic;
             if(this.Bill.ab_yh)
             {
 

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using MySqlConnector;
 using Jalmevik;
 
-namespace Jalmevik.Forest.Elvetra
+namespace Jalmevik.Forest.Maxpos
 {
     /// <summary>
     /// POS通用功能

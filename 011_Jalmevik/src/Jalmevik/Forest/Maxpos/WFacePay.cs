@@ -1,15 +1,10 @@
 using Velvovio;
 using Velvovio.Uni.Devices;
-using Velvovio.Uni.Devices.Paybox;
-using Velvovio.Uni.Labels.Managed;
 using SSPOS;
-using SSPOS.WxOfflinePay;
 using System.Drawing.Text;
 using System.Runtime.Intrinsics.Arm;
 using System.Text.Json;
 using Jalmevik.Data;
-using Jalmevik.Devices;
-using Jalmevik.Osal;
 namespace Jalmevik.Forest.Maxpos
 {
 	public abstract class WFacePay

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using g;
 using Jalmevik.Ava;
-using Jalmevik.Forest.Ava;
 
 namespace Jalmevik.Forest.Maxpos
 {

@@ -2,9 +2,6 @@ using Avalonia.Controls;
 using g;
 using Velvovio;
 using SSPOS;
-using Jalmevik.ADO.SQLite;
-using Jalmevik.CustomerCenter;
-using Jalmevik.Forest.Maxpos.CashierInterface;
 using Jalmevik.Forest.Maxpos.DeviceInterface;
 using System;
 using System.Collections.Generic;
@@ -220,7 +217,7 @@ namespace Jalmevik.Forest.Maxpos
             string ls_sql = string.Empty;
             int li_row = 0;
             decimal ld_tender = 0.00m;
-            string ls_file = ZGWin.Common.App.ApplicationPath + "\\temp\\Logout.txt";
+            string ls_file = NoName.ApplicationPath + "\\temp\\Logout.txt";
             xdic rs = null;
 
             if (this.iw_parent.SYS.OpeationType == string.Empty) this.iw_parent.SYS.OpeationType = "交班";
@@ -353,7 +350,7 @@ replace into sales select * from sales_bak order by id desc limit 1;";
                             using (var c = sqlca.Clone() as SQLDbConnection)
                             {
                                 c.Open();
-                                uf_salesitems_supply(c, zgcard);
+                                uf_salesitems_supply(c, zgcard, null);
                             }
                         }
                         catch (Exception e) { xerr.save_exception(e); }
@@ -421,6 +418,21 @@ replace into sales select * from sales_bak order by id desc limit 1;";
             this.uf_operator_log("交班9", "");
             return 1;
         }
+
+#if DEBUG
+        /// <summary>
+        /// Debug timing of ue_key_logout: milliseconds since the previous ExchangeTime call.
+        /// </summary>
+        private static class cr
+        {
+            private static long __last = DateTime.Now.Ticks;
+            public static long ExchangeTime()
+            {
+                long now = DateTime.Now.Ticks;
+                return (now - System.Threading.Interlocked.Exchange(ref __last, now)) / TimeSpan.TicksPerMillisecond;
+            }
+        }
+#endif
 
         public async Task<int> ue_key_price()
         {

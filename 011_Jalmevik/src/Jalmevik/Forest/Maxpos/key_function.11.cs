@@ -9,18 +9,11 @@ using Jalmevik.Ava;
 
 namespace Jalmevik.Forest.Maxpos
 {
-    public class key_function
+    public partial class key_function
     {
 
-        public string iCommand;
-        public decimal amount;
-        public string Errmsg;
 
 
-        public bill_status Bill { get; set; }
-        public MaxposInterface iw_parent;
-        public SQLDbConnection sqlca;
-        public sys_profile SYS;
 
 
         public async Task<int> ue_key_returngoods()
@@ -742,12 +735,6 @@ namespace Jalmevik.Forest.Maxpos
 
 
 
-        private static string uf_sqlstr(string value)
-        {
-            // Null becomes an empty string before escaping, so callers can pass missing dictionary
-            // values.
-            return global::MySqlConnector.MySqlHelper.EscapeString(value ?? string.Empty);
-        }
 
         public async Task<int> ue_key_showfq()
         {

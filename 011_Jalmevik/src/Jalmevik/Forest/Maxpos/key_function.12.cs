@@ -13,6 +13,16 @@ namespace Jalmevik.Forest.Maxpos
     public partial class key_function
     {
         /// <summary>
+        /// 总计不打印: ue_key_total without the receipt print.
+        /// </summary>
+        public async Task<int> ue_key_total_noprint()
+        {
+            CurrentProcessName = "ue_key_total_noprint";
+            try { return await ue_key_total(); }
+            finally { CurrentProcessName = string.Empty; }
+        }
+
+        /// <summary>
         /// Finishes checkout for the current Bill. It returns 1 once the sale is committed, and 0
         /// whenever a check fails or the cashier cancels. SQL for stored change, online orders,
         /// points and totals is gathered in ls_sql and runs as one batch in a single transaction.
@@ -122,7 +132,7 @@ namespace Jalmevik.Forest.Maxpos
                     s1["sum_sell"] = Bill.pay_total - ld_paid;
                     ls_sql = ForestJson.to_sql(s1, "salestender");
                     sqlca.ExecuteSQLTransaction(ls_sql);
-                    uf_reload_billinfo(Bill.id,billstatus:null,active:true);
+                    uf_reload_billinfo(Bill.id,obj1:null,ab_refresh:true);
                 }
             }
 
@@ -213,7 +223,7 @@ namespace Jalmevik.Forest.Maxpos
 
             // Reloaded because the cents rounding and the automatic cash payment above change paid
             // and pay_total.
-            uf_reload_billinfo(Bill.id,billstatus:null,active:false);
+            uf_reload_billinfo(Bill.id,obj1:null,ab_refresh:false);
             if (Bill.rulecut > 0.00m)
             {
                 // With a rule cut, payment may fall short by exactly that cut, and pay_total is
@@ -722,6 +732,10 @@ select 1 from salesitems where id={Bill.id} and code in ('26666666','28888888','
                 {
                     ls_result = "不打印";
                 }
+                else if (CurrentProcessName == "ue_key_total_noprint")
+                {
+                    ls_result = "不打印";
+                }
                 try
                 {
                     if (ls_result != "不打印")
@@ -977,13 +991,5 @@ select 1 from salesitems where id={Bill.id} and code in ('26666666','28888888','
             return 1;
         }
 
-        /// <summary>
-        /// Backslashes are doubled before quotes, so an escaped quote is not split again. For
-        /// example, a'b becomes a''b. null stays null.
-        /// </summary>
-        private static string uf_sqltext(string value)
-        {
-            return value?.Replace("\\", "\\\\").Replace("'", "''");
-        }
     }
 }

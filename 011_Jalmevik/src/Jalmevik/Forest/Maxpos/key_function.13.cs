@@ -9,10 +9,6 @@ namespace Jalmevik.Forest.Maxpos
 {
     public partial class key_function
     {
-        public bill_status Bill { get; set; }
-        public decimal amount;
-        public SQLDbConnection sqlca;
-        public sys_profile SYS;
         /// <summary>
         /// Makes a value safe to embed in a single-quoted MySQL literal. Backslashes are doubled so
         /// a trailing backslash cannot escape the closing quote, and quotes are doubled. Null
@@ -553,7 +549,7 @@ namespace Jalmevik.Forest.Maxpos
         /// Pays for eligible shopping bags on the bill with a voucher tender (type 其它). Returns 0
         /// only when a payment call fails; every other path returns 1 so checkout continues.
         /// </summary>
-        public virtual int uf_bags_present(string ls_func)
+        public virtual int uf_bags_present(string ls_func = "")
         {
             //购物袋免费
             string ls_sql = string.Empty;

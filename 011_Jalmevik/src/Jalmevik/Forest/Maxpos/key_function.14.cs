@@ -5,11 +5,9 @@ using System.Collections.Generic;
 using Microsoft.Win32;
 
 using g;
-using Jalmevik.Avalonia;
 using Avalonia.Threading;
 using Avalonia.Controls;
 using Velvovio;
-using TTS;
 
 namespace Jalmevik.Forest.Maxpos
 {
@@ -412,7 +410,7 @@ namespace Jalmevik.Forest.Maxpos
 			if (ls_cardnum == string.Empty) throw new Exception("卡号未正确设置");
 			if (ldc_pay <= 0) throw new Exception("付款金额错误!");
 
-			temp = GetCardMoney(hc, ls_cardnum);
+			temp = GetCardMoney(hc, ls_cardnum, "", "", "");
 			if (temp == null) throw new Exception("卡信息读取失败!");
 			// Paying by the printed card-face number is refused if either setting is NO.
 			if ((SYS.posetup["cardface_pay"].ToUpper() == "NO" || SYS.posetup["BarcodeCardPay"].ToUpper() == "NO") && temp.GetString("card_face") == ls_cardnum) throw new Exception("此卡状态异常,不允许进行消费(卡面号消费)!");

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Net.WebSockets;
 using System.Runtime.Intrinsics.Arm;
 using System.Text;
-using TTS;
 using Jalmevik.Ava;
 
 

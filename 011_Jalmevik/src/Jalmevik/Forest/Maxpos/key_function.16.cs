@@ -6,6 +6,7 @@ using Jalmevik;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
+using static SSPOS.Hot.basicTableParameter;
 
 namespace Jalmevik.Forest.Maxpos
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using g;
-using Jalmevik.Forest.Ava;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -13,10 +12,6 @@ using Avalonia.Controls.Primitives;
 
 namespace Jalmevik.Forest.Maxpos {
     public partial class key_function {
-        public decimal amount;
-        public SQLDbConnection sqlca;
-        public sys_profile SYS;
-        public bill_status Bill {get; set;}
         
         public int uf_execute_ms(xdic dic, string as_type="") {
             string ls_sql = string.Empty;

@@ -5,7 +5,7 @@ using System;
 using System.IO.Ports;
 using System.Text;
 using System.Threading.Tasks;
-using static Jalmevik.Forest.Maxpos.base_function;
+using static Jalmevik.Forest.base_function;
 
 namespace Jalmevik.Forest.Maxpos
 {

@@ -1,4 +1,5 @@
 using Velvovio;
+using g;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -7,7 +8,6 @@ using System.Text;
 using System.Windows.Input;
 using System.Threading.Tasks;
 using System.IO;
-using Jalmevik.Forest.Access;
 
 namespace Jalmevik.Forest.Maxpos
 {
@@ -383,12 +383,6 @@ namespace Jalmevik.Forest.Maxpos
 			return 0;
 		}
 
-		private static String uf_sqlstr(String as_value)
-		{
-			// Backslashes are doubled and single quotes are doubled, so the value stays inside a
-			// MySQL string literal. A null value becomes an empty string.
-			return as_value == null ? string.Empty : as_value.Replace("\\", "\\\\").Replace("'", "''");
-		}
 
 		/// <summary>
 		/// Lets the cashier pick a shopping bag from items set up as bags whose promotion has not

@@ -6,7 +6,7 @@ using System.Text;
 
 namespace Jalmevik.Forest.Maxpos
 {
-    public class key_function
+    public partial class key_function
     {
         public string uf_get_autofx()
         {
@@ -304,11 +304,6 @@ vip_literal, fanli_sum.ToString());
             return s;
                 }
 
-        public MaxposInterface iw_parent;
-        public bill_status Bill { get; set; }
-        public decimal amount;
-        public SQLDbConnection sqlca;
-        public sys_profile SYS;
 
     }
 }

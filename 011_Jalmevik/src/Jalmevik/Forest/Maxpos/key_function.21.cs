@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Jalmevik.Ava;
-using Jalmevik.Forest.Ava;
 using xdic = g.xdic;
 
 namespace Jalmevik.Forest.Maxpos
@@ -712,14 +711,5 @@ order by salesitems.line_no asc,pop_info.agio desc", Bill.id);
 			return dic;
 		}
 
-		/// <summary>
-		/// Every text value placed into the SQL above goes through this. Numeric ids and totals are
-		/// formatted in directly.
-		/// </summary>
-		private static string uf_sql_text(object value)
-		{
-			// A null value is escaped as an empty string.
-			return MySqlConnector.MySqlHelper.EscapeString(Convert.ToString(value) ?? string.Empty);
-		}
 	}
 }

@@ -4,9 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-using TSqlite;
-using SJL;
-using Ghg.SQL;
 using System.Threading;
 
 namespace Jalmevik.Forest.Maxpos

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Velvovio;
+using g;
 using Velvovio.Uni.Devices;
 using System;
 using System.Collections.Generic;
@@ -352,7 +353,7 @@ namespace Jalmevik.Forest.Maxpos
                     string ls_parms = sqlcnn.GetString(ls_sql);
                     if (!string.IsNullOrEmpty(ls_parms))
                     {
-                        ls_parms = Jalmevik.xsec.v3decrypt(ls_parms, ls_Secrect);
+                        ls_parms = Jalmevik.SecretStore.v3decrypt(ls_parms, ls_Secrect);
                         lock(SYS.sys_token)
                         {
                             SYS.sys_token = g.xjson.to_object(ls_parms) as object[];

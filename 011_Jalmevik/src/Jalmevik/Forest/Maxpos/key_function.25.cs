@@ -1,12 +1,9 @@
-using Velvovio.Main;
 using System;
-using SSPOS.Common;
 using System.Text;
 using System.Threading;
 using System.Data;
 using Avalonia.Controls;
 using static System.Net.Mime.MediaTypeNames;
-using g = Velvovio.Main.global;
 
 using Jalmevik.Forest;
 using System.Collections.Generic;
@@ -878,11 +875,5 @@ namespace Jalmevik.Forest.Maxpos
 			#endregion
 		}
 
-		private static string uf_sqlstr(string as_value)
-		{
-			// Backslashes are doubled before quotes are doubled, so a value cannot end a MySQL
-			// string literal.
-			return (as_value ?? string.Empty).Replace("\\", "\\\\").Replace("'", "''");
-		}
 	}
 }

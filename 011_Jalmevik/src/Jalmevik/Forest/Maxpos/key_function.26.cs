@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using g;
 using Jalmevik.Ava;
-using Jalmevik.Popup;
 using Jalmevik;
 using System.IO;
 using System.Data;
@@ -338,7 +337,7 @@ namespace Jalmevik.Forest.Maxpos
 		#endregion
 		}
 	
-		public int uf_payment(string as_payment, decimal ad_pay , string as_cardid , string as_cardtype , string as_cardface , string as_organ_code)
+		public int uf_payment(string as_payment, decimal ad_pay , string as_cardid = "", string as_cardtype = "", string as_cardface = "", string as_organ_code = "")
 		{
 		return uf_payment(as_payment, ad_pay, as_cardid,as_cardtype, as_cardface, as_organ_code, "", 0, 0);
 		

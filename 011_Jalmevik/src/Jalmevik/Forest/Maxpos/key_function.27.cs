@@ -1,5 +1,4 @@
 using g;
-using mysql;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -9,17 +8,12 @@ using System.Threading;
 
 namespace Jalmevik.Forest.Maxpos
 {
-    public class key_function
+    public partial class key_function
     {
-        public string Errmsg;
 
-        public decimal amount;
 
-        public bill_status Bill { get; set; }
 
-        public sys_profile SYS;
 
-        public SQLDbConnection sqlca;
 
         private static string sql_escape(string value)
         {

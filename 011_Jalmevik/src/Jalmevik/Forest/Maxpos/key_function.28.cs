@@ -1,10 +1,6 @@
 using Avalonia.Controls;
-using DeviceInterface;
 using g;
-using IdCard.Models.Entity;
-using MaxposDAL.DeviceInterface;
 using MySqlConnector;
-using SQLDAL;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -511,8 +507,17 @@ order by min(salesitems.line_no)";
             return null;
         }
 
-        public void uf_updown(object sender, EventArgs e)
+        public void uf_updown(object sender, EventArgs e = null)
         {
+        }
+
+        /// <summary>
+        /// 上传单机数据: keymap key, and the background upload at shift end.
+        /// </summary>
+        public int ue_key_upload()
+        {
+            uf_upload(null, null);
+            return 1;
         }
 
         /// <summary>

@@ -10,7 +10,6 @@ using Velvovio;
 using g;
 using Jalmevik;
 using SSPOS;
-using TTS;
 
 namespace Jalmevik.Forest.Maxpos
 {
@@ -787,59 +786,6 @@ namespace Jalmevik.Forest.Maxpos
             }
         }
 
-        [CompilerGenerated]
-        private sealed partial class ji : IAsyncStateMachine
-        {
-            public int cwu;
-
-            public AsyncTaskMethodBuilder<int> cwv;
-
-            public bool ab_confirm;
-
-            public Jalmevik.Forest.Maxpos.key_function cww;
-
-            private ho cwx;
-
-            private int cwy;
-
-            private decimal cwz;
-
-            private decimal cxa;
-
-            private decimal cxb;
-
-            private decimal cxc;
-
-            private string cxd;
-
-            private string cxe;
-
-            private List<xdic> cxf;
-
-            private Dictionary<string, object>.Enumerator cxg;
-
-            private KeyValuePair<string, object> cxh;
-
-            private Dictionary<string, object>.Enumerator cxi;
-
-            private KeyValuePair<string, object> cxj;
-
-            private hp cxk;
-
-            private xdic[] cxl;
-
-            private Exception cxm;
-
-            private object[] cxn;
-
-            private IOrderedEnumerable<object> cxo;
-
-            private SSPOS.w_cashstore cxp;
-
-            private g.xdic cxq;
-
-            private TaskAwaiter<xdic> cxr;
-        }
         #endregion
     }
 }

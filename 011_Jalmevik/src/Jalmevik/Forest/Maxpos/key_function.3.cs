@@ -16,7 +16,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Styling;
 using g;
-using static g.libc;
 using System.Text;
 
 #nullable disable
@@ -145,10 +144,6 @@ namespace Jalmevik.Forest.Maxpos
             return new List<g.xdic>() { sendRow };
         }
 
-        private static string uf_sql_escape(string value)
-        {
-            return MySqlConnector.MySqlHelper.EscapeString(value ?? string.Empty);
-        }
 
         private static string uf_sql_table(string name)
         {

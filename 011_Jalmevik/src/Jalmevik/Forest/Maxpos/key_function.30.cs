@@ -8,13 +8,12 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Jalmevik.Ava;
-using Jalmevik.Forest.Ava;
 
 namespace Jalmevik.Forest.Maxpos
 {
     public partial class key_function
     {
-        public async Task<int> uf_payment_rebateses(bool ab_confirm)
+        public async Task<int> uf_cardpre_pay(bool ab_confirm = true)
         {
             key_function.ho ho = new key_function.ho();
             ho.ces = this;

@@ -654,15 +654,5 @@ order by sort asc";
             return ld_promotion;
         }
 
-        /// <summary>
-        /// Prepares a value for a single-quoted MySQL literal by doubling backslashes and quotes.
-        /// Null or empty input is returned unchanged.
-        /// </summary>
-        private static string uf_sql_escape(string as_value)
-        {
-            if (string.IsNullOrEmpty(as_value))
-                return as_value;
-            return as_value.Replace("\\", "\\\\").Replace("'", "''");
-        }
     }
 }

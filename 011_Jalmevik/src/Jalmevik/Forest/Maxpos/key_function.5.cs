@@ -9,8 +9,6 @@ using System.IO.Compression;
 using System.Text;
 using System.Linq;
 using System.Threading.Tasks;
-using static g.xsql;
-using static g.xtools;
 using g;
 using MySqlConnector;
 
@@ -21,6 +19,15 @@ namespace Jalmevik.Forest.Maxpos
 		private static string SqlText(object value)
 		{
 			return MySqlHelper.EscapeString(Convert.ToString(value) ?? string.Empty);
+		}
+
+		/// <summary>
+		/// 开柜: opens the cash drawer (keymap code 11).
+		/// </summary>
+		public int ue_key_opendevice()
+		{
+			iw_parent?.n_cashdrawer?.uf_opendrawer();
+			return 1;
 		}
 
 		public async Task<int> ue_key_cash()
@@ -768,7 +775,7 @@ namespace Jalmevik.Forest.Maxpos
 					Bill.jjfs = 1;
 					Bill.plu = 0;//初始化plu信息
 					// Line 0 asks for a temporary calculation rather than a stored line.
-					li_rc = uf_scanBarcode(sqlca, iCommand, 0m) == null ? 0 : 1;//line_no=0为临时计算
+					li_rc = (await uf_scanBarcode(sqlca, iCommand, 0m)) == null ? 0 : 1;//line_no=0为临时计算
 				}
 				catch (Exception cmd)
 				{
@@ -844,7 +851,7 @@ select CORPID,'{0}' as CODE,DEPART,'{2}' as NAME,'' as SPEC,'' as SORT,'元' as 
 			// The typed value is parsed as a decimal; a non-numeric entry throws here.
 			ld_value = decimal.Parse(iCommand);
 
-			return uf_xk(null, ld_value);
+			return uf_xk(null, ld_value, null);
 		}
 
 	}

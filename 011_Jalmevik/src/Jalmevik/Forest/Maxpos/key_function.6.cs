@@ -1,6 +1,4 @@
 using g;
-using g.skia;
-using g.svg;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,8 +6,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Timers;
-using Jalmevik.Ava.VIEW;
-using JalmevikMaxPOS;
 using System.Net.Http;
 
 namespace Jalmevik.Forest.Maxpos

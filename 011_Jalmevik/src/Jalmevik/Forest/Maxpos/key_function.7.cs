@@ -4,27 +4,13 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using g;
-using Gobcommon.Cmm;
-using Gobcommon.Db;
-using SSPOS.Hot.Helper;
 using Jalmevik.Forest.Maxpos;
-using gFunc.String;
 using System.Threading;
-using Gobcommon.Com;
 
 namespace Jalmevik.Forest.Maxpos
 {
     public partial class key_function
     {
-        public string iCommand;
-        public decimal amount;
-        public string Errmsg;
-        public bill_status Bill{ get; set; }
-        public MaxposInterface iw_parent;
-        public SQLDbConnection sqlca;
-        public sys_profile SYS;
-        public BaseConnection zgcard;
-        public g.xdic ParmInfo;
 
         //联网支付
         public int ue_key_wallpay(string ScanPayNo,string sProvider="",string sInterface="")

@@ -762,10 +762,6 @@ group by
             return 0;
         }
 
-        private static string uf_sql_text(object value)
-        {
-            return value == null ? string.Empty : value.ToString().Replace("\\", "\\\\").Replace("'", "''");
-        }
 
         public int ue_key_debitcard_supply()
 		{

@@ -13,12 +13,6 @@ namespace Jalmevik.Forest.Maxpos
     public partial class key_function
     {
 
-        private static string uf_sql_escape(string as_value)
-        {
-            if (string.IsNullOrEmpty(as_value))
-                return as_value;
-            return as_value.Replace("\\", "\\\\").Replace("'", "''");
-        }
 
         public string uf_vipcard_storecash(string as_cardid, string as_nature, decimal ad_money, string as_resume = "续款", string as_posid = "", string as_receid = "", string as_receipt = "")
         {
@@ -302,7 +296,7 @@ namespace Jalmevik.Forest.Maxpos
             ls_sql = $"select 1 from salesitems where id={Bill.id} and selltype=22 and type not in ('作废','删除')";
             if(sqlca.Exists(ls_sql)) return 0;
             try { 
-                zg = uf_server_connect();
+                zg = uf_server_connect("ServerConfig");
             } catch {
                 uf_errornowait("无法连接后台服务器,无法享受优惠!");
                 return 1;
@@ -543,7 +537,7 @@ namespace Jalmevik.Forest.Maxpos
                 {
                     try
                     {
-                        zg = uf_server_connect();
+                        zg = uf_server_connect("ServerConfig");
                     }
                     catch {
                     }

@@ -9,17 +9,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using Jalmevik.Ava;
 using Jalmevik.Forest.Maxpos;
-using SSPOS.Model;
 using static SSPOS.Hot.basicTableParameter;
 
 namespace Jalmevik.Forest.Maxpos {
 public partial class key_function 
 {
-	public string iCommand ;
-	public decimal amount ;
-	public MaxposInterface iw_parent ;
-	public SQLDbConnection sqlca;
-	private SQLDbConnection __sqlth;
 	public SQLDbConnection sqlth{
 		get{
 			// The clone is rebuilt whenever the cached connection is missing or no longer open, so
@@ -32,12 +26,6 @@ public partial class key_function
 		}
 		set{__sqlth = value;}
 	}
-	public sys_profile SYS ;
-	public DeviceInterface.n_device_scale n_scale ;
-	/// <summary>
-	/// Static backing field: every key_function instance reads and writes the same bill_status.
-	/// </summary>
-	public static bill_status __Bill;
 	public bill_status Bill
 	{
 		get {return __Bill;}

@@ -8,8 +8,6 @@ using System.Data;
 using System.Data.Common;
 using System.Drawing.Printing;
 using System.Security.AccessControl;
-using Model.SSPOS;
-using Model.SSPOS.Interface;
 
 namespace Jalmevik.Forest.Maxpos
 {
@@ -60,7 +58,7 @@ namespace Jalmevik.Forest.Maxpos
         //mis系统路径
         public String path = @"C:\gmc\"; 
         public String dllname = String.Empty;
-        public Model.SSPOS.SQLDbConnection sqlca = null;
+        public SQLDbConnection sqlca = null;
 
         //定义静态变量__dll_handler，用于存储加载的dll，因为每一个动态链接库只能加载一次
         static IntPtr __dll_handler = IntPtr.Zero;

@@ -4,8 +4,6 @@ using System.Text;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Xml.Schema;
-using Model.SSPOS;
-using Model.SSPOS.Interface;
 
 namespace Jalmevik.Forest.Maxpos
 {

@@ -8,7 +8,6 @@ using Avalonia.Threading;
 using g;
 using Velvovio;
 using Jalmevik.Ava;
-using Jalmevik.Forest.Ava;
 
 namespace Jalmevik.Forest.Maxpos
 {

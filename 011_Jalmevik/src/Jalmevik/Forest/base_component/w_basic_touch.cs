@@ -6,13 +6,11 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Gui.library;
 using g;
 using Jalmevik.Forest.Controls;
-using static Velvovio.Kernel32;
 using Jalmevik;
+using Jalmevik.Ava;
 using File = System.IO.File;
-using Jalmevik.Models;
 
 namespace Jalmevik.Forest.base_component;
 
@@ -57,18 +55,27 @@ public class w_basic_touch : ContentPage
         }
     }
 
-    public virtual Task<object> ShowDialog(string window, object data, Dictionary<string, Func<object, object>>? sFunc = null)
+    /// <summary>
+    /// Opens the dialog class named by window (full type name), built with data, and waits for
+    /// its result.
+    /// </summary>
+    public virtual async Task<object> ShowDialog(string window, object data, Dictionary<string, Func<object, object>>? sFunc = null)
     {
-        var task = new TaskCompletionSource<object>();
-        return task.Task;
+        var page = (DialogMode)Activator.CreateInstance(Type.GetType(window), data);
+        page.sFunc = sFunc;
+        return await ShowDialog(page);
     }
 
     public virtual Task<object> ShowDialog(string window, object data, bool vKeymap,
         ExtendedDictionary? sobj = null,
         string ChooseMode = "")
     {
-        var task = new TaskCompletionSource<object>();
-        return task.Task;
+        return ShowDialog(window, data);
+    }
+
+    public virtual Task<xdic> ShowDialog(IIIDialog dialog, int width = 0, int height = 0, decimal ad_zoom = 0)
+    {
+        return Navigation.ShowDialog(dialog, width, height);
     }
 
     /// <summary>

@@ -23,7 +23,6 @@ using SSPOS;
 using Touch.Dialogs;
 using Jalmevik.Forest.Maxpos;
 using Jalmevik.Forest.Maxpos.DeviceInterface;
-using Jalmevik.Ava.Controls;
 using Jalmevik.Tiger.Forest;
 
 namespace Jalmevik.Forest.base_component;
@@ -1439,7 +1438,7 @@ exitgo:
     /// payment, and one 13 character prefix applies an item discount. Everything else is added to
     /// the sale, creating the bill first if needed.
     /// </summary>
-    public virtual async Task ScanBarcode_Completed(object sender, EventArgs e)
+    public virtual async Task ScanBarcode_Completed(object sender, EventArgs e = null)
     {
         var ls_barcode = string.Empty;
         var ls_sql = string.Empty;
@@ -1631,7 +1630,7 @@ exitgo:
     /// IsDialogMode and DialogPage are reset in finally, so a failed dialog cannot leave the screen
     /// blocking list updates.
     /// </summary>
-    public virtual async Task<xdic> ShowDialog(IIIDialog dialog, int width = 0, int height = 0, decimal ad_zoom = 0)
+    public override async Task<xdic> ShowDialog(IIIDialog dialog, int width = 0, int height = 0, decimal ad_zoom = 0)
     {
         xdic rs;
         try

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime;
 using System.IO.Ports;
 using System.Runtime.Remoting;
-using g = Jalmevik.Forest.Maxpos.Velvovio;
 
 
 namespace Jalmevik.Forest.Maxpos.DeviceInterface
@@ -238,6 +237,22 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
         }
 
         /// <summary>
+        /// 读取方式: "事件驱动", "定时读取", or empty for the reading thread.
+        /// </summary>
+        public virtual string GetReadType(string as_type)
+        {
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// 置零; the base class has no device.
+        /// </summary>
+        public virtual bool Zero()
+        {
+            return true;
+        }
+
+        /// <summary>
         /// Pass false to close the port but keep the polling timer running, as the timer's own
         /// reconnect does.
         /// </summary>
@@ -286,7 +301,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
         }
         private System.Threading.Timer __weight_read_timer = null;
 
-        public object __DeviceLocker = null;
+        public object __DeviceLocker = new object();
         public List<object> AiReader = null;
         public g.xobsdic RunningInfo = new g.xobsdic();
         public virtual void Exit()

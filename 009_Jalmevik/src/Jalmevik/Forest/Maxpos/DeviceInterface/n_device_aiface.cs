@@ -2,7 +2,6 @@ using System;
 using System.Runtime;
 using System.IO.Ports;
 using System.Runtime.Remoting;
-using g = Jalmevik.Forest.Maxpos.Velvovio;
 using System.Runtime.CompilerServices;
 
 namespace Jalmevik.Forest.Maxpos.DeviceInterface

@@ -17,7 +17,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
         public static readonly byte ESC = 27;
         public static readonly byte GS = 29;
 
-        private System.SysPrinter _printer;
+        private TALLEBEX.SysPrinter _printer;
 
         public key_function Fun
         {
@@ -101,7 +101,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
 
         public virtual void Open()
         {
-            _printer = new Velvovio.Maui.Devices.WindowsPrinter();
+            _printer = new Velvovio.Uni.Devices.Windows.WindowsPrinter();
             _printer.Open((string)null);
         }
 
@@ -677,7 +677,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                     receiptNo = receiptNo + "|" + sign;
                     string url = string.Format("http://vip.shop.example/vx{0}/invoice?receiptno={1}", SYS.posetup["wxid"], receiptNo);
                     string qrFile = Jalmevik.NoName.ApplicationPath + "\\开票二维码.bmp";
-                    Jalmevik.ext.to_QrCode(url, qrFile, 360);
+                    Jalmevik.CommonExtensions.to_QrCode(url, qrFile, 360);
                     // The placeholder is swapped for the QR image when the receipt is printed
                     // through uf_print_bmp below.
                     part += "[开票二维码]\r\n";
@@ -986,7 +986,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                 string data = sale.GetString("corpid") + "_" + sale.GetString("organ") + "_" + sale.GetString("posid") + "_" + sale.GetString("receipt") + sale.GetString("kd");
                 sale["sign"] = g.xapi.md5(data);
                 data = "http://vip.shop.example/vxYOUR_WX_ID/carid?data=" + SYS.corpid + "|" + SYS.Organ + "|" + sale.GetDateTime("selldate").ToString("yyyyMMdd") + "|" + sale.GetString("posid") + "|" + sale.GetString("receipt") + "|" + sale.GetString("card_face") + "|" + sale.GetDecimal("sum_sell").ToString("0.00") + "|" + sale.GetString("kd") + "|" + sale.GetString("sign");
-                Jalmevik.ext.to_QrCode(data, bmpFile, 360);
+                Jalmevik.CommonExtensions.to_QrCode(data, bmpFile, 360);
                 byte[][] output = uf_print_bmp(text, bmpFile, "");
                 PrintToPrinter(as_printer, output);
             }

@@ -1,5 +1,4 @@
 using System.Runtime;
-using g = Jalmevik.Forest.Maxpos.Velvovio;
 using System.IO.Ports;
 
 namespace Jalmevik.Forest.Maxpos.DeviceInterface

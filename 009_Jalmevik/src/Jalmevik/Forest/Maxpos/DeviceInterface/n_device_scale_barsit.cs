@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Runtime;
-using g = Jalmevik.Forest.Maxpos.Velvovio;
 using System.IO.Ports;
 
 namespace Jalmevik.Forest.Maxpos.DeviceInterface

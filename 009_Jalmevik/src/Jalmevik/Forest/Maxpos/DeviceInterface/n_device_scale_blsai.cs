@@ -5,7 +5,6 @@ using System.Runtime;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using g = Jalmevik.Forest.Maxpos.Velvovio;
 
 namespace Jalmevik.Forest.Maxpos.DeviceInterface
 {

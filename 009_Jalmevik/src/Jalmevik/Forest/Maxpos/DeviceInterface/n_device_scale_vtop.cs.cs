@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using g;
 
 namespace Jalmevik.Forest.Maxpos.DeviceInterface
 {

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Ports;
 using System.Runtime.InteropServices;
-using hot_dctu;
 
 namespace Jalmevik.Forest.Maxpos.DeviceInterface;
 

@@ -1,5 +1,4 @@
 using System.IO.Ports;
-using hot_dctu;
 
 namespace Jalmevik.Forest.Maxpos.DeviceInterface;
 
