@@ -2600,7 +2600,7 @@ AND SPECIFIC_SCHEMA = '{1}' ORDER BY ordinal_position",procname,Database);
 		/// <returns></returns>
         public string GetString(string sql, params object[] args)
 		{
-            return get_string(sql, args);
+            return get_string(sql, args) ?? string.Empty;
 		}
 
         /// <summary>

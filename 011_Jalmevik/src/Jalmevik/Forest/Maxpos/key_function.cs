@@ -490,8 +490,8 @@ public partial class key_function
 		var ls_res=await uf_bankmis(null,"","");
 		return int.Parse(ls_res.ToString());
 	}
-    public int ue_key_bankpay() {
-        var ls_res = uf_bankmis(null,"","");
+    public async Task<int> ue_key_bankpay() {
+        var ls_res = await uf_bankmis(null,"","");
         return int.Parse(ls_res.ToString());
     }
 

@@ -1971,6 +1971,19 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             return result;
         }
 
+        /// <summary>
+        /// 交班凭条; rs 为未上传的单据数(nums)和金额(sum_sell), 可为空
+        /// </summary>
+        public void uf_print_outmsg(g.xdic rs)
+        {
+            string text = "        " + (SYS.OpeationType == string.Empty ? "交班" : SYS.OpeationType) + "\r\n"
+                + "机号:" + SYS.posid + "  收银员:" + SYS.receid + "\r\n"
+                + "时间:" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n";
+            if (rs != null && rs.GetDecimal("nums") > 0)
+                text += "未上传:" + rs.GetString("nums") + "笔  金额:" + rs.GetDecimal("sum_sell").ToString("0.00") + "\r\n";
+            uf_print_text(text, true);
+        }
+
         public virtual void uf_print_text(object obj1)
         {
             uf_print_text(SYS.PrinterType, SYS.PrinterName, SYS.PrinterPort, obj1, false);
