@@ -12,7 +12,7 @@ namespace Data.Extensions
 		/// <summary>
 		/// api 服务的地址，由设置给出
 		/// </summary>
-		public static string BaseUrl { get; set; } = "http://127.0.0.1";
+		public static string BaseUrl { get; set; } = "http://127.0.0.1:7280";
 
 		public static ObjectDictionary reqSync(string path, ObjectDictionary dicreq)
 		{
