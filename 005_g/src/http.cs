@@ -27,7 +27,7 @@ namespace g
         public static HttpWebRequest create(string url, bool? httpget = true)
         {
             checkhttps();
-            var req = WebRequest.Create(url) as HttpWebRequest;
+            var req = WebRequest.Create(Jalmevik.ForestApp.UrlOf(url)) as HttpWebRequest;
             if (httpget != null) req.Method = httpget.Value ? "GET" : "POST";
             return req;
         }
@@ -460,7 +460,7 @@ namespace g
                     url += str;
                 }
 
-                HttpWebRequest req = WebRequest.Create(url) as HttpWebRequest;
+                HttpWebRequest req = WebRequest.Create(Jalmevik.ForestApp.UrlOf(url)) as HttpWebRequest;
                 req.Method = method;
                 req.AllowAutoRedirect = allowredirect;
                 // Disables the Expect: 100-continue handshake so the body is sent with the

@@ -87,6 +87,25 @@ namespace Jalmevik
         }
 
         /// <summary>
+        /// 代码中写定的主机名，由设置文件中以该主机名为键的项指向实际地址；没有时为本机 127.0.0.1。
+        /// IP 地址与 localhost 不变。
+        /// </summary>
+        public static string HostOf(string host)
+        {
+            if (string.IsNullOrEmpty(host) || host == "localhost" || System.Net.IPAddress.TryParse(host, out _)) return host;
+            return GetConfigString(host) ?? "127.0.0.1";
+        }
+
+        /// <summary>
+        /// 把 url 的主机换成 HostOf 给出的地址。
+        /// </summary>
+        public static string UrlOf(string url)
+        {
+            if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri)) return url;
+            return new UriBuilder(uri) { Host = HostOf(uri.Host) }.Uri.ToString();
+        }
+
+        /// <summary>
         /// 配置项的 bool 值（true/yes/y/1），没有时为 false。
         /// </summary>
         public static bool GetConfigBool(string key)

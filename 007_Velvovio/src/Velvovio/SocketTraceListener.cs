@@ -3,7 +3,8 @@ using System.Diagnostics;
 namespace Velvovio;
 
 /// <summary>
-/// Sends Trace output to a TCP host through a SocketTracer; Stop removes it again.
+/// Sends Trace output to a TCP host through a SocketTracer; Stop removes it again. The host the code
+/// names is looked up in the settings (ForestApp.HostOf).
 /// </summary>
 public static class SocketTraceListener
 {
@@ -12,7 +13,7 @@ public static class SocketTraceListener
     public static void Start(string host, int port)
     {
         Stop();
-        _tracer = new SocketTracer(host, port);
+        _tracer = new SocketTracer(Jalmevik.ForestApp.HostOf(host), port);
         Trace.Listeners.Add(_tracer);
     }
     public static void Stop()
