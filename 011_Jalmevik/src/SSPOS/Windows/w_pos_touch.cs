@@ -122,6 +122,7 @@ namespace SSPOS.Windows
                             rs["posid"] = this.SYS.posid;
                             rs["corpid"] = this.SYS.corpid;
                             rs["organ"] = this.SYS.Organ;
+                            rs["receid"] = this.SYS.receid;
 
                             var jobid = Fun.uf_initial_bill(this.sqlca, rs);
                             bf["id"] = Bill.id;
@@ -428,6 +429,7 @@ namespace SSPOS.Windows
                         rs["posid"] = this.SYS.posid;
                         rs["corpid"] = this.SYS.corpid;
                         rs["organ"] = this.SYS.Organ;
+                        rs["receid"] = this.SYS.receid;
 
                         var jobid = Fun.uf_initial_bill(this.sqlca, rs);
                         bf["id"] = Bill.id;

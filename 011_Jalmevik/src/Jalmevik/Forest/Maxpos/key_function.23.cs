@@ -124,10 +124,10 @@ namespace Jalmevik.Forest.Maxpos
 
             //模板
             SYS.template = SYS.posetup["receiptstyle"];
-            string ls_path = @"PrnStyle\" + SYS.template + @"\";
+            string ls_path = Path.Combine("PrnStyle", SYS.template);
             // An empty receiptstyle, or one with no folder under PrnStyle, falls back to the
             // '小票格式' template.
-            if (string.IsNullOrEmpty(SYS.template) || !Directory.Exists(Jalmevik.NoName.ApplicationPath+"\\"+ls_path))
+            if (string.IsNullOrEmpty(SYS.template) || !Directory.Exists(Path.Combine(Jalmevik.NoName.ApplicationPath, ls_path)))
             {
                 SYS.template = "小票格式";
             }
@@ -136,7 +136,7 @@ namespace Jalmevik.Forest.Maxpos
                 SYS.template = SYS.posetup["receiptstyle"];
             }
 
-            SYS.BillPrintStyle = $"{Jalmevik.NoName.ApplicationPath}\\PrnStyle\\{SYS.template}\\Normal.txt";
+            SYS.BillPrintStyle = Path.Combine(Jalmevik.NoName.ApplicationPath, "PrnStyle", SYS.template, "Normal.txt");
             SYS.name = sqlcnn.GetString("select name from receiver where code='{0}'", SYS.receid);
 
             // Legacy keys fill a newer setting only when the newer one is empty.

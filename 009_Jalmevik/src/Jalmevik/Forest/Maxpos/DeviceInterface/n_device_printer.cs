@@ -563,7 +563,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             string text;
             string sql;
             string styleFile = SYS.BillPrintStyle;
-            string printPath = Jalmevik.NoName.ApplicationPath + "\\PrintFiles\\";
+            string printPath = Path.Combine(Jalmevik.NoName.ApplicationPath, "PrintFiles");
             int lineCount = 0;
             long id = 0L;
             g.xdic sale = null;
@@ -571,7 +571,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             object tenders = null;
             if (string.IsNullOrEmpty(styleFile))
             {
-                styleFile = Jalmevik.NoName.ApplicationPath + "\\PrnStyle\\小票格式\\Normal.txt";
+                styleFile = Path.Combine(Jalmevik.NoName.ApplicationPath, "PrnStyle", "小票格式", "Normal.txt");
             }
             text = _templates.GetString(styleFile);
             if (text == string.Empty || text == null)
@@ -788,7 +788,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
         /// </summary>
         public string uf_printbill_duplicate(long li_id)
         {
-            string styleFile = Jalmevik.NoName.ApplicationPath + "\\PrnStyle\\销售小票副券\\销售小票副券.txt";
+            string styleFile = Path.Combine(Jalmevik.NoName.ApplicationPath, "PrnStyle", "销售小票副券", "销售小票副券.txt");
             if (!File.Exists(styleFile)) return string.Empty;
             string text = _templates.GetString(styleFile);
             if (text == string.Empty || text == null)
@@ -953,7 +953,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
         public void uf_printplate(object obj1, string as_depart = "ALL", string as_prntype = "", string as_printer = "收银打印机", bool ab_print = true)
         {
             long id = 0L;
-            string styleFile = Jalmevik.NoName.ApplicationPath + "\\PrnStyle\\停车场小票\\停车场小票.txt";
+            string styleFile = Path.Combine(Jalmevik.NoName.ApplicationPath, "PrnStyle", "停车场小票", "停车场小票.txt");
             if (!File.Exists(styleFile)) return;
             if (obj1 is long)
             {
@@ -1002,7 +1002,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
         /// </summary>
         public string uf_print_autofx(long li_id)
         {
-            string styleFile = new FileInfo(SYS.BillPrintStyle).Directory?.ToString() + "\\返利信息.txt";
+            string styleFile = Path.Combine(new FileInfo(SYS.BillPrintStyle).Directory?.ToString(), "返利信息.txt");
             string text = _templates.GetString(styleFile);
             if (text == string.Empty || text == null)
             {
@@ -1299,7 +1299,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             }
             else
             {
-                styleFile = Jalmevik.NoName.ApplicationPath + "\\PrnStyle\\促销送微卡券凭条\\促销送微卡券凭条.txt";
+                styleFile = Path.Combine(Jalmevik.NoName.ApplicationPath, "PrnStyle", "促销送微卡券凭条", "促销送微卡券凭条.txt");
             }
             string text = _templates.GetString(styleFile);
             // A cached empty template is kept as it is and the file is not read again.
@@ -1765,7 +1765,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
         /// </summary>
         public string uf_print_integral(long li_id)
         {
-            string styleFile = new FileInfo(SYS.BillPrintStyle).Directory?.ToString() + "\\积分信息.txt";
+            string styleFile = Path.Combine(new FileInfo(SYS.BillPrintStyle).Directory?.ToString(), "积分信息.txt");
             string text = _templates.GetString(styleFile);
             if (text == string.Empty || text == null)
             {
@@ -1850,7 +1850,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             }
             else
             {
-                styleFile = Jalmevik.NoName.ApplicationPath + "\\PrnStyle\\促销送微卡券凭条\\促销送微卡券凭条.txt";
+                styleFile = Path.Combine(Jalmevik.NoName.ApplicationPath, "PrnStyle", "促销送微卡券凭条", "促销送微卡券凭条.txt");
             }
             string text = _templates.GetString(styleFile);
             if ((text == null || text == string.Empty) && !((Dictionary<string, object>)_templates).ContainsKey(styleFile))
