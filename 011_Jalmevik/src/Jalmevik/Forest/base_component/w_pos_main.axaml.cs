@@ -1916,6 +1916,7 @@ exitgo:
 		and SALES.Suspend = 9
 	ORDER BY SALES.id desc limit 20";
         var rss = sqlca.GetSQLJSon(ls_sql);
+        if (rss != null && rss.Count > 0) rs = await ShowDialog(new SSPOS.w_receipt_choose(rss));
         if (rs == null) return 0;
         Fun.ParmInfo = rs;
         return 1;
