@@ -521,6 +521,77 @@ namespace Jalmevik.Forest
         #endregion
         #region --通讯------------------
         /// <summary>
+        /// Takes a Tero reply into Result: a non-200 reply is thrown as the exception its "type"
+        /// names; a short {"File":name} body is fetched with getfile and read.
+        /// </summary>
+        protected bool TakeResponse(Tero.TeroResponse tResponse)
+        {
+            if (tResponse.StatusCode != 200)
+            {
+                // Falls back to the raw body as the message when the body is not a JSON error
+                // object.
+                var ex = new Exception(tResponse.Body);
+                try
+                {
+                    var rs = JsonHelper.to_object(tResponse.Body) as JsonDictionary;
+                    switch (rs.GetString("type"))
+                    {
+                        case "ServerWarningException":
+                        case "Jalmevik.ServerWarningException":
+                            ex = new ServerWarningException(rs.GetString("message") + "\r\n" + rs.GetString("stack"));
+                            break;
+                        case "WarningException":
+                        case "Jalmevik.WarningException":
+                            ex = new WarningException(rs.GetString("message") + "\r\n" + rs.GetString("stack"));
+                            break;
+                        default:
+                            ex = new Exception(rs.GetString("message") + "\r\n" + rs.GetString("stack"));
+                            break;
+                    }
+                    this.ErrorMessage = rs.GetString("message");
+                }
+                catch (Exception newex)
+                {
+                    Console.WriteLine(newex);
+                }
+
+                throw ex;
+            }
+
+            // A short body that starts with {"File": is a redirect to a server file holding the
+            // real result. The file is downloaded to a uniquely named temp file, read and then
+            // deleted. If the download fails, the call returns an empty result that still counts
+            // as success.
+            if (tResponse.Body.Length < 200)
+            {
+                if (tResponse.Body.StartsWith("{\"File\":"))
+                {
+                    var rs = JsonHelper.to_object(tResponse.Body) as JsonDictionary;
+                    var file = NoName.ApplicationPath + @"\temp\" + DateTime.Now.Ticks.ToString() + ".txt";
+                    if (!GetFile(rs.GetString("File"), file))
+                    {
+                        this.Result = "";
+                    }
+                    else
+                    {
+                        try
+                        {
+                            this.Result = base_function.ReadAllFormatText(file);
+                        }
+                        finally
+                        {
+                            File.Delete(file);
+                        }
+                    }
+                    return true;
+                }
+            }
+
+            this.Result = tResponse.Body;
+            return true;
+        }
+
+        /// <summary>
         /// 向服务器发送请求，结果存于Result。基类无通讯链路，返回false。
         /// </summary>
         /// <param name="method">服务功能名</param>

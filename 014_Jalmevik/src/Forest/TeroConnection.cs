@@ -107,66 +107,9 @@ namespace Jalmevik.Forest
                 this.IsWorking = false;
             }
 
-            if (tResponse.StatusCode != 200)
-            {
-                var ex = new Exception(tResponse.Body);
-                try
-                {
-                    var rs = JsonHelper.to_object(tResponse.Body) as JsonDictionary;
-                    switch (rs.GetString("type"))
-                    {
-                        case "ServerWarningException":
-                        case "Jalmevik.ServerWarningException":
-                            ex = new ServerWarningException(rs.GetString("message") + "\r\n" + rs.GetString("stack"));
-                            break;
-                        case "WarningException":
-                        case "Jalmevik.WarningException":
-                            ex = new WarningException(rs.GetString("message") + "\r\n" + rs.GetString("stack"));
-                            break;
-                        default:
-                            ex = new Exception(rs.GetString("message") + "\r\n" + rs.GetString("stack"));
-                            break;
-                    }
-                    this.ErrorMessage = rs.GetString("message");
-                }
-                catch (Exception newex)
-                {
-                    Console.WriteLine(newex);
-                }
-
-                throw ex;
-            }
-
-            // A short body {"File":name} names a server file holding the real result.
-            if (tResponse.Body.Length < 200)
-            {
-                if (tResponse.Body.StartsWith("{\"File\":"))
-                {
-                    var rs = JsonHelper.to_object(tResponse.Body) as JsonDictionary;
-                    var file = NoName.ApplicationPath + @"\temp\" + DateTime.Now.Ticks.ToString() + ".txt";
-                    if (!GetFile(rs.GetString("File"), file))
-                    {
-                        this.Result = "";
-                    }
-                    else
-                    {
-                        try
-                        {
-                            this.Result = base_function.ReadAllFormatText(file);
-                        }
-                        finally
-                        {
-                            File.Delete(file);
-                        }
-                    }
-                    this.IsCompleted = 1;
-                    return true;
-                }
-            }
-
-            this.Result = tResponse.Body;
+            bool ok = TakeResponse(tResponse);
             this.IsCompleted = 1;
-            return true;
+            return ok;
         }
 
         public override bool ForestGetFile(string filetype, string filename,
