@@ -210,6 +210,17 @@ namespace g
         }
 
         /// <summary>
+        /// 环境变量 name 的开关值："1"、"true"、"yes" 为真，其他为假，未设置时为 def
+        /// </summary>
+        public static bool envbool(string name, bool def)
+        {
+            var value = Environment.GetEnvironmentVariable(name);
+            if (value == null) return def;
+            value = value.Trim().ToLower();
+            return value == "1" || value == "true" || value == "yes";
+        }
+
+        /// <summary>
         /// 从 1970-01-01 UTC 起的秒数；Local 或 Unspecified 的时间按本地时间换算
         /// </summary>
         public static long unixtime(DateTime time)
