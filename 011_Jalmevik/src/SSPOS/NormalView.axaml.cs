@@ -148,7 +148,7 @@ namespace SSPOS
         {
             if (sender is TextBox)
             {
-                kbs.CurrentEntry = sender as TextBox;
+                kbs.CurrentEntry = CurrentEntry = sender as TextBox;
             }
         }
 

@@ -3405,7 +3405,7 @@ SET GLOBAL group_concat_max_len=102400;");
                     case "MARIADB":
                     case "MYSQL":
                     default:
-                        rt = "Data Source="+ServerName+";Port="+ServerPort+";User ID="+Logid+";Password="+LogPass+";Database="+Database+";Allow User Variables=True;Connection Timeout=15;max pool size=2000;";
+                        rt = "Data Source="+ServerName+";Port="+ServerPort+";User ID="+Logid+";Password="+LogPass+";Database="+Database+";Allow User Variables=True;Ignore Command Transaction=True;Connection Timeout=15;max pool size=2000;";
                         break;
                 }
                 return rt;

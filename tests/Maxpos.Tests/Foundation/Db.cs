@@ -2,22 +2,22 @@ using Jalmevik.Forest;
 
 namespace Maxpos.Tests.Foundation;
 
-// The MariaDB that .ci/mariadb.sh starts on this machine, reached through the program's SQLDbConnection.
-public class MariaDb : SQLDbConnection
+// The MariaDB that .ci/mariadb.sh starts on this machine, reached through the program's own xmysql.
+public static class MariaDb
 {
-    protected override System.Data.Common.DbConnection GetConnection() => new MySqlConnector.MySqlConnection();
-    protected override System.Data.Common.DbDataAdapter GetDataAdapter(System.Data.Common.DbCommand command) => new MySqlConnector.MySqlDataAdapter(command as MySqlConnector.MySqlCommand);
-    protected override void dbinit() => DBMS = "MariaDB";
-
     public static string Password => Environment.GetEnvironmentVariable("MAXPOS_DB_PWD") ?? "maxpos";
 
-    public static MariaDb OpenTestDatabase(string database = "maxpos_test")
+    public static xmysql Connect(string database) =>
+        new xmysql { DBMS = "MariaDB", Server = "127.0.0.1", Port = "3306", Database = database, Logid = "root", LogPass = Password };
+
+    public static xmysql OpenTestDatabase(string database = "maxpos_test", bool fresh = false)
     {
-        var admin = new MariaDb { Server = "127.0.0.1", Port = "3306", Database = "mysql", Logid = "root", LogPass = Password };
+        var admin = Connect("mysql");
         admin.Open();
+        if (fresh) admin.Execute("drop database if exists " + database);
         admin.Execute("create database if not exists " + database);
         admin.Close();
-        var db = new MariaDb { Server = "127.0.0.1", Port = "3306", Database = database, Logid = "root", LogPass = Password };
+        var db = Connect(database);
         db.Open();
         return db;
     }

@@ -282,7 +282,7 @@ namespace Jalmevik.Forest.Maxpos
 		and salesitems.type<>'删除'
 order by salesitems.line_no";
             lds = sqlca.GetSQLJSon(ls_sql);
-            iw_parent?.DisplayItemInfo(lds);
+            iw_parent?.DisplayItemInfo(lds, "", ab_refresh ? -1 : 0);
             return 1;
         }
 

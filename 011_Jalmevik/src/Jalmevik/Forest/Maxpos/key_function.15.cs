@@ -412,6 +412,7 @@ WHERE salesitems.id={0}
         {
             
             g.xdic dic = Bill.ExportJson();
+            if (sssss != string.Empty) dic["card_id"] = sssss;
             return uf_customerid(dic, null,ab_refresh) == null ? 1 : 1;
         }
     }

@@ -610,7 +610,7 @@ namespace Jalmevik.Forest.Maxpos
                 }
                 // Positive amounts go to the overload that takes the dictionary plus options. The
                 // total is recalculated there, not in this branch.
-                lo_result = uf_modify_amou(sqlcnn, dic.GetInt32("line_no"), ls_code, dic.GetString("barcode"), dic.GetDecimal("amount"), 0, 0, dic.GetDecimal("sum_sell"), dic.GetInt32("isplu"), true, "", "amount");
+                lo_result = uf_modify_amou(sqlcnn, dic.GetInt32("line_no"), ls_code, dic.GetString("barcode"), dic.GetDecimal("amount"), 0, 0, dic.GetDecimal("sale_price") * dic.GetDecimal("amount"), dic.GetInt32("isplu"), true, "", "amount");
                 // Anything other than a list of rows counts as a failed read.
                 if (lo_result == null || !(lo_result is List<g.xdic>))
                     throw new Exception("数据读取失败!");

@@ -427,14 +427,21 @@ namespace Jalmevik.Forest.Maxpos
                     cmd.CommandText = ls_sql;
                     cmd.CommandTimeout = 10000;
                     cmd.ExecuteNonQuery();
-                    // Commit and rollback depend only on the return value; if UpdataToServer
-                    // throws instead, the outer catch logs it and the transaction is left neither
-                    // committed nor rolled back.
-                    if (zs.UpdataToServer(sb.ToString())) trans.Commit();
-                    else
+                    // Commit only when UpdataToServer succeeds; a false result or a throw rolls the
+                    // deletes back, so no lock is left on the tables.
+                    bool lb_uploaded = false;
+                    try
                     {
-                        trans.Rollback();
-                        Errmsg = zs.ErrorMessage;
+                        lb_uploaded = zs.UpdataToServer(sb.ToString());
+                    }
+                    finally
+                    {
+                        if (lb_uploaded) trans.Commit();
+                        else
+                        {
+                            trans.Rollback();
+                            Errmsg = zs.ErrorMessage;
+                        }
                     }
                     cmd.Dispose();
                     trans.Dispose();
