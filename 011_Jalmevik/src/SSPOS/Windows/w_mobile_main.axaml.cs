@@ -187,7 +187,7 @@ namespace SSPOS.Windows
 			}
 		}
 		private async Task<ExtendedDictionary> GetCommodityList(string as_barcode) {
-			bool 		ab_choose 	= false;
+			bool 		ab_choose 	= true;
 			string 		ls_sql 		=  string.Empty;
 			string 		ls_value 	= string.Empty;
 			string 		ls_where 	= string.Empty;
@@ -208,7 +208,7 @@ namespace SSPOS.Windows
 			}
 
 			//查找相似数据
-			if (data == null) {
+			if (data == null || data.Count <= 0) {
 			 ls_sql 			= $"select * from commodity ";
 				if(ls_where != string.Empty) ls_sql 	= base_function.gf_add_where( ls_sql, ls_where  );
 				ls_sql 			= ls_sql + " limit 20";

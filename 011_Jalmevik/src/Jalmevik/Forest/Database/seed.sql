@@ -28,7 +28,8 @@ REPLACE INTO posetup (POSID, ITEM, VALUE) VALUES
 ('POS01', 'UseWeigthScale', 'NO'),
 ('POS01', 'scale_type', ''),
 ('POS01', 'scale_port', 'COM1'),
-('POS01', 'creditcard_type', '信用卡');
+('POS01', 'creditcard_type', '信用卡'),
+('POS01', 'DiscBarType', 'YES');
 
 REPLACE INTO pos_config (CORPID, ORGAN, CODE, TITLE, MESSAGE, STATE) VALUES
 ('100001', 'ALL', 'SpeekType', '语音类型', 'SpeechSynthesizer', '正常');
