@@ -3,7 +3,7 @@
 // from sAuthen, or the default database). SQL the till sends is the protocol and runs as sent; SQL
 // written here takes its values as parameters. The payment providers behind OnlinePay are not here:
 // an order is recorded in hq_pay_orders and stays WAIT_BUYER_PAY until a test sets it paid there.
-// Stored-value cards are the server's own: they are paid from vip_cards.card_money.
+// Stored-value cards are the server's own: they are paid from vip_cards.card_money and the purse (vip_bags).
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO.Compression;
@@ -351,7 +351,7 @@ public class HqHandler : TeroHandler
         Rows(c, "select * from hq_pay_orders where billid=@p0", false, billid).Cast<Row>().FirstOrDefault();
 
     /// <summary>
-    /// Records the order. A stored-value or pickup card is paid at once from vip_cards.card_money;
+    /// Records the order. A stored-value or pickup card is paid at once from vip_cards.card_money and purse 00;
     /// any other payment waits for its provider (WAIT_BUYER_PAY) until a test sets the order paid.
     /// </summary>
     string OnlinePay(MySqlConnection c)
@@ -374,6 +374,7 @@ public class HqHandler : TeroHandler
                 (status, proresult) = ("ORDER_FAIL", "卡余额不足");
             else
             {
+                Execute(c, "update vip_bags set card_money=card_money-@p1 where book_id=@p0 and nature='00'", false, card.Str("book_id"), amount);
                 balance = card.Dec("card_money") - amount;
                 status = "TRADE_SUCCESS";
                 proresult = Json.Write(new List<object> { new Row
@@ -462,6 +463,11 @@ public class HqHandler : TeroHandler
         switch (func)
         {
             case "UpdataToCardServer":
+                // 付款信息: each card tender is taken off the purse it was paid from (and the card's balance for purses 00-02).
+                foreach (var r in p.Rows("data").Where(r => r.Str("payment") == "提货卡"))
+                    Execute(c, @"update vip_bags set card_money=card_money-@p3 where book_id=@p0 and nature=@p1 and acceptid=@p2;
+                                 update vip_cards set card_money=card_money-@p3 where card_id=@p4 and @p1 in ('00','01','02')", true,
+                        r.Str("book_id"), r.Str("nature"), r.Str("acceptid"), r.Dec("money"), r.Str("card_id"));
                 // Each table sent (supply_fath, supply_chi, account_card, account_wkq, …) is written to the
                 // table of the same name when the database has it.
                 using (var tx = c.BeginTransaction())

@@ -75,5 +75,6 @@ public class SaleTests
         t.Answer<SSPOS.w_vipcard>(card);
         Assert.True(Till.Until(() => t.Value($"select cardid from sales where id={t.Bill.id}") == card));
         Assert.Equal(t.Value("select card_face from vip_cards limit 1"), t.Bill.card_face);
+        Assert.Equal("1.80", t.Value($"select sell_price from salesitems where id={t.Bill.id} and line_no=1"));
     }
 }

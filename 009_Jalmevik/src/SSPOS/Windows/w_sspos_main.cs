@@ -288,7 +288,7 @@ public partial class w_sspos_main : w_pos_main
     }
 
     /// <summary>
-    /// These handlers are async void. Callers carry on without waiting for the alert to close.
+    /// The returned task ends when the alert closes; callers that do not await it carry on at once.
     /// </summary>
     public override async Task uf_errorwait(Exception ex, bool aHide = false)
     {

@@ -438,6 +438,7 @@ public class w_pay : DialogMode
                                     while (true)
                                     {
                                         await Task.Delay(1000);
+                                        if (cancelquery) goto quit;
                                         li_loop--;
 
                                         bf["xPayInfo_Visible"] = false;
@@ -542,6 +543,9 @@ public class w_pay : DialogMode
         cancelquery = true;
         base.cmbCancel_Clicked(sender, e);
     }
+
+    // However the dialog closes (取消, Esc, cash, 确定), a running poll stops after its next query.
+    protected override void OnUnloaded(RoutedEventArgs e) { cancelquery = true; base.OnUnloaded(e); }
 
     public void FacePay_Tapped(object sender, TappedEventArgs e)
     {

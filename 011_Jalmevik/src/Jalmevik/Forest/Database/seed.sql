@@ -29,7 +29,8 @@ REPLACE INTO posetup (POSID, ITEM, VALUE) VALUES
 ('POS01', 'scale_type', ''),
 ('POS01', 'scale_port', 'COM1'),
 ('POS01', 'creditcard_type', '信用卡'),
-('POS01', 'DiscBarType', 'YES');
+('POS01', 'DiscBarType', 'YES'),
+('POS01', 'MempriceON', 'YES');
 
 REPLACE INTO pos_config (CORPID, ORGAN, CODE, TITLE, MESSAGE, STATE) VALUES
 ('100001', 'ALL', 'SpeekType', '语音类型', 'SpeechSynthesizer', '正常');
