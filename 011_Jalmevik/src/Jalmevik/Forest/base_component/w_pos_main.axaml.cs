@@ -1361,8 +1361,13 @@ exitgo:
         ls_sql = string.Empty;
     }
 
-    public virtual void GetOnlinePayResult(xdic rs)
+    /// <summary>
+    /// 有待确认的网上支付订单时，显示订单结果（w_result 查询、取消）
+    /// </summary>
+    public virtual async void GetOnlinePayResult(xdic rs)
     {
+        var page = new TALLEBEX.w_result(rs) { Fun = Fun };
+        await ShowDialog(page);
     }
 
     public virtual void uf_errornowait(Exception ex, bool aHide = false)
