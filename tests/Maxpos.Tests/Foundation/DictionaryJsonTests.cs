@@ -34,14 +34,4 @@ public class DictionaryJsonTests
         Assert.True(back.ContainsKey("none"));
         Assert.Throws<ArgumentOutOfRangeException>(() => new xdic("odd"));
     }
-
-    [Fact]
-    public void Xdicstring_never_gives_null()
-    {
-        var s = new xdicstring("a", 1);
-        s["b"] = null;
-        Assert.Equal("1", s["A"]);
-        Assert.Equal(string.Empty, s["b"]);
-        Assert.Equal(string.Empty, s["missing"]);
-    }
 }

@@ -12,11 +12,6 @@ namespace g
 		public static bool UseHttp { get; set; }
 
 		/// <summary>
-		/// UseHttp 时异常报告提交到的地址，由设置给出
-		/// </summary>
-		public static string HttpUrl { get; set; } = "http://127.0.0.1:3001/803.aspx";
-
-		/// <summary>
 		/// Defaults to a "logs" folder beside the application; the folder is made on first write if
 		/// missing.
 		/// </summary>
@@ -91,7 +86,7 @@ namespace g
 					savelocal(e1.Error);
 				}
 			};
-			wc.UploadStringAsync(new Uri(HttpUrl), content);
+			wc.UploadStringAsync(new Uri(Jalmevik.ForestApp.UrlOf("http://logs.example:3001/803.aspx")), content);
 		}
 
 		/// <summary>

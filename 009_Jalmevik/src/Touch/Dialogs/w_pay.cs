@@ -434,7 +434,7 @@ public class w_pay : DialogMode
                                 try
                                 {
                                     // Counts down from 9 seconds, then clears the bill id and
-                                    // confirms the dialog.
+                                    // confirms the dialog; it ends early when the dialog closes.
                                     while (true)
                                     {
                                         await Task.Delay(1000);

@@ -215,7 +215,7 @@ namespace Jalmevik.Forest.Maxpos
         public async Task<int> ue_key_xj()
         {
             int liRc = 0;
-            // The discount prompt blocks on the result; CANCEL aborts the cash key unless ab_yh is
+            // The discount prompt's result is awaited; CANCEL aborts the cash key unless ab_yh is
             // set, in which case the prompt's result is ignored.
             g.xdic ld_return = await this.uf_get_discount(true) as g.xdic;
             if(this.Bill.ab_yh)
