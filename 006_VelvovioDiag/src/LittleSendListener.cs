@@ -18,7 +18,7 @@ public class LittleSendListener : TextWriterTraceListener
     private int _ttl = 3;
     public LittleSendListener(string? host = null, int port = 0)
     {
-        _host = host ?? "trace-collector.example";
+        _host = Jalmevik.ForestApp.HostOf(host ?? "trace-collector.example");
         _port = port == 0 ? _default_port : port;
         connect();
     }
@@ -61,9 +61,9 @@ public class LittleSendListener : TextWriterTraceListener
         if (_ttl < 0) return;
         if (_connecting)
             return;
+        _connecting = true;
         Task.Run(delegate
         {
-            _connecting = true;
             try
             {
                 var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);

@@ -44,6 +44,7 @@ namespace Jalmevik.QueueTimer
 				}
 				list.Add( dic );
 			};
+			__server.start();
 		}
 		
 		public QueueTimer()

@@ -47,7 +47,7 @@ namespace Jalmevik.QueueTimer
 		{
 			Connected += cnn => {
 				var list = new List<JsonDict>();
-				OnConnect.Invoke( list );
+				OnConnect?.Invoke( list );
 				var dic = new JsonDict {
 					["type"] = "init",
 					["data"] = list,

@@ -87,6 +87,7 @@ namespace Jalmevik.StatusServer
 				var buffer = System.Text.Encoding.UTF8.GetBytes( Json.stringify( dic ) );
 				response.ContentLength64 = buffer.Length;
 				response.OutputStream.Write( buffer, 0, buffer.Length );
+				response.Close();
 				return;
 			}
 			if( file == "/" ) {
@@ -130,6 +131,7 @@ namespace Jalmevik.StatusServer
 				response.ContentLength64 = buffer.Length;
 				response.OutputStream.Write( buffer, 0, buffer.Length );
 			}
+			response.Close();
 		}
 		
 		private static string mimetype( string name )
