@@ -5,7 +5,7 @@ using Xunit;
 namespace Maxpos.Tests.Jobs;
 
 // Item entry on the touch till: the keys go through w_pos_touch.w_pos_main_KeyDown, keymap and
-// key_function as a cashier's keys do (seed keymap: F4 数量, F5 更正, F6 会员卡; D/B discounts).
+// key_function as a cashier's keys do (seed keymap: F4 数量, F5 更正, F6 会员卡, D 单品折扣, B 整单折扣).
 public class SaleTests
 {
     [AvaloniaFact]

@@ -50,10 +50,6 @@ public sealed class Till : IDisposable
         }
         // No head office server: uploads and online look-ups fail at once, whatever listens on 7296.
         sql.Execute("update posetup set value='' where item='server_name'");
-        // Two function keys the store sets up beside the seed's: D item discount, B bill discount.
-        sql.Execute(@"replace into keymap (ID, CORPID, POSID, CODE, PROGRAM, NOTES, KEYCODE, KEYTAG, TYPE, STATE) values
-            ('POS01->12', '100001', 'POS01', '12', 'ue_key_itemdiscount', '单品折扣', 68, 'D', '功能键', 0),
-            ('POS01->13', '100001', 'POS01', '13', 'ue_key_billdiscount', '整单折扣', 66, 'B', '功能键', 0)");
         SessionInfo.Load(Path.Combine(Path.GetTempPath(), "maxpos_jobs", "SSPOSSetting.json"));
         SessionInfo.sInfo = new xdic { ["pType"] = "触屏收银机", ["Server"] = "127.0.0.1", ["posid"] = "POS01", ["corpid"] = "100001" };
         AppSettings.sqlca = sql;
@@ -61,7 +57,7 @@ public sealed class Till : IDisposable
         return sql;
     }
 
-    public static Till Login()
+    public static Till Login(string code = "1001", string password = "1")
     {
         var sql = Db;
         sql.Execute("delete from sales; delete from salesitems; delete from salestender; delete from vip_orders");
@@ -70,8 +66,8 @@ public sealed class Till : IDisposable
         t.Win = new Jalmevik.Ava.MainWindow(page);
         t.Win.Show();
         Pump(400);
-        page.LogID.Text = "1001";
-        page.LogPass.Text = "1";
+        page.LogID.Text = code;
+        page.LogPass.Text = password;
         page.cmbEnter.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         t.Main = t.Dialog<w_touch_main>();
         Pump(500);

@@ -52,7 +52,9 @@ namespace SSPOS.Windows
 		public override void w_pos_main_KeyDown(object sender, KeyEventArgs e) {
 			// The sender can be the string "Enter" so that camera results from scancompleted take
 			// the same path as a scanner's Enter key.
-			if (e.Key == Key.Enter || (sender is string && (sender as string) == "Enter")) { 
+			// A function tile's row takes the key path of the touch screens.
+			if (sender is ExtendedDictionary) base.w_pos_main_KeyDown(sender, e);
+			else if (e.Key == Key.Enter || (sender is string && (sender as string) == "Enter")) { 
 				try{
 					Task tk	= null;
 					if( (!xlist.IsFocused) ){ xlist.Focus(); }

@@ -314,7 +314,8 @@ namespace SSPOS.Windows
 
             // The current box text is passed on as the command argument for the mapped function,
             // for example a quantity typed before a function key.
-            ls_barcode = this.EntryBarcode.Text?.Trim();
+            ls_barcode = this.EntryBarcode?.Text?.Trim() ?? txtInput.Trim();
+            txtInput = "";
             Fun.iCommand = ls_barcode ?? "";
             if (rs == null)
                 return;
@@ -383,7 +384,7 @@ namespace SSPOS.Windows
                 string ls_barcode = rs.GetString("code");
                 if (rs.GetString("type") == "收银功能")
                 {
-                    Fun.iCommand = this.EntryBarcode.Text?.Trim() ?? "";
+                    Fun.iCommand = this.EntryBarcode?.Text?.Trim() ?? txtInput.Trim();
                     // Operator rights are loaded once and cached in SYS.receiver_pur. If loading
                     // fails it stays null, and the rights check below would then throw into the
                     // outer catch.
@@ -493,7 +494,7 @@ namespace SSPOS.Windows
             finally
             {
                 Jalmevik.AppSettings._aiface?.StartService();
-                EntryBarcode.Text = "";
+                if (EntryBarcode != null) EntryBarcode.Text = "";
             }
         }
 
@@ -597,8 +598,9 @@ namespace SSPOS.Windows
             string ls_sql = string.Empty;
             ls_sql = "select * from keymap where keycode>0 order by notes asc";
 
-            // ls_sql is always set just above, so only the first branch runs.
-            if (ls_sql != string.Empty)
+            // A screen with the xlist1 tile list (the touch till) shows the functions there; one
+            // without it (the mobile till) shows them in w_keymap_choose.
+            if (this.FindControl<ItemsControl>("xlist1") != null)
             {
                 ls_sql = string.Format(@"select
 	keymap.code,
@@ -638,6 +640,9 @@ where keymap.keycode>0");
                 w_keymap_choose page = new w_keymap_choose(list);
                 var rs = await this.ShowDialog(page, 650, 480);
                 if (rs == null) return;
+                // The chosen function runs as a tapped tile: rights first, then its key.
+                rs["type"] = "收银功能";
+                CommodityList_Tapped(new Control { DataContext = rs }, null);
             }
         }
     }

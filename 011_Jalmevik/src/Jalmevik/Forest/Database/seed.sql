@@ -1,5 +1,6 @@
 -- Seed data for a new maxpos database (tables from ExData_Function.TBCreateSQL).
--- Company 100001, store 0001, terminal POS01; operator 1001, password 1 (rights ,B2,).
+-- Company 100001, store 0001, terminal POS01; operator 1001, password 1 (rights B2 and every key's code);
+-- operator 1002, password 2, with the sale's basic keys only: other 功能 tiles ask for a supervisor (w_authen).
 -- The settings file must carry the same corpid and posid. Re-loading replaces the rows.
 
 -- 公司/门店
@@ -37,16 +38,19 @@ REPLACE INTO pos_config (CORPID, ORGAN, CODE, TITLE, MESSAGE, STATE) VALUES
 
 -- 收银员
 REPLACE INTO receiver (CORPID, CODE, NAME, PASSWORD, PUR_ORDER, STATE) VALUES
-('100001', '1001', '收银员', '1', NULL, '正常');
+('100001', '1001', '收银员', '1', NULL, '正常'),
+('100001', '1002', '收银员2', '2', NULL, '正常');
 
 REPLACE INTO receiver_pur (CORPID, CODE, PUR_GRADE, REMARK) VALUES
-('100001', '1001', ',B2,02,03,04,05,06,07,08,09,11,15,17,29,94,B1,E7,', '收银主管');
+('100001', '1001', ',B2,02,03,04,05,06,07,08,09,11,15,17,29,94,B1,E7,10,13,14,16,18,19,20,21,22,23,24,26,27,28,30,31,32,33,34,35,36,37,38,39,40,41,42,43,44,45,46,47,48,49,50,51,52,53,54,55,56,57,58,WP,WP1,WP2,WP3,WP4,WP5,WP6,WP7,WP8,WP9,', '收银主管'),
+('100001', '1002', ',02,03,05,07,15,17,29,B1,', '收银员');
 
 -- 付款方式
 REPLACE INTO code_list (CORPID, CLASS, CODE, NAME, STATE) VALUES
 ('100001', 'OP', '01', '其它支付', '正常');
 
--- 按键 (keycode = Windows virtual key: F1..F12 = 112..123, Home 36, End 35)
+-- 按键 (keycode = Windows virtual key: F1..F12 = 112..123, Home 36, End 35, A..Z 65..90; 1001 and above is no
+-- key: the function is a tile only). The touch and mobile tills' 功能 list every row with keycode>0.
 REPLACE INTO keymap (ID, CORPID, POSID, CODE, PROGRAM, NOTES, KEYCODE, KEYTAG, TYPE, STATE) VALUES
 ('POS01->07', '100001', 'POS01', '07', 'ue_key_cash', '现金', 112, 'F1', '功能键', 0),
 ('POS01->02', '100001', 'POS01', '02', 'ue_key_total', '总计', 113, 'F2', '功能键', 0),
@@ -61,7 +65,60 @@ REPLACE INTO keymap (ID, CORPID, POSID, CODE, PROGRAM, NOTES, KEYCODE, KEYTAG, T
 ('POS01->09', '100001', 'POS01', '09', 'ue_key_clear', '清除', 122, 'F11', '功能键', 0),
 ('POS01->94', '100001', 'POS01', '94', 'ue_key_screenlock', '屏幕锁定', 123, 'F12', '功能键', 0),
 ('POS01->15', '100001', 'POS01', '15', 'ue_key_logout', '交班', 35, 'End', '功能键', 0),
-('POS01->11', '100001', 'POS01', '11', 'ue_key_opendevice', '开柜', 36, 'Home', '功能键', 0);
+('POS01->11', '100001', 'POS01', '11', 'ue_key_opendevice', '开柜', 36, 'Home', '功能键', 0),
+('POS01->10', '100001', 'POS01', '10', 'ue_key_itemdiscount', '单品折扣', 68, 'D', '功能键', 0),
+('POS01->13', '100001', 'POS01', '13', 'ue_key_billdiscount', '整单折扣', 66, 'B', '功能键', 0),
+('POS01->14', '100001', 'POS01', '14', 'ue_key_itemrebate', '单品折让', 82, 'R', '功能键', 0),
+('POS01->16', '100001', 'POS01', '16', 'ue_key_billrebate', '整单折让', 90, 'Z', '功能键', 0),
+('POS01->18', '100001', 'POS01', '18', 'ue_key_changeprice', '改价', 80, 'P', '功能键', 0),
+('POS01->19', '100001', 'POS01', '19', 'ue_key_price', '联营单价', 74, 'J', '功能键', 0),
+('POS01->20', '100001', 'POS01', '20', 'ue_key_xk', '会员充值', 88, 'X', '功能键', 0),
+('POS01->21', '100001', 'POS01', '21', 'ue_key_cardquery', '卡查询', 67, 'C', '功能键', 0),
+('POS01->22', '100001', 'POS01', '22', 'ue_key_debitcard', '储值卡', 1001, '', '功能键', 0),
+('POS01->23', '100001', 'POS01', '23', 'ue_key_cardpre_pay', '提货卡', 84, 'T', '功能键', 0),
+('POS01->24', '100001', 'POS01', '24', 'ue_key_cardyq', '用券', 89, 'Y', '功能键', 0),
+('POS01->26', '100001', 'POS01', '26', 'ue_key_cardfq', '发券', 70, 'F', '功能键', 0),
+('POS01->27', '100001', 'POS01', '27', 'ue_key_showfq', '显示发券', 1002, '', '功能键', 0),
+('POS01->28', '100001', 'POS01', '28', 'ue_key_wkq_choose', '微卡券', 87, 'W', '功能键', 0),
+('POS01->30', '100001', 'POS01', '30', 'ue_key_wkq_choose1', '会员微卡券', 1003, '', '功能键', 0),
+('POS01->31', '100001', 'POS01', '31', 'ue_key_wkqzk', '微卡券折扣', 1004, '', '功能键', 0),
+('POS01->32', '100001', 'POS01', '32', 'ue_key_zkq', '折扣券', 1005, '', '功能键', 0),
+('POS01->33', '100001', 'POS01', '33', 'ue_key_discounts', '会员卡折扣券', 1006, '', '功能键', 0),
+('POS01->34', '100001', 'POS01', '34', 'ue_key_total_noprint', '总计不打印', 1007, '', '功能键', 0),
+('POS01->35', '100001', 'POS01', '35', 'ue_key_hmcx', '会员特价购', 72, 'H', '功能键', 0),
+('POS01->36', '100001', 'POS01', '36', 'ue_key_hyth', '会员提货', 1008, '', '功能键', 0),
+('POS01->37', '100001', 'POS01', '37', 'ue_key_advent', '临期打折', 76, 'L', '功能键', 0),
+('POS01->38', '100001', 'POS01', '38', 'ue_key_bulkcargo', '散货金额', 83, 'S', '功能键', 0),
+('POS01->39', '100001', 'POS01', '39', 'ue_key_bags', '购物袋', 71, 'G', '功能键', 0),
+('POS01->40', '100001', 'POS01', '40', 'ue_key_amount', '修改数量', 1009, '', '功能键', 0),
+('POS01->41', '100001', 'POS01', '41', 'ue_key_creditcard', '信用卡', 1010, '', '功能键', 0),
+('POS01->42', '100001', 'POS01', '42', 'ue_key_bankpay', '银行卡支付', 1011, '', '功能键', 0),
+('POS01->43', '100001', 'POS01', '43', 'ue_key_bankyd', '移动支付', 1012, '', '功能键', 0),
+('POS01->44', '100001', 'POS01', '44', 'ue_key_dy', '抖音', 1013, '', '功能键', 0),
+('POS01->45', '100001', 'POS01', '45', 'ue_key_debitcard_supply', '储值卡充值', 1014, '', '功能键', 0),
+('POS01->46', '100001', 'POS01', '46', 'ue_key_onlinepay_query', '支付查询', 81, 'Q', '功能键', 0),
+('POS01->47', '100001', 'POS01', '47', 'ue_key_clearbalance', '清除支付', 75, 'K', '功能键', 0),
+('POS01->48', '100001', 'POS01', '48', 'ue_key_billrecur', '补打小票', 1015, '', '功能键', 0),
+('POS01->49', '100001', 'POS01', '49', 'ue_key_billrecur_withwkq', '补打微卡券凭条', 1016, '', '功能键', 0),
+('POS01->50', '100001', 'POS01', '50', 'ue_key_billrecur_invoice', '补打发票', 1017, '', '功能键', 0),
+('POS01->51', '100001', 'POS01', '51', 'ue_key_upload', '上传数据', 85, 'U', '功能键', 0),
+('POS01->52', '100001', 'POS01', '52', 'ue_key_logoff', '注销', 1018, '', '功能键', 0),
+('POS01->53', '100001', 'POS01', '53', 'ue_key_enter', '确定', 1019, '', '功能键', 0),
+('POS01->54', '100001', 'POS01', '54', 'ue_key_function', '功能', 1020, '', '功能键', 0),
+('POS01->55', '100001', 'POS01', '55', 'ue_key_vipcard', '输入会员', 86, 'V', '功能键', 0),
+('POS01->56', '100001', 'POS01', '56', 'ue_key_keymap', '功能选择', 1021, '', '功能键', 0),
+('POS01->57', '100001', 'POS01', '57', 'ue_key_integral_comm', '积分支付', 73, 'I', '功能键', 0),
+('POS01->58', '100001', 'POS01', '58', 'ue_key_wallet_choose', '选择支付通道', 1022, '', '功能键', 0),
+('POS01->WP', '100001', 'POS01', 'WP', 'ue_key_wallet', '扫码支付', 1023, '', '功能键', 0),
+('POS01->WP1', '100001', 'POS01', 'WP1', 'ue_key_wallet1', '支付通道1', 1024, '', '功能键', 0),
+('POS01->WP2', '100001', 'POS01', 'WP2', 'ue_key_wallet2', '支付通道2', 1025, '', '功能键', 0),
+('POS01->WP3', '100001', 'POS01', 'WP3', 'ue_key_wallet3', '支付通道3', 1026, '', '功能键', 0),
+('POS01->WP4', '100001', 'POS01', 'WP4', 'ue_key_wallet4', '支付通道4', 1027, '', '功能键', 0),
+('POS01->WP5', '100001', 'POS01', 'WP5', 'ue_key_wallet5', '支付通道5', 1028, '', '功能键', 0),
+('POS01->WP6', '100001', 'POS01', 'WP6', 'ue_key_wallet6', '支付通道6', 1029, '', '功能键', 0),
+('POS01->WP7', '100001', 'POS01', 'WP7', 'ue_key_wallet7', '支付通道7', 1030, '', '功能键', 0),
+('POS01->WP8', '100001', 'POS01', 'WP8', 'ue_key_wallet8', '支付通道8', 1031, '', '功能键', 0),
+('POS01->WP9', '100001', 'POS01', 'WP9', 'ue_key_wallet9', '支付通道9', 1032, '', '功能键', 0);
 
 -- 商品 (20000001 is weighed: unit kg, jjfs 0, scale PLU 1)
 REPLACE INTO commodity (CORPID, CODE, DEPART, NAME, SPEC, SORT, UNIT, COSTPRICE, PRICE, MEMPRICE, SPELL, NATURE, STATE, IFSALE, JJFS, SFLAG, PROVIDER) VALUES

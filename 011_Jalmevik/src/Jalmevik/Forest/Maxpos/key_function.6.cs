@@ -51,6 +51,8 @@ namespace Jalmevik.Forest.Maxpos
                 Bill.sRules = new List<g.xdic> { dic_rule[0] };
             }
             drule0 = Bill.sRules[0];
+            // c: the value paid in, which the top-up line sells.
+            drule0["c"] = ldc_money;
 
             dic = Bill.ExportJson();
             dic["PayType"] = "储值卡";
@@ -485,6 +487,11 @@ namespace Jalmevik.Forest.Maxpos
         public int ue_key_wallet9()
         {
             return uf_wallet(9);
+        }
+        // 选择支付通道: the wallet keys pressed with a loop index go through the bank channel choice.
+        public int ue_key_wallet_choose()
+        {
+            return uf_wallet(99);
         }
         public int uf_wallet(int li_index)
         {

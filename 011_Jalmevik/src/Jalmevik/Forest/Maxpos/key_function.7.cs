@@ -358,6 +358,18 @@ namespace Jalmevik.Forest.Maxpos
             return 1;
         }
 
+        /// <summary>
+        /// 功能选择 (交班 pressed with loop above 2, 功能切换): the keymap functions in w_keymap_choose; the
+        /// chosen one runs as its key does.
+        /// </summary>
+        public async Task<int> ue_key_keymap()
+        {
+            var rs = await iw_parent.ShowDialog(new SSPOS.w_keymap_choose(sqlca.GetSQLJSon("select * from keymap where keycode>0 order by notes asc")), 650, 480);
+            if (rs == null) return 0;
+            await ((Jalmevik.Forest.base_component.w_pos_main)iw_parent).sInvoke(rs);
+            return 1;
+        }
+
         //微卡券选择功能
         public int ue_key_wkq_choose()
         {
@@ -894,6 +906,12 @@ from vip_cards left join vip_customers on vip_customers.id = vip_cards.customer_
         public async Task<int> ue_key_debitcard()
         {
             return await uf_debitcard(sqlca, "储值卡", "", "", null, "立即支付");
+        }
+
+        // 积分支付: the member card's points pay, as 储值卡 pays from its balance.
+        public async Task<int> ue_key_integral_comm()
+        {
+            return await uf_debitcard(sqlca, "积分", "", "", null, "立即支付");
         }
 
         private static string uf_sql_escape(string value)

@@ -1087,10 +1087,10 @@ CREATE INDEX MODITIME ON VIP_ORDERS(MODITIME);";
                 break;
             case "ue_key_vipcard":
             case "ue_key_customerid":
-                ls_temp = "ue_key_storedpay";
+                ls_temp = "ue_key_debitcard";
                 break;
             case "ue_key_clearbalance":
-                ls_temp = "ue_key_clearbalanceandvip";
+                ls_temp = "ue_key_clearbalance";
                 break;
             case "ue_key_logout":
             case "ue_key_logoff":
@@ -1117,7 +1117,7 @@ CREATE INDEX MODITIME ON VIP_ORDERS(MODITIME);";
                 ls_temp = "ue_key_opendevice";
                 break;
             case "ue_key_functionswitch":
-                ls_temp = "ue_key_functionchoose";
+                ls_temp = "ue_key_keymap";
                 break;
             case "ue_key_wkq_choose":
             case "ue_key_wkq":
@@ -1125,7 +1125,7 @@ CREATE INDEX MODITIME ON VIP_ORDERS(MODITIME);";
                 break;
             case "ue_key_djq":
             case "ue_key_djq_choose":
-                ls_temp = "ue_key_djq_choose";
+                ls_temp = "ue_key_wkq_choose1";
                 break;
             default:
                 break;
