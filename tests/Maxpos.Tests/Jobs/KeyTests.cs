@@ -96,7 +96,7 @@ public class KeyTests(HqStandIn hq) : IClassFixture<HqStandIn>
         using var t = Till.Login("1002", "2");
         t.Scan("6901234500011");
         t.Type("1.5");
-        Till.Tap(t.Main.FindControl<Button>("MoreButton"));
+        Till.Tap(t.Main.FindControl<Button>("MoreButton1"));
         Till.Tap(t.Main.FindControl<ItemsControl>("xlist1").GetLogicalDescendants().OfType<Border>()
             .First(b => b.DataContext is g.xdic d && d.GetString("name") == "改价"));
         var authen = t.Dialog<w_authen>();
