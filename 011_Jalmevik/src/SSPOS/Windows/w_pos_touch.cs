@@ -313,7 +313,8 @@ namespace SSPOS.Windows
             }
 
             // The current box text is passed on as the command argument for the mapped function,
-            // for example a quantity typed before a function key.
+            // for example a quantity typed before a function key; a screen without the box (the
+            // mobile till) passes what was typed since the last scan.
             ls_barcode = this.EntryBarcode?.Text?.Trim() ?? txtInput.Trim();
             txtInput = "";
             Fun.iCommand = ls_barcode ?? "";
