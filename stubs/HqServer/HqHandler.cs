@@ -484,8 +484,7 @@ public class HqHandler : TeroHandler
             case "UpdateCustomerInfo":
                 return CustomerInfo(c, p);
             case "Bankmis":
-                // No bank terminal stands behind this server.
-                return Json.Write(new Row { ["返回码"] = "XX", ["返回码含义"] = "服务器未连接银行终端" });
+                return BankTerminal.Answer(c, p);
             default:
                 throw new NotFoundException("服务器没有此服务: " + func);
         }

@@ -375,8 +375,10 @@ namespace Jalmevik.Forest.Maxpos
 		private Object uf_bankmis_error(n_bankmis bank)
 		{
 			if (bank.Errmsg == string.Empty) bank.Errmsg = "交易失败，请联系系统管理员！";
+			Errmsg = bank.Errmsg;
 			u_infobox.setinfo("");
-			// n_bankmis_prinelix hands its Result back to the caller without showing a message box.
+			// n_bankmis_prinelix hands its Result back to the caller (the message in Errmsg) without
+			// showing a message box.
 			if (bank is n_bankmis_prinelix)
 				return bank.Result;
 			this.uf_errorwait(bank.Errmsg);

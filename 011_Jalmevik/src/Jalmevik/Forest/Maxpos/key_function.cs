@@ -488,12 +488,14 @@ public partial class key_function
 
 	public async Task<int> ue_key_bankmis() {
 		var ls_res=await uf_bankmis(null,"","");
-		return int.Parse(ls_res.ToString());
+		// A failed exchange of n_bankmis_prinelix ends with its Result: its message is shown here.
+		if (ls_res is not int) {
+			await uf_errorwait(Errmsg);
+			return 0;
+		}
+		return (int)ls_res;
 	}
-    public async Task<int> ue_key_bankpay() {
-        var ls_res = await uf_bankmis(null,"","");
-        return int.Parse(ls_res.ToString());
-    }
+    public Task<int> ue_key_bankpay() => ue_key_bankmis();
 
 	private static string uf_quote_text(string value)
 	{ // 转义字符串常量中的反斜杠与引号

@@ -594,6 +594,16 @@ namespace Jalmevik.Forest.Maxpos
                 {
                     ls_value = opList as string;
                 }
+                // From the list "code:name,…" the operation the caller names (else DefaultType) is
+                // taken; when neither names one, the list's first.
+                string ls_want = as_OperationType != string.Empty ? as_OperationType : DefaultType;
+                foreach (string ls_op in ls_value.Split(','))
+                {
+                    string[] op = ls_op.Split(':');
+                    if (OperationType != string.Empty || op.Length != 2 || (ls_want != string.Empty && op[1] != ls_want)) continue;
+                    OperationCode = op[0];
+                    OperationType = op[1];
+                }
 
                 // An order query is allowed only when the operation chosen from opList is already
                 // "订单查询".

@@ -40,8 +40,8 @@ namespace Jalmevik.Forest.Maxpos
 
         public override bool Authen()
         {
-            // cardmsg is never assigned, so Authen always clears Result and returns false.
-            g.xdic cardmsg = null;
+            // The server that reaches the terminal (Bankmis) is the HQ server of posetup.
+            g.xdic cardmsg = new g.xdic { ["Server"] = posetup["server_name"], ["Port"] = posetup["server_port"] };
                                                             
             if( cardmsg == null)
             {
@@ -105,12 +105,11 @@ namespace Jalmevik.Forest.Maxpos
                 Key = g.xjson.to_object(Key as string);
             }
             Result = (Key as g.xdic);
-            // The indexer throws when jin has no "isHandInput" key, and also when the reply did
-            // not parse to a dictionary.
-            Result["isHandInput"] = jin["isHandInput"];
-            // Returns 1, not 0, even when the call succeeds, so callers that test for 0 treat this
-            // adapter as failed.
-            return 1;
+            if (Result == null) return -1;
+            Result["isHandInput"] = ForestJson.GetItem(jin, "isHandInput");
+            // The terminal's reply is the exchange's output, checked by the caller.
+            jout = Result;
+            return 0;
 
         }
 
