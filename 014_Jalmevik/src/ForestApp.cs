@@ -97,12 +97,15 @@ namespace Jalmevik
         }
 
         /// <summary>
-        /// 把 url 的主机换成 HostOf 给出的地址。
+        /// 把 url 的主机换成 HostOf 给出的地址；该地址是 http(s)://主机:端口 时，协议与端口也随之替换。
         /// </summary>
         public static string UrlOf(string url)
         {
             if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri)) return url;
-            return new UriBuilder(uri) { Host = HostOf(uri.Host) }.Uri.ToString();
+            string host = HostOf(uri.Host);
+            if (Uri.TryCreate(host, UriKind.Absolute, out Uri to) && to.Scheme.StartsWith("http"))
+                return new UriBuilder(uri) { Scheme = to.Scheme, Host = to.Host, Port = to.Port }.Uri.ToString();
+            return new UriBuilder(uri) { Host = host }.Uri.ToString();
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 // Stand-in for the device-binding (sign-in) service the settings screen calls: HTTP POST of a JSON
 // body to <ApiClient.BaseUrl>/ant/user/BindDevice, and /<app>/user/authen. It accepts any non-empty
-// corpid, logid and password ({"ReturnCode":"OK"}) and refuses the rest ({"errmsg":…}).
+// corpid, logid and password ({"ReturnCode":"OK"}) and refuses the rest ({"errmsg":…}). The face-pay
+// authinfo service (FaceAuth.cs) answers on the same port.
 using System.Net;
 using System.Text;
 
@@ -34,7 +35,8 @@ public static class BindService
         var missing = new[] { "corpid", "logid", "password" }.FirstOrDefault(k => body.Str(k) == "");
         Row reply;
         var bind = path.Equals("/ant/user/BindDevice", StringComparison.OrdinalIgnoreCase);
-        if (!bind && !path.EndsWith("/user/authen", StringComparison.OrdinalIgnoreCase))
+        if (path.Equals("/wxpayface/authinfo", StringComparison.OrdinalIgnoreCase)) reply = FaceAuth.Answer(body);
+        else if (!bind && !path.EndsWith("/user/authen", StringComparison.OrdinalIgnoreCase))
         {
             context.Response.StatusCode = 404;
             reply = new Row { ["errmsg"] = "not found: " + path };

@@ -161,13 +161,15 @@ namespace Jalmevik
             int ret;
             IntPtr pointerresp;
             uint sizeresp;
-            ret = wxpayCallFaceService(p, (uint)(bytereq.Length), out pointerresp, out sizeresp);
+            // Off Windows the device is the stand-in of stubs/WxpayFace.
+            ret = OperatingSystem.IsWindows() ? wxpayCallFaceService(p, (uint)(bytereq.Length), out pointerresp, out sizeresp)
+                : WxpayFaceSDK.wxpayCallFaceService(p, (uint)(bytereq.Length), out pointerresp, out sizeresp);
             if (ret == 0)
             {
                 byte[] byteresp = new byte[sizeresp];
                 Marshal.Copy(pointerresp, byteresp, 0, (Int32)sizeresp);
                 resp = Encoding.UTF8.GetString(byteresp);
-                wxpayReleaseResponse(out pointerresp);
+                if (OperatingSystem.IsWindows()) wxpayReleaseResponse(out pointerresp); else WxpayFaceSDK.wxpayReleaseResponse(out pointerresp);
             }
             Marshal.FreeHGlobal(p);
             return ret;

@@ -555,15 +555,16 @@ public class w_pay : DialogMode
         ls_wfacepay = SYS.posetup["wfacepay"];
         // The face device is set up on first use; if setup fails, Fun.pay stays null and the error
         // below reports it.
+        xdic init = null;
         if (Fun.pay == null)
         {
-            InitWFaceDevice();
+            init = InitWFaceDevice() as xdic;
         }
         xdic dic = null;
         try
         {
             if (Fun.pay == null)
-                throw new Exception("未正确配置刷脸设备！");
+                throw new Exception(init?.GetString("errmsg") is { Length: > 0 } ls_err ? ls_err : "未正确配置刷脸设备！");
 
             dic = Fun.pay.GetAuthCode(o) as xdic;
         }
@@ -575,11 +576,13 @@ public class w_pay : DialogMode
             uf_errorwait(ex, false);
             return;
         }
-        // Any non-empty errcode is treated as failure, including "0".
-        if (dic.GetString("errcode") != string.Empty)
+        // The device answers errcode SUCCESS with the face code, which is paid as a scanned code is.
+        if (dic.GetString("errcode") != "SUCCESS")
         {
             uf_errorwait(dic.GetString("errmsg"), false);
+            return;
         }
+        _ = StartPay(dic.GetString("code"));
     }
 
     public object InitWFaceDevice()
@@ -644,11 +647,12 @@ public class w_pay : DialogMode
             SYS.posetup["corpcode"] = jse.GetString("appid");
             SYS.posetup["AppSecret"] = jse.GetString("SecretKey");
 
-            Fun.pay = Jalmevik.Forest.Maxpos.WFacePay.GetInterFace(ls_wfacepay, ls_assemble);
-            if (Fun.pay == null)
+            var pay = Jalmevik.Forest.Maxpos.WFacePay.GetInterFace(ls_wfacepay, ls_assemble);
+            if (pay == null)
                 throw new Exception("无正确配置刷脸设备！");
 
-            Fun.pay.Init(SYS);
+            pay.Init(SYS);
+            Fun.pay = pay;
         }
         catch (Exception ex)
         {

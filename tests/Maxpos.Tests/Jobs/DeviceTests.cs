@@ -1,0 +1,85 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Jalmevik;
+using Maxpos.Tests.Foundation;
+using SSPOS;
+using SSPOS.Windows;
+using Xunit;
+
+namespace Maxpos.Tests.Jobs;
+
+// Devices behind the HQ stand-in: the bank terminal (F7 with creditcard_type 正禾软件, through the
+// server's Bankmis service) and the face-pay device (刷脸支付 in the self-service till's pay dialog).
+public class DeviceTests(HqStandIn hq) : IClassFixture<HqStandIn>
+{
+    // posetup of the screen's key_function pointed at the stand-in for this test only.
+    void Server(Till t)
+    {
+        t.Fun.SYS.posetup["server_name"] = "127.0.0.1";
+        t.Fun.SYS.posetup["server_port"] = hq.Port.ToString();
+    }
+
+    Till Login()
+    {
+        MariaDb.OpenTestDatabase(HqStandIn.Database).Close();
+        var t = Till.Login();
+        Server(t);
+        return t;
+    }
+
+    [AvaloniaFact]
+    public void Bank_card_is_refused_until_the_terminal_reads_one_then_books_a_credit_card_tender()
+    {
+        using var t = Login();
+        t.Fun.SYS.BankType = "正禾软件";
+        t.Scan("6901234500011");
+        var id = t.Bill.id;
+        t.Press(Key.F7);
+        Assert.Equal("[XX]终端未读到银行卡,交易取消", t.Alert());
+        Assert.Equal("0", t.Value($"select count(*) from salestender where id={id}"));
+        Till.Db.Execute($"insert into {HqStandIn.Database}.hq_bank_cards values('POS01','6222000011112222')");
+        t.Press(Key.F7);
+        Assert.Equal("信用卡 2.00 6222000011112222", t.Value($"select concat(payment,' ',sum_sell,' ',cardid) from salestender where id={id}"));
+    }
+
+    // The self-service till opens from the welcome page; the face code the device reads (with an
+    // authinfo from the server's face-pay account) is paid online and stays unpaid until marked paid.
+    [AvaloniaFact]
+    public void Face_pay_in_the_self_service_till_is_paid_online_and_totals_the_sale()
+    {
+        using var t = Login();
+        var server = MariaDb.Connect(HqStandIn.Database);
+        server.Open();
+        server.Execute($"create table if not exists system_config like {Till.Db.Database}.system_config");
+        server.Execute("replace into system_config(corpid,code,message) values('100001','正禾支付','{\"appid\":\"wx100001\",\"SecretKey\":\"s3cret\"}')");
+        server.Close();
+        SessionInfo.sInfo["payapi.example"] = $"http://127.0.0.1:{hq.BindPort}";
+        SessionInfo.sInfo["pType"] = "自助收银机";
+        try
+        {
+            var welcome = new WelcomePage();
+            t.Main.Navigation.SetMain(welcome);
+            Till.Tap(welcome.GetLogicalDescendants().OfType<Label>().First(l => l.Content as string == "开始购物"));
+            var main = t.Dialog<w_sspos_main>();
+            Server(t);
+            t.Fun.SYS.posetup["wfacepay"] = "微信";
+            main.txtInput = "6901234500011";
+            main.w_pos_main_KeyDown(null, new KeyEventArgs { Key = Key.Enter, RoutedEvent = InputElement.KeyDownEvent });
+            Till.Pump(500);
+            var (id, receipt) = (t.Bill.id, t.Bill.receipt);
+            main.cmbPay_Tapped(null, null);
+            Till.Tap(t.Dialog<w_sspos_pay>().GetLogicalDescendants().OfType<Label>().First(l => l.Content as string == "刷脸支付"));
+            var billid = Till.Until(() => t.Value($"select o.billid from vip_orders o join {HqStandIn.Database}.hq_pay_orders h on h.billid=o.billid where o.receipt='{receipt}'") is var b && b != "" ? b : null);
+            Assert.Equal("微支付 WAIT_BUYER_PAY", t.Value($"select concat(payment,' ',trade_status) from {HqStandIn.Database}.hq_pay_orders where billid='{billid}'"));
+            Till.Db.Execute($"update {HqStandIn.Database}.hq_pay_orders set trade_status='TRADE_SUCCESS' where billid='{billid}'");
+            Assert.True(Till.Until(() => t.Value($"select suspend from sales_bak where id={id}") == "9", 15000));
+            Assert.Equal("微支付 2.00", t.Value($"select concat(payment,' ',sum_sell) from salestender_bak where id={id}"));
+        }
+        finally
+        {
+            SessionInfo.sInfo["pType"] = "触屏收银机";
+        }
+    }
+}
