@@ -57,6 +57,7 @@ public class DeviceTests(HqStandIn hq) : IClassFixture<HqStandIn>
         server.Close();
         SessionInfo.sInfo["payapi.example"] = $"http://127.0.0.1:{hq.BindPort}";
         SessionInfo.sInfo["pType"] = "自助收银机";
+        var fun = AppSettings.Fun;
         try
         {
             var welcome = new WelcomePage();
@@ -76,10 +77,16 @@ public class DeviceTests(HqStandIn hq) : IClassFixture<HqStandIn>
             Till.Db.Execute($"update {HqStandIn.Database}.hq_pay_orders set trade_status='TRADE_SUCCESS' where billid='{billid}'");
             Assert.True(Till.Until(() => t.Value($"select suspend from sales_bak where id={id}") == "9", 15000));
             Assert.Equal("微支付 2.00", t.Value($"select concat(payment,' ',sum_sell) from salestender_bak where id={id}"));
+            // Back to the welcome page as a customer leaves, so no screen of this till runs on.
+            Till.Tap(t.Shown<w_sspos_pay>().GetLogicalDescendants().OfType<Label>().First(l => l.Content as string == "取消付款"));
+            main.cmbCancel_Tapped(null, null);
+            Assert.NotNull(Till.Until(() => t.Shown<WelcomePage>()));
         }
         finally
         {
+            // The welcome page made a key_function of its own: the touch till's comes back.
             SessionInfo.sInfo["pType"] = "触屏收银机";
+            AppSettings.Fun = fun;
         }
     }
 }
