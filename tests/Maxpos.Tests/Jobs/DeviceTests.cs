@@ -12,6 +12,8 @@ namespace Maxpos.Tests.Jobs;
 
 // Devices behind the HQ stand-in: the bank terminal (F7 with creditcard_type 正禾软件, through the
 // server's Bankmis service) and the face-pay device (刷脸支付 in the self-service till's pay dialog).
+// One collection with OnlinePayTests: their stand-ins share the server database, which that class makes afresh.
+[Collection(nameof(HqStandIn))]
 public class DeviceTests(HqStandIn hq) : IClassFixture<HqStandIn>
 {
     // posetup of the screen's key_function pointed at the stand-in for this test only.
