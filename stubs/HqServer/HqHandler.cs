@@ -71,7 +71,7 @@ public class HqHandler : TeroHandler
             case "GetCouponList": return Sql(CouponList);
             case "OnlinePay": return Sql(OnlinePay);
             case "GetOnlinePayResult": return Sql(PayResult);
-            case "GetOnlineSupplyResult": return Sql(PayResult);
+            case "GetOnlineSupplyResult": return Sql(SupplyResult);
             case "OnlinePayCancel": return Sql(PayCancel);
             case "GetVipOrderInfo": return Sql(VipOrderInfo);
             case "GetReceiptList": return Sql(ReceiptList);
@@ -422,6 +422,15 @@ public class HqHandler : TeroHandler
         return Json.Write(new Row { ["trade_status"] = "ORDER_FAIL", ["status"] = "404", ["message"] = "订单不存在", ["proresult"] = "订单不存在" });
     }
 
+    /// <summary>A top-up order (vip_orders billid) is done when its top-up bill (supply_fath.orderid) is here.</summary>
+    string SupplyResult(MySqlConnection c)
+    {
+        var bill = Rows(c, "select * from supply_fath where orderid=@p0", true, Json.ParseRow(Body.Str("parm")).Str("billid")).Cast<Row>().FirstOrDefault();
+        return Json.Write(bill != null
+            ? new Row { ["status"] = "1", ["trade_status"] = "TRADE_SUCCESS", ["proresult"] = bill.Str("id") }
+            : new Row { ["status"] = "404", ["trade_status"] = "ORDER_FAIL", ["proresult"] = "订单不存在" });
+    }
+
     /// <summary>A waiting order is closed; a paid one stays paid (the reply says so).</summary>
     string PayCancel(MySqlConnection c)
     {
@@ -470,12 +479,21 @@ public class HqHandler : TeroHandler
                         r.Str("book_id"), r.Str("nature"), r.Str("acceptid"), r.Dec("money"), r.Str("card_id"));
                 // Each table sent (supply_fath, supply_chi, account_card, account_wkq, …) is written to the
                 // table of the same name when the database has it.
+                var supply = p.Rows("supply_fath").Select(r => r.Str("id")).FirstOrDefault(id => Rows(c, "select 1 from supply_fath where id=@p0", true, id).Count == 0);
                 using (var tx = c.BeginTransaction())
                 {
                     foreach (var kv in p.Where(kv => kv.Value is Row or List<object>))
                         Store(c, tx, kv.Key, p.Rows(kv.Key));
                     tx.Commit();
                 }
+                // A top-up bill new to the server credits each card of its lines: the money paid to purse 00,
+                // the gift (money_pre) to purse 01, both to the card's balance.
+                if (supply != null)
+                    foreach (var r in p.Rows("supply_chi"))
+                        Execute(c, @"update vip_cards set card_money=card_money+@p1+@p2 where card_id=@p0;
+                                     update vip_bags set card_money=card_money+@p1 where nature='00' and book_id=(select book_id from vip_cards where card_id=@p0);
+                                     update vip_bags set card_money=card_money+@p2 where nature='01' and book_id=(select book_id from vip_cards where card_id=@p0)", true,
+                            r.Str("card_id"), r.Dec("money"), r.Dec("money_pre"));
                 Keep(c, "ServiceInvoke", func, p.Str("Func"), parm);
                 return Json.Write(new List<object> { new Row { ["ReturnCode"] = "OK" } });
             case "PushReceiptInfo":

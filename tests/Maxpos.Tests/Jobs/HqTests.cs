@@ -66,4 +66,23 @@ public class HqTests(HqStandIn hq) : IClassFixture<HqStandIn>
         Assert.Equal("0", t.Value($"select count(*) from sell_waste_day where receipt='{receipt}'"));
         Assert.Equal("0", t.Value($"select count(*) from account_integral where receipt='{receipt}'"));
     }
+
+    // 会员充值: the member card on the bill, the amount typed, the top-up key; paid in cash, the top-up
+    // bill goes to the server, which credits the card there once.
+    [AvaloniaFact]
+    public void A_top_up_paid_at_the_till_credits_the_card_at_the_server()
+    {
+        // The top-up bill's number is the till's own form when the program is Maxpos (GetSupplyInfo).
+        typeof(NoName).GetField("_ModuleFileName", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, "Maxpos");
+        using var t = Login();
+        var before = decimal.Parse(t.Value($"select card_money from {Server}.vip_cards where card_id='8800000000000001'"));
+        t.Press(Key.F6);
+        t.Answer<w_vipcard>("8800000000000001");
+        t.Type("50");
+        t.Press(Key.X);
+        Assert.Equal("会员充值", t.Bill.roomid);
+        t.Pay("50");
+        Assert.True(Till.Until(() => t.Value($"select count(*) from {Server}.supply_fath") != "0", 15000));
+        Assert.True(Till.Until(() => t.Value($"select card_money from {Server}.vip_cards where card_id='8800000000000001'") == (before + 50).ToString("0.00")));
+    }
 }

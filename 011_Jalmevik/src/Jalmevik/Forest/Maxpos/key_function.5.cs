@@ -851,7 +851,9 @@ select CORPID,'{0}' as CODE,DEPART,'{2}' as NAME,'' as SPEC,'' as SORT,'元' as 
 			// The typed value is parsed as a decimal; a non-numeric entry throws here.
 			ld_value = decimal.Parse(iCommand);
 
-			return uf_xk(null, ld_value, null);
+			// The card topped up is the member card on the bill.
+			ls_cardid = Bill.vip;
+			return uf_xk(ls_cardid, ld_value, null);
 		}
 
 	}

@@ -51,6 +51,12 @@ namespace Jalmevik.Forest.Maxpos
                 Bill.sRules = new List<g.xdic> { dic_rule[0] };
             }
             drule0 = Bill.sRules[0];
+            // A rule that gives no charge (c) and gift (s) tops up the amount entered, with no gift.
+            if (drule0.GetString("c") == string.Empty)
+            {
+                drule0["c"] = ldc_money;
+                drule0["s"] = 0;
+            }
 
             dic = Bill.ExportJson();
             dic["PayType"] = "储值卡";
