@@ -63,7 +63,7 @@ public partial class w_bill_detailmx : w_basic_bill
                 if (ls_billid == string.Empty) return;
 
                 ls_proc = "up_exchange_process";
-                ls_sql = string.Format("call up_exchange_process('{0}','{1}','')", EscapeSqlValue(bf["corpid"]), EscapeSqlValue(ls_billid), bf["operator"]);
+                ls_sql = string.Format("call up_exchange_process('{0}','{1}','{2}')", EscapeSqlValue(bf["corpid"]), EscapeSqlValue(ls_billid), EscapeSqlValue(bf["operator"]));
                 // A negative result means failure; the bill is left unchanged and the window stays
                 // open.
                 if (sqlca.ExecuteSQL(ls_sql) < 0)

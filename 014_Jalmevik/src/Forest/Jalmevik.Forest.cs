@@ -413,7 +413,17 @@ namespace Jalmevik.Forest
 			
 			rq["sql"] = format;
 			
-			ls_response = PostRequest("ExecuteSQL", rq);
+			// A refusal from the server is a negative result with its message in ErrorMessage.
+			try
+			{
+				ls_response = PostRequest("ExecuteSQL", rq);
+			}
+			catch (Exception ex)
+			{
+				ErrorLog.save_exception(ex);
+				if (string.IsNullOrEmpty(ErrorMessage)) ErrorMessage = ex.Message;
+				return -1;
+			}
 			
             return IsCompleted > 0 ? 0 : -1;
 		}
@@ -1855,7 +1865,7 @@ namespace Jalmevik.Forest
         /// <returns></returns>
         public virtual bool GetUpdatePackage()
         {
-            return GetUpdatePackage(NoName.ApplicationPath + "\\" + NoName.ModuleFileName + ".exe");
+            return GetUpdatePackage(Path.Combine(NoName.ApplicationPath, NoName.ModuleFileName + ".exe"));
         }
         /// <summary>
         ///  客户端取自动更新包
@@ -1865,7 +1875,7 @@ namespace Jalmevik.Forest
         public virtual bool GetUpdatePackage(string ls_Program_File)
         {
             FileInfo fi = new FileInfo(ls_Program_File);
-            string TmpFile = fi.Directory?.ToString() + "\\Update\\" + fi.Name.Replace(".exe", "").Replace(".EXE", "") + ".zip";
+            string TmpFile = Path.Combine(fi.DirectoryName ?? "", "Update", fi.Name.Replace(".exe", "").Replace(".EXE", "") + ".zip");
             return GetUpdatePackage(ls_Program_File, TmpFile);
         }
         /// <summary>

@@ -25,20 +25,23 @@ public class HqTests(HqStandIn hq) : IClassFixture<HqStandIn>
         Till.Db.Execute(@"replace into keymap (ID, CORPID, POSID, CODE, PROGRAM, NOTES, KEYCODE, KEYTAG, TYPE, STATE) values
             ('POS01->14', '100001', 'POS01', '14', 'ue_key_xk', '会员充值', 88, 'X', '功能键', 0)");
         var t = Till.Login();
-        if (!hq.Made)
-        {
-            var sql = File.ReadAllText(Path.Combine(Repo(), "stubs/HqServer/hqdb.sql")).Replace("db100001", Server).Replace("maxpos.", Till.Db.Database + ".");
-            MariaDb.OpenTestDatabase(Server, fresh: true).Close();
-            var p = Process.Start(new ProcessStartInfo("mariadb", $"-h127.0.0.1 -uroot -p{MariaDb.Password}") { RedirectStandardInput = true });
-            p.StandardInput.Write(sql);
-            p.StandardInput.Close();
-            p.WaitForExit();
-            Assert.Equal(0, p.ExitCode);
-            hq.Made = true;
-        }
+        MakeServer();
         t.Fun.SYS.posetup["server_name"] = "127.0.0.1";
         t.Fun.SYS.posetup["server_port"] = hq.Port.ToString();
         return t;
+    }
+
+    void MakeServer()
+    {
+        if (hq.Made) return;
+        var sql = File.ReadAllText(Path.Combine(Repo(), "stubs/HqServer/hqdb.sql")).Replace("db100001", Server).Replace("maxpos.", Till.Db.Database + ".");
+        MariaDb.OpenTestDatabase(Server, fresh: true).Close();
+        var p = Process.Start(new ProcessStartInfo("mariadb", $"-h127.0.0.1 -uroot -p{MariaDb.Password}") { RedirectStandardInput = true });
+        p.StandardInput.Write(sql);
+        p.StandardInput.Close();
+        p.WaitForExit();
+        Assert.Equal(0, p.ExitCode);
+        hq.Made = true;
     }
 
     static string Repo([CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "../../.."));
@@ -84,5 +87,78 @@ public class HqTests(HqStandIn hq) : IClassFixture<HqStandIn>
         t.Pay("50");
         Assert.True(Till.Until(() => t.Value($"select count(*) from {Server}.supply_fath") != "0", 15000));
         Assert.True(Till.Until(() => t.Value($"select card_money from {Server}.vip_cards where card_id='8800000000000001'") == (before + 50).ToString("0.00")));
+    }
+
+    // The picker (智能分货程序) on the stand-in's database, its first page in a window of its own.
+    void Picker(Func<Jalmevik.Ava.IIIView> first, Action<Func<Type, Control>, TeroConnection> job)
+    {
+        var db = Till.Db;
+        MakeServer();
+        var tero = new TeroConnection { Server = "127.0.0.1", Port = hq.Port.ToString(), Database = Server };
+        tero.Open();
+        AppSettings.sqlca = tero;
+        SessionInfo.sInfo["pType"] = "智能分货程序";
+        var win = new Jalmevik.Ava.MainWindow(first());
+        try
+        {
+            win.Show();
+            Till.Pump(400);
+            job(t => Till.Until(() => win.GetLogicalDescendants().OfType<Control>().LastOrDefault(t.IsInstanceOfType)), tero);
+        }
+        finally
+        {
+            win.Close();
+            AppSettings.sqlca = db;
+            SessionInfo.sInfo["pType"] = "触屏收银机";
+        }
+    }
+
+    // Login on PickerPage, the 商品验收 tile, 供应商, a product found by its barcode, 称重 and 分货 in
+    // w_operation, then 单据详情 → 确认提交, which posts the bill at the server (up_exchange_process).
+    [AvaloniaFact]
+    public void Picker_goods_acceptance_is_sorted_and_posted_at_the_server()
+    {
+        PickerPage page = null;
+        Picker(() => page = new PickerPage(), (shown, tero) =>
+        {
+            var stock = decimal.Parse(tero.GetString("select sum(amount) from shop_stock where code='10000001'"));
+            page.LogID.Text = "1001";
+            page.LogPass.Text = "1";
+            page.cmbEnter.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            var tiles = shown(typeof(SSPOS.Windows.w_picker_main));
+            Till.Tap(Till.Until(() => tiles.GetVisualDescendants().OfType<Grid>().FirstOrDefault(x => (x.DataContext as g.xdic)?.GetString("application") == "w_bill_accept")));
+            var bill = (w_bill_accept)shown(typeof(w_bill_accept));
+            Till.Click(bill, "供应商");
+            ((w_basic_choose)shown(typeof(w_basic_choose))).Close(tero.GetSQLJSon("select code from provider where code='000001'")[0]);
+            bill.ScanBarcode.Text = "6901234500011";
+            bill.KeyBoardFullmap_KeyButtonClicked(null, "确定");
+            Till.Until(() => bill.GetVisualDescendants().OfType<Grid>().FirstOrDefault(x => (x.DataContext as g.xobsdic)?.GetString("code") == "10000001"))
+                .RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, null));
+            var op = (w_operation)shown(typeof(w_operation));
+            Till.Click(op, "称重");
+            op.txtInput.Text = "3";
+            Till.Click(op, "分货");
+            Till.Click(op, "完成");
+            Till.Click(bill, "单据详情");
+            Till.Click(shown(typeof(w_bill_detailmx)), "确认提交");
+            var alert = (w_display_alert)shown(typeof(w_display_alert));
+            Assert.Equal("单据提交成功!", alert.bf.GetString("error_message"));
+            Till.Click(alert, "确定");
+            Assert.Equal("收银员 商品验收单 3.0000", tero.GetString("select concat(f.verifier,' ',f.bill_type,' ',sum(c.amount)) from datachange_fath f join datachange_chi c on c.id=f.id group by f.id"));
+            Assert.Equal(stock + 3, decimal.Parse(tero.GetString("select sum(amount) from shop_stock where code='10000001'")));
+        });
+    }
+
+    // A bill the server does not hold is refused by up_exchange_process; w_bill_detailmx shows why and stays open.
+    [AvaloniaFact]
+    public void Submitting_a_bill_the_server_does_not_hold_shows_its_refusal()
+    {
+        w_bill_detailmx detail = null;
+        Picker(() => detail = new w_bill_detailmx(new g.xobsdic { ["id"] = "19990101000000000", ["corpid"] = "100001", ["operator"] = "收银员" }, new List<g.xdic>()), (shown, tero) =>
+        {
+            Till.Click(detail, "确认提交");
+            var alert = (w_display_alert)shown(typeof(w_display_alert));
+            Assert.StartsWith("单据不存在", alert.bf.GetString("error_message"));
+        });
     }
 }
