@@ -455,10 +455,8 @@ order by (case when posid='{SqlEscape(Jalmevik.SessionInfo.sInfo.GetString("posi
 				catch { }
 			}
 
-			var packagename = Jalmevik.NoName.ApplicationPath
-							  + "\\Update\\"
-							  + Jalmevik.NoName.ModuleFileName.Replace(".Desktop", "")
-							  + ".zip";
+			var packagename = Path.Combine(Jalmevik.NoName.ApplicationPath, "Update",
+							  Jalmevik.NoName.ModuleFileName.Replace(".Desktop", "") + ".zip");
 
 			if (string.Empty != ServerName 
 				&& File.Exists(packagename)
