@@ -159,6 +159,8 @@ public class HqTests(HqStandIn hq) : IClassFixture<HqStandIn>
             Till.Click(detail, "确认提交");
             var alert = (w_display_alert)shown(typeof(w_display_alert));
             Assert.StartsWith("单据不存在", alert.bf.GetString("error_message"));
+            Till.Click(alert, "确定");
+            Assert.NotNull(shown(typeof(w_bill_detailmx)));
         });
     }
 }
