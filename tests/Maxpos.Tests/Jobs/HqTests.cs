@@ -15,6 +15,8 @@ namespace Maxpos.Tests.Jobs;
 
 // The HQ stand-in with its database made by stubs/HqServer/hqdb.sql from the till's tables, as .ci/start
 // makes db100001: the shift-end upload, a member top-up (会员充值) and the picker's goods acceptance.
+// One class at a time uses the stand-in's database (each makes it afresh).
+[Collection("HQ stand-in database")]
 public class HqTests(HqStandIn hq) : IClassFixture<HqStandIn>
 {
     const string Server = HqStandIn.Database;
