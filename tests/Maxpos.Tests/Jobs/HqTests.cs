@@ -15,15 +15,15 @@ namespace Maxpos.Tests.Jobs;
 
 // The HQ stand-in with its database made by stubs/HqServer/hqdb.sql from the till's tables, as .ci/start
 // makes db100001: the shift-end upload, a member top-up (会员充值) and the picker's goods acceptance.
+// One class at a time uses the stand-in's database (each makes it afresh).
+[Collection(nameof(HqStandIn))]
 public class HqTests(HqStandIn hq) : IClassFixture<HqStandIn>
 {
     const string Server = HqStandIn.Database;
 
-    // A key for 会员充值 (X) beside the seed's keys; posetup pointed at the stand-in for this test only.
+    // posetup pointed at the stand-in for this test only.
     Till Login()
     {
-        Till.Db.Execute(@"replace into keymap (ID, CORPID, POSID, CODE, PROGRAM, NOTES, KEYCODE, KEYTAG, TYPE, STATE) values
-            ('POS01->14', '100001', 'POS01', '14', 'ue_key_xk', '会员充值', 88, 'X', '功能键', 0)");
         var t = Till.Login();
         MakeServer();
         t.Fun.SYS.posetup["server_name"] = "127.0.0.1";

@@ -10,8 +10,9 @@ using Xunit;
 namespace Maxpos.Tests.Jobs;
 
 // Functions of the seed's keymap on the touch till: a value typed into the barcode box, then the
-// function's key (P 改价, R 单品折让, Z 整单折让, X 会员充值, C 卡查询) or its 功能 tile. The card
+// function's key (P 改价, R 单品折让, Z 整单折让, C 卡查询) or its 功能 tile. The card
 // jobs ask the HQ stand-in for the card, which holds the till's cards.
+[Collection(nameof(HqStandIn))]
 public class KeyTests(HqStandIn hq) : IClassFixture<HqStandIn>
 {
     Till CardLogin()
@@ -60,20 +61,6 @@ public class KeyTests(HqStandIn hq) : IClassFixture<HqStandIn>
         t.Press(Key.Z);
         Assert.Equal("1.00", t.Value($"select rebate from sales where id={t.Bill.id}"));
         Assert.Equal(3.50m, t.Bill.pay_total);
-    }
-
-    [AvaloniaFact]
-    public void Top_up_puts_the_typed_value_for_the_member_card_on_a_top_up_bill()
-    {
-        using var t = CardLogin();
-        t.Press(Key.F6);
-        t.Answer<w_vipcard>("8800000000000001");
-        Assert.True(Till.Until(() => t.Bill.vip == "8800000000000001"));
-        t.Type("50");
-        t.Press(Key.X);
-        Assert.True(Till.Until(() => t.Value($"select roomid from sales where id={t.Bill.id}") == "会员充值"));
-        Assert.Equal("50.00 80000001", t.Value($"select concat(sum_sell,' ',barcode) from salesitems where id={t.Bill.id} and code='28888888'"));
-        Assert.Equal(50m, t.Bill.total);
     }
 
     [AvaloniaFact]
