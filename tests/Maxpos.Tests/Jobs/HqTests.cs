@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Headless.XUnit;
@@ -34,7 +33,7 @@ public class HqTests(HqStandIn hq) : IClassFixture<HqStandIn>
     void MakeServer()
     {
         if (hq.Made) return;
-        var sql = File.ReadAllText(Path.Combine(Repo(), "stubs/HqServer/hqdb.sql")).Replace("db100001", Server).Replace("maxpos.", Till.Db.Database + ".");
+        var sql = File.ReadAllText(Path.Combine(HqStandIn.Repo(), "stubs/HqServer/hqdb.sql")).Replace("db100001", Server).Replace("maxpos.", Till.Db.Database + ".");
         MariaDb.OpenTestDatabase(Server, fresh: true).Close();
         var p = Process.Start(new ProcessStartInfo("mariadb", $"-h127.0.0.1 -uroot -p{MariaDb.Password}") { RedirectStandardInput = true });
         p.StandardInput.Write(sql);
@@ -43,8 +42,6 @@ public class HqTests(HqStandIn hq) : IClassFixture<HqStandIn>
         Assert.Equal(0, p.ExitCode);
         hq.Made = true;
     }
-
-    static string Repo([CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "../../.."));
 
     static void EndShift(Till t)
     {

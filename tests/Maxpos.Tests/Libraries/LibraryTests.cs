@@ -1,11 +1,10 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using g;
 using Jalmevik;
 using Jalmevik.QueueTimer;
+using Maxpos.Tests.Jobs;
 using Xunit;
 
 namespace Maxpos.Tests.Libraries;
@@ -14,14 +13,14 @@ namespace Maxpos.Tests.Libraries;
 public sealed class PayApiStandIn : IDisposable
 {
     public const string Secret = "paysecret";
-    public readonly int Port = FreePort();
+    public readonly int Port = HqStandIn.FreePort();
     readonly Process process;
 
     public PayApiStandIn()
     {
         var dotnet = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "../../../dotnet"));
         var dir = Path.Combine(AppContext.BaseDirectory, "payapi");
-        Process.Start(dotnet, $"build \"{Repo()}/stubs/PayApi/PayApi.csproj\" -o \"{dir}\" -p:BaseIntermediateOutputPath=\"{dir}-obj/\" -v q -nologo").WaitForExit();
+        Process.Start(dotnet, $"build \"{HqStandIn.Repo()}/stubs/PayApi/PayApi.csproj\" -o \"{dir}\" -p:BaseIntermediateOutputPath=\"{dir}-obj/\" -v q -nologo").WaitForExit();
         process = Process.Start(new ProcessStartInfo(dotnet, $"\"{dir}/PayApi.dll\" --port {Port} --secret {Secret}") { RedirectStandardOutput = true });
         Assert.Contains("pay API stand-in", process.StandardOutput.ReadLine());
     }
@@ -29,17 +28,6 @@ public sealed class PayApiStandIn : IDisposable
     // A test's own call: the trade is paid.
     public void Paid(string tradeNo) =>
         new HttpClient().PostAsync($"http://127.0.0.1:{Port}/paid", new StringContent(xjson.stringify(new xdic { ["trade_no"] = tradeNo }))).Result.EnsureSuccessStatusCode();
-
-    static string Repo([CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "../../.."));
-
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     public void Dispose() => process.Kill();
 }
@@ -89,7 +77,7 @@ public class LibraryTests(PayApiStandIn pay) : IClassFixture<PayApiStandIn>
     [Fact]
     public void A_reply_with_a_wrong_signature_is_refused()
     {
-        var port = PayApiStandIn.FreePort();
+        var port = HqStandIn.FreePort();
         using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
         server.Start();
         var answer = server.GetContextAsync().ContinueWith(t =>
