@@ -150,6 +150,10 @@ REPLACE INTO vip_customers SELECT * FROM maxpos.vip_customers;
 REPLACE INTO vip_cards SELECT * FROM maxpos.vip_cards;
 REPLACE INTO vip_bags SELECT * FROM maxpos.vip_bags;
 
+-- 刷脸支付: the company's face-pay account (read by the till through GetServiceProperty; FaceAuth.cs checks its signs).
+REPLACE INTO system_config (CORPID, CODE, TITLE, MESSAGE) VALUES
+('100001', '正禾支付', '刷脸支付', '{"appid":"wx100001","SecretKey":"s3cret"}');
+
 REPLACE INTO sys_module (APPNAME, APP_CODE, SUBAPP_ID, MODULE, NAME, TYPE, APPLICATION, STATE) VALUES
 ('Elephant', '01', '01', 'w_bill_accept', '商品验收', 'WINDOW', 'w_bill_accept', '正常');
 

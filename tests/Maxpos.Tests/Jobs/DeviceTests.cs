@@ -70,10 +70,11 @@ public class DeviceTests(HqStandIn hq) : IClassFixture<HqStandIn>
             t.Fun.SYS.posetup["wfacepay"] = "微信";
             main.txtInput = "6901234500011";
             main.w_pos_main_KeyDown(null, new KeyEventArgs { Key = Key.Enter, RoutedEvent = InputElement.KeyDownEvent });
-            Till.Pump(500);
+            // 确认支付 does nothing until the scanned line is on the bill; on a cold run both are slow.
+            Assert.True(Till.Until(() => t.Bill.total > 0, 30000));
             var (id, receipt) = (t.Bill.id, t.Bill.receipt);
             main.cmbPay_Tapped(null, null);
-            Till.Tap(t.Dialog<w_sspos_pay>().GetLogicalDescendants().OfType<Label>().First(l => l.Content as string == "刷脸支付"));
+            Till.Tap(t.Dialog<w_sspos_pay>(30000).GetLogicalDescendants().OfType<Label>().First(l => l.Content as string == "刷脸支付"));
             var billid = Till.Until(() => t.Value($"select o.billid from vip_orders o join {HqStandIn.Database}.hq_pay_orders h on h.billid=o.billid where o.receipt='{receipt}'") is var b && b != "" ? b : null);
             Assert.Equal("微支付 WAIT_BUYER_PAY", t.Value($"select concat(payment,' ',trade_status) from {HqStandIn.Database}.hq_pay_orders where billid='{billid}'"));
             Till.Db.Execute($"update {HqStandIn.Database}.hq_pay_orders set trade_status='TRADE_SUCCESS' where billid='{billid}'");

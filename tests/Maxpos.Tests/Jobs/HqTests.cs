@@ -86,6 +86,24 @@ public class HqTests(HqStandIn hq) : IClassFixture<HqStandIn>
         Assert.True(Till.Until(() => t.Value($"select card_money from {Server}.vip_cards where card_id='8800000000000001'") == (before + 50).ToString("0.00")));
     }
 
+    // 用券 (Y): the member's 代金券 at the server (seed: Q0001, 5.00) pays part of 全麦面包 under the seed's
+    // 收券规则; the tender goes through the bill's vip_orders row, whose dates the code writes as text.
+    [AvaloniaFact]
+    public void A_member_coupon_pays_part_of_the_bill_and_cash_the_rest()
+    {
+        using var t = Login();
+        t.Scan("6901234500042");
+        var id = t.Bill.id;
+        t.Press(Key.F6);
+        t.Answer<w_vipcard>("8800000000000001");
+        t.Press(Key.Y);
+        Assert.Equal("微卡券 5.00 Q0001", t.Value($"select concat(payment,' ',sum_sell,' ',cardid) from salestender where id={id}"));
+        Assert.Equal("1", t.Value($"select count(*) from vip_orders where receipt='{t.Bill.receipt}'"));
+        t.Pay("1.5");
+        Assert.True(Till.Until(() => t.Value($"select suspend from sales_bak where id={id}") == "9", 15000));
+        Assert.Equal("微卡券 5.00,现金 1.50", t.Value($"select group_concat(payment,' ',sum_sell order by line_no) from salestender_bak where id={id}"));
+    }
+
     // The picker (智能分货程序) on the stand-in's database, its first page in a window of its own.
     void Picker(Func<Jalmevik.Ava.IIIView> first, Action<Func<Type, Control>, TeroConnection> job)
     {

@@ -20,6 +20,13 @@ using Xunit;
 
 namespace Maxpos.Tests.Jobs;
 
+// The culture the program's start sets (Program.Main) is set for every test the same way, before any test runs.
+static class Culture
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void ZhCn() => System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = System.Globalization.CultureInfo.GetCultureInfo("zh-CN");
+}
+
 public class TestApp : Application
 {
     public override void Initialize() => Styles.Add(new FluentTheme());
@@ -102,7 +109,7 @@ public sealed class Till : IDisposable
         }
     }
 
-    public T Dialog<T>() where T : Control => Until(() => Shown<T>());
+    public T Dialog<T>(int ms = 8000) where T : Control => Until(() => Shown<T>(), ms);
 
     public T Shown<T>() where T : Control => Win.GetLogicalDescendants().OfType<T>().LastOrDefault();
 

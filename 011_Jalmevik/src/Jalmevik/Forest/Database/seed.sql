@@ -31,7 +31,8 @@ REPLACE INTO posetup (POSID, ITEM, VALUE) VALUES
 ('POS01', 'scale_port', 'COM1'),
 ('POS01', 'creditcard_type', '信用卡'),
 ('POS01', 'DiscBarType', 'YES'),
-('POS01', 'MempriceON', 'YES');
+('POS01', 'MempriceON', 'YES'),
+('POS01', 'wfacepay', '微信');
 
 REPLACE INTO pos_config (CORPID, ORGAN, CODE, TITLE, MESSAGE, STATE) VALUES
 ('100001', 'ALL', 'SpeekType', '语音类型', 'SpeechSynthesizer', '正常');
@@ -155,4 +156,10 @@ REPLACE INTO vip_cards (BOOK_ID, CARD_ID, CARD_FACE, customer_id, card_type, AGE
 ('B0000001', '8800000000000001', '80000001', 'C0000001', '储值卡', 'POS', '01', '2024-01-01 00:00:00', '2099-12-31 00:00:00', '1001', '正常', '2024-01-01 00:00:00', 0, 0, 100.00, '0001');
 
 REPLACE INTO vip_bags (book_id, NATURE, NATURE_NAME, state, CARD_MONEY, ACCEPTID, STARTDATE, LOSEDATE, ORGAN) VALUES
-('B0000001', '00', '储值', '正常', 100.00, '', '2024-01-01 00:00:00', '2099-12-31 00:00:00', '0001');
+('B0000001', '00', '储值', '正常', 100.00, '', '2024-01-01 00:00:00', '2099-12-31 00:00:00', '0001'),
+('B0000001', '10', '代金券', '正常', 5.00, 'Q0001', '2024-01-01 00:00:00', '2099-12-31 00:00:00', '0001');
+
+-- 收券规则: 代金券 (card type 10) are taken for 全麦面包, one 5.00 coupon for each 5.00 of its sales (用券, key Y).
+REPLACE INTO salefq_info (CORPID, ID, BILLID, DEPART, CODE, TTYPE, SUM_SELL, MONEY_PRE, STARTDATE, ENDDATE, STATE, TYPE, BILL_TYPE, KD) VALUES
+('100001', 'R1-10000004', 'R1', '商品', '10000004', '10', 0, 0, '2024-01-01 00:00:00', '2099-12-31 00:00:00', '正常', '收券规则', '商品促销送券设置', 'seed-fq-R1-10000004'),
+('100001', 'R1', '', '', '', '10', 5, 5, '2024-01-01 00:00:00', '2099-12-31 00:00:00', '正常', '收券规则', '促销送券规则设置', 'seed-fq-R1');
