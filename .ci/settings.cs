@@ -1,7 +1,7 @@
 #:project ../Maxpos.csproj
 // Used by .ci/start: sets keys of the program's settings file through the program's own SessionInfo, so the
 // file stays encrypted as the program writes it; a file that is not there is made.
-//   dotnet run -c Release .ci/settings.cs -- <program folder> key=value ...
+//   dotnet run -c Release --file .ci/settings.cs -- <program folder> key=value ...
 using Jalmevik;
 
 SessionInfo.Load(args[0] + "\\Settings\\SSPOSSetting.json");
