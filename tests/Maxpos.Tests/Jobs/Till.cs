@@ -78,6 +78,8 @@ public sealed class Till : IDisposable
         page.cmbEnter.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         t.Main = t.Dialog<w_touch_main>();
         Pump(500);
+        // No head office server unless the test names one: a stand-in that another class still runs gets no upload.
+        t.Fun.SYS.posetup["server_name"] = "";
         return t;
     }
 
