@@ -70,8 +70,8 @@ public class DeviceTests(HqStandIn hq) : IClassFixture<HqStandIn>
             t.Fun.SYS.posetup["wfacepay"] = "微信";
             main.txtInput = "6901234500011";
             main.w_pos_main_KeyDown(null, new KeyEventArgs { Key = Key.Enter, RoutedEvent = InputElement.KeyDownEvent });
-            // 确认支付 does nothing until the scanned line is on the bill; on a cold run both are slow.
-            Assert.True(Till.Until(() => t.Bill.total > 0, 30000));
+            // 确认支付 does nothing until the scanned line is on the bill.
+            Assert.True(Till.Until(() => t.Bill.total > 0));
             var (id, receipt) = (t.Bill.id, t.Bill.receipt);
             main.cmbPay_Tapped(null, null);
             Till.Tap(t.Dialog<w_sspos_pay>(30000).GetLogicalDescendants().OfType<Label>().First(l => l.Content as string == "刷脸支付"));

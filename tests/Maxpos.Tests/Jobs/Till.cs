@@ -17,6 +17,8 @@ using SSPOS.Windows;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(Maxpos.Tests.Jobs.TestApp))]
+// The tests share the program's static state (AppSettings, SessionInfo): one test class runs at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Maxpos.Tests.Jobs;
 
@@ -57,8 +59,12 @@ public sealed class Till : IDisposable
         }
         // No head office server: uploads and online look-ups fail at once, whatever listens on 7296.
         sql.Execute("update posetup set value='' where item='server_name'");
-        SessionInfo.Load(Path.Combine(Path.GetTempPath(), "maxpos_jobs", "SSPOSSetting.json"));
-        SessionInfo.sInfo = new xdic { ["pType"] = "触屏收银机", ["Server"] = "127.0.0.1", ["posid"] = "POS01", ["corpid"] = "100001" };
+        // The settings as the program's start reads them: saved, then loaded (Load also sets SessionInfo.posid,
+        // the till number the self-service till reads), whatever an earlier run left in the file.
+        var settings = Path.Combine(Path.GetTempPath(), "maxpos_jobs", "SSPOSSetting.json");
+        SessionInfo.Load(settings);
+        SessionInfo.Save(new xdic { ["pType"] = "触屏收银机", ["Server"] = "127.0.0.1", ["posid"] = "POS01", ["corpid"] = "100001" });
+        SessionInfo.Load(settings);
         AppSettings.sqlca = sql;
         AppSettings.TimerHandler(null);
         return sql;
