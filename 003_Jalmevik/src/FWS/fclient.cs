@@ -455,8 +455,8 @@ public class fclient : IDisposable
             var name = line.Substring(0, p);
             p++;
             // A single optional space after the colon is skipped, so the value keeps any further
-            // whitespace. A line that ends at the colon throws IndexOutOfRange here.
-            if (line[p] == ' ')
+            // whitespace. A line that ends at the colon gives an empty value.
+            if (p < line.Length && line[p] == ' ')
             {
                 p++;
             }
