@@ -21,8 +21,8 @@ public class fdown
         }
         using HttpResponseMessage res = await http_client.SendAsync(req);
         using Stream s1 = await res.Content.ReadAsStreamAsync();
-        using FileStream fs = File.OpenWrite(localfilename);
-        // File.OpenWrite does not truncate, so a shorter download over an existing file leaves its
+        using FileStream fs = File.Create(localfilename);
+        // File.Create truncates, so a shorter download over an existing file leaves none of its
         // old tail bytes after the new content.
         await s1.CopyToAsync(fs);
         fs.Close();
