@@ -19,13 +19,13 @@ public static class fencodings
     }
 
     /// <summary>
-    /// Compresses a file into another file. OpenWrite does not truncate, so an existing longer
-    /// output keeps trailing bytes.
+    /// Compresses a file into another file. An existing output file is truncated before
+    /// writing.
     /// </summary>
     public static void deflate(string filein, string fileout)
     {
         using (Stream fs1 = File.OpenRead(filein))
-        using (Stream fs2 = File.OpenWrite(fileout))
+        using (Stream fs2 = File.Create(fileout))
         using (Stream cs = new DeflateStream(fs2, CompressionMode.Compress, true))
             fs1.CopyTo(cs);
     }
@@ -65,7 +65,7 @@ public static class fencodings
     public static void undeflate(string filein, string fileout)
     {
         using (Stream fs1 = File.OpenRead(filein))
-        using (Stream fs2 = File.OpenWrite(fileout))
+        using (Stream fs2 = File.Create(fileout))
         using (Stream cs = new DeflateStream(fs1, CompressionMode.Decompress, true))
             cs.CopyTo(fs2);
     }
