@@ -83,6 +83,7 @@ namespace g
 			{
 				if (e1.Error != null)
 				{
+					savelocal(content, hash);
 					savelocal(e1.Error);
 				}
 			};
