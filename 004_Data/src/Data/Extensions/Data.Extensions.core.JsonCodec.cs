@@ -125,10 +125,26 @@ namespace g
 
 		public static string decode_string(string text)
 		{
-			var sb = new StringBuilder(text);
-			// "\\\\" is replaced last, so a "\\" written by encode_string is not undone into a
+			var sb = new StringBuilder(text.Length);
+			// Escapes are read left to right, so a "\\" written by encode_string is not undone into a
 			// backslash that starts another escape.
-			sb.Replace("\\t", "\t").Replace("\\r", "\r").Replace("\\n", "\n").Replace("\\\"", "\"").Replace("\\\\", "\\");
+			for (int i = 0; i < text.Length; i++)
+			{
+				char c = text[i];
+				if (c == '\\' && i + 1 < text.Length)
+				{
+					char n = text[++i];
+					if (n == 't') sb.Append('\t');
+					else if (n == 'r') sb.Append('\r');
+					else if (n == 'n') sb.Append('\n');
+					else if (n == '"' || n == '\\') sb.Append(n);
+					else sb.Append(c).Append(n);
+				}
+				else
+				{
+					sb.Append(c);
+				}
+			}
 			return sb.ToString();
 		}
 
@@ -402,7 +418,7 @@ namespace g
 		public static string pretty(object obj, string indent = "  ")
 		{
 			string json;
-			if (obj is IDictionary || obj is IEnumerable)
+			if (!(obj is string) && (obj is IDictionary || obj is IEnumerable))
 			{
 				json = stringify(obj);
 			}
