@@ -112,6 +112,7 @@ namespace g
 		{
 			using (var cmd = BaseConnection.CreateCommand())
 			{
+				cmd.Transaction = Transaction;
 				cmd.CommandType = type;
 				cmd.CommandText = sql;
 				add_params(cmd, args);
@@ -130,6 +131,7 @@ namespace g
 		{
 			using (var cmd = BaseConnection.CreateCommand())
 			{
+				cmd.Transaction = Transaction;
 				cmd.CommandType = type;
 				cmd.CommandText = sql;
 				add_params(cmd, args);
@@ -165,6 +167,7 @@ namespace g
 		{
 			using (var cmd = BaseConnection.CreateCommand())
 			{
+				cmd.Transaction = Transaction;
 				cmd.CommandType = type;
 				cmd.CommandText = sql;
 				add_params(cmd, args);
@@ -203,13 +206,13 @@ namespace g
 		{
 			var o = get_object(sql, args);
 			if (o == null || o is DBNull) return decimal.Zero;
-			else return (decimal) o;
+			else return Convert.ToDecimal(o);
 		}
         public decimal get_decimal(string sql, params object[] args)
         {
             var o = get_object(sql, args);
             if (o == null || o is DBNull) return decimal.Zero;
-            else return (decimal)o;
+            else return Convert.ToDecimal(o);
         }
 
         public DbCommand createCommand(string format, params object[] args)
@@ -254,6 +257,7 @@ namespace g
 					}
 					finally
 					{
+						Transaction = null;
 						ExecuteSql("SET autocommit=1");
 					}
 				}
