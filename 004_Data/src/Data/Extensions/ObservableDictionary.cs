@@ -36,11 +36,15 @@ public class xobsdic:
     public new void Add(string key, object value) {
         base.Add(key, value);
         notifykvc();
+        CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(
+            NotifyCollectionChangedAction.Add,
+            new KeyValuePair<string, object>(key, value)));
     }
 
     public new bool Remove(string key) {
         if (base.Remove(key)){
             notifykvc();
+            CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
             return true;
         }
         else return false;
@@ -53,6 +57,7 @@ public class xobsdic:
         foreach (var i in k) this[i] = string.Empty;
         base.Clear();
         notifykvc();
+        CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
     }
 
     void notifykvc(){
