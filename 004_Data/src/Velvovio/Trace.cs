@@ -77,7 +77,7 @@ namespace Velvovio
 						}
 						catch (SocketException)
 						{
-							try { v.Shutdown(SocketShutdown.Both); }
+							try { v.Shutdown(SocketShutdown.Both); } catch (SocketException) { }
 							finally { v.Close(); }
 							__sockets.Remove(v);
 						}
@@ -141,7 +141,7 @@ namespace Velvovio
 			}
 			catch (SocketException)
 			{
-				try { __client.Shutdown(SocketShutdown.Both); }
+				try { __client.Shutdown(SocketShutdown.Both); } catch (SocketException) { }
 				finally { __client.Close(); }
 				__client = null;
 			}
