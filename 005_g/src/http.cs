@@ -201,13 +201,15 @@ namespace g
         {
             using (var res = req.GetResponse() as HttpWebResponse)
             {
-                // Cast of ContentLength; a length of -1 (unknown) would fail allocating the
-                // buffer.
+                // Cast of ContentLength; a length of -1 (unknown) reads until end of stream.
                 int length = (int)res.ContentLength;
+                if (length < 0) return _to_array(res);
                 using (Stream stream = res.GetResponseStream())
                 {
                     byte[] buffer = new byte[length];
-                    stream.Read(buffer, 0, length);
+                    int offset = 0;
+                    int once;
+                    while (offset < length && (once = stream.Read(buffer, offset, length - offset)) > 0) offset += once;
                     return buffer;
                 }
             }
@@ -297,6 +299,7 @@ namespace g
                 {
                     // Reads at most 4096 bytes per loop and never past Content-Length.
                     length_read = s.Read(m_buffer, 0, Math.Min(content_length - pos, m_buffer.Length));
+                    if (length_read == 0) break;
                     if (sbody != null) sbody.Write(m_buffer, 0, length_read);
                     pos += length_read;
                 }
@@ -354,7 +357,10 @@ namespace g
             HttpWebRequest req = xhttp.create(options.url, options.method == "GET");
             foreach (var k in options.headers.Keys)
             {
-                req.Headers.Add(k as string, options.headers[k as string]);
+                if (string.Equals(k as string, "Content-Type", StringComparison.OrdinalIgnoreCase))
+                    req.ContentType = options.headers[k as string];
+                else
+                    req.Headers.Add(k as string, options.headers[k as string]);
             }
 
             if (options.method == "POST" && content != null)
@@ -390,6 +396,11 @@ namespace g
                 if (options.fail == null) throw;
 
                 // ex.Response is null for non-protocol failures such as DNS or timeout errors.
+                if (ex.Response == null)
+                {
+                    options.fail(xerr.get_ex_text(ex), new NameValueCollection(), 0);
+                    return;
+                }
                 using (var res = ex.Response as HttpWebResponse)
                 {
                     string body = xhttp_ext.read_response(res);
@@ -717,8 +728,17 @@ namespace g
 
         static byte[] _to_array(HttpWebResponse response)
         {
-            // Buffer is sized from ContentLength; an unknown length of -1 makes this allocation
-            // fail.
+            // Buffer is sized from ContentLength; an unknown length of -1 reads until end of
+            // stream.
+            if (response.ContentLength < 0)
+            {
+                using (var stream = response.GetResponseStream())
+                using (var ms = new MemoryStream())
+                {
+                    stream.CopyTo(ms);
+                    return ms.ToArray();
+                }
+            }
             var buffer_response = new byte[response.ContentLength];
 
             using (var stream = response.GetResponseStream())
