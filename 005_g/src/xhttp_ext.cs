@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Threading;
 
 namespace g
 {
@@ -42,7 +43,7 @@ namespace g
             {
                 // Spins until the callback has stored res, since the wait handle may signal before
                 // it runs.
-                while (!finish) { }
+                while (!finish) { Thread.MemoryBarrier(); }
                 return res;
             }
             else
@@ -67,7 +68,7 @@ namespace g
         // read res to file
         public static bool read_response(this HttpWebResponse res, string path, xapi.progress_total_delegate progress = null)
         {
-            using (var ss = File.OpenWrite(path))
+            using (var ss = File.Create(path))
             {
                 return res.read_response(ss, progress);
             }
@@ -77,12 +78,12 @@ namespace g
         {
             using (var ss = res.GetResponseStream())
             {
-                // Content-Length of -1 makes length negative, so the loop reads nothing.
+                // Content-Length of -1 makes length negative, so the loop reads until the stream ends.
                 int pos = 0, length = (int)res.ContentLength;
                 byte[] buffer = new byte[4096];
-                while (pos < length)
+                while (length < 0 || pos < length)
                 {
-                    int once = ss.Read(buffer, 0, Math.Min(4096, length - pos));
+                    int once = ss.Read(buffer, 0, length < 0 ? 4096 : Math.Min(4096, length - pos));
                     if (once == 0) break;
                     s.Write(buffer, 0, once);
                     pos += once;
@@ -91,7 +92,7 @@ namespace g
                 }
 
                 // False when the stream ended before Content-Length bytes arrived.
-                return pos == length;
+                return length < 0 || pos == length;
             }
         }
     }
