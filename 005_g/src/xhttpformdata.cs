@@ -39,8 +39,8 @@ namespace g
             bdr.Append(string.Format("--{0}\r\n", _boundary));
             bdr.Append(string.Format("Content-Disposition: form-data; name=\"{0}\"\r\n", name));
             bdr.Append("\r\n");
-            // Values are URL-encoded before writing, so the server sees encoded text.
-            bdr.Append(string.Format("{0}\r\n", System.Web.HttpUtility.UrlEncode(value.ToString(), _encoding)));
+            // Values are written as-is in the part's encoding, so the server sees the actual text.
+            bdr.Append(string.Format("{0}\r\n", value.ToString()));
             _stream.write(bdr.ToString(), _encoding);
         }
 
