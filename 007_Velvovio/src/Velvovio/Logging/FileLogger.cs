@@ -18,7 +18,7 @@ public class FileLogger : ILoggerProvider
     {
         if (level < Level) return;
         if (_writer == null) open();
-        _writer.WriteLine(text);
+        _writer?.WriteLine(text);
     }
     public void Dispose()
     {
