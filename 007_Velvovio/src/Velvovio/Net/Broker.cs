@@ -48,6 +48,13 @@ public class Broker
             {
                 types = asm.GetTypes();
             }
+            catch (ReflectionTypeLoadException rex)
+            {
+                // Types that did load still add their actions.
+                Exception inner = rex.LoaderExceptions.Length > 0 ? rex.LoaderExceptions[0] : rex;
+                Logging.Logger.Warning($"Error(1732): <{filepath}> {inner.GetType()} {inner.Message}");
+                types = Array.FindAll(rex.Types, t => t != null);
+            }
             catch
             {
                 // An assembly whose types cannot be loaded adds no actions.
