@@ -227,7 +227,7 @@ namespace Jalmevik.Forest.Elvetra
 					// for the caller to show or print.
 					ls_sql = string.Format("select ifnull(integral,0) as integral,ifnull(integral_all,0) + ifnull(integral,0) as integral_all from sales where id={0}",Bill.receipt);
 					var datas = sqlcnn.GetSQLJSon(ls_sql);
-					if(datas!=null && datas.Count>0)
+					if(datas!=null && datas.Count>0 && dic!=null)
 					{
 						foreach(var v in datas[0])
 						{
@@ -324,9 +324,8 @@ namespace Jalmevik.Forest.Elvetra
 				catch(Exception e)
 				{
 					uf_errorwait(e.Message+"\r\n"+e.StackTrace);
-					// A print failure is shown and then rethrown, so the parking code, the upload
-					// and the bill reset below are skipped.
-					throw;
+					// A print failure is shown only, so the parking code, the upload and the bill
+					// reset below still run.
 				}
 			}
 
@@ -406,6 +405,7 @@ namespace Jalmevik.Forest.Elvetra
 		}
 
 		public WFacePay pay = null;
+		private static readonly object uploadLock = new object();
 
 		//上传销售记录
 		public virtual object uf_upload(SQLDbConnection sqlcnn,g.xdic dic)
@@ -416,6 +416,7 @@ namespace Jalmevik.Forest.Elvetra
 			int li_serverport = 7296;
 			IDataReader dr = null;
 			BaseConnection zclone = null;
+			SQLDbConnection sqlclone = null;
 			StringBuilder sb = new StringBuilder();
 
 			//获取服务器连接
@@ -427,10 +428,11 @@ namespace Jalmevik.Forest.Elvetra
 			if(sqlcnn==null)
 			{
 				// A cloned connection keeps this background work off the till's own connection.
-				sqlcnn = this.sqlca.Clone() as SQLDbConnection;
+				sqlcnn = sqlclone = this.sqlca.Clone() as SQLDbConnection;
 				sqlcnn.Open();
 			}
 
+			lock(uploadLock)
 			try
 			{
 				zclone = new TeroConnection();
@@ -619,6 +621,8 @@ namespace Jalmevik.Forest.Elvetra
 			finally
 			{
 				if(dr!=null && !dr.IsClosed) dr.Close();
+				if(zclone!=null) zclone.Dispose();
+				if(sqlclone!=null) sqlclone.BaseConnection.Dispose();
 			}
 			
 			return null;
