@@ -177,6 +177,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             {
                 __weight_read_timer = new System.Threading.Timer(state =>
                 {
+                    if (System.Threading.Interlocked.CompareExchange(ref __weight_reading, 1, 0) != 0) return;
                     try
                     {
                         if (IsConnected)
@@ -206,6 +207,10 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                     {
                         g.xerr.save_exception(ex);
                         status = ex.Message;
+                    }
+                    finally
+                    {
+                        System.Threading.Interlocked.Exchange(ref __weight_reading, 0);
                     }
                 }, null, 30, 120);
             }
@@ -300,6 +305,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             return result;
         }
         private System.Threading.Timer __weight_read_timer = null;
+        private int __weight_reading = 0;
 
         public object __DeviceLocker = new object();
         public List<object> AiReader = null;
