@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 
 using Velvovio;
@@ -71,7 +72,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             // example, "0.250kg" becomes "0.250".
             rs = str.ToString().ToLower().Replace("kg","").Replace("k", "").Replace("c","").Replace("n", "").Replace("d","");
             // "00." is collapsed to "0.", so a reading like "00.5" parses as 0.5.
-            rs = rs.Replace("e", "").Replace("00.", "0.");
+            rs = Regex.Replace(rs.Replace("e", ""), @"(?<![0-9])00\.", "0.");
             if(!base_function.IsNumber(rs))
             {
                 // One trailing stray character is dropped and the text re-checked, but only when
