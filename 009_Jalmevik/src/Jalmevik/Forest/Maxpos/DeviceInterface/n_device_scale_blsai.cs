@@ -106,6 +106,8 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
 
 
 
+        private int _pollGen;
+
         public override bool Open(string port)
         {
             StringBuilder errMsg = new StringBuilder(1024);
@@ -113,15 +115,15 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             int result = term_init(errMsg);
             if (result == 0)
             {
-                // The SDK is polled on a pool thread that loops forever. Close does not stop this
-                // loop, so every successful Open starts another loop.
+                // The SDK is polled on a pool thread that loops until Close is called.
+                int gen = Volatile.Read(ref _pollGen);
                 ThreadPool.QueueUserWorkItem(state => {
                     string as_colname = "symbolsSuttleWeight,symbolsTare,unit,decimalPlace,meterageResult,voltage";
                     as_colname = "symbolsSuttleWeight,symbolsTare,unit,decimalPlace,bootMakeZeroState,stableState,weightOverflowState,weightLessThanMinWeightRangeState,weightMakeZeroState,weightLessThan_20dState,voltage";
                     string[] la_cols = as_colname.Split(',');
                     string lodt = string.Empty;
                     string back_old = string.Empty;
-                    while (true)
+                    while (gen == Volatile.Read(ref _pollGen))
                     {
                         Thread.Sleep(100);
                         StringBuilder responseData = new StringBuilder(1024);
@@ -271,6 +273,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             StringBuilder errMsg = new StringBuilder(1024);
             // This overrides the base Close, so a call with cTimer true does not dispose the base
             // timer here.
+            Interlocked.Increment(ref _pollGen);
             int result = close_term_init(errMsg);
             return result == 0;
         }
