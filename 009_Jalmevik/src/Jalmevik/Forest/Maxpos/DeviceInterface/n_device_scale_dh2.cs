@@ -33,8 +33,11 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             WeigthInfo = Weight;
             info= Weight.Trim().Replace("\r\n","").Replace("\n","").Split(' ');
             // The last field is an integer count of grams, so "1234" becomes 1.234 kg; a
-            // non-numeric field throws.
-            var ldec=int.Parse(info[info.Length - 1]) * 0.001M;
+            // non-numeric field returns -1.
+            int grams;
+            if (!int.TryParse(info[info.Length - 1], out grams))
+                return -1;
+            var ldec=grams * 0.001M;
             this.NetWeight = ldec;
             this.ReadTime = System.DateTime.Now;
             status = "正常";
