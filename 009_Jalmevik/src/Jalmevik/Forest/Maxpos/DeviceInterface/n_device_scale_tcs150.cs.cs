@@ -31,7 +31,10 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                 return -1;
             WeigthInfo = Weight;
             info = Weight.Trim().Replace("\r\n", "").Replace("\n", "").Split(' ');
-            var ldec=int.Parse(info[info.Length - 1]) * 0.01M;
+            int lval;
+            if (!int.TryParse(info[info.Length - 1], out lval))
+                return -1;
+            var ldec=lval * 0.01M;
             this.NetWeight = ldec;
             this.ReadTime = System.DateTime.Now;
             status = "正常";
