@@ -254,7 +254,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                 }
                 catch
                 {
-
+                    status = ("");
                 }
                 finally
                 {
