@@ -94,7 +94,7 @@ namespace Jalmevik.Forest.Maxpos
                     // raw text and the method returns 0.
                     Attch = cnn.ServiceInvoke("UpdateCustomerInfo", vip_order_now) as string;
                     vip_order = g.xjson.to_object(Attch) as xdic;
-                    if (vip_order.GetString("ReturnCode") == "OK")
+                    if (vip_order != null && vip_order.GetString("ReturnCode") == "OK")
                     {
                         var rows = vip_order["list"] as object[];
                         ls_sql.Clear();
