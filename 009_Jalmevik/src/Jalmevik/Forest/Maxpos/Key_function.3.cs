@@ -25,7 +25,7 @@ namespace Jalmevik.Forest.Maxpos
             string paymenties = string.Empty;
             string tbname = js.GetString("tbname");
             string ext = string.Empty;
-            string selldate = js.GetDateTime("selldate").ToString("yyyy-MM-dd HH:mm:ss");
+            string selldate = js.GetDateTime("selldate").ToString("yyyy-MM-dd");
             string posid = uf_sqltext(js.GetString("posid"));
             string receipt = uf_sqltext(js.GetString("receipt"));
             string region = uf_sqltext(js.GetString("region"));
@@ -121,7 +121,7 @@ namespace Jalmevik.Forest.Maxpos
 									(select state from salefq_info where salefq_info.enddate>=date_format(now(),'%Y-%m-%d') 
 										and salefq_info.startdate<=date_format(now(),'%Y-%m-%d') 
 										and salefq_info.bill_type='商品促销送券设置' and salefq_info.type='送券规则' 
-										and ((salefq_info.code=salesitems.code and salefq_info.depart='商品') 
+										and ((salefq_info.code=sell_waste_all.code and salefq_info.depart='商品') 
 											or (salefq_info.depart='类别' and commodity.sort like concat(salefq_info.code,'%'))) 
 										and (ifnull(salefq_info.vip_type,'')='' or salefq_info.vip_type like '%,{5},%')
 										and sell_waste_all.selltype < (case when salefq_info.spfw='非特价商品' then 2 else 999999 end)
@@ -318,16 +318,15 @@ namespace Jalmevik.Forest.Maxpos
                                 aaa["sum_cost"] = aaa.GetDecimal("sum_price");
                             }
                         }
-                        // When the product's remaining cost is covered, the payment's leftover is
-                        // kept for the next product and the loop moves on; otherwise the product
-                        // is zeroed and the next payment is tried.
+                        // When the product's remaining cost is at least the payment's, the payment
+                        // is used up and the next payment is tried; otherwise the product is
+                        // zeroed and the payment's leftover is kept for the next product.
                         if (aaa.GetDecimal("sum_cost") >= bbb.GetDecimal("sum_cost"))
                         {
                             aaa["sum_cost"] = aaa.GetDecimal("sum_cost") - bbb.GetDecimal("sum_cost");
                             aaa["sum_price"] = aaa.GetDecimal("sum_price") - bbb.GetDecimal("sum_cost");
                             bbb["sum_price"] = bbb.GetDecimal("sum_price") - bbb.GetDecimal("sum_cost");
                             bbb["sum_cost"] = 0;
-                            break;
                         }
                         else
                         {
@@ -335,6 +334,7 @@ namespace Jalmevik.Forest.Maxpos
                             bbb["sum_price"] = bbb.GetDecimal("sum_price") - aaa.GetDecimal("sum_price");
                             aaa["sum_cost"] = 0;
                             aaa["sum_price"] = 0;
+                            break;
                         }
                     }
                 }
@@ -357,7 +357,7 @@ namespace Jalmevik.Forest.Maxpos
 
                 // Coupon count is whole units of amount, for example sum_price 250 with amount 100
                 // gives 2. A max_amou below 1 means no cap.
-                a = Math.Truncate(aaa.GetDecimal("sum_price") / aaa.GetDecimal("amount"));
+                a = aaa.GetDecimal("amount") > 0 ? Math.Truncate(aaa.GetDecimal("sum_price") / aaa.GetDecimal("amount")) : 0;
                 if (a > aaa.GetDecimal("max_amou") && aaa.GetDecimal("max_amou") >= 1) a = aaa.GetDecimal("max_amou");
                 aaa["send_amou"] = a;
                 // The value handed out is the count times the per-coupon money, so 2 coupons at 20
