@@ -733,9 +733,9 @@ namespace Jalmevik.Forest.Maxpos
             }
             
 
-            // If a 其它/0099 tender already exists on this bill, the method returns at once, so the
-            // bags are not paid twice.
-            ls_str = string.Format("select 1 from salestender where id={0} and payment='其它' and cardtype='0099'", Bill.id);
+            // If a 其它 tender under the bag tender code (the configured 券 code or 0099) already
+            // exists on this bill, the method returns at once, so the bags are not paid twice.
+            ls_str = string.Format("select 1 from salestender where id={0} and payment='其它' and cardtype in ('0099',(select code from code_list where class='OP' and name like '%券%' limit 1))", Bill.id);
             if (sqlca.Exists(ls_str))
             {
                 return 1;
