@@ -114,7 +114,7 @@ namespace Jalmevik.Forest.Maxpos
 			// in order and the first one that qualifies is applied, then the loop breaks.
 			var groups = List.GroupBy(row => new
 			Tuple<string, string, decimal, decimal, decimal>
-			(row.GetString("billid"), row.GetString("ttype"), row.GetDecimal("sum_sell"), row.GetDecimal("money_pre"), row.GetDecimal("max_amou")));
+			(row.GetString("billid"), row.GetString("ttype"), row.GetDecimal("sum_sell1"), row.GetDecimal("money_pre"), row.GetDecimal("max_amou")));
 
 
 			List<x> model = new List<x>();
@@ -124,7 +124,7 @@ namespace Jalmevik.Forest.Maxpos
                 List<x> results = List.FindAll(row =>
                 row.GetString("billid") == group.Key.Item1 &&
 				row.GetString("ttype") == group.Key.Item2 &&
-				row.GetDecimal("sum_sell") == group.Key.Item3 &&
+				row.GetDecimal("sum_sell1") == group.Key.Item3 &&
 				row.GetDecimal("money_pre") == group.Key.Item4 &&
 				!rsss.Contains(row.GetString("line_no")));
 
@@ -134,7 +134,7 @@ namespace Jalmevik.Forest.Maxpos
                 discount_amount = List.Where(row => 
                 row.GetString("billid") == group.Key.Item1 &&
 				row.GetString("ttype") == group.Key.Item2 &&
-				row.GetDecimal("sum_sell") == group.Key.Item3 &&
+				row.GetDecimal("sum_sell1") == group.Key.Item3 &&
 				row.GetDecimal("money_pre") == group.Key.Item4 &&
 				row.GetString("state") == "正常" &&
 				!rsss.Contains(row.GetString("line_no"))).Sum(row => row.GetDecimal("sum_price"));
@@ -143,9 +143,9 @@ namespace Jalmevik.Forest.Maxpos
 				// threshold; for example lines of 60 and 50 against a threshold of 100 qualify.
 				if (discount_amount >= group.Key.Item3 && results!=null && results.Count>0)
                 {
-                    // This takes every 正常 line in the combined list, not only the lines of the
-                    // qualifying group.
-                    List<x> li = List.FindAll(row => row.GetString("state") == "正常");
+                    // This takes each 正常 line of the qualifying group once.
+                    List<x> li = results.FindAll(row => row.GetString("state") == "正常")
+                        .GroupBy(row => row.GetString("line_no")).Select(grp => grp.First()).ToList();
                     
                     foreach (x line in li)
                     {
@@ -157,11 +157,11 @@ namespace Jalmevik.Forest.Maxpos
 
 						// selltype 53 marks a line as coupon-discounted; the duplicate check at
 						// the top of this method looks for it.
-						sql = string.Format("update salesitems set sum_sell={2},discount={3},selltype=53 where id={0} and line_no={1};",
+						sql = string.Format("update salesitems set sum_sell={2},discount=ifnull(discount,0)+{3},selltype=53 where id={0} and line_no={1};",
 						this.Bill.id,
 						line.GetString("line_no"),
 						Math.Round(disamount, 2),
-						line.GetDecimal("discount") + (line.GetDecimal("sum_sell") - disamount));
+						(line.GetDecimal("sum_sell") - disamount));
 						sqlstr.AppendLine(sql);
 					}
 
