@@ -46,9 +46,11 @@ namespace Jalmevik.Forest.Maxpos
             var lslno = new List<string>();
 
             // With no connection given, a clone of sqlca is opened and used for all queries below.
+            var clonecnn = sqlcnn == null ? this.sqlca.Clone() as SQLDbConnection : null;
+            using var clonescope = (object?)clonecnn as IDisposable;
             if (sqlcnn == null)
             {
-                sqlcnn = this.sqlca.Clone() as SQLDbConnection;
+                sqlcnn = clonecnn;
                 sqlcnn.Open();
             }
             // A bill that already carries a rule cut is not calculated again.
