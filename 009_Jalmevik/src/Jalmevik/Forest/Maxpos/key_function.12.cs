@@ -130,6 +130,7 @@ namespace Jalmevik.Forest.Maxpos
 							js_temp["recdate"] = DateTime.Now;
 							js_temp["state"] = "正常";
 							ls_sql = ForestJson.to_sql(js_temp, sqlca.Database + ".wkq_list", "", @"organ,card_id,card_type,card_num,card_money,recdate,startdate,enddate,state");
+							lb.AppendLine(ls_sql);
 							js_temp["busdate"] = DateTime.Now;
 							js_temp["billid"] = js.GetString("posid") + " " + js.GetString("receipt");
 							js_temp["posid"] = js["posid"];
