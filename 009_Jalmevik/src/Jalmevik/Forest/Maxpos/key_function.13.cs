@@ -28,6 +28,7 @@ public partial class key_function
         decimal ldc_total = 0, ldc_sum_ms = 0, ldc_sum_ms1 = 0, ldc_sum, ldc_work, ldc_cut, ldc_total_max, ldc_cut_max, ldc_total_post, ldc_targe;
         var ls_pay_info = string.Empty;
         var sb = new StringBuilder();
+        var ms_line_nos = new List<string>();
         List<g.xdic>? pop_data = null, pop_data1 = null;
         List<g.xdic>? rules;
         List<xdic>? items;
@@ -284,6 +285,7 @@ public partial class key_function
                                     // disc_num accumulates savings across rules.
                                     ls_sql = $@"update salesitems set sum_sell={row.GetDecimal("sum_sell") - row.GetDecimal("sum_pre")},sell_price=round({row.GetDecimal("sum_sell") - row.GetDecimal("sum_pre")} / amount,2),pay_info='{sql_text(ls_pay_info)}',disc_num=ifnull(disc_num,0) + {row.GetDecimal("sum_pre")} where id={Bill.id} and line_no={row.GetInt32("line_no")};";
                                     sb.AppendLine(ls_sql);
+                                    ms_line_nos.Add(row.GetString("line_no"));
                                 }
                             }
                         }
@@ -293,7 +295,7 @@ public partial class key_function
                     #region 商品搭配促销
                     if (Bill.id > 0)
                     {
-                        List<string> line_nos = new List<string>();
+                        List<string> line_nos = new List<string>(ms_line_nos);
                         // pop_data1 is reused here to collect the split-off lines that will be
                         // inserted.
                         pop_data1 = pop_data1 ?? new List<xdic>(); pop_data1.Clear();
@@ -347,7 +349,7 @@ public partial class key_function
                                 else if (ldc_work < ldc_total_max)
                                 {
                                     var newRow = ForestJson.Clone(row);
-                                    newRow["line_no"] = Bill.lastrow + 1;
+                                    newRow["line_no"] = Bill.lastrow + (pop_data1?.Count ?? 0) + 1;
                                     newRow["target_amou"] = newRow.GetDecimal("amount") - (ldc_total_max - ldc_work);
                                     newRow["sum_sell"] = Math.Round(newRow.GetDecimal("sum_sell") / newRow.GetDecimal("amount") * newRow.GetDecimal("target_amou"), 2);
                                     newRow["amount"] = newRow["target_amou"];
@@ -412,6 +414,7 @@ public partial class key_function
                     {
                         ls_sql = sb.ToString();
                         sqlca.ExecuteTransaction(ls_sql);
+                        Bill.lastrow += pop_data1?.Count ?? 0;
                         Bill.rulecut = 0;
                         Bill.total = Bill.total - ldc_cut;
                         Bill.pay_total = Bill.pay_total - ldc_cut;
