@@ -257,6 +257,17 @@ where commodity.code like '_{0}_' and commodity.state='正常' and exists(select
 					ls_sql = base_function.gf_add_where(ls_sql, ls_where) + " limit 30";
 					var rs = sqlca.GetSQLJSon(ls_sql);
 					ls_code = string.Empty;
+					if (rs != null && rs.Count > 0)
+					{
+						if (rs.Count == 1)
+							ls_code = rs[0].GetString("code");
+						else if (ab_show && ab_choose)
+						{
+							object oc = await iw_parent.ShowDialog("Touch.Controls.w_code_list_choose", rs, false, null, "");
+							xdic? dc = oc as xdic;
+							if (dc != null) ls_code = dc.GetString("code");
+						}
+					}
 					#endregion
 				}
 			}
@@ -351,7 +362,6 @@ where commodity.code like '_{0}_' and commodity.state='正常' and exists(select
 					if (dic == null) return string.Empty;
 					string ls_color = dic.GetString("code");
 					if (ls_color == string.Empty) return string.Empty;
-					continue;
 				}
 				#endregion
 
