@@ -153,7 +153,7 @@ namespace Jalmevik.Forest.Maxpos
 
                         if (li_loop > 0 && li_loop < 9999 || __rs.GetDecimal("loop") > 0) //捆绑出来以后,重构salesitems json
                         {
-                            ls_sql = $"delete from salesitems where id={Bill.id};";
+                            ls_sql = $"delete from salesitems where id={Bill.id} and type not in ('作废','删除');";
                             sb.AppendLine(ls_sql);
 
                             ls_sql = ForestJson.to_sql(salesitems, "salesitems", "replace", "id,line_no,selldate,code,amount,sum_sell,sum_price,depart,discount,price,sell_price,agio,zg_agio,disc_num,type,selltype,isplu,tare,specflag,qflag,barcode,uncode,seller,pay_info,disc_info");
