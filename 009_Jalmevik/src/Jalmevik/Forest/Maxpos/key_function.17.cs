@@ -146,6 +146,10 @@ namespace Jalmevik.Forest.Maxpos
 							ldc_change = ldc_change + ldc_sum_sell;
 						}
 					}
+					else if (li_pay_type <= 5)
+					{
+						ldc_pay = ldc_pay - ldc_sum_sell;
+					}
 				}
 				ids_sql.Close();
 			}
