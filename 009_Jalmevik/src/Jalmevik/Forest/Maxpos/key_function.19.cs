@@ -237,6 +237,7 @@ namespace Jalmevik.Forest.Maxpos
 
 						// Card prices join the candidate list. The loop below sorts them first.
 						if(lXdic_r2 != null && lXdic_r2.Count > 0) lXdic_r1.AddRange(lXdic_r2);
+						lXdic_r2 = null;
 
 					}
 
@@ -379,6 +380,8 @@ namespace Jalmevik.Forest.Maxpos
 				xdic_item_return["sum_sell1"] = as_sum_sell;
 				/*无条码商品，是通过编辑调价完成交易，必须记录原始ss的金额和ps 数量，以满足数据库insert的主键要求*/
 				xdic_item_return["amount1"] = 0;
+				ls_sql = string.Format("select amount from salesitems where id={0} and line_no={1}",  Bill.id, li_line);
+				xdic_item_return["amount0"] = sqlconn.GetDecimal(ls_sql);
 				xdic_item_return["status"] = 1;
 
 			}
@@ -464,6 +467,7 @@ namespace Jalmevik.Forest.Maxpos
 					// threshold is met.
 					if (ldc_amou < xdic_item2.GetDecimal("MINAMOU_BUY") && ldc_amou < xdic_item2.GetDecimal("MAXAMOU_BUY") && xdic_item2.GetString("bill_type") != "商品二次打折")
 					{
+						lXitem.ForEach(row => { row["sum_sell0"] = row["sum_sell"]; row["amount0"] = row["amount"]; });
 						lXdic_salesitems.AddRange(lXitem);
 						ldc_amount0 = 0;
 					}
@@ -506,6 +510,7 @@ namespace Jalmevik.Forest.Maxpos
 								xdic_item_new["line_no"] = li_line;
 								xdic_item_new["pop_info"] = xdic_item2;
 								xdic_item_new["status"] = 0;
+								xdic_item_new["sum_sell0"] = 0; xdic_item_new["amount0"] = 0;
 								lXdic_salesitems.Add(xdic_item_new);
 
 								xdic_item_return["sum_sell"] = xdic_item_return.GetDecimal("sum_sell") / xdic_item_return.GetDecimal("amount") * (xdic_item_return.GetDecimal("amount") - ldc_amount);
@@ -528,7 +533,7 @@ namespace Jalmevik.Forest.Maxpos
 						{
 							try
 							{
-								if (ldc_amount0 < xdic_item2.GetDecimal("MINAMOU_BUY"))
+								if (ldc_amou + xdic_item_return.GetDecimal("amount") < xdic_item2.GetDecimal("MINAMOU_BUY"))
 								{
 									xdic_item2["state"] = "禁用";
 									continue;
@@ -670,6 +675,7 @@ namespace Jalmevik.Forest.Maxpos
 									xdic_item_new["amount"] = xdic_item_new.GetDecimal("amount") - xdic_item_row.GetDecimal("amount");
 									xdic_item_new["line_no"] = li_line;
 									xdic_item_new["status"] = 0;
+									xdic_item_new["sum_sell0"] = 0; xdic_item_new["amount0"] = 0;
 									xdic_item_new["pop_info"] = null;
 									lXdic_salesitems.Add(xdic_item_new);
 
@@ -777,7 +783,7 @@ namespace Jalmevik.Forest.Maxpos
 				}
 
 				// lXdic_r2 holds the best card-type discount when SYS_VIPZK was on. Otherwise it
-				// holds the card-price query rows, which lack spfw.
+				// is null.
 				xdic_obj = (lXdic_r2 != null) ? lXdic_r2.FirstOrDefault() : null;
 
 				if (xdic_obj != null)
@@ -922,11 +928,11 @@ namespace Jalmevik.Forest.Maxpos
 			{
 				//一并处理销量，付款总计
 				//汇总总金额
-				Bill.total = Bill.total - lXdic_salesitems.Sum(row => row.GetDecimal("sum_sell1")) + lXdic_salesitems.Sum(row => row.GetDecimal("sum_sell"));
+				Bill.total = Bill.total - lXdic_salesitems.Sum(row => row.GetDecimal("sum_sell1") + row.GetDecimal("sum_sell0")) + lXdic_salesitems.Sum(row => row.GetDecimal("sum_sell"));
 				//处理全单折扣    
 				Bill.pay_sum = Math.Round((Bill.total * Bill.discount* 0.01M) - Bill.rebate, 2);//金额四舍五入
 				//汇总总数量
-				Bill.amount = Bill.amount - lXdic_salesitems.Sum(row => row.GetDecimal("amount1")) + lXdic_salesitems.Sum(row => row.GetDecimal("amount"));
+				Bill.amount = Bill.amount - lXdic_salesitems.Sum(row => row.GetDecimal("amount1") + row.GetDecimal("amount0")) + lXdic_salesitems.Sum(row => row.GetDecimal("amount"));
 				// A weighed item (isplu 1) counts as one piece whatever its weight.
 				Bill.itemnum = Bill.itemnum + ((xdic_item_return.GetInt32("isplu") == 1) ? 1 : xdic_item_return.GetDecimal("amount"));
 				switch (SYS.posetup["price_bit_cutfs"])
