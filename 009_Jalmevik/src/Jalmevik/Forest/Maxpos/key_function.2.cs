@@ -76,7 +76,7 @@ namespace Jalmevik.Forest.Maxpos
             {
                 // Raising the total recomputes quantity at the old price for PLU lines or when the
                 // mode is not "折扣方式". Otherwise the quantity stays and the unit price rises.
-                if (isplu == 1 || SYS.posetup["shje_fs"] != "折扣方式") amount = damount / olprice;
+                if ((isplu == 1 || SYS.posetup["shje_fs"] != "折扣方式") && olprice != 0) amount = damount / olprice;
                 if (!uf_checkpur("ue_key_bulkcargo")) return 0;
                 // Lines where jjfs is 1 keep a whole quantity of at least 1, and the unit price
                 // absorbs the difference.
@@ -84,7 +84,7 @@ namespace Jalmevik.Forest.Maxpos
             } 
             else
             {
-                if (SYS.posetup["shje_fs"] == "数量同步") amount = damount / olprice;
+                if (SYS.posetup["shje_fs"] == "数量同步" && olprice != 0) amount = damount / olprice;
                 skddjmny = damount / amount;
                 // New unit price as a percentage of the old one. For example, old price 10,
                 // quantity 2 and new total 15 give 7.5, which is 75. A zero old price counts as
