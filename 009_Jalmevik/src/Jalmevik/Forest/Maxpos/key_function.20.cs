@@ -280,7 +280,7 @@ namespace Jalmevik.Forest.Maxpos
                 ls = sqlca.GetSQLJSon(ls_sql);
                 js["salesitems"] = ls;
                 json = xjson.to_string(js);
-
+            }
                 try
                 {
                     u_infobox.setinfo("正在支付,请等待......");
@@ -288,8 +288,8 @@ namespace Jalmevik.Forest.Maxpos
                     rsdic = xjson.to_object(payno) as xdic;
                     ls_trade_status = rsdic.GetString("trade_status").ToUpper();
                     Errmsg = rsdic.GetString("message");
-                    // 1 means paid or closed, 0 means still waiting or unknown status, -1 means
-                    // failed or pending; an empty or unparsable reply leaves rsdic null and throws
+                    // 1 means paid, 0 means still waiting or unknown status, -1 means failed,
+                    // closed or pending; an empty or unparsable reply leaves rsdic null and throws
                     // here.
                     switch (ls_trade_status)
                     {
@@ -300,7 +300,7 @@ namespace Jalmevik.Forest.Maxpos
                         case "TRADE_PENDING": li_temp = -1; break; //待确认（交易状态冲突自动以客户端为主）
                         case "TRADE_SUCCESS":
                         case "TRADE_FINISHED": li_temp = 1; break; //支付完成
-                        case "TRADE_CLOSED": li_temp = 1; break; //交易关闭
+                        case "TRADE_CLOSED": li_temp = -1; break; //交易关闭
                         case "ORDER_FAIL":
                         case "FAIL": li_temp = -1; break; //交易失败
                         default: li_temp = 0; break;
@@ -310,8 +310,7 @@ namespace Jalmevik.Forest.Maxpos
                 {
                     u_infobox.setinfo("");
                 }
-            }
-            // On the bill-id path no payment call is made and li_temp stays 0.
+            // Both paths call the payment service and li_temp holds the mapped status.
             li_ret = li_temp;
             return li_ret;
         }
