@@ -103,6 +103,8 @@ namespace Jalmevik.Forest.Maxpos
                     } else {
                         ld_stock_amou = 0;
                         ld_validate = new DateTime(2099, 12, 31);
+                        List<xdic> ls_com = sqlcnn.GetSQLJSon("select nature from commodity where code=?", ls_code);
+                        if (ls_com.Count > 0) ls_nature = ls_com[0].GetString("nature");
                     }
                     if (ls_nature == "单品" || ls_nature == "散货") {
                         // Negative-stock sales are refused only for single and bulk goods, and
