@@ -97,6 +97,7 @@ namespace Jalmevik.Forest.Maxpos
                         }
                         else if (ls_payrate.ToLower().StartsWith("select "))
                         {
+                            ls_payrate = ls_payrate.Replace("#", "'");
                             foreach (KeyValuePair<string, object> item in dic)
                             {
                                 // Placeholders are written as {key} and matched
@@ -110,19 +111,20 @@ namespace Jalmevik.Forest.Maxpos
                             }
                             // In the configured text, # stands for a single quote, so string
                             // literals can be written without quotes. Substituted values have
-                            // their quotes doubled first.
-                            ls_sql = ls_payrate.Replace("#", "'");
+                            // their quotes doubled and are otherwise left as they are.
+                            ls_sql = ls_payrate;
                             ld_rebate = Math.Round(this.sqlca.GetDecimal(ls_sql), 1) * 1.00M;
                         }
                         else
                         {
                             // This form has bare keys replaced anywhere in the expression, and
                             // "select " is added in front.
+                            ls_payrate = ls_payrate.Replace("#", "'");
                             foreach (KeyValuePair<string, object> item in dic)
                             {
                                 ls_payrate = Regex.Replace(ls_payrate, item.Key, item.Value.ToString().Replace("'", "''"), RegexOptions.IgnoreCase);
                             }
-                            ls_sql = "select " + ls_payrate.Replace("#", "'");
+                            ls_sql = "select " + ls_payrate;
                             ld_rebate = Math.Round(this.sqlca.GetDecimal(ls_sql), 1) * 1.00M;
                         }
                         ld_pay = ld_rebate;
@@ -220,6 +222,11 @@ namespace Jalmevik.Forest.Maxpos
             }
             signal.Close();
             signal = null;
+            if (dic == null)
+            {
+                this.uf_errornowait("读取卡信息失败!");
+                return 0;
+            }
             dic["cur_pay"] = ld_pay;
             // Card data is used only when the server reports a positive card_pre on a ReturnGoods
             // 1 bill.
@@ -236,6 +243,7 @@ namespace Jalmevik.Forest.Maxpos
                 // This truncates rather than rounds, so 12.37 becomes 12.3.
                 ld_pay = Math.Truncate(ld_pay * 10.00M) * 0.1M;
                 dic["MaxPay"] = ld_pay;
+                dic["cur_pay"] = ld_pay;
                 dic["ValiMoney"] = Math.Round(ld_pay, 2);
                 dic["Store"] = Math.Round(ld_pay, 2);
                 dic["returngoods"] = this.Bill.ReturnGoods;
