@@ -524,6 +524,7 @@ order by sort asc";
             bool ab_again = false;
 
             retValue = g.xjson.to_object(ls_result) as g.xdic;
+            if (retValue == null) return null;
             foreach (var kvp in retValue)
             {
                 ls_json[kvp.Key] = kvp.Value;
