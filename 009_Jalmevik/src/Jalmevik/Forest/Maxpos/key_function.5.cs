@@ -90,7 +90,7 @@ namespace Jalmevik.Forest.Maxpos
 				, row.GetDecimal("card_money")
 			));
 			ls_maxno = string.Format(@"select max(line_no) from salestender where id={0}", Bill.id);
-			li_lineno = sqlca.GetInt32(ls_maxno);
+			li_lineno = sqlca.GetInt32(ls_maxno) + 1;
 			if (li_lineno <= 0) li_lineno = 1;
 			moneyLeft = Bill.paid;
             foreach (var rec in recs)
@@ -105,13 +105,13 @@ namespace Jalmevik.Forest.Maxpos
 				{
 					continue;
 				}
-				List<xdic> rows = item_list.FindAll(row => row.GetString("card_type") == ls_wkq_type && row.GetInt32("state") == 1);
+				List<xdic> rows = item_list.FindAll(row => row.GetString("card_type") == ls_wkq_type && row.GetInt32("state") == 1 && row.GetString("nature") == ls_xllx && row.GetDecimal("card_money") == cmoney);
 				if (rows == null || rows.Count <= 0)
 				{
 					continue;
 				}
 				xdic ls_rule = (rules != null) ? rules.FirstOrDefault() : null;
-				if (ls_rule == null && ls_xllx == "代金券") ls_rule = new xdic(new object[] { "amount", 9999, "max_amou", 99999 });
+				if (ls_rule == null && ls_xllx == "代金券") ls_rule = new xdic(new object[] { "amount", 9999, "max_amou", 99999, "rec_money", decimal.MaxValue });
 				if (ls_rule == null)
 				{
 					continue;
@@ -280,7 +280,7 @@ namespace Jalmevik.Forest.Maxpos
 			{
 				// sum_paid is what this bill has already paid with coupons of the rule's type.
 				rule["sum_paid"] = payments.Sum(row => row.GetString("cardtype") == rule.GetString("ttype") ? row.GetDecimal("sum_sell") : 0);
-				rule["占用金额"] = payments.Sum(row => row.GetString("payment") == "代金券" ? row.GetDecimal("sum_sell") : row.GetDecimal("sum_sell") / rule.GetDecimal("money_pre") * rule.GetDecimal("sum_sell"));
+				rule["占用金额"] = payments.Sum(row => row.GetString("payment") == "代金券" ? row.GetDecimal("sum_sell") : (rule.GetDecimal("money_pre") == 0 ? 0 : row.GetDecimal("sum_sell") / rule.GetDecimal("money_pre") * rule.GetDecimal("sum_sell")));
 				// sum_price is the sales of items tied to this rule whose rule state is 正常.
 				rule["sum_price"] = res.Sum(row => (row.GetString("billid") == rule.GetString("id") && row.GetString("state") == "正常") ? row.GetDecimal("sum_sell") : 0);
 				// The coupon count is the number of whole sum_sell steps in sum_price, capped by
