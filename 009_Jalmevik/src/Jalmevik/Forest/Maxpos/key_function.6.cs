@@ -73,7 +73,7 @@ namespace Jalmevik.Forest.Maxpos
             if (Bill.roomid == "会员充值" || Bill.roomid == "会员办卡" || sqlca.Exists(ls_sql))
             { uf_errorwait("当前状态不允许使用提货卡付款!"); return 0; }
 
-            if (as_billid == string.Empty && js == null)
+            if (as_billid == string.Empty)
             {
                 //优惠模式
                 if (js == null) js = new g.xdic();
