@@ -264,7 +264,7 @@ namespace Jalmevik.Forest.Maxpos
                 return 0;
             // Saves only the returned pickup lines, in replace mode, so unchanged lines stay as
             // they are.
-            ls_sql = ForestJson.to_sql(ldw_0, "salesitems", "replace", "id,line_no,selldate,code,amount,sum_sell,sum_price,depart,discount,price,agio,zg_agio,disc_num,type,selltype,isplu,specflag,qflag,barcode,uncode,seller,pay_info,disc_info");
+            ls_sql = ForestJson.to_sql(ldw_0, "salesitems", "replace", "id,line_no,selldate,code,amount,sum_sell,sum_price,depart,discount,price,sell_price,agio,zg_agio,disc_num,type,selltype,isplu,specflag,qflag,barcode,uncode,seller,pay_info,disc_info");
             sqlca.ExecuteTransaction(ls_sql);
             uf_errornowait("已进行提货出库!");
             uf_reload_billinfo(Bill.id, null, true);
@@ -273,7 +273,7 @@ namespace Jalmevik.Forest.Maxpos
         public List<xdic> uf_hyth()
         {
             // Marks bill lines as member pickup (selltype 34) within each allowance and returns
-            // only those lines. It returns null when there is no bill or member, or when the
+            // those lines and any excess lines split off them. It returns null when there is no bill or member, or when the
             // server cannot be reached.
             using var signal1 = new AutoResetEvent(false);
             string ls_sql = string.Empty;
@@ -314,7 +314,7 @@ namespace Jalmevik.Forest.Maxpos
             // treat % as a wildcard.
             ls_sql = string.Format(@"select * from pop_info where enddate>=date_format(now(),'%Y-%m-%d') 
 				and startdate<=date_format(now(),'%Y-%m-%d') and bill_type='会员提货设置' 
-				and (vip_type like '%{1}%' or vip_type='') 
+				and ((vip_type like '%{1}%' and '{1}'<>'') or vip_type='') 
 				and remark in ('{2}','%')
 				and code in (select code from salesitems where id={0});", Bill.id, uf_sqlstr(Bill.vip_type), uf_sqlstr(Bill.card_face));
             ldw_1 = sqlca.GetSQLJSon(ls_sql);
@@ -434,6 +434,7 @@ namespace Jalmevik.Forest.Maxpos
                     ldw_0a["sum_sell"] = ldw_0a.GetDecimal("sum_sell") / ldw_0a.GetDecimal("amount") * (ldw_0a.GetDecimal("amount") - ll_3);
                     ldw_0a["amount"] = ldw_0a.GetDecimal("amount") - ll_3;
                     ldw_0a["sell_price"] = Math.Round(ldw_0a.GetDecimal("sum_sell") / ldw_0a.GetDecimal("amount"), 2);
+                    ldw_0a["sum_price"] = ldw_0a["sum_sell"];
                     ldw_0a["line_no"] = ll_line_no;
 
                     row["sum_price"] = row.GetDecimal("sum_sell") / row.GetDecimal("amount") * ll_3;
@@ -450,7 +451,7 @@ namespace Jalmevik.Forest.Maxpos
                     ldw_0a = null;
                 }
             }
-            var aitems = ldw_0.FindAll(row => row.GetInt32("selltype") == 34);
+            var aitems = ldw_0.FindAll(row => row.GetInt32("selltype") == 34 || row.GetInt32("line_no") > Bill.lastrow);
             return aitems;
         }
 
