@@ -333,6 +333,7 @@ namespace Jalmevik.Forest.Maxpos
 					if (rl.GetDecimal("total") != 0) rss.Add(rl);
                 }
                 if (rss.Count <= 0) return 0;
+				rs = rss[0];
 				Bill.oldReceipt = rs;
 
 				var rows = list.Where(row => row.GetString("posid") == rs.GetString("posid") && row.GetString("receipt") == rs.GetString("receipt") && "单品销售,退货,更正".IndexOf(row.GetString("type")) >= 0);
