@@ -340,14 +340,15 @@ select 1 from salesitems where id={0} and code in ('26666666','28888888','277777
                     order["isupload"] = 0;
                     order["remark"] = "";
 
-                    // Both branches write the order with "replace". Only an order that already
-                    // exists is checked through GetSupplyResult, and the card is issued or topped
-                    // up only when that check returns 0.
+                    // Both branches write the order with "replace". A new order is issued or
+                    // topped up at once; an order that already exists is checked through
+                    // GetSupplyResult and handled only when that check returns 0.
                     ls_str = string.Format("select 1 from vip_orders where billid='{0}'", ls_orderid);
                     if (!sqlca.Exists(ls_str))
                     {
                         ls_str = ForestJson.to_sql(order, "vip_orders", "replace", "paytype,busdate,billid,organ,depart,posid,receid,receipt,debittype,payment,card_id,card_face,parm,sum_pay,state,resume,status,isupload,proresult,remark");
                         this.sqlca.ExecuteTransaction(ls_str);
+                        li_rc = 0;
                     }
                     else
                     {
@@ -540,11 +541,14 @@ select 1 from salesitems where id={0} and code in ('26666666','28888888','277777
                     //检查销售，付款是否平衡
                     try
                     {
-                        // ld_total is never loaded from this query and stays 0, so none of the
-                        // balance checks below can roll back.
+                        // ld_total is loaded from this query inside the open transaction, and the
+                        // balance checks below roll back when it is off.
                         string ls_sql1 = string.Format(@"select sum(case when type in ('付款','找钱') then 0 - sum_sell 
 									when type='单品销售' and amount<0 then -99999999 
 									when type='赠送' and sum_sell<>0 then 99999999 else sum_sell end) from sell_waste_day where receipt='{0}' and type not in ('网上商城','批发销售','费用收入','费用支出','作废','删除');", this.Bill.receipt);
+                        cmd.CommandText = ls_sql1;
+                        object lo_total = cmd.ExecuteScalar();
+                        ld_total = (lo_total == null || lo_total == DBNull.Value) ? 0.00M : Convert.ToDecimal(lo_total);
                         if (ld_total > 9999999)
                         {
                             trans.Rollback();
@@ -824,7 +828,7 @@ select 1 from salesitems where id={0} and code in ('26666666','28888888','277777
                 }
                 catch (Exception ex)
                 {
-                    throw ex;
+                    xerr.save_exception(ex);
                 }
             }
 
@@ -837,7 +841,7 @@ select 1 from salesitems where id={0} and code in ('26666666','28888888','277777
             }
             catch (Exception cex)
             {
-                throw cex;
+                xerr.save_exception(cex);
             }
 
             // Uploads run on background threads and swallow their own errors, so the checkout
