@@ -338,8 +338,8 @@ where sales.id={Bill.id}
                         b = $"select payment,cardtype as region,sum(round(sum_sell*{Bill.ReturnGoods},2)) as sum_sell from salestender where id={Bill.id} group by payment,cardtype";
                         bill["salestender"] = sqlca.GetSQLJSon(b);
 
-                        // Item totals are brought back to the amount due by taking about one cent
-                        // per row, biggest rows first. Any remainder goes to the biggest row.
+                        // Item totals are brought back to the amount due: each row, biggest first,
+                        // gives its share of the difference. Any remainder goes to the biggest row.
                         var tendertotal = (bill["salesitems"] as List<g.xdic>).Sum(row => row.GetDecimal("sum_sell"));
                         if (tendertotal != Bill.pay_total)
                         {
@@ -349,7 +349,7 @@ where sales.id={Bill.id}
                             {
                                 if (dif_money == 0)
                                     break;
-                                dif_m = Math.Round(row.GetDecimal("sum_sell") / tendertotal, 2);
+                                dif_m = Math.Round(row.GetDecimal("sum_sell") / tendertotal * (tendertotal - Bill.pay_total), 2);
                                 if (dif_m != 0)
                                 {
                                     row["sum_sell"] = Math.Round(row.GetDecimal("sum_sell") - dif_m, 2);
