@@ -59,8 +59,8 @@ public partial class key_function
 		}
 		else if(obj is g.xdic)
 			rs = obj as g.xdic;
-		// When obj is a preloaded row, db stays null. The vip_type lookup below still calls db,
-		// and only the totals block is guarded against null.
+		// When obj is a preloaded row, db stays null. The vip_type lookup below falls back to
+		// sqlca, and only the totals block is guarded against null.
 		Bill.id = rs.GetLong("id");
         Bill.receipt = as_receipt;
         Bill.receid = rs.GetString("receid");
@@ -92,12 +92,12 @@ public partial class key_function
 		if(Bill.vip_type!=null && Bill.vip_type!=string.Empty)
 		{
 			ls_sql = string.Format("select nature from vip_type where type='{0}' ",SqlText(Bill.vip_type));
-			ls_nature = db.GetString(ls_sql);
+			ls_nature = (db ?? sqlca).GetString(ls_sql);
 			Bill.nature = ls_nature;
 			if(SYS.posetup["VIP_DATECTRL"]=="YES")
 			{
 				ls_sql = string.Format("select date_format(ifnull(stopdate,'2099-12-31'),'%Y-%m-%d') as stopdate from vip_cards where card_id='{0}' ",SqlText(Bill.vip));
-				ls_stopdate = db.GetString(ls_sql);
+				ls_stopdate = (db ?? sqlca).GetString(ls_sql);
 				if(xapi.IsDateTime(ls_stopdate) && DateTime.Parse(ls_stopdate)<DateTime.Today) Bill.ib_agio=false;
 			}
 		}
@@ -467,8 +467,9 @@ public partial class key_function
 
                 #pragma warning disable CS0252 // 可能无意中对引用类型使用了参照相等。该比较的左侧没有类型转换，因此可能需要修复该比较。
                 // Price-embedded barcode in item-code mode: the first 7 characters match the item
-                // code. Both strings must be at least 7 long, or Substring throws.
+                // code. An item code shorter than 7 characters never matches.
                 if (iw_parent.SYS.hjtm_fs == "商品编号" 
+                    && ls_code.Length >= 7
                     && ls_barcode.Substring(0, 7) == ls_code.Substring(0, 7))
                 #pragma warning restore CS0252
                 {
