@@ -377,7 +377,7 @@ namespace Jalmevik.Forest.Maxpos
          ls_sql = string.Format(sql, DateTime.Today.ToString("yyyy-MM-dd"), uf_sqltext(SYS.posid));
          Bill.id = sqlca.GetInt32(ls_sql);
 
-         ls_sql = string.Format("delete from sales where id<>{0} and suspend=0 and id not in (select id from salesitems) and id not in (select id from salestender);", Bill.id);
+         ls_sql = string.Format("delete from sales where id<>{0} and suspend=0 and posid='{1}' and id not in (select id from salesitems) and id not in (select id from salestender);", Bill.id, uf_sqltext(SYS.posid));
          try { sqlca.ExecuteTransaction(ls_sql); } catch { return 0; }
          uf_reload_billinfo(Bill.id);
          return 1;
@@ -583,11 +583,12 @@ namespace Jalmevik.Forest.Maxpos
             {
                Bill.state = 0;
             }
-            if (row.GetDecimal("rulecut") > 0)
+            if (row != null && row.GetDecimal("rulecut") > 0)
                Bill.state = 4;
             Bill.state = (Bill.ReturnGoods == -1) ? 4 : Bill.state;
             // When the payments exactly match the amount due, nothing is owed or returned.
             // Otherwise, tender is what was paid minus the amount due after the rule cut.
+            Bill.rulecut = uf_calculate_ms(sqlca);
             if (Bill.pay_sum == Bill.paid)
             {
                Bill.pay_total = Bill.pay_sum;
@@ -599,7 +600,7 @@ namespace Jalmevik.Forest.Maxpos
             decimal ld_svl = 0.00M;
             if (Bill.id > 0)
             {
-               decimal ldec_rulecut = uf_calculate_ms(sqlca);
+               decimal ldec_rulecut = Bill.rulecut;
                Bill.rulecut = ldec_rulecut;
                var sqlcd = uf_card_discount(sqlca); //会员优惠 [sum_sell], [sum_sell]-会员折扣掉的钱[skje]
                ld_svl = sqlcd.Sum(row => row.GetDecimal("sum_sell") - row.GetDecimal("skje"));
