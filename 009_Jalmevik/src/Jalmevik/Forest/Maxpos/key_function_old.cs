@@ -206,7 +206,7 @@ namespace Jalmevik.Forest.Maxpos
                     Sql=uf_gettotal(sqlcnn,ref total,"作废") ;
 
                     Sql+=string.Format(@"update sell_waste_day set type='作废' where receipt='{0}' and type<>'授权操作';
-						update sales set Suspend = 8 where id={0};update sales_bak set Suspend = 8 where id={0};", Bill.receipt);
+						update sales set Suspend = 8 where id={1};update sales_bak set Suspend = 8 where id={1};", Bill.receipt, Bill.id);
 
                     sqlcnn.ExecuteTransaction(Sql);
                 }
@@ -704,6 +704,7 @@ namespace Jalmevik.Forest.Maxpos
 
 				if(dtc==null || !(dtc.Count>0))
 				{  
+					string ls_found=string.Empty;
 					AutoResetEvent signal1=new AutoResetEvent(false);
 					(new Thread(()=>
 					{
@@ -739,11 +740,11 @@ namespace Jalmevik.Forest.Maxpos
 										         (row as xdic).GetString("card_face")==dic_par.GetString("card_id") ? 0 : 9999
 										select row);
 
-									ls_cardid=(sss.FirstOrDefault() as xdic)?.GetString("card_id");
+									ls_found=(sss.FirstOrDefault() as xdic)?.GetString("card_id");
 								}
 								else
 								{
-									ls_cardid=string.Empty;  
+									ls_found=string.Empty;  
 								}
 							}
 
@@ -767,9 +768,10 @@ namespace Jalmevik.Forest.Maxpos
 						}
 				  
 					})).Start();
-					signal1.WaitOne((int)(0.04m*100000));
+					bool lb_done=signal1.WaitOne((int)(0.04m*100000));
 					signal1.Close();
 					signal1=null;
+					ls_cardid=lb_done ? (ls_found ?? string.Empty) : string.Empty;
 				}     
 				if(ls_cardid==string.Empty)
 				{
