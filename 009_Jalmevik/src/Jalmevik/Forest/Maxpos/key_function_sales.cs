@@ -247,10 +247,13 @@ namespace Jalmevik.Forest.Maxpos
 
             }
             #region [执行语句]
+            // In no-wait mode the caller's local batch runs the debits, so the thread gets none.
+            string ls_sql_pay = ab_Wait ? sb.ToString() : string.Empty;
             Thread s = new Thread(new ParameterizedThreadStart((obj1) =>
             {
                 int li_recount = 0;
                 BaseConnection be = null;
+                SQLDbConnection sqlcnn_th = null;
                 try
                 {
                     // In no-wait mode the thread waits 400 ms first. This gives the caller time to
@@ -265,7 +268,7 @@ namespace Jalmevik.Forest.Maxpos
                     bool lb_err = false;
                     // The thread works on its own clone of the connection, so it does not share
                     // sqlcnn with the caller.
-                    var sqlcnn_th = (obj1 as SQLDbConnection).Clone() as SQLDbConnection;
+                    sqlcnn_th = (obj1 as SQLDbConnection).Clone() as SQLDbConnection;
                     sqlcnn_th.Open();
 
                     g.xdic js = new g.xdic() { { "Func", "付款信息" }, { "data", list } };
@@ -278,11 +281,11 @@ namespace Jalmevik.Forest.Maxpos
                         string ls_json = be.ServiceInvoke("UpdataToCardServer", js) as string;
                         var js0 = g.xjson.to_object(ls_json) as object[];
                         if (js0 == null || js0.Length == 0) throw new Exception("数据上传失败!");
-                        js = js0[0] as g.xdic;
-                        if (js.GetString("ReturnCode") == "OK")
+                        var js_rs = js0[0] as g.xdic;
+                        if (js_rs.GetString("ReturnCode") == "OK")
                         {
                             Thread.Sleep(40);
-                            string ls_sql_th = sb.ToString();
+                            string ls_sql_th = ls_sql_pay;
                             // kd values are escaped and quoted for the IN lists.
                             string ls_kd = "'" + string.Join("','", list.Select(row => uf_sql_escape((row as g.xdic).GetString("kd")))) + "'";
                             string ls_sql2 = string.Format(@"update vip_orders inner join account_card on account_card.kd in ({0}) and vip_orders.billid=account_card.orderid
@@ -328,7 +331,7 @@ namespace Jalmevik.Forest.Maxpos
                             }
                             else
                             {
-                                throw new Exception(js.GetString("ErrorMessage"));
+                                throw new Exception(js_rs.GetString("ErrorMessage"));
                             }
                         }
                     }
@@ -340,6 +343,10 @@ namespace Jalmevik.Forest.Maxpos
                     ex = err;
                     g.xerr.save_exception(err);
                     this.sqlth = null;
+                }
+                finally
+                {
+                    try { ((object)sqlcnn_th as IDisposable)?.Dispose(); } catch { }
                 }
             }));
             s.IsBackground = true;
