@@ -1297,6 +1297,7 @@ namespace Jalmevik.Forest.base_component
 		and SALES.Suspend = 9
 	ORDER BY SALES.id desc limit 20";
             List<g.xdic> rss = sqlca.GetSQLJSon(ls_sql);
+            if (rss != null && rss.Count > 0) rs = await ShowDialog(new SSPOS.w_receipt_choose(rss));
             if (rs == null) return 0;
             Fun.ParmInfo = rs;
             return 1;
