@@ -147,9 +147,8 @@ namespace Jalmevik.Tiger.Forest
                 }
             });
         }
-        private void _speak(string str, bool solidvoice)
+        private void _speak(string str, bool solidvoice, string filename = "")
         {
-            string filename = "";
             // A cached phrase is replayed without logging in or synthesising again.
             if (solidvoice && _solid_voices.ContainsKey(str))
             {
@@ -246,7 +245,10 @@ namespace Jalmevik.Tiger.Forest
         }
         public override void TextToWav(string as_text, string filename)
         {
-            TextToWav(as_text, filename);
+            lock (_solid_voices)
+            {
+                _speak(as_text, false, filename);
+            }
         }
 
         //实现结构体转换为byte数组 
