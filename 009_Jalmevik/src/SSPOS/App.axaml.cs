@@ -184,13 +184,13 @@ namespace SSPOS
                 string ls_posid = SessionInfo.sInfo.GetString("posid").ToUpper().Replace("\\", "\\\\").Replace("'", "''");
                 string ls_sql = string.Format("select * from posetup where item in ('server_name','server_port','fullscreen') order by (case when posid='{0}' then 0 else 1 end) ", ls_posid);
                 List<g.xdic> rows = conn.GetSQLJSon(ls_sql);
-                if (rows == null || rows.Count <= 0) return;
+                if (rows == null || rows.Count <= 0) goto db_upgrade;
 
                 g.xdic fullscreenRow = rows.FirstOrDefault(row => row.GetString("item") == "fullscreen");
                 AppSettings.RunningInfo["fullscreen"] = fullscreenRow?.GetString("value");
                 string ls_serverName = rows.FirstOrDefault(row => row.GetString("item") == "server_name")?.GetString("value");
                 string ls_serverPort = rows.FirstOrDefault(row => row.GetString("item") == "server_port")?.GetString("value");
-                if (ls_serverName == string.Empty) return;
+                if (ls_serverName == string.Empty) goto db_upgrade;
                 if (!g.xapi.IsNumber(ls_serverPort)) ls_serverPort = "7296";
 
                 var server = new TeroConnection
@@ -216,6 +216,7 @@ namespace SSPOS
                 Console.WriteLine(ex.Message);
             }
 
+        db_upgrade:
             try
             {
                 ExData_Function.ue_maxpos_database_upgrade(conn);
