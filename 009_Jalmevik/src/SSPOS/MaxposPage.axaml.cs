@@ -46,8 +46,8 @@ public partial class MaxposPage : LoginPage
         CurrentEntry = LogID;
         RunningInfo["Title"] = "正禾收银系统";
         this.DataContext = this;
-        LogID.Text = "1001";
-        LogPass.Text = "1";
+        LogID.Text = string.Empty;
+        LogPass.Text = string.Empty;
         kbs.KeyPressed += (s) =>
         {
             if (s == "确认")
