@@ -636,9 +636,9 @@ public partial class w_sspos_main : w_pos_main
             }
 
         }
-        rs["amount"] = decimal.Parse(ls_txtInfo);
         // Quantities above 100 are refused.
-        if (rs.GetDecimal("amount") > 100) { uf_errorwait("数量超出允许值!"); return; }
+        if (decimal.Parse(ls_txtInfo) > 100) { uf_errorwait("数量超出允许值!"); return; }
+        rs["amount"] = decimal.Parse(ls_txtInfo);
         object result = Fun.uf_modify_amou(sqlca, rs);
         if (result is List<g.xdic> list)
         {
