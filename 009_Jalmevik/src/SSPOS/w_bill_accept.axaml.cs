@@ -157,6 +157,10 @@ public partial class w_bill_accept : w_basic_bill
         {
             ls_where = string.Format(" and commodity.code='{0}' ", MySqlHelper.EscapeString(ls_txtinfo));
         }
+        else
+        {
+            ls_where = string.Format(" and commodity.name like '%{0}%' ", MySqlHelper.EscapeString(ls_txtinfo));
+        }
         ls_sql = string.Format(
             @"select
 				commodity.code,
