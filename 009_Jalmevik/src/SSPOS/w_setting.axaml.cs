@@ -74,6 +74,7 @@ namespace SSPOS
           ls_server=bf.GetString("Server");
           string[] sss=ls_server.Split(':');
           if (xapi.IsNumber(sss[1])) SessionInfo.sInfo["Port"]=sss[1];
+          ls_server=sss[0];
         }
         else
         {
