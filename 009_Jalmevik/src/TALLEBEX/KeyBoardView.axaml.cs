@@ -60,7 +60,7 @@ public class KeyBoardBaseView : UserControl
                         // text is removed instead.
                         if (CurrentEntry.SelectedText != string.Empty)
                         {
-                            CurrentEntry.Text = CurrentEntry.Text.Replace(CurrentEntry.SelectedText, SelectTexts);
+                            CurrentEntry.Text = CurrentEntry.Text.Remove(Math.Min(CurrentEntry.SelectionStart, CurrentEntry.SelectionEnd), CurrentEntry.SelectedText.Length);
                         }
                         else
                         {
