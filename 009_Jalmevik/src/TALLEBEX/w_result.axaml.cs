@@ -24,6 +24,7 @@ public partial class w_result : DialogMode {
     decimal ld_pay = 0;
     int li_loop = 1, li_rc = 0;
     string ls_barcode = string.Empty;
+    bool lb_close = false;
 
     bf["times"] = $"查询 {li_loop} 次";
     await Task.Run(async () => {
@@ -71,7 +72,7 @@ public partial class w_result : DialogMode {
                 Fun.n_printer.uf_printbill(li_id, "ALL", "", "收银打印机", true);
               }
               await Task.Delay(1000);
-              Close(null);
+              lb_close = true;
               return;
 
             case "TRADE_PENDING":// 收到退款请求, 等待
@@ -82,7 +83,7 @@ public partial class w_result : DialogMode {
               ls_sql = $"update vip_orders set status=-1 where billid='{bf["billid"]?.ToString().Replace("'", "''")}'";
               Fun.sqlca.ExecuteTransaction(ls_sql);
               await Task.Delay(1000);
-              Close(null);
+              lb_close = true;
               return;
 
             default:
@@ -97,6 +98,7 @@ public partial class w_result : DialogMode {
         }
       }
     });
+    if (lb_close) Close(null);
   }
 
   private void Button_Clicked(object sender, RoutedEventArgs e) {
