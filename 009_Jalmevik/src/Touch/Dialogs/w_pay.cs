@@ -413,15 +413,20 @@ public class w_pay : DialogMode
                                         bf["id"] = 0;
                                         Bill.id = 0;
                                     }
+                                    else
+                                    {
+                                        uf_errorwait($"出错了{Fun.Errmsg}", false);
+                                        goto quit;
+                                    }
                                 }
                                 catch (Exception ex)
                                 {
                                     g.xerr.save_exception(ex);
                                     _ = Task.Run(() => n_httpobject.GetWebMethodResult(
                                         "http://support.example:3000/803.aspx", "POST", null, ex.ToString()));
-                                    // Rethrown into the polling catch, which shows the message and
-                                    // keeps looping.
-                                    throw;
+                                    // The message is shown and polling stops.
+                                    uf_errorwait(ex, false);
+                                    goto quit;
                                 }
 
                                 aKeyPress = false;
@@ -523,6 +528,11 @@ public class w_pay : DialogMode
             try
             {
                 int n = await Fun.ue_key_total();
+                if (n != 1)
+                {
+                    uf_errorwait($"出错了{Fun.Errmsg}", false);
+                    goto quit;
+                }
             }
             catch (Exception ex)
             {
@@ -544,8 +554,17 @@ public class w_pay : DialogMode
         base.cmbCancel_Clicked(sender, e);
     }
 
-    // However the dialog closes (取消, Esc, cash, 确定), a running poll stops after its next query.
-    protected override void OnUnloaded(RoutedEventArgs e) { cancelquery = true; base.OnUnloaded(e); }
+    // However the dialog closes (取消, Esc, cash, 确定), a running poll stops after its next query
+    // and the scanner no longer starts a payment in it.
+    protected override void OnUnloaded(RoutedEventArgs e)
+    {
+        cancelquery = true;
+        base.OnUnloaded(e);
+        if (SysScanner.Default != null)
+        {
+            SysScanner.Default.Completed -= A8Scanner_Completed;
+        }
+    }
 
     public void FacePay_Tapped(object sender, TappedEventArgs e)
     {
