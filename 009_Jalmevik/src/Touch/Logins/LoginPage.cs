@@ -74,11 +74,11 @@ public class LoginPage : ContentPage
                 server = server.Substring(0, pos);
                 if (xapi.IsNumber(port)) SessionInfo.sInfo["Port"] = port;
             }
-            // A new connection is only built when server or port changed and the current one is an
-            // SQLDbConnection.
+            // A new connection is only built when none exists, or when server or port changed and the
+            // current one is an SQLDbConnection.
             if (sqlca == null || sqlca.Server != server || sqlca.Port != port)
             {
-                if (sqlca is SQLDbConnection)
+                if (sqlca == null || sqlca is SQLDbConnection)
                 {
                     sqlca = new xmysql();
                     sqlca.DBMS = "MariaDB";
