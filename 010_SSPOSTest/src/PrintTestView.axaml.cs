@@ -109,7 +109,7 @@ public partial class PrintTestView : IIIView
   {
     try
     {
-      await _printer.PrintAsync(new byte[] {0x1d, 0x56, 0x41 });
+      await _printer.PrintAsync(new byte[] {0x1d, 0x56, 0x41, 0x00 });
     }
     catch (Exception ex)
     {
