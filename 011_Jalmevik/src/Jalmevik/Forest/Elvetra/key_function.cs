@@ -33,6 +33,7 @@ namespace Jalmevik.Forest.Maxpos
             string p = string.Empty;
             bool ab_ServerExec = true;
             StringBuilder sp = new StringBuilder();
+            ManualResetEvent localDone = new(false);
 
             if (Bill.id <= 0) return 1;
             if (Bill.lastrow <= 0) return 1;
@@ -223,7 +224,7 @@ namespace Jalmevik.Forest.Maxpos
                     // Swapping the two lines would debit the signed sell amount instead of the
                     // points price.
                     ls_sql = string.Format("update vip_cards set integral_all=ifnull(integral_all,0) - ({1}) where card_id='{0}';",
-                        MySqlHelper.EscapeString(row.GetString("card_id")), row.GetDecimal("sum_price"));
+                        MySqlHelper.EscapeString(row.GetString("card_id")), row.GetDecimal("sum_price") * row.GetDecimal("ReturnGoods"));
                     row["sum_price"] = row.GetDecimal("sum_sell") * row.GetDecimal("ReturnGoods");
                     sb.AppendLine(ls_sql);
                 }
@@ -302,12 +303,12 @@ namespace Jalmevik.Forest.Maxpos
                 {
                     int li1 = 0;
                     BaseConnection cn = null;
-                    // When the caller does not wait, the upload pauses 400 ms. If the local
-                    // transaction has failed by then, ab_ServerExec is false and the upload is
+                    // When the caller does not wait, the upload waits for the local
+                    // transaction. If it has failed, ab_ServerExec is false and the upload is
                     // skipped.
                     if (!ab_Wait)
                     {
-                        Thread.Sleep(400);
+                        localDone.WaitOne();
                         if (!ab_ServerExec) return;
                     }
 
@@ -326,13 +327,15 @@ namespace Jalmevik.Forest.Maxpos
                             string ls_result = cn.ServiceInvoke("UpdataToCardServer", dic) as string;
                             object[] object_result = g.xjson.to_object(ls_result) as object[];
                             if (object_result == null || object_result.Length == 0) throw new Exception("数据上传失败!");
-                            dic = object_result[0] as g.xdic;
+                            var dic_rs = object_result[0] as g.xdic;
 
-                            if (dic.GetString("ReturnCode") == "OK")
+                            if (dic_rs.GetString("ReturnCode") == "OK")
                             {
                                 Thread.Sleep(40);
                                 // 1000万一般影响不大,执行写入更安全(防止数据写入失败) 重复写入没有关系
-                                string ls_sql = sb.ToString();   //执行重复写入
+                                // Without waiting, the caller's local batch has already run the
+                                // debits, so only the status updates and deletes below run here.
+                                string ls_sql = ab_Wait ? sb.ToString() : string.Empty;   //执行重复写入
                                 string ls_kds = "'" + string.Join("','", list.Select(row => MySqlHelper.EscapeString((row as g.xdic).GetString("kd")))) + "'";
                                 //如果去服务器写,会出现一种现象: 主动向服务器写,发生现象status:0; 由服务器写: 发生现象: status:-2
 
@@ -373,7 +376,7 @@ namespace Jalmevik.Forest.Maxpos
                                 Thread.Sleep(500); li++; continue;
                             }
                             else
-                            { throw new Exception(dic.GetString("ErrorMessage")); }
+                            { throw new Exception(dic_rs.GetString("ErrorMessage")); }
                         }
                     }
                 }
@@ -449,11 +452,13 @@ namespace Jalmevik.Forest.Maxpos
                 {
                     g.xerr.save_exception(ex1);
                     // Clearing ab_ServerExec here tells a not-yet-started upload thread to skip.
-                    // It works only if this happens within the thread's 400 ms delay.
+                    // The upload thread waits for this point before checking it.
                     ab_ServerExec = false;
+                    localDone.Set();
                     throw;
                 }
             }
+            localDone.Set();
             sb.Length = 0;
 
             Console.WriteLine("e:" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"));
@@ -540,7 +545,8 @@ namespace Jalmevik.Forest.Maxpos
 
                 li_rows = obj as List<g.xdic>;
                 if (li_rows == null || li_rows.Count <= 0) throw new Exception("无效的商品资料:" + ls_scan_no);
-                dicResult = li_rows[0];
+                dicResult = new g.xdic();
+                foreach (var kv in li_rows[0]) dicResult[kv.Key] = kv.Value;
 
                 dic["sql"] = ls_sql;
                 // An empty receipt falls back to the current bill id padded to 8 digits. ScanItems
