@@ -137,7 +137,7 @@ and RUNNINGINFO.CORPID='{corpid}'";
 	COMMODITY.SPEC,
 	COMMODITY.SORT,
 	COMMODITY.UNIT,
-	(case when sell_data.costprice<=0 or sell_data.price is null then COMMODITY.COSTPRICE else sell_data.costprice end) AS COSTPRICE,
+	(case when sell_data.costprice<=0 or sell_data.costprice is null then COMMODITY.COSTPRICE else sell_data.costprice end) AS COSTPRICE,
 	(case when sell_data.price<=0 or sell_data.price is null then COMMODITY.PRICE else sell_data.price end) as PRICE,
 	(case when sell_data.memprice<=0 or sell_data.memprice is null then COMMODITY.MEMPRICE else sell_data.memprice end) as MEMPRICE,
 	(CASE WHEN SELL_DATA.BATCHPRICE<=0 or sell_data.batchprice is null THEN COMMODITY.BATCHPRICE ELSE SELL_DATA.BATCHPRICE END) AS BATCHPRICE,
@@ -343,8 +343,8 @@ WHERE RECEIVER.CORPID='{0}' AND RECEIVER.MODITIME>='{2}'", corpid, organ, lastda
 	RECEIVER_PUR.CODE,
 	IFNULL((SELECT receiver_group.PUR_GRADE  FROM receiver_pur receiver_group WHERE RECEIVER_PUR.pur_order=receiver_group.code and receiver_group.code<>'' AND receiver_group.PUR_GRADE IS NOT NULL AND LENGTH(receiver_group.PUR_GRADE)>4 LIMIT 1),receiver_pur1.PUR_GRADE) AS PUR_GRADE,
 	RECEIVER_PUR1.REMARK
-FROM RECEIVER RECEIVER_PUR LEFT JOIN RECEIVER_PUR RECEIVER_PUR1 ON RECEIVER_PUR1.CODE=RECEIVER_PUR.CODE AND RECEIVER_PUR.CORPID='{corpid}'
-WHERE (RECEIVER_PUR.MODITIME>='{lastdate}' OR RECEIVER_PUR1.MODITIME>='{lastdate}')";
+FROM RECEIVER RECEIVER_PUR LEFT JOIN RECEIVER_PUR RECEIVER_PUR1 ON RECEIVER_PUR1.CODE=RECEIVER_PUR.CODE
+WHERE RECEIVER_PUR.CORPID='{corpid}' AND (RECEIVER_PUR.MODITIME>='{lastdate}' OR RECEIVER_PUR1.MODITIME>='{lastdate}')";
                     break;
                 case "poslist":
                     // When posid equals organ, LIKE '%' selects every till of the server.
