@@ -141,7 +141,7 @@ public partial class ExData_Function
                         break;
                     case "integral_info":
                         ls_sql = string.Format(
-                            @"delete from integral_info where kd in (select code from d_datadel where d_datadel.tbname='pop_info' and d_datadel.moditime>='{0}' and state=1);", ls_lastdate);
+                            @"delete from integral_info where kd in (select code from d_datadel where d_datadel.tbname='integral_info' and d_datadel.moditime>='{0}' and state=1);", ls_lastdate);
                         break;
                     case "comm_barcode":
                         ls_sql = string.Format(
