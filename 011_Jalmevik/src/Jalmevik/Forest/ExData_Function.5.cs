@@ -124,8 +124,21 @@ namespace Jalmevik.Forest
                     data.Execute(sql);
                 }
 
-                // TARE is placed after ISPLU, but ISPLU is only added further down. On a database
-                // that lacks both, this ALTER runs before ISPLU exists.
+                // TARE is placed after ISPLU, so ISPLU is added here first when it is missing.
+                sql = "select column_name from information_schema.columns where table_schema=database() and table_name='salesitems' and column_name='IsPlu'";
+                if (!data.Exists(sql))
+                {
+                    sql = "ALTER TABLE salesitems ADD COLUMN ISPLU int default 0 not null AFTER selltype;";
+                    data.Execute(sql);
+                }
+
+                sql = "select column_name from information_schema.columns where table_schema=database() and table_name='salesitems_bak' and column_name='IsPlu'";
+                if (!data.Exists(sql))
+                {
+                    sql = "ALTER TABLE salesitems_bak ADD COLUMN ISPLU int default 0 not null AFTER selltype;";
+                    data.Execute(sql);
+                }
+
                 sql = "select 1 from information_schema.columns where table_schema=database() and table_name='salesitems' and column_name='tare'";
                 if (!data.Exists(sql))
                 {
@@ -862,10 +875,10 @@ namespace Jalmevik.Forest
 
                 }
 
-                // A missing OPTION1_C is taken to mean all five OPTIONn_C columns are missing, and
-                // all five are added in one batch. Each is placed after OPTION2 in reverse order,
+                // When none of the five OPTIONn_C columns exist, all five are added in one
+                // batch. Each is placed after OPTION2 in reverse order,
                 // so they end up as OPTION2, OPTION1_C, OPTION2_C through OPTION5_C.
-                sql = "select column_name from information_schema.columns where table_schema=database() and table_name='code_list' and column_name='OPTION1_C'";
+                sql = "select column_name from information_schema.columns where table_schema=database() and table_name='code_list' and column_name in ('OPTION1_C','OPTION2_C','OPTION3_C','OPTION4_C','OPTION5_C')";
                 if (!data.Exists(sql))
                 {
                     sql = "alter table code_list add OPTION5_C varchar(20) null after OPTION2;" +
@@ -1041,8 +1054,8 @@ namespace Jalmevik.Forest
 
                 }
 
-                sql = "select 1 from information_schema.columns where table_schema=database() and table_name='account_card_bak' and column_name='kd' and CHARACTER_MAXIMUM_LENGTH>=40";
-                if (!data.Exists(sql))
+                sql = "select 1 from information_schema.columns where table_schema=database() and table_name='account_card_bak' and column_name='kd' and CHARACTER_MAXIMUM_LENGTH<40";
+                if (data.Exists(sql))
                 {
                     sql = "ALTER TABLE account_card_bak CHANGE COLUMN KD KD VARCHAR(50) NOT NULL DEFAULT '';";
                     data.Execute(sql);
@@ -1138,7 +1151,7 @@ namespace Jalmevik.Forest
                 }
 
                 // KD is added here at 50 only if absent. The earlier width step on
-                // account_card_bak.KD runs first and needs the column to exist already.
+                // account_card_bak.KD only acts on a column that already exists.
                 sql = "select column_name from information_schema.columns where table_schema=database() and table_name='account_card_bak' and column_name='KD'";
                 if (!data.Exists(sql))
                 {
