@@ -81,13 +81,17 @@ public class n_device_scale_ya : n_device_scale_comm
     public override bool Close(bool cTimer = true)
     {
 
-        if (_p != nint.Zero)
+        lock (__DeviceLocker)
         {
-            try
+            if (_p != nint.Zero)
             {
-                Marshal.FreeHGlobal(_p);
+                try
+                {
+                    Marshal.FreeHGlobal(_p);
+                }
+                catch { }
+                _p = IntPtr.Zero;
             }
-            catch { }
         }
 
         return base.Close();
@@ -102,6 +106,8 @@ public class n_device_scale_ya : n_device_scale_comm
     {
         lock (__DeviceLocker)
         {
+            if (_p == IntPtr.Zero)
+                return NetWeight;
             int x = read_standard(_p);
             if (x == -1)
             {
