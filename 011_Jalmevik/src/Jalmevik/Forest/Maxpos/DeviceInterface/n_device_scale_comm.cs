@@ -184,8 +184,9 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
         /// </summary>
         protected virtual void COMx_DataReceived(object? sender, System.IO.Ports.SerialDataReceivedEventArgs e)
         {
-            if (readBuffer == null)
-                readBuffer = new byte[this._COMx.ReadBufferSize + 1];
+            var port = this._COMx;
+            if (port == null) return;
+            byte[] buffer = readBuffer ?? (readBuffer = new byte[port.ReadBufferSize + 1]);
 
             // 系统sleep多长时间之后,表示缓冲区数据读取完毕，可根据实际情况修改
             System.Threading.Thread.Sleep(20);
@@ -196,8 +197,12 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                 // before reading.
                 if (this._COMx == null) return;
                 // 一次性读取缓冲区的所有数据（最大只能有一个字符串的大小）
-                lint = this._COMx.Read(readBuffer, 0, this._COMx.ReadBufferSize);
-                System.Diagnostics.Debug.WriteLine(System.BitConverter.ToString(readBuffer, 0, lint));
+                lint = port.Read(buffer, 0, port.ReadBufferSize);
+                System.Diagnostics.Debug.WriteLine(System.BitConverter.ToString(buffer, 0, lint));
+            }
+            catch (System.InvalidOperationException)
+            {
+                return;
             }
             catch (System.TimeoutException)
             {
@@ -207,23 +212,23 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                 return;
             }
 
-            // When the read returns 0 bytes the frame-marker checks are skipped, which keeps stale
+            // When the read returns fewer than 15 bytes the frame-marker checks are skipped, which keeps stale
             // buffer contents from being parsed.
-            if (lint == 0)
+            if (lint < 15)
             {
                 return;
             }
 
-            if (!(readBuffer[0] == 0x01))
+            if (!(buffer[0] == 0x01))
                 return;
 
-            if (!(readBuffer[1] == 0x02))
+            if (!(buffer[1] == 0x02))
                 return;
 
-            if (!(readBuffer[13] == 0x03))
+            if (!(buffer[13] == 0x03))
                 return;
 
-            if (!(readBuffer[14] == 0x04))
+            if (!(buffer[14] == 0x04))
                 return;
 
             // 用于保存自动读取稳定后的重量
@@ -231,7 +236,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             try
             {
                 //从缓存区中读取自己预定个数的字符
-                strtemp = System.Text.Encoding.ASCII.GetString(readBuffer, 2, 8);
+                strtemp = System.Text.Encoding.ASCII.GetString(buffer, 2, 8);
 
                 ReadTime = System.DateTime.Now;
 
