@@ -19,10 +19,8 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
 
             if (this._COMx == null) return;
 
-            // NetWeight is -1 until a message parses, so a short or bad message leaves -1 and an
-            // empty status.
-            status = "";
-            NetWeight = -1;
+            // NetWeight and status keep their last values until a message parses, so a short or
+            // bad message leaves the last known weight in place.
 
             int lint = this._COMx.Read(data, 0, 100);
             // 获得实际字符串
@@ -60,9 +58,9 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             byte[] readBuffer = new byte[100];
             string[] temp_arr = null;
 
-            // This returns the cached NetWeight whenever a port exists, so the direct read below
-            // runs only when _COMx is null.
-            if (this._COMx != null) return NetWeight;
+            // This returns the cached NetWeight when no port exists, so the direct read below
+            // runs only when _COMx is set.
+            if (this._COMx == null) return NetWeight;
             status = "";
             NetWeight = -1;
 
