@@ -51,6 +51,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             byte[] buffer = new byte[32]; // string型充当了字符数组
             string lsTxt = "";
             string ls_weight;
+            decimal ldec_weight = decimal.Zero;
 
             try
             {
@@ -96,6 +97,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                             if (base_function.IsNumber(ls_weight))
                             {
                                 this.NetWeight = decimal.Parse(ls_weight);
+                                ldec_weight = this.NetWeight;
                                 this.WeigthInfo = lsTxt;
                             }
                             else
@@ -123,8 +125,8 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             }
 
             Console.WriteLine(lsTxt);
-            // This always returns zero. The reading is published through NetWeight and status.
-            return decimal.Zero;
+            // Returns the measured weight, or zero when no valid reading was taken. The reading is also published through NetWeight and status.
+            return ldec_weight;
         }
 
         /// <summary>
