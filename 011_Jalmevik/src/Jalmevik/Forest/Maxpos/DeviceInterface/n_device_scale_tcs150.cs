@@ -55,9 +55,9 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
 
 
 
-            // A cached value is returned whenever a port exists, so the direct read runs only when
-            // _COMx is null.
-            if (this._COMx != null) return NetWeight;
+            // A cached value is returned when no port exists, so the direct read runs only when
+            // _COMx is set.
+            if (this._COMx == null) return NetWeight;
             status = "";
             NetWeight = -1;
             int lint = this._COMx.Read(data, 0, 100);
