@@ -225,7 +225,7 @@ namespace Jalmevik.Forest.Maxpos
 								loop=32;
 								break;
 							case "WAIT_BUYER_PAY":
-								jsres=SServicePosGetOnlinePayResult(hc,djs,wait) as g.xdic;
+								jsres=SServicePosGetOnlinePayResult(hc,djs,0) as g.xdic;
 								TradeStates=jsres.GetString("trade_status");
 								if(TradeStates=="WAIT_BUYER_PAY")
 								{
@@ -445,7 +445,7 @@ namespace Jalmevik.Forest.Maxpos
 			{
 				dic["parm"]=bills;
 				sql=ForestJson.to_sql(dic,"vip_orders","","paytype,billid,organ,depart,posid,receid,receipt,debittype,payment,parm,card_id,card_face,sum_pay,state,resume","",";",0);
-				sqlcnn.ExecuteSQLTransaction(sql);
+				if(!sqlcnn.ExecuteSQLTransaction(sql)) throw sqlcnn.ex;
 				resaultxml=hc.OnlinePay(g.xjson.to_string(dic));
 				jsres=g.xjson.to_object(resaultxml) as g.xdic;
 				s=ForestJson.GetItem(jsres,"status");
@@ -584,6 +584,8 @@ namespace Jalmevik.Forest.Maxpos
 			string status="",resaultxml="",jsondjs="",TradeStates="";
 			try{
 		
+			receipt=ForestJson.GetItem(dic,"receipt");
+			billid=ForestJson.GetItem(dic,"billid");
 			djs=dic;
 			jsondjs=g.xjson.to_string(djs);
 			TradeStates="WAIT_BUYER_PAY";
@@ -603,7 +605,7 @@ namespace Jalmevik.Forest.Maxpos
 					case "TRADE_SUCCESS":
 					case "TRADE_FINISHED":
 						sql=string.Format("update vip_orders set PRORESULT='{1}',status=1 where billid='{0}'",
-							billid, uf_sqlescape(resaultxml));
+							uf_sqlescape(billid), uf_sqlescape(resaultxml));
 						try{
 							sqlcnn.ExecuteTransaction(sql);
 						}
@@ -650,7 +652,7 @@ namespace Jalmevik.Forest.Maxpos
 			if(status != "SUCCESS")
 			{
 				sql=string.Format("update vip_orders set status={1},PRORESULT='{2}' where billid='{0}' and status=0",
-					billid, order, prores);
+					uf_sqlescape(billid), order, prores);
 				try{
 					sqlcnn.ExecuteTransaction(sql);
 				}
@@ -672,7 +674,7 @@ namespace Jalmevik.Forest.Maxpos
 				hc.Close();
 			}
 				sql=string.Format("update vip_orders set status={1},PRORESULT='{2}' where billid='{0}' and status=0",
-							billid, order, prores);
+							uf_sqlescape(billid), order, prores);
 				try{
 					sqlcnn.ExecuteTransaction(sql);
 				}
@@ -693,15 +695,15 @@ namespace Jalmevik.Forest.Maxpos
 			prores=ForestJson.GetItem(jsres,"sub_msg").Replace("'", "");
 		
 			sql=string.Format(
-				@"select max(line_no) from salestender where id={0};",
-				receipt);
+				@"select max(line_no) from salestender where id='{0}';",
+				uf_sqlescape(receipt));
 			loop=sqlcnn.GetInt32(sql);
 			loop++;
 		
 			sql=string.Format(
 				@"insert into salestender(id,line_no,selldate,payment,sum_sell,sum_price,cardType,cardid,card_face,card_money,organ,billid,status)
-					values({0},{1},now(),'{2}',{3},{4},'{5}','{6}','{7}',{8},'{9}','{10}',{11});",
-				receipt,
+					values('{0}',{1},now(),'{2}',{3},{4},'{5}','{6}','{7}',{8},'{9}','{10}',{11});",
+				uf_sqlescape(receipt),
 				loop,
 				payment,
 				ForestJson.GetItem(dic,"cur_pay"),
@@ -711,7 +713,7 @@ namespace Jalmevik.Forest.Maxpos
 				"",
 				dic.GetDecimal("card_money"),
 				SYS.Organ,
-				billid,
+				uf_sqlescape(billid),
 				0);
 			if(!sqlcnn.ExecuteSQLTransaction(sql)) throw sqlcnn.ex;
 			return null;
