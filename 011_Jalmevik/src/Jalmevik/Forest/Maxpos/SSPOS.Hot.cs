@@ -413,7 +413,7 @@ namespace Jalmevik.Forest.Maxpos
                     var liTmp = sqlcnn.GetSQLJSon(ls_sql);
                 }
                 iw_parent?.DiaplayCurrentInfo(li[0]);
-                if (iw_parent.SYS.posetup["realtimeprint"] == "在线打印")
+                if (iw_parent != null && iw_parent.SYS.posetup["realtimeprint"] == "在线打印")
                 {
                     // Live printing sends the header on the first line. From the second line on,
                     // it prints the previous line, so each line is printed once the next scan
@@ -480,6 +480,7 @@ namespace Jalmevik.Forest.Maxpos
                     case "微卡券":
                     case "提货卡":
                     case "储值卡":
+                        string ls_payname = ServerPort;
                         ServerHost = SYS.posetup["server_name"];
                         ServerPort = SYS.posetup["server_port"];
                         if (ServerHost == string.Empty)
@@ -499,7 +500,7 @@ namespace Jalmevik.Forest.Maxpos
                         if (!g.xapi.IsNumber(ServerPort))
                             ServerPort = "7296";
                         //1 直联 2 帕萨迪娜 
-                        if ((SYS.ConnectionType == "DirectConnection" || SYS.posetup["PumaService"] == "NO") && !"微卡券,提货卡,储值卡".Contains(ServerPort))
+                        if ((SYS.ConnectionType == "DirectConnection" || SYS.posetup["PumaService"] == "NO") && !"微卡券,提货卡,储值卡".Contains(ls_payname))
                         {
                             tcp = new DirectConnection();
                             tcp.corpid = SYS.corpid;
