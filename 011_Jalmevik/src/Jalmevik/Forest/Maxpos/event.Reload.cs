@@ -288,8 +288,8 @@ order by salesitems.line_no";
 
         /// <summary>
         /// This overload gives the same header, tender and state figures as the screen version, but
-        /// builds them in a new bill_status and leaves the screen untouched. The header query still
-        /// runs on sqlca, while the lookups run on scc. It skips the member card-type backfill, the
+        /// builds them in a new bill_status and leaves the screen untouched. The header query and
+        /// the lookups run on scc. It skips the member card-type backfill, the
         /// card-expiry check, the 盘点 switch, and the rulecut and card-discount recalculation, so
         /// rulecut and skyh stay at their defaults.
         /// </summary>
@@ -358,7 +358,7 @@ order by salesitems.line_no";
 			sales.vip_handset,
 			sales.rulecut,
 			sales.xj";
-                    lds = sqlca.GetSQLJSon(ls_sql);
+                    lds = scc.GetSQLJSon(ls_sql);
                     if (lds != null && lds.Count == 1)
                     {
                         item = lds[0];
