@@ -493,7 +493,6 @@ replace into sales select * from sales_bak order by id desc limit 1;";
 				and salesitems.line_no={Bill.lastrow} 
 				and salesitems.type not in ('作废','删除')
 				and commodity.code=salesitems.code 
-				and commodity.price=0 
 				and commodity.state<>'禁用'";
             using (var dr = this.sqlca.GetReader(ls_sql))
             {
