@@ -177,6 +177,7 @@ namespace Jalmevik.Forest.Maxpos
 						commodity.provider
 					from sell_waste_bak,commodity
 					where sell_waste_bak.receipt='{ls_receipt}' 
+						and sell_waste_bak.selldate>='{ls_startdate}' and sell_waste_bak.selldate<date_add('{ls_enddate}',interval 1 day)
 						and sell_waste_bak.type not in ('作废','删除') 
 						and sell_waste_bak.type<>'退货'
 						and commodity.code=sell_waste_bak.code";
@@ -189,6 +190,7 @@ namespace Jalmevik.Forest.Maxpos
 
 
                     AutoResetEvent signal = new AutoResetEvent(false);
+                    bool lb_timeout = false;
 
                     new Thread(() =>
                     {
@@ -211,16 +213,20 @@ namespace Jalmevik.Forest.Maxpos
                                     { "organ", SYS.Organ }
                                 };
 
-                            ls_result = conn.GetReceiptList(dic);
-                            rs = g.xjson.to_object(ls_result) as g.xdic;
+                            var ls_reply = conn.GetReceiptList(dic);
+                            var rsx = g.xjson.to_object(ls_reply) as g.xdic;
                             // On a non-OK reply the local rows from sell_waste_bak are used
                             // unchanged; the finally block still releases the waiting caller.
-                            if (rs.GetString("ReturnCode") != "OK")
+                            if (rsx.GetString("ReturnCode") != "OK")
                                   return;
 
                             
-                            var rowsNew = (rs["Result"]as object[] ).Cast<g.xdic>().ToList();
+                            var rowsNew = (rsx["Result"]as object[] ).Cast<g.xdic>().ToList();
 
+                            lock (signal)
+                            {
+                            if (lb_timeout)
+                                  return;
                             if (list is null || list.Count<=0  )
                             {
                                     list = rowsNew;
@@ -238,6 +244,7 @@ namespace Jalmevik.Forest.Maxpos
                               if (toAdd is not null && toAdd.Count > 0 )
                                     list.AddRange(toAdd );
 
+                            }
                             }
 
 
@@ -257,10 +264,10 @@ namespace Jalmevik.Forest.Maxpos
 
                     }).Start();
 
-                    // Waits at most 8 seconds for the server lookup. On timeout the thread may
-                    // still be merging into list while the code below reads it, and its result can
-                    // arrive too late to be used.
-                    signal.WaitOne(8000);
+                    // Waits at most 8 seconds for the server lookup. On timeout a result that
+                    // arrives later is not merged into list.
+                    if (!signal.WaitOne(8000))
+                        lock (signal) lb_timeout = true;
 
                     #endregion
 
@@ -383,6 +390,8 @@ namespace Jalmevik.Forest.Maxpos
                             continue;
 
                         AutoResetEvent signal = new AutoResetEvent(false);
+                        decimal ld_bag_money = 0;
+                        bool lb_done = false;
                         new Thread(() =>
                         {
                             Thread.CurrentThread.IsBackground = true;
@@ -393,6 +402,7 @@ namespace Jalmevik.Forest.Maxpos
                                 using (var conn = uf_server_connect("ServerConfig"))
                                 {
                                     var sbb = new StringBuilder();
+                                    string ls_sqlx;
                                     var parama = new g.xdic
                                 {
                                     { "PayType", "储值卡"},
@@ -401,31 +411,32 @@ namespace Jalmevik.Forest.Maxpos
                                     { "nature", "00,01,02"}
                                 };
 
-                                    ls_result = conn.GetCardMoney(g.xjson.to_string(parama));
+                                    var ls_reply = conn.GetCardMoney(g.xjson.to_string(parama));
 
 
-                                    parama = g.xjson.to_object(ls_result) as g.xdic;
+                                    parama = g.xjson.to_object(ls_reply) as g.xdic;
 
                                     if (parama is not null)
                                     {
                                         if (parama["vip_cards"] is not null)
                                         {
-                                            ls_sql = ForestJson.to_sql(parama["vip_cards"], "vip_cards", "replace", "", "authcode");
-                                            sbb.AppendLine(ls_sql);
+                                            ls_sqlx = ForestJson.to_sql(parama["vip_cards"], "vip_cards", "replace", "", "authcode");
+                                            sbb.AppendLine(ls_sqlx);
                                         }
 
                                         if (parama["vip_customers"] is not null)
                                         {
-                                            ls_sql = ForestJson.to_sql(parama["vip_customers"], "vip_customers", "replace", "", "mobile1");
-                                            sbb.AppendLine(ls_sql);
+                                            ls_sqlx = ForestJson.to_sql(parama["vip_customers"], "vip_customers", "replace", "", "mobile1");
+                                            sbb.AppendLine(ls_sqlx);
                                         }
 
                                         if (parama["vip_bags"] is not null)
                                         {
-                                            ls_sql = ForestJson.to_sql(parama["vip_bags"], "vip_bags", "replace");
-                                            sbb.AppendLine(ls_sql);
+                                            ls_sqlx = ForestJson.to_sql(parama["vip_bags"], "vip_bags", "replace");
+                                            sbb.AppendLine(ls_sqlx);
                                             //储值卡金额处理
-                                            ld_card_money = (parama["vip_bags"] as object[]).Sum(row => (row as g.xdic).GetString("nature") == "05" ? (row as g.xdic).GetDecimal("card_money") : 0);
+                                            ld_bag_money = (parama["vip_bags"] as object[]).Sum(row => (row as g.xdic).GetString("nature") == "05" ? (row as g.xdic).GetDecimal("card_money") : 0);
+                                            lb_done = true;
 
                                         }
 
@@ -445,9 +456,9 @@ namespace Jalmevik.Forest.Maxpos
 
                                 }
                             }
-                            catch
+                            catch (Exception ex)
                             {
-
+                                g.xerr.save_exception(ex);
 
                             }
                             finally
@@ -460,7 +471,7 @@ namespace Jalmevik.Forest.Maxpos
                         }).Start();
 
                         //等待待
-                        if (!signal.WaitOne(2 * 1000))
+                        if (!signal.WaitOne(2 * 1000) || !lb_done)
                         {
                             
                             ls_sql = $@"select sum(vip_bags.card_money) from vip_bags inner join vip_cards on vip_cards.card_id='{uf_sqlstr(ps.GetString("cardid")) }' and vip_cards.book_id=vip_bags.book_id
@@ -468,6 +479,8 @@ namespace Jalmevik.Forest.Maxpos
 
                             ld_card_money = sqlca.GetDecimal(ls_sql) ;
                         }
+                        else
+                            ld_card_money = ld_bag_money;
 
 
                         
@@ -562,9 +575,9 @@ namespace Jalmevik.Forest.Maxpos
                                         var conn1 = sqlca.Clone() as SQLDbConnection;
                                         conn1.Open();
 
-                                        ls_sql = $@"select * from vip_orders where busdate>='{dic.GetDateTime("selldate").ToString("yyyy-MM-dd HH:mm:ss")}' and busdate<=date_add('{dic.GetDateTime("selldate").ToString("yyyy-MM-dd HH:mm:ss")}',interval 1 day) and receipt='{ uf_sqlstr(dic.GetString("receipt")) }' and posid='{uf_sqlstr(dic.GetString("posid")) }' ";
+                                        var ls_sqlv = $@"select * from vip_orders where busdate>='{dic.GetDateTime("selldate").ToString("yyyy-MM-dd HH:mm:ss")}' and busdate<=date_add('{dic.GetDateTime("selldate").ToString("yyyy-MM-dd HH:mm:ss")}',interval 1 day) and receipt='{ uf_sqlstr(dic.GetString("receipt")) }' and posid='{uf_sqlstr(dic.GetString("posid")) }' ";
 
-                                        orderlist = conn1.GetSQLJSon(ls_sql);
+                                        orderlist = conn1.GetSQLJSon(ls_sqlv);
                                         ls_result = orderlist.FirstOrDefault()?.GetString("proresult");
 
 
@@ -850,7 +863,7 @@ namespace Jalmevik.Forest.Maxpos
         SALES.RECEIPT,
 		count(distinct salesitems.code) as nums,
 		sum(salesitems.amount) as amount,
-	    round(SUM(salesitems.SUM_SELL) * (case when ifnull(sales.discount,100)<=0 or ifnull(sales.discount,100)>100 then 100.00 else sales.discount * 0.01 end)  -  sales.rebate,2) AS sum_sell
+	    round(SUM(salesitems.SUM_SELL) * (case when ifnull(sales.discount,100)<=0 or ifnull(sales.discount,100)>100 then 1.00 else ifnull(sales.discount,100) * 0.01 end)  -  sales.rebate,2) AS sum_sell
     FROM SALES left join salesitems on salesitems.id=sales.id
 	WHERE SALES.Suspend = 1 and sales.posid='{SYS.posid}'
 	group by 
