@@ -562,6 +562,7 @@ select 1 from salesitems where id={Bill.id} and code in ('26666666','28888888','
                     vip_order["state"] = -1;
                     vip_order["resume"] = "网上商城";
                     vip_order["status"] = 1;
+                    ls_sql += $"update salestender set payment='网上商城' where id={Bill.id} and payment='现金';";
                     ls_str = ForestJson.to_sql(vip_order, "vip_orders", "replace", "paytype,busdate,billid,organ,depart,posid,receid,receipt,debittype,payment,card_id,card_face,sum_pay,state,resume,status");
                     ls_sql += ls_str;
 
@@ -627,6 +628,9 @@ select 1 from salesitems where id={Bill.id} and code in ('26666666','28888888','
                         var ls_sql1 = $@"select sum(case when type in ('付款','找钱') then 0 - sum_sell 
 													when type='单品销售' and amount<0 then -99999999 
 													when type='赠送' and sum_sell<>0 then 99999999 else sum_sell end) from sell_waste_day where receipt='{uf_sqltext(Bill.receipt)}' and type not in ('网上商城','批发销售','费用收入','费用支出','作废','删除');";
+                        cmd.CommandText = ls_sql1;
+                        var lo_total = cmd.ExecuteScalar();
+                        ld_total = (lo_total == null || lo_total == DBNull.Value) ? 0.00m : Convert.ToDecimal(lo_total);
                         if (ld_total > 9999999.00m)
                         {
                             trans.Rollback();
@@ -905,7 +909,7 @@ select 1 from salesitems where id={Bill.id} and code in ('26666666','28888888','
                 {
                     iw_parent.n_printer.uf_print_json(rs, Jalmevik.NoName.ApplicationPath + "\\PrnStyle\\中奖信息\\中奖信息凭条.txt");
                 }catch(Exception ex) {
-                    throw ex;
+                    g.xerr.save_exception(ex);
                 }
             }
             try
@@ -914,7 +918,7 @@ select 1 from salesitems where id={Bill.id} and code in ('26666666','28888888','
                 {
                     iw_parent.n_printer.uf_printplate(Bill.id, "ALL", "", "收银打印机", true);
                 }
-            }catch(Exception ex) {throw ex; }
+            }catch(Exception ex) {g.xerr.save_exception(ex); }
 
             uf_operator_log("正在执行总计007", "temp");
             if (ls_upitems != string.Empty)
