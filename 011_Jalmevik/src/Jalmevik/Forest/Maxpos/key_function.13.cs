@@ -346,11 +346,11 @@ namespace Jalmevik.Forest.Maxpos
                     ls_style3 = ls_style3 + "      *     " + Math.Round((Bill.pay_total - ldc_je) / Bill.pay_total, 4).ToString("0.0000");
             }
             // The "1 == 1" makes this branch run for every bill. Tender of type 其它 with card type
-            // 0099 is what uf_bags_present records for free bags, so that amount never earns
-            // points.
+            // 0099 or the configured voucher code is what uf_bags_present records for free bags,
+            // so that amount never earns points.
             if (SYS.VNT_MESSAGE.IndexOf("积分支付") >= 0 || 1 == 1)
             {
-                ls_sql = string.Format("select sum(sum_sell) from salestender where id={0} and payment='其它' and cardtype='0099' ", Bill.id);
+                ls_sql = string.Format("select sum(sum_sell) from salestender where id={0} and payment='其它' and cardtype in ('0099',(select code from code_list where class='OP' and name like '%券%' limit 1)) ", Bill.id);
                 ldc_je = sqlcnn.GetDecimal(ls_sql);
                 if (ldc_je > 0)
                     ls_style3 = ls_style3 + "      *     " + Math.Round((Bill.pay_total - ldc_je) / Bill.pay_total, 4).ToString("0.0000");
@@ -537,7 +537,7 @@ namespace Jalmevik.Forest.Maxpos
             sb.AppendLine(ls_sql);
             // 更新会员卡消费积分(积分支付)
             ls_sql = string.Format(@"update vip_cards inner join salestender on salestender.id={0} and salestender.payment='积分' and salestender.cardid=vip_cards.card_id
-				set vip_cards.integral_all=ifnull(vip_cards.integral_all,0)-ifnull(salestender.sum_price,0);", Bill.receipt);
+				set vip_cards.integral_all=ifnull(vip_cards.integral_all,0)-ifnull(salestender.sum_price,0);", Bill.id);
             sb.AppendLine(ls_sql);
             if (SYS.posetup["DebugMode"] == "YES")
             {
@@ -564,9 +564,9 @@ namespace Jalmevik.Forest.Maxpos
             if (SYS.posetup["购物袋免费"].ToUpper() != "YES")
                 return 1;
             // 是否用券
-            ls_sql = string.Format("select 1 from salestender where id={0} and payment='其它' and cardtype='0099'", Bill.id);
-            // An existing 其它/0099 tender means the bags were already settled, which keeps the
-            // voucher from being added twice.
+            ls_sql = string.Format("select 1 from salestender where id={0} and payment='其它' and cardtype in ('0099',(select code from code_list where class='OP' and name like '%券%' limit 1))", Bill.id);
+            // An existing 其它 tender with card type 0099 or the voucher code means the bags were
+            // already settled, which keeps the voucher from being added twice.
             if (sqlca.Exists(ls_sql))
                 return 1;
             // Bag items are those listed in an unexpired 收银购物袋设置 promotion.
