@@ -40,6 +40,14 @@ namespace Jalmevik.Forest.Maxpos
 			{
 				sqlcnn = sqlca.Clone() as SQLDbConnection;
 				sqlcnn.Open();
+				try
+				{
+					return uf_calculate_ms(sqlcnn, as_type);
+				}
+				finally
+				{
+					sqlcnn.Close();
+				}
 			}
 
 			// Discounts are not worked out once any payment has been taken, nor again once rulecut
