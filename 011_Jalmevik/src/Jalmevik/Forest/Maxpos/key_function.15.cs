@@ -389,8 +389,8 @@ WHERE salesitems.id={0}
                 ls_sql = uf_gettotal(sqlcnn, ref ldec_skje, "作废");
                 ls_sql = ls_sql + string.Format(
                 @"update sell_waste_day set type='{1}' where receipt='{0}' and type<>'授权操作';
-						update sales set Suspend = 8 where id={0};update sales_bak set Suspend = 8 where id={0};"
-                , (Bill.receipt), "作废");
+						update sales set Suspend = 8 where id={2};update sales_bak set Suspend = 8 where id={2};"
+                , (Bill.receipt), "作废", Bill.id);
                 try
                 {
                     sqlcnn.ExecuteTransaction(ls_sql);
