@@ -490,6 +490,7 @@ from vip_cards left join vip_customers on vip_customers.id = vip_cards.customer_
             ls_sql = string.Format(ls_sql, ls_card_sql);
             ls_sql += " order by sort asc";
             row_list = scc.GetSQLJSon(ls_sql);
+            if (row_list != null && row_list.Count > 0) ls_cardid = row_list[0].GetString("card_id");
             if (row_list == null || row_list.Count <= 0)
             {
                 AutoResetEvent signal = new AutoResetEvent(false);
@@ -522,7 +523,7 @@ from vip_cards left join vip_customers on vip_customers.id = vip_cards.customer_
                                 // equals the requested id is preferred, then the one whose card
                                 // face matches.
                                 var list = (js_arg["vip_cards"] as object[]).OrderBy(row => (row as xdic).GetString("card_id") == js_arg.GetString("card_id") ? 0 : 9999).ThenBy(row => (row as xdic).GetString("card_face") == js_arg.GetString("card_id") ? 0 : 9999);
-                                ls_cardid = (list.FirstOrDefault() as xdic)?.GetString("card_id");
+                                ls_cardid = (list.FirstOrDefault() as xdic)?.GetString("card_id") ?? string.Empty;
                             }
                             else
                             {
@@ -701,6 +702,7 @@ from vip_cards left join vip_customers on vip_customers.id = vip_cards.customer_
                         ls_y["state"] = "正常";
 
                         ls_json = ForestJson.to_sql(ls_y, sqlca.Database + ".wkq_list", "", "organ,card_id,card_type,card_num,card_money,recdate,startdate,enddate,state");
+                        sb.AppendLine(ls_json);
 
                         ls_y["busdate"] = DateTime.Now;
                         ls_y["billid"] = js.GetString("posid") + " " + js.GetString("receipt");
