@@ -259,9 +259,10 @@ namespace Jalmevik.Forest.Maxpos {
                     ldc_sum = lists.Sum(row1 => row1.GetDecimal("sum_pre"));
                     // If the shares miss the rule's saving by 0.5 or more, the qualifying lines do
                     // not match the rule, so the method stops. The item discounts committed above
-                    // stay in place.
+                    // stay in place, and their saving is recorded on the receipt.
                     if (Math.Abs(ldc_sum - row.GetDecimal("sum_pre")) >= 0.5m) {
                         uf_errorwait("商品满省执行失败1!");
+                        uf_commit_item_rule(ldc_bill_rule);
                         return 0;
                     }
                     // This pushes the rounding remainder onto the largest line so that the shares
@@ -352,7 +353,7 @@ namespace Jalmevik.Forest.Maxpos {
                             ls_lines.Add(row.GetString("line_no"));
                         } else if (ldc_sum < ldc_row_sum) {
                             xdic row0 = ForestJson.Clone(row);
-                            row0["line_no"] = Bill.lastrow + 1;
+                            row0["line_no"] = Bill.lastrow + list_wait.Count + 1;
                             row0["target_amou"] = row0.GetDecimal("amount") - (ldc_row_sum - ldc_sum);
                             row0["sum_sell"] = Math.Round(row0.GetDecimal("sum_sell") / row0.GetDecimal("amount") * row0.GetDecimal("target_amou"), 2);
                             row0["amount"] = row0["target_amou"];
@@ -399,9 +400,11 @@ namespace Jalmevik.Forest.Maxpos {
             ls_sql=$"update sales set rulecut={ldc_totalrule} where id={Bill.id};";
             sb.AppendLine(ls_sql);
             // A saving larger than the receipt total is refused. In that case the final batch,
-            // including the rulecut update, is not written.
+            // including the rulecut update, is not written, and only the item-discount saving
+            // already committed is recorded.
             if (Bill.total -ldc_totalrule < 0) {
                 uf_errorwait("满省执行出现错误2！");
+                uf_commit_item_rule(ldc_bill_rule);
                 li_ret=0;
             } else {
                 ls_sql=sb.ToString();
@@ -417,6 +420,7 @@ namespace Jalmevik.Forest.Maxpos {
                 Bill.total -= ldc_totalrule;
                 Bill.pay_total -= ldc_totalrule;
                 Bill.pay_sum -= ldc_totalrule;
+                Bill.lastrow += list_wait?.Count ?? 0;
                 // State 4 is set only when a spend-and-save deduction was made. Otherwise the
                 // state is left as it was.
                 Bill.state = ldc_last_bill_rule > 0 ? 4 : Bill.state;
@@ -424,6 +428,18 @@ namespace Jalmevik.Forest.Maxpos {
             }
             
             return li_ret;
+        }
+        private void uf_commit_item_rule(decimal adc_rule) {
+            if (adc_rule <= 0) return;
+            try {
+                sqlca.ExecuteTransaction($"update sales set rulecut={adc_rule} where id={Bill.id};");
+            } catch (Exception ex) {
+                xerr.save_exception(ex);
+                throw ex;
+            }
+            Bill.total -= adc_rule;
+            Bill.pay_total -= adc_rule;
+            Bill.pay_sum -= adc_rule;
         }
         /// <summary>
         /// The value is escaped for use inside single-quoted SQL literals, and null becomes an
