@@ -255,6 +255,12 @@ where commodity.code like '_{0}_' and commodity.state='正常' and exists(select
                         ls_sql = gf_add_where(ls_sql, ls_where) + " limit 30";
                         var rows = sqlcnn.GetSQLJSon(ls_sql);
                         ls_code = string.Empty;
+                        if (rows != null && rows.Count == 1) ls_code = rows[0].GetString("code");
+                        else if (rows != null && rows.Count > 1 && ab_choose)
+                        {
+                            var pick = await iw_parent.ShowDialog("Touch.Controls.w_code_list_choose", rows, false, null, "") as g.xdic;
+                            ls_code = pick == null ? string.Empty : pick.GetString("code");
+                        }
                     }
                 } while (false);
             }
@@ -617,7 +623,7 @@ where commodity.code like '_{0}_' and commodity.state='正常' and exists(select
                     ls_sql = string.Format(
     @"update salesitems set salesitems.discount = salesitems.discount + round(salesitems.sum_sell - salesitems.amount * {2},2)
 					,salesitems.sum_sell = round(salesitems.amount * {2},2) ,salesitems.selltype={3}
-					where salesitems.id={0} and salesitems.code={1} and salesitems.sum_sell > salesitems.amount * {2}", Bill.id.ToString(), ls_code, ld_spec_price.ToString(), ai_selltype.ToString());
+					where salesitems.id={0} and salesitems.code='{1}' and salesitems.sum_sell > salesitems.amount * {2}", Bill.id.ToString(), uf_sqlstr(ls_code), ld_spec_price.ToString(), ai_selltype.ToString());
 					try
                     {
 						sqlca.ExecuteTransaction(ls_sql);
