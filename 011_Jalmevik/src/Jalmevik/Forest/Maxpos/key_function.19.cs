@@ -395,18 +395,20 @@ where sales.id={0}
 
             var sum_sell = (sales["salesitems"] as List<g.xdic>).Sum(row => row.GetDecimal("sum_sell"));
             // When the grouped lines differ from pay_total, each row, largest first, is lowered by
-            // its share of the sum rounded to cents. For example, a 60.00 row in a 100.00 bill is
-            // lowered by 0.60. Whatever is still left is taken off the largest row.
+            // its share of the difference rounded to cents. For example, a 60.00 row in a 100.00
+            // bill with a 0.05 difference is lowered by 0.03. Whatever is still left is taken off
+            // the largest row.
             if (sum_sell != sBill.pay_total)
             {
                 over = Math.Round(sum_sell - sBill.pay_total, 2);
+                var diff = over;
                 var list = (sales["salesitems"] as List<g.xdic>).OrderByDescending(row => row.GetDecimal("sum_sell"));
 
                 foreach (var row in list)
                 {
                     if (over == 0)
                         break;
-                    var sum = Math.Round(row.GetDecimal("sum_sell") / sum_sell, 2);
+                    var sum = Math.Round(row.GetDecimal("sum_sell") / sum_sell * diff, 2);
                     if (sum != 0)
                     {
                         row["sum_sell"] = Math.Round(row.GetDecimal("sum_sell") - sum, 2);
