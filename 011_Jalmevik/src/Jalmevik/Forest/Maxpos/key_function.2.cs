@@ -239,6 +239,7 @@ namespace Jalmevik.Forest.Maxpos
 						uf_sqlstr(iw_parent.SYS.BankType), "信用卡", uf_sqlstr(ForestJson.GetItem(bank.jin, "手机二维码")), "", 
 					uf_sqlstr(g.xjson.to_string(bank.jin)), bank.jin.GetDecimal("交易金额"), -1, uf_sqlstr(bank.OperationType));
 					sqlca?.ExecuteTransaction(ls_sql);
+					ls_sql = string.Empty;
 				}
 				if (bank.StartExecProcess() == 0)
 					lb_exchanged = bank.SetExtResult();
@@ -262,7 +263,7 @@ namespace Jalmevik.Forest.Maxpos
 			{
 				// Failing to record the result must not hide the outcome of the exchange, so any
 				// error here is ignored.
-				try { sqlca?.ExecuteTransaction(ls_sql); } catch { }
+				try { if (ls_sql != string.Empty) sqlca?.ExecuteTransaction(ls_sql); } catch { }
 				// The working directory is set back to the application path whatever the exchange
 				// left it as.
 				Directory.SetCurrentDirectory(Jalmevik.NoName.ApplicationPath);
@@ -276,7 +277,7 @@ namespace Jalmevik.Forest.Maxpos
 			String b = dec;
 			// Sign-in, balance, reprint and summary operations move no money. They skip the result
 			// checks, and ld_pay is set to 0 so no payment is booked.
-			if (b != "功能调用" && b != "签到" && b != "查余额" && b != "查询余额" && b != "重打印" && b != "重打" && b != "重打印最后一笔" && b != "重打最后一笔" && b != "重打上笔交易" && b != "当班结算" && b != "打印交易汇总") 
+			if (b != "功能调用" && b != "签到" && b != "查余额" && b != "查询余额" && b != "重打印" && b != "重打小票" && b != "重打" && b != "重打印最后一笔" && b != "重打最后一笔" && b != "重打上笔交易" && b != "当班结算" && b != "打印交易汇总") 
 			{
 				if (!bank.CheckProcessResult())
 					return uf_bankmis_error(bank);
@@ -332,7 +333,7 @@ namespace Jalmevik.Forest.Maxpos
 						ls_payment = bank.GetPaymentType(bank.jout);
 						if (string.IsNullOrEmpty(ls_payment))
 							ls_payment = "信用卡";
-						li_rc = uf_payment(ls_payment, ld_paid, ls_cardid, ls_cardtype, "", this.iw_parent.SYS.Organ);
+						li_rc = uf_payment(ls_payment, ld_paid, ls_cardid, ls_cardtype, "", this.iw_parent != null ? this.iw_parent.SYS.Organ : this.SYS.Organ);
 						if (li_rc != 1)
 							return 0;
 					}
@@ -341,7 +342,7 @@ namespace Jalmevik.Forest.Maxpos
 			}
 			#endregion
 			#region 刷卡凭条打印
-			if (lb_print && (this.iw_parent.SYS.PrintCredit == "YES" || this.iw_parent.SYS.posetup["PrintCredit"] == "YES"))
+			if (lb_print && this.iw_parent != null && (this.iw_parent.SYS.PrintCredit == "YES" || this.iw_parent.SYS.posetup["PrintCredit"] == "YES"))
 			{
 				List<string> lResult = bank.uf_bankpay_print();
 				for (int i = 0; lResult != null && i < lResult.Count; i++)
@@ -545,7 +546,7 @@ namespace Jalmevik.Forest.Maxpos
 					rs = e;
 
 					ls_receipt = rs.GetString("receipt");
-					li_id = long.Parse(ls_receipt);
+					if (g.xapi.IsNumber(ls_receipt)) li_id = long.Parse(ls_receipt);
 
 					if (list == null || list.Count() == 0)
 					{
