@@ -213,7 +213,7 @@ from commodity left join pop_info on commodity.code=pop_info.code
 	and pop_info.startdate<=date_format(now(),'%Y-%m-%d')
 	and pop_info.spec_price > 0
 	and pop_info.bill_type='商品返利促销' 
-where  exists(select 1 from salesitems where salesitems.id={0} and salesitems.code=pop_info.code)
+where  exists(select 1 from salesitems where salesitems.id={0} and salesitems.code=commodity.code)
 	order by commodity.code asc,pop_info.spec_price desc;
 ", this.Bill.id.ToString());
                     break;
