@@ -162,6 +162,10 @@ namespace Jalmevik.Forest.Maxpos
 											s1["sell_price"] = p1.GetDecimal("spec_price");
 											s1["selltype"] = 35;
 										}
+										else
+										{
+											s1["sum_sell"] = s1.GetDecimal("sum_sell") - s2.GetDecimal("sum_sell");
+										}
 
 										s1["amount"] = p1.GetDecimal("cur_amou");
 										p1["cur_amou"] = 0;
@@ -183,7 +187,7 @@ namespace Jalmevik.Forest.Maxpos
 						{
 							// The bill's lines are replaced wholesale, so split lines and repriced
 							// lines land in one transaction.
-							ls_sql = string.Format("delete from salesitems where id={0};", Bill.id);
+							ls_sql = string.Format("delete from salesitems where id={0} and type not in ('作废','删除');", Bill.id);
 							sb.AppendLine(ls_sql);
 							ls_sql = ForestJson.to_sql(salesitems, "salesitems", replace: "replace",
 								exc: "id,line_no,selldate,code,amount,sum_sell,sum_price,depart,discount,price,sell_price,agio,zg_agio,disc_num,type,selltype,isplu,tare,specflag,qflag,barcode,uncode,seller,pay_info,disc_info");
