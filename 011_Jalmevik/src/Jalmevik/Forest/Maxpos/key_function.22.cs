@@ -116,7 +116,7 @@ namespace Jalmevik.Forest.Maxpos
                         ls_Organ = ids.IsDBNull(6) ? string.Empty : ids.GetString(6);
                         ls_billid = ids.IsDBNull(7) ? string.Empty : ids.GetString(7);
                         // Only a group larger than what is still due creates a balancing line;
-                        // smaller groups are neither counted nor deducted.
+                        // smaller groups are deducted from what is still due.
                         if (ldc_rpl > Remainder)
                         {
                             // Ranks above 5 are added to the change figure rather than being
@@ -151,6 +151,10 @@ namespace Jalmevik.Forest.Maxpos
                                     uf_sql_text(ls_billid));
 
 
+                        }
+                        else
+                        {
+                            Remainder -= ldc_rpl;
                         }
                     }
                 }
@@ -369,8 +373,9 @@ namespace Jalmevik.Forest.Maxpos
             if (Bill.id <= 0)
             {
                 insertJson += sqlca.GenerateIdentityString("SALES");
-                // Barcode, jjfs and plu are carried over into the new Bill object.
+                // Barcode, vip, jjfs and plu are carried over into the new Bill object.
                 ls_barcode = Bill.barcode;
+                string ls_vip = Bill.vip;
                 question = Bill.jjfs;
                 receid = Bill.plu;
                 Bill = new bill_status();
@@ -378,6 +383,7 @@ namespace Jalmevik.Forest.Maxpos
                 Bill.barcode = ls_barcode;
                 Bill.jjfs = question;
                 Bill.plu = receid;
+                Bill.vip = ls_vip;
                 Bill.ab_yh = false;
                 Bill.id = sqlca.GetInt64(insertJson);
                 Bill.selldate = ldt_opend;
