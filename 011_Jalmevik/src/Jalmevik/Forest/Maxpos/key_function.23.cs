@@ -422,7 +422,7 @@ namespace Jalmevik.Forest.Maxpos
                 }
             }
 
-            if (SYS == null)
+            if (SYS != null)
             {
 
                 ls_sql = $"select * from keymap order by (case when posid='{SYS.posid}' then 0 else 1 end)";
@@ -549,7 +549,7 @@ namespace Jalmevik.Forest.Maxpos
             if (dic.GetDecimal("amount") <= 0)
             {
                 //删除
-                ls_sql = string.Format(@"update salesitems set type='删除' where id={0} and line_no={1}", string.IsNullOrEmpty(Bill.receipt) ? Bill.id : Bill.receipt, dic.GetInt32("line_no"));
+                ls_sql = string.Format(@"update salesitems set type='删除' where id={0} and line_no={1}", Bill.id, dic.GetInt32("line_no"));
                 try
                 {
                     sqlcnn.ExecuteTransaction(ls_sql);
