@@ -29,7 +29,7 @@ public partial class key_function
         List<xdic> ds_pop_minfo = null;
         string ls_bzr = string.Empty;
         string ls_lineno = string.Empty;
-        string ls_code = s1.GetString("code");
+        string ls_code = s1.GetString("code")?.Replace("\\", "\\\\").Replace("'", "''");
         string ls_barcode = s1.GetString("barcode");
         decimal ll_price = s1.GetDecimal("price");
         decimal ll_amount1 = s1.GetDecimal("amount");
@@ -719,7 +719,7 @@ public partial class key_function
             }
             if (as_operation_type == "amount" && SYS.posetup["amou_pprice"] == "YES" && tempRow.GetDecimal("amount") > 1)
             {
-                ls_sql = $@"select commodity.price / commodity_chi.amount from commodity inner join commodity_chi on commodity_chi.code='{tempRow.GetString("code")}' 
+                ls_sql = $@"select commodity.price / commodity_chi.amount from commodity inner join commodity_chi on commodity_chi.code='{tempRow.GetString("code")?.Replace("\\", "\\\\").Replace("'", "''")}' 
 							and commodity_chi.id=commodity.code and commodity_chi.amount>1 and {tempRow["amount"]} % commodity_chi.amount = 0 
 							where commodity.nature='组装商品'";
                 decimal zjZJ = sqlconn.GetDecimal(ls_sql);
