@@ -68,6 +68,7 @@ namespace Jalmevik.Forest.Maxpos
 			{
 				// When the caller passes a connection it is reused; otherwise a connection is
 				// opened from ServerConfig for the payment named in js.
+				lb_close = hc == null;
 				hc = hc ?? uf_server_connect("ServerConfig", js.GetString("payment"));
 			}
 			catch (Exception ex)
@@ -86,6 +87,7 @@ namespace Jalmevik.Forest.Maxpos
 				if (jdata.Count <= 0)
 				{
 					uf_errorwait("未能正确查找订单信息");
+					if (lb_close) hc.Close();
 					return 0;	//返回支付错误信息
 				}
 
@@ -107,6 +109,7 @@ namespace Jalmevik.Forest.Maxpos
 				if (!base_function.IsNumber(ls_sum_pay))
 				{
 					uf_errorwait("无效的付金额金额!");
+					if (lb_close) hc.Close();
 					return 0; //返回支付错误信息
 				}
 				ld_sum_pay = decimal.Parse(ls_sum_pay);
@@ -124,6 +127,7 @@ namespace Jalmevik.Forest.Maxpos
 				if (!base_function.IsNumber(ls_sum_pay))
 				{
 					uf_errorwait("无效的付金额金额!");
+					if (lb_close) hc.Close();
 					return 0; //返回支付错误信息
 				}
 				ld_sum_pay = decimal.Parse(ls_sum_pay);
@@ -225,19 +229,24 @@ namespace Jalmevik.Forest.Maxpos
 							if (dic.GetString("wkq_state") != "正常")
 							{
 								uf_errorwait("卡券状态(" + dic.GetString("wkq_state") + "),不允许进行本项操作!");
+								if (lb_close) hc.Close();
 								return 0;
 							}
 							if (dic.GetDateTime("startdate") > DateTime.Today)
 							{
 								uf_errorwait("卡券未到使用日期");
+								if (lb_close) hc.Close();
 								return 0;
 							}
 							if (dic.GetDateTime("enddate") < DateTime.Today || dic.GetDateTime("enddate") < dic.GetDateTime("startdate"))
 							{
 								uf_errorwait("卡券已过期!");
+								if (lb_close) hc.Close();
 								return 0;
 							}
-							return uf_wkqzk(dic);
+							li_status = uf_wkqzk(dic);
+							if (lb_close) hc.Close();
+							return li_status;
 						}
 					}
 				}
@@ -336,6 +345,11 @@ namespace Jalmevik.Forest.Maxpos
 
 				uf_operator_log("支付数据返回成功!");
 				var dic = g.xjson.to_object(retjs) as g.xdic;
+				if (dic == null)
+				{
+					uf_errorwait(string.IsNullOrEmpty(hc.ErrorMessage) ? "支付失败!" : hc.ErrorMessage);
+					return 0;
+				}
 				ls_status = dic.GetString("trade_status").ToUpper();
 				Errmsg = dic.GetString("message");
 
@@ -377,6 +391,7 @@ namespace Jalmevik.Forest.Maxpos
 			finally
 			{
 				u_infobox.setinfo("");
+				if (lb_close) hc.Close();
 			}
             #endregion
 
