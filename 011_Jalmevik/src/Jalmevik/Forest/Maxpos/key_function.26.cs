@@ -840,7 +840,7 @@ select 1 from salesitems where id={0} and code in ('26666666','28888888','277777
 		
 
 		//删除那些秒单
-		ls_sql = string.Format(@"delete from sales where id<>{0} and suspend=0 and id not in (select id from salesitems) and id not in (select id from salestender);", Bill.id);
+		ls_sql = string.Format(@"delete from sales where id<>{0} and posid='{1}' and suspend=0 and id not in (select id from salesitems) and id not in (select id from salestender);", Bill.id, uf_sql_escape(SYS.posid));
 		
 		try
 		{
