@@ -177,8 +177,9 @@ namespace Jalmevik.Forest.Maxpos
                 }
                 else
                     return 0;
-                // decimal.Parse throws when the typed text is not a number.
-                decimal ld_card_pay = decimal.Parse(ls_temp);
+                // Typed text that is not a number ends the operation.
+                if (!decimal.TryParse(ls_temp, out decimal ld_card_pay))
+                    return 0;
                 li_rc = uf_payment("提货卡", ld_card_pay, Bill.vip, "05", Bill.card_face, SYS.Organ, "待结帐", -1, 0.0M, 0.0M);
                 if (li_rc != 1)
                     return 0;
@@ -436,30 +437,30 @@ namespace Jalmevik.Forest.Maxpos
                     w_invoice w_inv = new w_invoice();
                     rs1 = await iw_parent?.ShowDialog(w_inv);
                     if (rs1 == null)
-                        return null;
+                        goto quit;
                     // Padding to 30 digits lets a shorter typed number still contain the full card
                     // face.
                     string ls_temp = rs1.GetString("txtInput").PadLeft(30, '0');
                     if (ls_temp.IndexOf(ls_card_face) < 0)
                     {
                         uf_errorwait("卡号验证失败!");
-                        return null;
+                        goto quit;
                     }
                     ForestJson.SetItem(js, "card_face", ls_card_face);
                     if (!hc.CardinfoSure(js))
                     {
                         uf_errorwait("卡信息确认失败:" + hc.ErrorMessage);
-                        return null;
+                        goto quit;
                     }
                 }
             }
             var w_money = new w_cardmoney(js);
             dic = await iw_parent?.ShowDialog(w_money);
             if (dic == null)
-                return null;
+                goto quit;
             dic["sourceid"] = ls_sourceid;
         // Every exit after the connection opens comes here, so a connection opened by this method
-        // is closed; the early returns from dialogs above skip it.
+        // is closed; only the early returns before it opens skip it.
         quit:
             if (lb_disconnect && hc != null)
                 hc.Close();
