@@ -117,7 +117,7 @@ namespace Jalmevik.Forest.Maxpos
                             {
                                 if (item.Value != null)
                                 {
-                                    ls_rate = Regex.Replace(ls_rate, item.Key, item.Value.ToString(), RegexOptions.IgnoreCase);
+                                    ls_rate = Regex.Replace(ls_rate, @"\b" + Regex.Escape(item.Key) + @"\b", item.Value.ToString(), RegexOptions.IgnoreCase);
                                 }
                             }
 
@@ -133,8 +133,11 @@ namespace Jalmevik.Forest.Maxpos
                             return 0;
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        xerr.save_exception(ex);
+                        uf_errornowait("返利金额计算失败!");
+                        return 0;
                     }
                 }
 
