@@ -251,6 +251,11 @@ order by sort asc";
                     signal = null;
                 }
                 dcResult = g.xjson.to_object(ls_result) as g.xdic;
+                if (dcResult == null)
+                {
+                    uf_errornowait("读取卡信息失败!");
+                    return null;
+                }
                 // The service reply is merged over the request data, so reply keys win.
                 foreach (KeyValuePair<string, object> x in dcResult)
                 {
@@ -345,7 +350,7 @@ order by sort asc";
             var js = ld_cardlist.GroupBy(row1 => Tuple.Create(row1.GetString("nature"), row1.GetString("card_type"), row1.GetDecimal("card_money")));
             // New tender lines continue after the bill's highest existing line_no.
             ls_sql = string.Format("select max(line_no) from salestender where id={0}", Bill.id);
-            li_max_no = sqlca.GetInt32(ls_sql);
+            li_max_no = sqlca.GetInt32(ls_sql) + 1;
             if (li_max_no <= 0)
                 li_max_no = 1;
             ldc_paid = Bill.paid;
@@ -361,7 +366,7 @@ order by sort asc";
                 {
                     continue;
                 }
-                List<xdic> ldc_cardlist = ld_cardlist.FindAll(row1 => row1.GetString("card_type") == ls_region && row1.GetInt32("state") == 1);
+                List<xdic> ldc_cardlist = zg.ToList().FindAll(row1 => row1.GetString("card_type") == ls_region && row1.GetInt32("state") == 1);
                 if (ldc_cardlist == null || ldc_cardlist.Count <= 0)
                 {
                     continue;
@@ -380,7 +385,7 @@ order by sort asc";
                     // Stops adding coupons from this group once the rule's allowed count is
                     // reached, the maximum is passed, or the value already taken (count × face
                     // value) reaches rec_money.
-                    if (li_no >= qaz.GetDecimal("amount") || li_no > qaz.GetDecimal("max_amou") || (decimal)li_no * ldc_wkq_moey >= qaz.GetDecimal("rec_money"))
+                    if (li_no >= qaz.GetDecimal("amount") || li_no > qaz.GetDecimal("max_amou") || (qaz.ContainsKey("rec_money") && (decimal)li_no * ldc_wkq_moey >= qaz.GetDecimal("rec_money")))
                     {
                         break;
                     }
