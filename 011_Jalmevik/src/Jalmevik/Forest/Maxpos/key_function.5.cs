@@ -158,7 +158,7 @@ namespace Jalmevik.Forest.Maxpos
 					   string.Format("update sell_waste_day set selltype=99,region='清除' where receipt='{0}';",SqlText(Bill.receipt)) +
 					   string.Format("update sell_waste_bak set selltype=99,region='清除' where receipt='{0}';",SqlText(Bill.receipt)) +
 					   string.Format("update sales set Suspend = 8 where id={0};update sales_bak set Suspend = 8 where id={0};"
-					 ,Bill.receipt);
+					 ,Bill.id.ToString());
 				}
 				else
 				{
@@ -849,7 +849,8 @@ select CORPID,'{0}' as CODE,DEPART,'{2}' as NAME,'' as SPEC,'' as SORT,'元' as 
 				iCommand = ls_cardno;
 			}
 			// The typed value is parsed as a decimal; a non-numeric entry throws here.
-			ld_value = decimal.Parse(iCommand);
+			if(iCommand != string.Empty)
+				ld_value = decimal.Parse(iCommand);
 
 			// The card topped up is the member card entered on the bill.
 			return uf_xk(Bill.vip, ld_value, null);
