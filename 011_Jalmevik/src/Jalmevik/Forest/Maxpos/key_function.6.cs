@@ -392,10 +392,10 @@ namespace Jalmevik.Forest.Maxpos
             dic["billid"] = ls_billid;
             dic["parm"] = ls_parm;
             ls_result = zgcard.OnlinePay(g.xjson.to_string(dic));
-            dic = g.xjson.to_object(ls_result) as g.xdic;
+            dic = (ls_result == "Error" || string.IsNullOrEmpty(ls_result)) ? null : g.xjson.to_object(ls_result) as g.xdic;
             sb = new StringBuilder();
-            g.xdic data = dic["data"] as g.xdic;
-            if (data.GetString("error_code") == "0")
+            g.xdic data = dic?.query("data") as g.xdic;
+            if (data != null && data.GetString("error_code") == "0")
             {
                 ls_sql = string.Format(@"update vip_orders set status=1 where billid='{0}';", ls_billid);
                 sb.AppendLine(ls_sql);
@@ -430,7 +430,7 @@ namespace Jalmevik.Forest.Maxpos
                 sb.AppendLine(ls_sql);
                 sqlca.ExecuteTransaction(sb.ToString());
                 li_rc = uf_reload_billinfo(Bill.id);
-                uf_errorwait(data?.GetString("description"));
+                uf_errorwait(data?.GetString("description") ?? zgcard.ErrorMessage);
             }
             return li_rc;
         }
