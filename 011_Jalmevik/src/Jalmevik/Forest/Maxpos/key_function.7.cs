@@ -146,6 +146,7 @@ namespace Jalmevik.Forest.Maxpos
                         // The lookup runs on a background thread and the till waits at most six
                         // seconds; if it times out, oldReceipt stays null and the refund goes on
                         // with an empty pay type.
+                        g.xdic lookupReceipt = null;
                         System.Threading.AutoResetEvent signal1 = new AutoResetEvent(false);
                         new System.Threading.Thread(delegate()
                         {
@@ -175,7 +176,7 @@ namespace Jalmevik.Forest.Maxpos
                                     if (pdic == null || pdic.Count <= 0)
                                         return;
 
-                                    Bill.oldReceipt = pdic.FirstOrDefault();
+                                    lookupReceipt = pdic.FirstOrDefault();
                                 }
                             }
                             catch
@@ -195,7 +196,7 @@ namespace Jalmevik.Forest.Maxpos
                                 }
                             }
                         }).Start();
-                        signal1.WaitOne(6000);
+                        if (signal1.WaitOne(6000)) Bill.oldReceipt = lookupReceipt;
                         // The handle is closed after waiting even if the worker has not finished;
                         // the worker's Set is wrapped in try so a late Set on a closed handle is
                         // swallowed.
