@@ -324,6 +324,7 @@ namespace Jalmevik.Forest.Maxpos
                     }
                     
                     ls_card_type=ForestJson.GetItem(js, "card_type");
+                    ls_vip_type = ForestJson.GetItem(js, "vip_type");
                     ls_name = ForestJson.GetItem(js, "name");
                     ld_cur_pay = js.GetDecimal("cur_pay");
                     ld_integral_all = js.GetDecimal("integral_all");
