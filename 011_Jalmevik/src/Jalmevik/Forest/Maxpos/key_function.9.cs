@@ -454,7 +454,7 @@ namespace Jalmevik.Forest.Maxpos
                 }
             }
             //保存筛选
-            ls_sql = $"delete from salesitems where id={Bill.id};";
+            ls_sql = $"delete from salesitems where id={Bill.id} and type not in ('作废','删除');";
             sb.AppendLine(ls_sql);
             ls_sql = ForestJson.to_sql(li_sales, "salesitems", "", "id,line_no,selldate,code,amount,sum_sell,sum_price,depart,discount,price,sell_price,agio,zg_agio,disc_num,type,selltype,isplu,specflag,qflag,barcode,uncode,seller,pay_info,disc_info", "", ";");
             sb.AppendLine(ls_sql);
@@ -478,7 +478,7 @@ namespace Jalmevik.Forest.Maxpos
             var li_list = uf_hyth();
             if (li_list == null || li_list.Count <= 0) return 0;
 
-            ls_sql = ForestJson.to_sql(li_list, "salesitems", "replace", "id,line_no,selldate,code,amount,sum_sell,sum_price,depart,discount,price,agio,zg_agio,disc_num,type,selltype,isplu,specflag,qflag,barcode,uncode,seller,pay_info,disc_info", "", ";");
+            ls_sql = ForestJson.to_sql(li_list, "salesitems", "replace", "id,line_no,selldate,code,amount,sum_sell,sum_price,depart,discount,price,sell_price,agio,zg_agio,disc_num,type,selltype,isplu,specflag,qflag,barcode,uncode,seller,pay_info,disc_info", "", ";");
             try
             {
                 this.sqlca.ExecuteTransaction(ls_sql);
