@@ -156,7 +156,7 @@ namespace Jalmevik.Forest.base_component
                     sales.xj,
                     sales.roomid,
                     sales.vip_handset
-                order by sales.id desc limit 50
+                order by max(sales.id) desc limit 50
                 ", MySqlHelper.EscapeString(Convert.ToString(SYS.posid) ?? string.Empty));
 
                 // If the query returns null or no rows, no dialog is shown and the method ends
