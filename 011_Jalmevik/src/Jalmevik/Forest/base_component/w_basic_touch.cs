@@ -30,6 +30,12 @@ public class w_basic_touch : ContentPage
         this.Unloaded += (s1, e1) =>
         {
             countDown.Stop();
+            AppSettings.DialogModeChanged -= OnWindow_ModeChanged;
+        };
+        this.Loaded += (s1, e1) =>
+        {
+            AppSettings.DialogModeChanged -= OnWindow_ModeChanged;
+            AppSettings.DialogModeChanged += OnWindow_ModeChanged;
         };
     }
 
