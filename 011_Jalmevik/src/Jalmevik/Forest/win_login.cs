@@ -74,11 +74,15 @@ namespace Jalmevik.Forest
                         // Any label not listed, including "取消", goes through here and is typed in
                         // as text.
                         default:
-                            // t is still empty at this point, so a selection is removed, not
-                            // replaced with the key.
+                            // A selection is replaced in place with the key.
                             if (CurrentEntry.SelectedText != string.Empty)
                             {
-                                CurrentEntry.Text = CurrentEntry.Text.Replace(CurrentEntry.SelectedText, t);
+                                int a = Math.Min(CurrentEntry.SelectionStart, CurrentEntry.SelectionEnd);
+                                int n = Math.Abs(CurrentEntry.SelectionEnd - CurrentEntry.SelectionStart);
+                                CurrentEntry.Text = CurrentEntry.Text.Remove(a, n).Insert(a, s ?? "");
+                                CurrentEntry.Focus();
+                                CurrentEntry.SelectionStart = a + (s ?? "").Length;
+                                CurrentEntry.SelectionEnd = a + (s ?? "").Length;
                             }
                             else
                             {
