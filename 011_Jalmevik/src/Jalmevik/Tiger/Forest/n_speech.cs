@@ -127,7 +127,12 @@ namespace Jalmevik.Tiger.Forest
         static readonly Dictionary<string, MemoryStream> _solid_voices = new Dictionary<string, MemoryStream>();
         public override void Speak(string str, string FileName = "")
         {
-            Speak(str, false);
+            Task.Run(() => {
+                lock (_solid_voices)
+                {
+                    _speak(str, false, FileName);
+                }
+            });
 
         }
         public override void Speak(string str, bool solidvoice)
@@ -141,6 +146,10 @@ namespace Jalmevik.Tiger.Forest
         }
         private void _speak(string str, bool solidvoice)
         {
+            _speak(str, solidvoice, "");
+        }
+        private void _speak(string str, bool solidvoice, string FileName)
+        {
             // A cached phrase is played again from the stored stream, with no new synthesis.
             if (solidvoice && _solid_voices.ContainsKey(str))
             {
@@ -152,7 +161,6 @@ namespace Jalmevik.Tiger.Forest
                 }
                 return;
             }
-            string FileName = "";
             int ret = 0;
             string loginparams = "appid = " + AppID;
             string text = str;
@@ -295,7 +303,10 @@ namespace Jalmevik.Tiger.Forest
 
         public override void TextToWav(string as_text, string filename)
         {
-            TextToWav(as_text, filename);
+            lock (_solid_voices)
+            {
+                _speak(as_text, false, filename);
+            }
         }
 
         /// <summary>
