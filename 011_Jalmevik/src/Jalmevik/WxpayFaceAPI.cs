@@ -114,7 +114,7 @@ namespace Jalmevik
         }
         public static void reportOrder(string mchid, string submchid, string out_trade_no)
         {
-            xdic dicreq = newbasereqdic("updateWxpayfacePayResult");
+            xdic dicreq = newbasereqdic("reportOrder");
             dicreq["mch_id"] = mchid;
             dicreq["sub_mch_id"] = submchid;
             dicreq["out_trade_no"] = out_trade_no;
