@@ -342,8 +342,8 @@ public partial class w_bill_accept : w_basic_bill
 				commodity.nature,
 				commodity.provider,
 				commodity.main_barcode
-			order by datachange_chi.line_no,
-				datachange_chi.moditime
+			order by min(datachange_chi.line_no),
+				min(datachange_chi.moditime)
 			", SqlText(ls_billid));
         o_dw = sqlca.GetSQLJSon(ls_sql);
         // The list is replaced, not appended to.
