@@ -198,7 +198,7 @@ namespace SSPOS
                     p1["state"] = RunningInfo.GetDecimal("tare") > 0 ? RunningInfo.GetDecimal("tare").ToString("0.000") : "";
                     p1["remark"] = "";
                     p1["kd"] = bf.GetString("id") + "," + p1.GetString("line_no");
-                    ls_sql = ForestJson.to_sql(p1, "datachange_chi", "", "corpid,id,line_no,organ,code,barcode,amount,costprice,price,memprice,remark,kd");
+                    ls_sql = ForestJson.to_sql(p1, "datachange_chi", "", "corpid,id,line_no,organ,code,barcode,amount,costprice,price,memprice,state,remark,kd");
                     sqlca.ExecuteTransaction(ls_sql);
                     filldata(new System.Collections.Generic.List<ExtendedDictionary>() { p1 });
                     bf["send_amou"] = bf.GetDecimal("send_amou") + ld_amount;
@@ -232,6 +232,8 @@ namespace SSPOS
                     ls_sql = string.Format("delete from datachange_chi where id='{0}' and code='{1}'", SqlText(bf["id"]), SqlText(cms["code"]));
                     sqlca.ExecuteTransaction(ls_sql);
                     listdata.Clear();
+                    bf["send_amou"] = 0m;
+                    bf["unsend_amou"] = bf.GetDecimal("amount");
                     break;
             }
         }
