@@ -65,7 +65,7 @@ namespace Touch.Logins
                 }
 
 
-                if((sqlca==null || sqlca.Server != li_vlu || sqlca.Port!= ls_port)&&sqlca is Jalmevik.Forest.SQLDbConnection)
+                if(sqlca==null || ((sqlca.Server != li_vlu || sqlca.Port!= ls_port)&&sqlca is Jalmevik.Forest.SQLDbConnection))
                 {
                     Jalmevik.AppSettings.sqlca = new Jalmevik.Forest.xmysql();
                     sqlca.DBMS = "MariaDB";
