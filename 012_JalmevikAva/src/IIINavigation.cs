@@ -78,6 +78,7 @@ public Task<xdic> ShowDialog(IIIDialog dialog, int width = 0, int height = 0){ /
     bg.Children.Add(dialog);
     container.Children.Add(bg);
     var tcs = new TaskCompletionSource<xdic>();
+    container.Tag = tcs;
     // The handler removes the whole container, not just the dialog, then focuses whatever is now
     // last. SetResult throws if the dialog closes a second time, so that throw is swallowed.
     dialog.Closed += (d) =>{
@@ -117,6 +118,7 @@ private void pop(){
     }
     Debug.WriteLine($"[IIIPOP] to remove: {top.GetType()}");
     g.Children.Remove(top);
+    if (top is Grid cg && cg.Tag is TaskCompletionSource<xdic> t) t.TrySetResult(null);
     // Safe to index because canpop guaranteed at least two children before removal.
     top = g.Children[g.Children.Count - 1];
     Debug.WriteLine($"[IIIPOP] current {top.GetType()}");
