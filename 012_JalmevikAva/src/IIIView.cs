@@ -20,9 +20,9 @@ public bool           IsBusy{
         // run Remove, which has nothing to remove.
         if (_isBusy == value) return;
         _isBusy = value;
-        // Navigation is set only after construction, so setting IsBusy before Push or SetMain
-        // throws.
-        var g = Navigation.g;
+        // Navigation is set only after construction, so before Push or SetMain there is no
+        // grid to use.
+        var g = Navigation?.g;
         if (_isBusy.Value){
             if (_spinner1 == null){
                 _spinner1 = new Spinner1();
