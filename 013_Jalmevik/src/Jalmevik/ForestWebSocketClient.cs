@@ -31,16 +31,19 @@ namespace Jalmevik
 		
 		public void Start( string url, int period = 5 )
 		{
+			_exit_pending = false;
 			__url = url;
 			__period = period;
 			int hp = __url.LastIndexOf( ':' );
-			__url_show = __url.Substring( 5, hp-5 );
+			__url_show = hp > 5 ? __url.Substring( 5, hp-5 ) : __url.Substring( 5 );
 			connect();
 		}
 		
 		public void Stop()
 		{
 			_exit_pending = true;
+			using( __timer ){}
+			__timer = null;
 			__websocket.Close();
 		}
 		
@@ -103,7 +106,7 @@ namespace Jalmevik
 					, __url_show, this.ShouldReconnect ) );
 			if( !this.ShouldReconnect ) return;
 			if( __timer == null ) {
-				__timer = new Timer( (state)=>this.connect() );
+				__timer = new Timer( (state)=>{ if( !_exit_pending ) this.connect(); } );
 			}
 			try {
 				__timer.Change( 1000 * __period, -1 );
