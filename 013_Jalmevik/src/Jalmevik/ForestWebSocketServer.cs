@@ -11,7 +11,7 @@ namespace Jalmevik
 			where T : new()
 	{
 		public ConnectionInfo[] Connections {
-			get => __connection_list.Select( kvp => kvp.Value ).ToArray();
+			get { lock( __connection_list ) return __connection_list.Select( kvp => kvp.Value ).ToArray(); }
 		}
 		public event Action<ConnectionInfo> Connected;
 		public event Action<ConnectionInfo, JsonDict> MessageReceived;
@@ -40,25 +40,34 @@ namespace Jalmevik
 				};
 				socket.OnClose = ()=>{
 					var id = socket.ConnectionInfo.Id.ToString();
-					if( __connection_list.ContainsKey(id) ) {
-						var cnn = __connection_list[id];
+					ConnectionInfo cnn;
+					bool found;
+					lock( __connection_list ) {
+						found = __connection_list.TryGetValue( id, out cnn );
+					}
+					if( found ) {
 						this.Closed?.Invoke( cnn );
 					}
 					this.CloseClient(id);
 				};
 				socket.OnMessage = (message)=>{
 					var id = socket.ConnectionInfo.Id.ToString();
-					if( __connection_list.ContainsKey(id) ) {
-						var cnn = __connection_list[id];
-						var dic = Json.dictify( message );
-						this.MessageReceived?.Invoke( cnn, dic );
+					ConnectionInfo cnn;
+					lock( __connection_list ) {
+						if( !__connection_list.TryGetValue( id, out cnn ) ) return;
 					}
+					var dic = Json.dictify( message );
+					this.MessageReceived?.Invoke( cnn, dic );
 				};
 				socket.OnError = (ex)=>{
 					var id = socket.ConnectionInfo.Id.ToString();
 					var bex = ex.GetBaseException();
-					if( __connection_list.ContainsKey(id) ) {
-						var cnn = __connection_list[id];
+					ConnectionInfo cnn;
+					bool found;
+					lock( __connection_list ) {
+						found = __connection_list.TryGetValue( id, out cnn );
+					}
+					if( found ) {
 						this.Error?.Invoke( cnn, ex );
 					}
 					if( bex is SocketException ) {
@@ -75,14 +84,18 @@ namespace Jalmevik
 		{
 			using( __websocket ) {
 				__websocket?.Dispose();
-				__connection_list.Clear();
+				lock( __connection_list ) {
+					__connection_list.Clear();
+				}
 			}
 		}
 		
 		public void CloseClient( string id )
 		{
-			if( !__connection_list.ContainsKey(id) ) return;
-			var cnn = __connection_list[id];
+			ConnectionInfo cnn;
+			lock( __connection_list ) {
+				if( !__connection_list.TryGetValue( id, out cnn ) ) return;
+			}
 			cnn.Client.Close();
 			lock( __connection_list ) {
 				__connection_list.Remove( id );
