@@ -97,21 +97,23 @@ namespace Jalmevik.QueueTimer
 				if( !flag ) {
 					__actions.AddRange( arractions );
 				}
+				// if executing, wait for queued action
+				if( __running ) {
+					logi( name, "定时任务已经加入队列" );
+					return;
+				}
+				// if not running, set runing
+				__running = true;
 			}
-			// if executing, wait for queued action
-			if( __running ) {
-				logi( name, "定时任务已经加入队列" );
-				return;
-			}
-			// if not running, set runing
-			__running = true;
 			// run queued actions in order
 			logi( name, "开始执行定时任务..." );
-			while( __actions.Count > 0 ) {
+			while( true ) {
 				logi( name, string.Format("当前队列数量 {0}", __actions.Count) );
 				Action action;
 				lock( __actions ) {
 					if( __actions.Count == 0 ) {
+						// done. reset flag
+						__running = false;
 						break;
 					}
 					action = __actions[0];
@@ -151,8 +153,6 @@ namespace Jalmevik.QueueTimer
 					logi( aname, "结束执行: " + (error ?? "SUCCESS") );
 				}
 			}
-			// done. reset flag
-			__running = false;
 			logi( name, "定时任务执行完毕" );
 		}
 		
