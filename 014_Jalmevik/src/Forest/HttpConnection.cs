@@ -160,6 +160,7 @@ namespace Jalmevik.Forest
 
       bool rslt = _http.ForestGetString(method,dic);
 			if (!rslt) {
+				ErrorMessage = _http.ErrorMessage ?? string.Empty;
 				switch(_http.ErrorType)
 				{
           case "ServerWarningException":
