@@ -328,11 +328,11 @@ namespace Jalmevik.Forest
 		{ 
 			string ls_response = string.Empty;
 			xdicstring rq = NewRequestDic();
-			rq["sql"] = format;
+			rq["sql"] = args != null && args.Length > 0 ? string.Format(format, args) : format;
 			
 			ls_response = PostRequest("Execute", rq);
 			
-			return 0;
+			return IsCompleted > 0 ? 0 : -1;
 		}
         /// <summary>
         /// 执行存储过程, 支持MySql,SqlServer,Oracle
@@ -1023,8 +1023,6 @@ namespace Jalmevik.Forest
             if (!lb_return) return false;
 
             //取文件压缩包
-            if (File.Exists(TargetFile))
-                File.Delete(TargetFile);
             ls_path = NoName.ApplicationPath + "\\temp\\";
             string TmpFile = ls_path + DateTime.Now.Ticks.ToString() + ".tmp";
             if (!Directory.Exists(ls_path)) Directory.CreateDirectory(ls_path);
@@ -1041,6 +1039,7 @@ namespace Jalmevik.Forest
                 if (lb_return)
                 { 
                     if (File.Exists(remoteFile)) File.Delete(remoteFile);
+                    if (File.Exists(TargetFile)) File.Delete(TargetFile);
                     File.Move(TmpFile, TargetFile);
                 }
             }
@@ -1395,7 +1394,7 @@ namespace Jalmevik.Forest
 
             xdicstring rq = NewRequestDic();
 
-            ls_response = PostRequest("GetSQLJSon", rq);
+            ls_response = PostRequest("GetServiceList", rq);
 
             object[] rows = JsonHelper.to_object(ls_response) as object[];
 
@@ -2874,7 +2873,7 @@ namespace Jalmevik.Forest
                 ls_temp = obj as string;
                 rq["sql"] = ls_temp;
             }
-            else if (obj is IEnumerable) 
+            else if (obj is IEnumerable && !(obj is JsonDictionary)) 
             {
                 rq["item"] = item;
                 rq["data"] = JsonHelper.to_string(obj);
