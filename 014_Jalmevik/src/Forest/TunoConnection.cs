@@ -20,6 +20,7 @@ namespace Jalmevik.Forest
         public override void Close()
         {
             _tuno.Close();
+            this.IsConnected = false;
         }
 
         /// <summary>
@@ -120,12 +121,12 @@ namespace Jalmevik.Forest
             _tuno.RequestHeaders["apptime"] = NoName.ModuleModitime ?? "";
             // Short read timeout for ordinary requests. File downloads set a larger one.
             _tuno.ReadTimeout = 600;
+            // Only one request runs at a time. A second call while one is running gets a
+            // warning and does not touch the IsWorking flag held by the first call.
+            if (IsWorking) throw new WarningException("程序运行中");
+            this.IsWorking = true;
             try
             {
-                // Only one request runs at a time. A second call while one is running gets a
-                // warning and does not touch the IsWorking flag held by the first call.
-                if (IsWorking) throw new WarningException("程序运行中");
-                this.IsWorking = true;
                 // The relay takes method names without the "Token/" prefix.
                 method = method.Replace("Token/", "");
                 tResponse = _tuno.GetResponse(method, JsonHelper.to_string(dic));
