@@ -224,7 +224,7 @@ namespace Jalmevik
             }
             if (charByteCounter > 1)
             {
-                throw new Exception("非预期的byte格式");
+                return false;
             }
             return true;
 
@@ -527,7 +527,7 @@ namespace Jalmevik
             }
             signal.Close();
             signal = null;
-            if (json.GetText("ReturnCode") != "OK")
+            if (json == null || json.GetText("ReturnCode") != "OK")
             {
                 WindowConfig = null;
                 return false;
