@@ -25,6 +25,7 @@ namespace Jalmevik.Forest
         public override void Close()
         {
             this._tuno.Close();
+            this.IsConnected = false;
         }
         /// <summary>
         /// Accepts three address forms: "tuno:app-port-token", "app.token" (keeps the given port),
@@ -116,12 +117,12 @@ namespace Jalmevik.Forest
             this._tuno.RequestHeaders["apptime"] = ForestApp.ModuleModitime ?? "";
 
             this._tuno.ReadTimeout = 600;
+            // IsWorking acts as a simple busy guard against overlapping calls. It is not
+            // atomic, so two threads can still both pass the check.
+            if (this.IsWorking) throw new WarningException("程序运行中");
+            this.IsWorking = true;
             try
             {
-                // IsWorking acts as a simple busy guard against overlapping calls. It is not
-                // atomic, so two threads can still both pass the check.
-                if (this.IsWorking) throw new WarningException("程序运行中");
-                this.IsWorking = true;
                 // The "Token/" prefix is removed from the method name before it is sent through
                 // the relay.
                 method = method.Replace("Token/", "");

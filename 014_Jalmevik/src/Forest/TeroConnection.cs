@@ -80,10 +80,11 @@ namespace Jalmevik.Forest
             if (!IsConnected) Open();
             NameValueCollection headers = GetHeaders();
             _tero.ReadTimeout = 600;
+            // A second call while one is running gets a warning and leaves the first call's flag.
+            if (IsWorking) throw new WarningException("程序运行中");
+            this.IsWorking = true;
             try
             {
-                if (IsWorking) throw new WarningException("程序运行中");
-                this.IsWorking = true;
                 method = method.Replace("Token/", "");
                 tResponse = _tero.GetResponse(method, headers, JsonHelper.to_string(dic));
             }
