@@ -411,7 +411,7 @@ namespace Jalmevik.Forest
 			
 			xdicstring rq = NewRequestDic();
 			
-			rq["sql"] = format;
+			rq["sql"] = args != null && args.Length > 0 ? string.Format(format, args) : format;
 			
 			// A refusal from the server is a negative result with its message in ErrorMessage.
 			try
