@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Jalmevik.Forest.Maxpos.DeviceInterface;
 
@@ -62,7 +63,7 @@ public class n_device_scale_zq : n_device_scale_comm
         // Strips unit and marker letters, so for example "1.250kg" becomes "1.250".
         netweight = sb.ToString().ToLower().Replace("kg", "").Replace("k", "").Replace("c", "").Replace("n", "").Replace("d", "");
 
-        netweight = netweight.Replace("e", "").Replace("00.", "0.");
+        netweight = Regex.Replace(netweight.Replace("e", ""), @"(?<![0-9])00\.", "0.");
 
         if (!base_function.IsNumber(netweight))
         {
