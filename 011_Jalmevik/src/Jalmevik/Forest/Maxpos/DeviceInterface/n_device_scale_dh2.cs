@@ -79,7 +79,9 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
 
             temp_arr = wu_chuan.Trim().Replace("\r\n", "").Replace("\n", "").Split(' ');
 
-            decimal lwe_value = (int.Parse(temp_arr[temp_arr.Length - 1]) * (decimal)0.001);
+            int li_grams;
+            if (!int.TryParse(temp_arr[temp_arr.Length - 1], out li_grams)) return -1;
+            decimal lwe_value = (li_grams * (decimal)0.001);
 
             NetWeight = lwe_value;
 

@@ -71,7 +71,9 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
 
             strs = wu_chuan.Trim().Replace("\r\n", "").Replace("\n", "").Split(' ');
 
-            decimal lwe_value = (int.Parse(strs[strs.Length - 1]) * (decimal)0.01);
+            int li_value;
+            if (!int.TryParse(strs[strs.Length - 1], out li_value)) return -1;
+            decimal lwe_value = (li_value * (decimal)0.01);
 
             NetWeight = lwe_value;
 
