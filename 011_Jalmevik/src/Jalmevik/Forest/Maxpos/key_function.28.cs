@@ -169,7 +169,7 @@ namespace Jalmevik.Forest.Maxpos
                 {
                     ls_sql = $"select ifnull(integral,0) as integral,ifnull(integral_all,0) + ifnull(integral,0) as integral_all from sales where id={Bill.receipt}";
                     List<xdic> list = sqlcnn.GetSQLJSon(ls_sql);
-                    if (list != null && list.Count > 0)
+                    if (list != null && list.Count > 0 && dic != null)
                     {
                         foreach (var v in list[0])
                         {
@@ -270,9 +270,8 @@ namespace Jalmevik.Forest.Maxpos
                 catch (Exception ex)
                 {
                     uf_errorwait(ex.Message + "\r\n" + ex.StackTrace);
-                    // A voucher print failure is shown and then rethrown, so the steps after it
-                    // and the background upload do not run.
-                    throw;
+                    // A voucher print failure is shown only, so the steps after it and the
+                    // background upload still run.
                 }
             }
 
@@ -309,6 +308,7 @@ namespace Jalmevik.Forest.Maxpos
             Bill = new bill_status();
             return null;
         }
+        private static readonly object uploadLock = new object();
         public virtual object? uf_upload(SQLDbConnection sqlcnn, g.xdic dic)
         {
             string ls_sql = string.Empty;
@@ -318,6 +318,7 @@ namespace Jalmevik.Forest.Maxpos
             int port = 7296;
             IDataReader? sqlDataReader = null;
             TeroConnection zs = null;
+            SQLDbConnection sqlclone = null;
             StringBuilder sb = new StringBuilder();
             ls_server_name = SYS.posetup["Server_Name"];
             ls_server_port = SYS.posetup["Server_Port"];
@@ -328,9 +329,10 @@ namespace Jalmevik.Forest.Maxpos
             // does not share the checkout connection.
             if (sqlcnn == null)
             {
-                sqlcnn = sqlca.Clone() as SQLDbConnection;
+                sqlcnn = sqlclone = sqlca.Clone() as SQLDbConnection;
                 sqlcnn.Open();
             }
+            lock (uploadLock)
             try
             {
                 #region 上传销售小票
@@ -510,6 +512,8 @@ order by min(salesitems.line_no)";
                 // Only the last reader assigned is checked here; the earlier ones are closed by
                 // their using blocks.
                 if (sqlDataReader != null && !sqlDataReader.IsClosed) sqlDataReader.Close();
+                zs?.Dispose();
+                sqlclone?.Dispose();
             }
             return null;
         }
