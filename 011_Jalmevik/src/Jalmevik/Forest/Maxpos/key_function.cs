@@ -52,8 +52,8 @@ public partial class key_function
 			}
 			return null ; //处理前小票号和处理后小票号一样，不处理
 		}
-		// A null obj falls back to sqlca. When obj is an xdic row, ldba_trans stays null, so the
-		// item totals and the paid amount below are not recomputed.
+		// A null obj falls back to sqlca. When obj is an xdic row, ldba_trans stays null: the
+		// member lookups use sqlca, and the item totals and the paid amount are not recomputed.
 		if(obj is SQLDbConnection || obj==null ){
 			ldba_trans=obj as SQLDbConnection;
 			if(ldba_trans==null)ldba_trans=sqlca;
@@ -94,14 +94,14 @@ public partial class key_function
 
 		if(Bill.vip_type!=null && Bill.vip_type!=string.Empty){
 			ls_sql= string.Format("select nature from vip_type where type='{0}' ",uf_quote_text(Bill.vip_type)) ;
-			ls_mbshy=ldba_trans.GetString(ls_sql) ;
+			ls_mbshy=(ldba_trans ?? sqlca).GetString(ls_sql) ;
 			Bill.nature = ls_mbshy ;
             //读取会员有效期
             if (SYS.posetup["VIP_DATECTRL"] == "YES")
             {
                 // A card with no stop date is given 2099-12-31, so it never counts as expired.
                 ls_sql = string.Format("select date_format(ifnull(stopdate,'2099-12-31'),'%Y-%m-%d') as stopdate from vip_cards where card_id='{0}' ",uf_quote_text(Bill.vip));
-                ls_date_from = ldba_trans.GetString(ls_sql);
+                ls_date_from = (ldba_trans ?? sqlca).GetString(ls_sql);
                 if (g.xapi.IsDateTime(ls_date_from))
                 {
                     if (DateTime.Parse(ls_date_from) < DateTime.Today)
@@ -381,8 +381,8 @@ public partial class key_function
 				if(ls_barcode.Length==13 || ls_barcode.Length==18)
 				{
 					// A price-embedded barcode is recognised when its first 7 characters equal
-					// those of the item code.
-					if (iw_parent.SYS.hjtm_fs == "商品编号" && ls_barcode.Substring(0, 7) == ls_code.Substring(0, 7))
+					// those of the item code; an item code shorter than 7 characters never matches.
+					if (iw_parent.SYS.hjtm_fs == "商品编号" && ls_code.Length >= 7 && ls_barcode.Substring(0, 7) == ls_code.Substring(0, 7))
 					{
 						li_isplu = 0;
 						if(SYS.posetup["sh_amou"]!="YES"){
