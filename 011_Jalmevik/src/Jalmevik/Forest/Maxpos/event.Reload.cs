@@ -200,8 +200,8 @@ namespace Jalmevik.Forest.Maxpos
                 Bill.state = Bill.ReturnGoods == -1 ? 4 : Bill.state;
                 // When the tenders exactly match the header pay_total, the unrounded pay_sum
                 // replaces the rounded pay_total and no change is due. Otherwise the change is the
-                // tenders minus (pay_total - rulecut). At this point rulecut is still the value
-                // from before this reload, because it is only set further down.
+                // tenders minus (pay_total - rulecut), with rulecut worked out for this bill first.
+                if (Bill.id > 0) Bill.rulecut = uf_calculate_ms(sqlca);
                 if (Bill.pay_sum == Bill.paid)
                 {
                     Bill.pay_total = Bill.pay_sum;
@@ -218,10 +218,6 @@ namespace Jalmevik.Forest.Maxpos
                 var ret = (Bill.id > 0) ? 1 : 0;
                 if (ret == 1)
                 {
-                    // rulecut is recalculated here, after tender was already worked out above, so
-                    // tender does not see the new value in this pass.
-                    var rq = uf_calculate_ms(sqlca);
-                    Bill.rulecut = rq;
                     var rs = uf_card_discount(sqlca);
                     ld_pay_total = rs == null ? 0.0m : rs.Sum(row => row.GetDecimal("sum_sell") - row.GetDecimal("skje"));
                     // The card discount is the sum of (sum_sell - skje) over the returned rows,
@@ -529,10 +525,10 @@ order by salesitems.line_no";
                 data["payment"] = item_tender?.GetString("payment");
                 //这里是上送数据的部分
                 ls_result = cnn.ServiceInvoke("UpdateCustomerInfo", data) as string;
-                // The reply is parsed as JSON, and any ReturnCode other than OK shows the raw
-                // reply text and returns 0.
+                // The reply is parsed as JSON; a reply that does not parse, or any ReturnCode
+                // other than OK, shows the raw reply text and returns 0.
                 vip_orders = g.xjson.to_object(ls_result) as g.xdic;
-                if (vip_orders.GetString("ReturnCode") == "OK")
+                if (vip_orders != null && vip_orders.GetString("ReturnCode") == "OK")
                 {
                     var js = vip_orders["list"] as object[];
                     foreach (object json in js)
