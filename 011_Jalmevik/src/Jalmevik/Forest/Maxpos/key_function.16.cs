@@ -493,6 +493,7 @@ from vip_cards left join vip_customers on vip_customers.id = vip_cards.customer_
             if (row_list != null && row_list.Count > 0) ls_cardid = row_list[0].GetString("card_id");
             if (row_list == null || row_list.Count <= 0)
             {
+                string ls_found = string.Empty;
                 AutoResetEvent signal = new AutoResetEvent(false);
                 new Thread(() =>
                 {
@@ -523,11 +524,7 @@ from vip_cards left join vip_customers on vip_customers.id = vip_cards.customer_
                                 // equals the requested id is preferred, then the one whose card
                                 // face matches.
                                 var list = (js_arg["vip_cards"] as object[]).OrderBy(row => (row as xdic).GetString("card_id") == js_arg.GetString("card_id") ? 0 : 9999).ThenBy(row => (row as xdic).GetString("card_face") == js_arg.GetString("card_id") ? 0 : 9999);
-                                ls_cardid = (list.FirstOrDefault() as xdic)?.GetString("card_id") ?? string.Empty;
-                            }
-                            else
-                            {
-                                ls_cardid = string.Empty;
+                                ls_found = (list.FirstOrDefault() as xdic)?.GetString("card_id") ?? string.Empty;
                             }
                         }
                     }
@@ -544,11 +541,12 @@ from vip_cards left join vip_customers on vip_customers.id = vip_cards.customer_
                         }
                     }
                 }).Start();
-                // The wait here is capped at 4 seconds. If it times out, ls_cardid keeps the raw
-                // input, unless the thread has already replaced it.
-                signal.WaitOne(4000);
+                // The wait here is capped at 4 seconds. If it times out or the lookup fails, no
+                // card is found.
+                bool lb_done = signal.WaitOne(4000);
                 signal.Close();
                 signal = null;
+                ls_cardid = lb_done ? ls_found : string.Empty;
             }
 
             if (ls_cardid == string.Empty) throw new Jalmevik.WarningException("无效的会员卡卡号");
