@@ -185,7 +185,7 @@ namespace Jalmevik.Forest.Maxpos
                     // This statement uses sum_price before line 160 replaces it with sum_sell ×
                     // ReturnGoods.
                     ls_sql = string.Format("update vip_cards set integral_all=ifnull(integral_all,0) - ({1}) where card_id='{0}';",
-                        uf_sql_escape(js["card_id"]), js.GetDecimal("sum_price"));
+                        uf_sql_escape(js["card_id"]), js.GetDecimal("sum_price") * js.GetDecimal("ReturnGoods"));
                     js["sum_price"] = js.GetDecimal("sum_sell") * js.GetDecimal("ReturnGoods");
                     sb.AppendLine(ls_sql);
                 }
@@ -504,7 +504,7 @@ namespace Jalmevik.Forest.Maxpos
                 if (li_rc == 0 && ls_scan_no == "cancel") return null;
                 list = rc as List<g.xdic>;
                 if (list == null || list.Count <= 0) throw new Exception("无效的商品资料:" + ls_scan_no);
-                js = list[0];
+                foreach (var kv in list[0]) js[kv.Key] = kv.Value;
                 dic["sql"] = ls_sql;
                 // An empty receipt falls back to the bill id padded to 8 digits. For example, 123
                 // becomes "00000123".
