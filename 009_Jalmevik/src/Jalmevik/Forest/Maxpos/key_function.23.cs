@@ -227,7 +227,7 @@ namespace Jalmevik.Forest.Maxpos
 							response = 1;
 							goto end2;
 						case "WAIT_BUYER_PAY":
-							item = (SServicePosGetOnlinePayResult(hc,info,delay) as g.xdic);
+							item = (SServicePosGetOnlinePayResult(hc,info,0) as g.xdic);
 							trade_status = item.GetString("trade_status");
 							if (trade_status == "WAIT_BUYER_PAY")
 							{
@@ -417,7 +417,7 @@ namespace Jalmevik.Forest.Maxpos
 			}
 			dic["parm"] = rs ;
 			sql = ForestJson.to_sql(dic, "vip_orders", "", "paytype,billid,organ,depart,posid,receid,receipt,debittype,payment,parm,card_id,card_face,sum_pay,state,resume", "", ";", 0);
-			sqlcnn.ExecuteSQLTransaction(sql);
+			if (!sqlcnn.ExecuteSQLTransaction(sql)) throw sqlcnn.ex;
 
 			// 进行支付
 			json = hc.OnlinePay(g.xjson.to_string(dic));
@@ -544,6 +544,8 @@ namespace Jalmevik.Forest.Maxpos
 			
 			try
 			{
+				receipt = ForestJson.GetItem(dic, "receipt");
+				billid = ForestJson.GetItem(dic, "billid");
 				info = dic;
 				input = g.xjson.to_string(info);
 				trade_status = "WAIT_BUYER_PAY";
@@ -569,7 +571,7 @@ namespace Jalmevik.Forest.Maxpos
 					{
 						case "TRADE_SUCCESS":
 						case "TRADE_FINISHED":
-							sql = string.Format("update vip_orders set PRORESULT='{1}',status=1 where billid='{0}'", billid, SqlLiteral(json));
+							sql = string.Format("update vip_orders set PRORESULT='{1}',status=1 where billid='{0}'", SqlLiteral(billid), SqlLiteral(json));
 							sqlcnn.ExecuteTransaction(sql);
 							tradeno = "SUCCESS";
 							response = 1;
@@ -608,7 +610,7 @@ namespace Jalmevik.Forest.Maxpos
 				if (tradeno != "SUCCESS")
 				{
 					// 更新订单状态
-					sql = string.Format("update vip_orders set status={1},PRORESULT='{2}' where billid='{0}' and status=0", billid, response, proresult);
+					sql = string.Format("update vip_orders set status={1},PRORESULT='{2}' where billid='{0}' and status=0", SqlLiteral(billid), response, proresult);
 					sqlcnn.ExecuteTransaction(sql);
 					throw new System.Exception("支付失败:" + proresult);
 				}
@@ -624,7 +626,7 @@ namespace Jalmevik.Forest.Maxpos
 			}
 		end2:
 			// 更新订单状态
-			sql = string.Format("update vip_orders set status={1},PRORESULT='{2}' where billid='{0}' and status=0", billid, response, proresult);
+			sql = string.Format("update vip_orders set status={1},PRORESULT='{2}' where billid='{0}' and status=0", SqlLiteral(billid), response, proresult);
 			sqlcnn.ExecuteTransaction(sql);
 
 			foreach (KeyValuePair<string, object> o in item)
@@ -636,11 +638,11 @@ namespace Jalmevik.Forest.Maxpos
 			}
 			Bill.paid += dic.GetDecimal("cur_pay");
 			proresult = ForestJson.GetItem(item, "sub_msg").Replace("'", "");
-			sql = string.Format(@"select max(line_no) from salestender where id={0};", receipt);
+			sql = string.Format(@"select max(line_no) from salestender where id='{0}';", SqlLiteral(receipt));
 			linenumber = sqlcnn.GetInt32(sql); linenumber++;
 			sql = string.Format(@"insert into salestender(id,line_no,selldate,payment,sum_sell,sum_price,cardType,cardid,card_face,card_money,organ,billid,status)
-					values({0},{1},now(),'{2}',{3},{4},'{5}','{6}','{7}',{8},'{9}','{10}',{11});",
-										  receipt, linenumber, payment, ForestJson.GetItem(dic, "cur_pay"), 0, "", SqlLiteral(ForestJson.GetItem(dic, "ScanPayNo")), "", dic.GetDecimal("card_money"), SYS.Organ, billid, 0);
+					values('{0}',{1},now(),'{2}',{3},{4},'{5}','{6}','{7}',{8},'{9}','{10}',{11});",
+										  SqlLiteral(receipt), linenumber, payment, ForestJson.GetItem(dic, "cur_pay"), 0, "", SqlLiteral(ForestJson.GetItem(dic, "ScanPayNo")), "", dic.GetDecimal("card_money"), SYS.Organ, SqlLiteral(billid), 0);
 			if (!sqlcnn.ExecuteSQLTransaction(sql))
 				throw sqlcnn.ex;
 			return null;
