@@ -372,7 +372,7 @@ namespace Jalmevik.Forest.Maxpos
                 //显示当前录入商品
                 iw_parent?.DiaplayCurrentInfo(dws[0], "");
 
-                if (iw_parent.SYS.posetup["realtimeprint"] == "在线打印") {        //实时小票打印
+                if (iw_parent != null && iw_parent.SYS.posetup["realtimeprint"] == "在线打印") {        //实时小票打印
                     // In live printing, the header goes out with the first line. Each later scan
                     // prints the line before it, so the newest line is printed one scan late. A
                     // blank line is added before the first detail.
