@@ -747,7 +747,7 @@ namespace Jalmevik.Forest.Maxpos
 				return 0;
 			if (ld_sum_sell < ld_price)
 			{
-				if (li_isplu == 1 || this.SYS.posetup["shje_fs"] != "折扣方式")
+				if ((li_isplu == 1 || this.SYS.posetup["shje_fs"] != "折扣方式") && ld_sum_disc != 0m)
 					ld_amount = (ld_price / ld_sum_disc);
 				if (!this.uf_checkpur("ue_key_bulkcargo"))
 					return 0;
@@ -758,7 +758,7 @@ namespace Jalmevik.Forest.Maxpos
 			}
 			else
 			{
-				if (this.SYS.posetup["shje_fs"] == "数量同步")
+				if (this.SYS.posetup["shje_fs"] == "数量同步" && ld_sum_disc != 0m)
 					ld_amount = (ld_price / ld_sum_disc);
 				ld_pcs = (ld_price / ld_amount);
 				// ld_prc is the new unit price as a percentage of the old one. For example, 9.00
