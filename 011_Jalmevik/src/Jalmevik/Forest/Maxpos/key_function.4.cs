@@ -562,8 +562,8 @@ order by sort asc";
             {
                 rule["sum_paid"] = ld_salestender_list.Sum(row => row.GetString("cardtype") == rule.GetString("ttype") ? row.GetDecimal("sum_sell") : 0);//已付巨额
                 // Cash coupons count at face value. Other coupon payments are scaled by sum_sell /
-                // money_pre. If money_pre is zero, this division throws.
-                rule["占用金额"] = ld_salestender_list.Sum(row => row.GetString("payment") == "代金券" ? row.GetDecimal("sum_sell") : row.GetDecimal("sum_sell") / rule.GetDecimal("money_pre") * rule.GetDecimal("sum_sell"));
+                // money_pre; a zero money_pre counts as 0.
+                rule["占用金额"] = ld_salestender_list.Sum(row => row.GetString("payment") == "代金券" ? row.GetDecimal("sum_sell") : (rule.GetDecimal("money_pre") == 0 ? 0 : row.GetDecimal("sum_sell") / rule.GetDecimal("money_pre") * rule.GetDecimal("sum_sell")));
                 rule["sum_price"] = (decimal)ld_sums?.Sum(row => row.GetString("billid") == rule.GetString("id") && row.GetString("state") == "正常" ? row.GetDecimal("sum_sell") : 0);
                 // Example: rule sum_sell 100, money_pre 10, qualifying sales 350, already paid
                 // with this coupon type 10. Then amount = truncate(3.5) = 3, capped by max_amou,
