@@ -526,7 +526,7 @@ namespace Jalmevik.Forest.Maxpos
             //获取服务器上优惠的商品
             ls_sql = $@"select * from pop_info where enddate>=date_format(now(),'%Y-%m-%d') 
 				and startdate<=date_format(now(),'%Y-%m-%d') and bill_type='会员提货设置' 
-				and (vip_type like '%{Bill.vip_type}%' or vip_type='') 
+				and ((vip_type like '%{Bill.vip_type}%' and '{Bill.vip_type}'<>'') or vip_type='') 
 				and remark in ('{Bill.card_face}','%')
 				and code in (select code from salesitems where id={Bill.id});";
             dw_order = sqlca.GetSQLJSon(ls_sql);
@@ -635,6 +635,7 @@ namespace Jalmevik.Forest.Maxpos
                         dr_sales["amount"] = dr_sales.GetDecimal("amount") - ld_amount;
                         dr_sales["sell_price"] = Math.Round(dr_sales.GetDecimal("sum_sell") / dr_sales.GetDecimal("amount"),2);
                         dr_sales["line_no"] = li_len;
+                        dr_sales["sum_price"] = dr_sales["sum_sell"];
 
                         sales["sum_price"] = (sales.GetDecimal("sum_sell") / sales.GetDecimal("amount")) * ld_amount;
                         sales["amount"] = ld_amount;
@@ -650,7 +651,7 @@ namespace Jalmevik.Forest.Maxpos
                     }
                 }
             }
-            var resutls = dw_sales.FindAll(row => row.GetInt32("selltype") == 34);
+            var resutls = dw_sales.FindAll(row => row.GetInt32("selltype") == 34 || row.GetInt32("line_no") > Bill.lastrow);
             return resutls;
         }
 
