@@ -205,6 +205,7 @@ namespace Jalmevik.Forest.Maxpos
 
             ls_card_id = ForestJson.GetItem(js, "card_id");
             ls_card_face = ForestJson.GetItem(js, "card_face");
+            ls_vip_type = ForestJson.GetItem(js, "vip_type");
             ls_lrc = ForestJson.GetItem(js, "LRC");
 
             ld_cur_pay = js.GetDecimal("cur_pay");
