@@ -459,8 +459,8 @@ select 1 from salesitems where id={0} and code in ('26666666','28888888','277777
                 ls_type = sqlca.GetString(ls_str);
                 if (ls_type == "网上商城")
                 {
-                    // ls_str built here is replaced at line 433 before it is ever executed. Only
-                    // the vip_orders replace built from Bill.ExportJson joins the batch.
+                    // The insert built here is not run: the vip_orders replace built from
+                    // Bill.ExportJson and the cash-to-网上商城 tender update join the batch.
                     ls_str = string.Format("insert into vip_orders(paytype,busdate,billid,organ,depart,posid,receid,receipt,debittype,payment,card_id,card_face,sum_pay,state,resume,status)\r\n" +
                         "select '网上商城',now(),cardid,'{1}','',posid,receid,cardid,'网上商城','网上商城',cardid,'',0,-1,'网上商城',1 from sales where id={0};\r\n" +
                         "update salestender set payment='网上商城' where id={0} and payment='现金';", Bill.id, SYS.Organ);
@@ -479,6 +479,7 @@ select 1 from salesitems where id={0} and code in ('26666666','28888888','277777
                     vip_order["state"] = -1;
                     vip_order["resume"] = "网上商城";
                     vip_order["status"] = 1;
+                    ls_sql += string.Format("update salestender set payment='网上商城' where id={0} and payment='现金';", Bill.id);
                     ls_str = ForestJson.to_sql(vip_order, "vip_orders", "replace", "paytype,busdate,billid,organ,depart,posid,receid,receipt,debittype,payment,card_id,card_face,sum_pay,state,resume,status", "", ";", 0);
                     ls_sql += ls_str;
                 }
