@@ -251,9 +251,10 @@ namespace Jalmevik.Forest.Maxpos
 						commodity.provider
 					from sell_waste_bak,commodity
 					where sell_waste_bak.receipt='{0}' 
+						and sell_waste_bak.selldate>='{1}' and sell_waste_bak.selldate<date_add('{2}',interval 1 day)
 						and sell_waste_bak.type not in ('作废','删除') 
 						and sell_waste_bak.type<>'退货'
-						and commodity.code=sell_waste_bak.code", ls_receipt);
+						and commodity.code=sell_waste_bak.code", ls_receipt, ls_startdate, ls_enddate);
 
 				list = sqlca.GetSQLJSon(ls_sql);
 				if (list == null || list.Count <= 0 || true)
@@ -261,6 +262,7 @@ namespace Jalmevik.Forest.Maxpos
 					// The server lookup runs on a background thread, and the caller waits at most
 					// 8 seconds for it.
 					using var signal = new AutoResetEvent(false);
+					bool lb_timeout = false;
 					new Thread(() =>
 					{
 						Thread.CurrentThread.IsBackground = true;
@@ -268,22 +270,26 @@ namespace Jalmevik.Forest.Maxpos
 						{
 							BaseConnection p = uf_server_connect("ServerConfig");
 							dic = new xdic("selldate", ls_selldate, "startdate", ls_startdate, "enddate", ls_enddate, "receipt", ls_receipt, "organ", SYS.Organ);
-							ls_result = p.GetReceiptList(dic);
-							rs = xjson.to_object(ls_result) as xdic;
-							if (rs.GetString("ReturnCode") != "OK") return;
-							var list1 = (rs["Result"] as object[]).Cast<xdic>().ToList();
+							var ls_reply = p.GetReceiptList(dic);
+							var rsx = xjson.to_object(ls_reply) as xdic;
+							if (rsx.GetString("ReturnCode") != "OK") return;
+							var list1 = (rsx["Result"] as object[]).Cast<xdic>().ToList();
 							// kd is the row key for the merge. Server rows are appended only when
 							// their kd is absent locally. An empty local result is replaced
-							// outright.
-							if (list == null || list.Count <= 0)
+							// outright. A reply after the caller stopped waiting is not merged.
+							lock (signal)
 							{
-								list = list1;
-							}
-							else
-							{
-								var kdss = list.Select(row => row.GetString("kd"));
-								var list2 = list1.FindAll(row => !kdss.Contains(row.GetString("kd")));
-								if (list2 != null && list2.Count > 0) list.AddRange(list2);
+								if (lb_timeout) return;
+								if (list == null || list.Count <= 0)
+								{
+									list = list1;
+								}
+								else
+								{
+									var kdss = list.Select(row => row.GetString("kd"));
+									var list2 = list1.FindAll(row => !kdss.Contains(row.GetString("kd")));
+									if (list2 != null && list2.Count > 0) list.AddRange(list2);
+								}
 							}
 						}
 						catch (Exception ex)
@@ -304,7 +310,8 @@ namespace Jalmevik.Forest.Maxpos
 							}
 						}
 					}).Start();
-					signal.WaitOne(8000);
+					if (!signal.WaitOne(8000))
+						lock (signal) lb_timeout = true;
 				}
 				if (list == null || list.Count() <= 0)
 				{
@@ -367,6 +374,8 @@ namespace Jalmevik.Forest.Maxpos
 					// Each card's balance is refreshed from the server with a 2-second wait. On
 					// timeout, card_money is summed from the local nature-05 bags instead.
 					AutoResetEvent signal1 = new AutoResetEvent(false);
+					decimal ld_bag_money = 0;
+					bool lb_done = false;
 					new Thread(() =>
 					{
 						Thread.CurrentThread.IsBackground = true;
@@ -377,8 +386,8 @@ namespace Jalmevik.Forest.Maxpos
 							StringBuilder sb1 = new StringBuilder();
 							string ls_sql1 = string.Empty;
 							var item = new xdic("PayType", "储值卡", "item", "cardlist不用会员卡方案", "card_id", ps.GetString("cardid"), "nature", "00,01,02");
-							ls_result = p.GetCardMoney(xjson.to_string(item));
-							item = xjson.to_object(ls_result) as xdic;
+							var ls_reply = p.GetCardMoney(xjson.to_string(item));
+							item = xjson.to_object(ls_reply) as xdic;
 							if (item != null) {
 								if (item["vip_cards"] != null)
 								{
@@ -395,7 +404,8 @@ namespace Jalmevik.Forest.Maxpos
 									ls_sql1 = ForestJson.to_sql(item["vip_bags"], "vip_bags", "replace");
 									sb1.AppendLine(ls_sql1);
 
-									ld_card_money = ((item["vip_bags"] as object[]).Sum(row => (row as xdic).GetString("nature") == "05" ? (row as xdic).GetDecimal("card_money") : 0m));
+									ld_bag_money = ((item["vip_bags"] as object[]).Sum(row => (row as xdic).GetString("nature") == "05" ? (row as xdic).GetDecimal("card_money") : 0m));
+									lb_done = true;
 								}
 								// The length test skips an empty batch. The write uses a cloned
 								// connection because it runs off the calling thread.
@@ -407,8 +417,9 @@ namespace Jalmevik.Forest.Maxpos
 								}
 							}
 						}
-						catch
+						catch (Exception ex)
                         {
+							xerr.save_exception(ex);
 						}
 						finally
                         {
@@ -424,12 +435,14 @@ namespace Jalmevik.Forest.Maxpos
 							}
                         }
 					}).Start();
-					if (!signal1.WaitOne(2000))
+					if (!signal1.WaitOne(2000) || !lb_done)
 					{
 						ls_sql = $@"select sum(vip_bags.card_money) from vip_bags inner join vip_cards on vip_cards.card_id='{uf_sqlstr(ps.GetString("cardid"))}' and vip_cards.book_id=vip_bags.book_id
 						where vip_bags.nature='05'";
 						ld_card_money = sqlca.GetDecimal(ls_sql);
 					}
+					else
+						ld_card_money = ld_bag_money;
 					signal1.Close();
 					signal1 = null;
 					// Tender line numbers restart at 1, separate from the item lines. status -1
