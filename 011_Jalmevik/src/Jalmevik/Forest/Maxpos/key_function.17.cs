@@ -206,6 +206,7 @@ namespace Jalmevik.Forest.Maxpos {
             sb = new StringBuilder();
             
             ls_sql=string.Empty;
+            var ms_line_nos = new List<string>();
             // Spend-and-save runs only for the default as_type and only when dic supplies a "rule"
             // list.
             if (as_type==string.Empty && dic["rule"] is List<xdic> list_rule)
@@ -294,10 +295,13 @@ namespace Jalmevik.Forest.Maxpos {
                         // a #满省# tag after existing text.
                         ls_sql = $"update salesitems set sum_sell={row0.GetDecimal("sum_sell") - row0.GetDecimal("sum_pre")},sell_price=round({row0.GetDecimal("sum_sell") - row0.GetDecimal("sum_pre")} / amount,2),pay_info='{uf_sqlstr(ls_pay_info)}',disc_num=ifnull(disc_num,0) + {row0.GetDecimal("sum_pre")} where id={Bill.id} and line_no={row0.GetInt32("line_no")};";
                         sb.AppendLine(ls_sql);
+                        ms_line_nos.Add(row0.GetString("line_no"));
                     }
                 }
             if (Bill.id> 0) {
-                var ls_lines = new List<string>();
+                // Lines cut by spend-and-save above are left out of the bundle pass, so their
+                // queued update is not overwritten.
+                var ls_lines = new List<string>(ms_line_nos);
                 list_wait = list_wait ?? new List<xdic>();
                 list_wait.Clear();
                 
