@@ -571,7 +571,7 @@ public partial class key_function
                 {
                     try
                     {
-                        if (ll_amou_bq < my_hc.GetDecimal("MINAMOU_BUY"))
+                        if (ll_amou_vip + s1.GetDecimal("amount") < my_hc.GetDecimal("MINAMOU_BUY"))
                         {
                             my_hc["state"] = "禁用";
                             continue;
