@@ -353,7 +353,7 @@ namespace Jalmevik.Forest.Maxpos
 				ls_status = dic.GetString("trade_status").ToUpper();
 				Errmsg = dic.GetString("message");
 
-				// Gateway trade_status is mapped to 1 for success or closed, -1 for pending or
+				// Gateway trade_status is mapped to 1 for success, -1 for closed, pending or
 				// failed, and 0 for waiting or any unknown status; the caller reads the result
 				// from this code.
 				switch (ls_status)
@@ -367,12 +367,11 @@ namespace Jalmevik.Forest.Maxpos
 					case "TRADE_SUCCESS":
 					case "TRADE_FINISHED":
 						li_status = 1;
-						// Only a successful or finished trade keeps the gateway reply in ParmInfo;
-						// a closed trade returns 1 without replacing it.
+						// Only a successful or finished trade keeps the gateway reply in ParmInfo.
 						ParmInfo = dic;
 						break;
 					case "TRADE_CLOSED":
-						li_status = 1;
+						li_status = -1;
 						break;
 					case "ORDER_FAIL":
 					case "FAIL":
