@@ -77,6 +77,7 @@ namespace Jalmevik.Forest.Maxpos
                 {
                     ld_stock_amou = 0;
                     ld_validate = new DateTime(2099, 12, 31);
+                    ls_nature = sqlcnn.GetString("select nature from commodity where code=?", ls_code);
                 }
                 if (ls_nature == "单品" || ls_nature == "散货")
                 {
