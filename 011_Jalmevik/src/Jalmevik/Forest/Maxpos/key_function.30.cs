@@ -98,6 +98,7 @@ namespace Jalmevik.Forest.Maxpos
                         }
                         else if (ls_rate.ToLower().StartsWith("select "))
                         {
+                            ls_rate = ls_rate.Replace("#", "'");
                             foreach (KeyValuePair<string, object> item in (Dictionary<string, object>)ho.dic)
                             {
                                 if (ls_rate.IndexOf("{") < 0)
@@ -108,11 +109,12 @@ namespace Jalmevik.Forest.Maxpos
                                 ls_rate = Regex.Replace(ls_rate, "{" + item.Key + "}", item.Value.ToString(), RegexOptions.IgnoreCase);
                             }
 
-                            ls_sql = ls_rate.Replace("#", "'");
+                            ls_sql = ls_rate;
                             ldc_sql_money = Math.Round(sqlca.GetDecimal(ls_sql), 1) * 1.00m;
                         }
                         else
                         {
+                            ls_rate = ls_rate.Replace("#", "'");
                             foreach (KeyValuePair<string, object> item in (Dictionary<string, object>)ho.dic)
                             {
                                 if (item.Value != null)
@@ -121,7 +123,7 @@ namespace Jalmevik.Forest.Maxpos
                                 }
                             }
 
-                            ls_sql = "select " + ls_rate.Replace("#", "'");
+                            ls_sql = "select " + ls_rate;
                             ldc_sql_money = Math.Round(sqlca.GetDecimal(ls_sql), 1) * 1.00m;
                         }
 
@@ -233,6 +235,11 @@ namespace Jalmevik.Forest.Maxpos
                 return 0;
             }
 
+            if (ho.dic == null)
+            {
+                uf_errornowait("读取卡信息失败!");
+                return 0;
+            }
             ho.dic["cur_pay"] = ldc_pay;
             if (ho.dic != null && ho.dic.GetDecimal("card_pre") > 0m && Bill.ReturnGoods == 1)
             {
@@ -246,6 +253,7 @@ namespace Jalmevik.Forest.Maxpos
 
                 ldc_pay = Math.Truncate(ldc_pay * 10.00m) * 0.1m;
                 ho.dic["MaxPay"] = ldc_pay;
+                ho.dic["cur_pay"] = ldc_pay;
                 ho.dic["ValiMoney"] = Math.Round(ldc_pay, 2);
                 ho.dic["Store"] = Math.Round(ldc_pay, 2);
                 ho.dic["returngoods"] = Bill.ReturnGoods;
