@@ -117,12 +117,12 @@ namespace Jalmevik.Forest.Maxpos
                         }
                         else
                         {
-                            // This form has bare keys replaced anywhere in the expression, and
-                            // "select " is added in front.
+                            // This form has bare keys replaced as whole words in the expression,
+                            // and "select " is added in front.
                             ls_payrate = ls_payrate.Replace("#", "'");
                             foreach (KeyValuePair<string, object> item in dic)
                             {
-                                ls_payrate = Regex.Replace(ls_payrate, item.Key, item.Value.ToString().Replace("'", "''"), RegexOptions.IgnoreCase);
+                                ls_payrate = Regex.Replace(ls_payrate, @"\b" + Regex.Escape(item.Key) + @"\b", item.Value.ToString().Replace("'", "''"), RegexOptions.IgnoreCase);
                             }
                             ls_sql = "select " + ls_payrate;
                             ld_rebate = Math.Round(this.sqlca.GetDecimal(ls_sql), 1) * 1.00M;
@@ -135,12 +135,15 @@ namespace Jalmevik.Forest.Maxpos
                             return 0;
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        g.xerr.save_exception(ex);
+                        this.uf_errornowait("返利金额计算失败!");
+                        return 0;
                     }
                 }
-                // A zero, negative, non-numeric or too-short setting, or a failed query, falls
-                // back to a 5 percent rate.
+                // A zero, negative, non-numeric or too-short setting falls back to a 5 percent
+                // rate; a failed query is reported.
                 if (ld_rate <= 0M)
                 {
                     ld_rate = 5M;
