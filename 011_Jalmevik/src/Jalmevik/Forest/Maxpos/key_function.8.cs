@@ -274,7 +274,7 @@ namespace Jalmevik.Forest.Maxpos
                             foreach (var v in js)
                             {
                                 var ls_item = uf_sql_text(v.Value.ToString());
-                                ls_value = System.Text.RegularExpressions.Regex.Replace(ls_value, v.Key, m => ls_item, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                                ls_value = System.Text.RegularExpressions.Regex.Replace(ls_value, @"\b" + System.Text.RegularExpressions.Regex.Escape(v.Key) + @"\b", m => ls_item, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                             }
 
                             ls_sql = "select " + ls_value;
@@ -283,9 +283,11 @@ namespace Jalmevik.Forest.Maxpos
 
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
-
+                        g.xerr.save_exception(ex);
+                        uf_errornowait("返利金额计算失败!");
+                        return 0;
                     }
                 }
 
