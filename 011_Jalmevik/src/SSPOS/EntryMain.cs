@@ -196,14 +196,14 @@ order by (case when posid='{SqlEscape(Jalmevik.SessionInfo.sInfo.GetString("posi
 """;
 							var lr_posetup = conn.GetSQLJSon(ls_sql);
 
-							if (lr_posetup == null || !(lr_posetup.Count > 0)) return;
+							if (lr_posetup == null || !(lr_posetup.Count > 0)) goto db_upgrade;
 
 							var lr_row = lr_posetup.FirstOrDefault((g.xdic row) => row.GetString("item") == "fullscreen");
 							Jalmevik.AppSettings.RunningInfo["fullscreen"] = lr_row?.GetString("value");
 
 							ip = lr_posetup.FirstOrDefault((g.xdic row) => row.GetString("item") == "server_name")?.GetString("value");
 							port = lr_posetup.FirstOrDefault((g.xdic row) => row.GetString("item") == "server_port")?.GetString("value");
-							if (ip == string.Empty) return;
+							if (ip == string.Empty) goto db_upgrade;
 							if (!g.xapi.IsNumber(port)) port = "7296";
 
 							var tero = new Jalmevik.Forest.TeroConnection() { Server = ip, Port = port };
@@ -226,6 +226,7 @@ order by (case when posid='{SqlEscape(Jalmevik.SessionInfo.sInfo.GetString("posi
 							Console.WriteLine(ex.Message);
 						}
 
+					db_upgrade:
 						try
 						{
 							var ls_tables = new List<string>();
