@@ -155,7 +155,7 @@ namespace SSPOS
 					sales.roomid,
 					sales.vip_handset
 				having sum(salesitems.amount)<>0
-				order by sales.id desc
+				order by max(sales.id) desc
 				""";
 
                 // The query skips sales with suspend 8 or 9 and sales whose item amounts net to

@@ -93,7 +93,7 @@ namespace Jalmevik.Forest.base_component
 					sales.xj,
 					sales.roomid,
 					sales.vip_handset
-				order by sales.id desc
+				order by max(sales.id) desc
 				", SYS.posid?.Replace("\\", "\\\\").Replace("'", "''"));
                 List<g.xdic> rs = sqlca.GetSQLJSon(ls_sql);
                 // When there are no sales in the window, nothing is shown to the cashier.
