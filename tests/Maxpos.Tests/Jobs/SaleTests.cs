@@ -18,6 +18,15 @@ public class SaleTests
         Assert.Equal(2.00m, t.Bill.total);
     }
 
+    // Typed by hand, the last digits of a barcode find the item (seed: BarcodeWInput YES).
+    [AvaloniaFact]
+    public void The_last_digits_of_a_barcode_typed_by_hand_add_the_item()
+    {
+        using var t = Till.Login();
+        t.Scan("500011");
+        Assert.Equal("10000001", t.Value($"select code from salesitems where id={t.Bill.id}"));
+    }
+
     [AvaloniaFact]
     public void An_unknown_barcode_adds_no_line_and_says_so()
     {
