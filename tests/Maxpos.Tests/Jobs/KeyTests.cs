@@ -10,7 +10,7 @@ using Xunit;
 namespace Maxpos.Tests.Jobs;
 
 // Functions of the seed's keymap on the touch till: a value typed into the barcode box, then the
-// function's key (P 改价, R 单品折让, Z 整单折让, C 卡查询) or its 功能 tile. The card
+// function's key (P 改价, J 联营单价, R 单品折让, Z 整单折让, C 卡查询) or its 功能 tile. The card
 // jobs ask the HQ stand-in for the card, which holds the till's cards.
 [Collection(nameof(HqStandIn))]
 public class KeyTests(HqStandIn hq) : IClassFixture<HqStandIn>
@@ -36,6 +36,18 @@ public class KeyTests(HqStandIn hq) : IClassFixture<HqStandIn>
         t.Press(Key.P);
         Assert.Equal("1.50", t.Value($"select sell_price from salesitems where id={t.Bill.id} and line_no=1"));
         Assert.Equal(1.50m, t.Bill.total);
+    }
+
+    // 联营单价 (J) is only for items without a catalogue price.
+    [AvaloniaFact]
+    public void Consignment_price_is_refused_on_an_item_with_a_catalogue_price()
+    {
+        using var t = Till.Login();
+        t.Scan("6901234500011");
+        t.Press(Key.J);
+        t.Answer<Jalmevik.Forest.w_invoice>("1.5");
+        Assert.Contains("仅联营号商品才能使用联营单价功能", t.Alert());
+        Assert.Equal("2.00", t.Value($"select sell_price from salesitems where id={t.Bill.id} and line_no=1"));
     }
 
     [AvaloniaFact]
