@@ -332,7 +332,7 @@ namespace Jalmevik.Forest.Maxpos
 			string ls_posid = string.Empty;
 			int li_num=0;
 
-			try{ if((object)sqlcnn==null)
+			try{ if(sqlcnn==null)
             {
             	sqlcnn = ((SQLDbConnection)sqlca.Clone());
             	sqlcnn.Open();

@@ -346,7 +346,7 @@ namespace Jalmevik.Forest.Maxpos
                 }
                 finally
                 {
-                    try { ((object)sqlcnn_th as IDisposable)?.Dispose(); } catch { }
+                    try { sqlcnn_th?.Dispose(); } catch { }
                 }
             }));
             s.IsBackground = true;

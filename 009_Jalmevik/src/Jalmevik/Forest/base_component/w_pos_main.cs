@@ -1000,28 +1000,28 @@ namespace Jalmevik.Forest.base_component
                 if (Bill.id <=0)
                 {
                     //请先初始化处理单再进行操作
-                    rs["posid"] = (object)SYS.posid;
-                    rs["corpid"] = (object)SYS.corpid;
-                    rs["organ"] = (object)SYS.Organ;
-                    rs["receid"] = (object)SYS.receid;
-                    rs["cardid"] = (object)Bill.vip;
-                    rs["card_id"] = (object)Bill.vip;
-                    rs["card_face"] = (object)Bill.card_face;
-                    rs["cardtype"] = (object)Bill.cardtype;
+                    rs["posid"] = SYS.posid;
+                    rs["corpid"] = SYS.corpid;
+                    rs["organ"] = SYS.Organ;
+                    rs["receid"] = SYS.receid;
+                    rs["cardid"] = Bill.vip;
+                    rs["card_id"] = Bill.vip;
+                    rs["card_face"] = Bill.card_face;
+                    rs["cardtype"] = Bill.cardtype;
                     var bill = Fun.uf_initial_bill(this.sqlca, rs);
                     bf.Clear();
                     g.xdic xxx = Bill.ExportJson(null);
-                    foreach (var kk in (g.xdic)xxx)
+                    foreach (var kk in xxx)
                     {
                         bf[kk.Key] = kk.Value;
                     }
-                    bf["id"] =(object) Bill.id;
-                    bf["receipt"] = (object)Bill.receipt;
-                    bf["posid"] = (object)SYS.posid;
-                    rs["id"] = (object)Bill.id;
-                    rs["receipt"] = (object)Bill.receipt;
+                    bf["id"] = Bill.id;
+                    bf["receipt"] = Bill.receipt;
+                    bf["posid"] = SYS.posid;
+                    rs["id"] = Bill.id;
+                    rs["receipt"] = Bill.receipt;
                 }
-                rs["barcode"] = (object)ls_barcode;
+                rs["barcode"] = ls_barcode;
                 Console.WriteLine("s:" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ffffff"));
                 var obj = await this.Fun.uf_scanBarcode(sqlca,ls_barcode);
                 Console.WriteLine("e1:" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ffffff"));
@@ -1226,24 +1226,24 @@ namespace Jalmevik.Forest.base_component
                     if (Bill.id <= 0)
                     {
                         rs["selldate"] = DateTime.Now;
-                        rs["posid"] = (object)SYS.posid;
-                        rs["receid"] = (object)SYS.receid;
+                        rs["posid"] = SYS.posid;
+                        rs["receid"] = SYS.receid;
                         rs["cardid"] = rs["card_id"];
                         rs["cardtype"] = rs["vip_type"];
                         var bill = Fun.uf_initial_bill(this.sqlca, rs);
                     }
-                    rs["corpid"] = (object)SYS.corpid;
-                    rs["id"] = (object)Fun.Bill.id;
-                    rs["receipt"] = (object)Fun.Bill.receipt;
-                    rs["line_no"] = (object)Fun.Bill.lastrow;
-                    rs["oprtime"] = (object)DateTime.Now;
-                    rs["posid"] = (object)SYS.posid;
-                    rs["oprcode"] = (object)SYS.receid;
-                    rs["oprname"] = (object)SYS.name;
+                    rs["corpid"] = SYS.corpid;
+                    rs["id"] = Fun.Bill.id;
+                    rs["receipt"] = Fun.Bill.receipt;
+                    rs["line_no"] = Fun.Bill.lastrow;
+                    rs["oprtime"] = DateTime.Now;
+                    rs["posid"] = SYS.posid;
+                    rs["oprcode"] = SYS.receid;
+                    rs["oprname"] = SYS.name;
                     rs["txtinfo"] = rs["card_face"];
-                    rs["cmd"] = (object)"ue_key_vipcard";
-                    rs["cmdname"] = (object)"输入会员";
-                    rs["oprinfo"] = (object)"";
+                    rs["cmd"] = "ue_key_vipcard";
+                    rs["cmdname"] = "输入会员";
+                    rs["oprinfo"] = "";
                     Fun.uf_operator_log(rs);
                     ls_text = $"会员录入成功";
                     AppSettings.__n_speech?.Speak(ls_text, "");

@@ -468,7 +468,7 @@ public partial class key_function
 		// When card promotions are off, the card discount is reset to 0.
 		Bill.skyh=ld_skyh;
 		Bill.rulecut = ld_ysh ;
-		iw_parent?.DisplayItemInfo((object)ldsc_ds) ;
+		iw_parent?.DisplayItemInfo(ldsc_ds) ;
 		iw_parent?.DisplayTotalInfo(Bill.ExportJson(null));
         iw_parent?.DisplayBillInfo(Bill.ExportJson(null));
 
