@@ -25,7 +25,6 @@ namespace Jalmevik.Forest.Maxpos
 			int count = 0;
 			int linenumber = 0;
 			int response = -1;
-			int  delay=60;
 			string trade_status = string.Empty;
 			string tradeno = string.Empty;
 			string buyer_id = string.Empty;

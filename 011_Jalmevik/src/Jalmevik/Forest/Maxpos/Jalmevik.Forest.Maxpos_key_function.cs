@@ -16,7 +16,7 @@ namespace Jalmevik.Forest.Maxpos
 			string s="",payment="",billid="",receipt="",sql="",prores="";
 			g.xdic djs=null,jsres=null;
 			string iniPath=Jalmevik.NoName.ApplicationPath + "\\" + Jalmevik.NoName.ModuleFileName.Replace(".exe", "") + ".ini";
-			int		port=7296,loop=0,order=-1,wait=60;
+			int		port=7296,loop=0,order=-1;
 			string servername="",serverport="",status="";
 			decimal postotal=0,paid=0;
 			List<g.xdic> bills=null;
