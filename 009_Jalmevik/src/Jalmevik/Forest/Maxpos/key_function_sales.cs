@@ -156,7 +156,7 @@ namespace Jalmevik.Forest.Maxpos
                 ls_sql = ForestJson.to_sql(js, "vip_orders", "replace", "paytype,busdate,billid,organ,depart,posid,receid,receipt,debittype,payment,card_id,card_face,parm,sum_pay,state,resume");
                 if (!sqlcnn.ExecuteSQLTransaction(ls_sql)) throw sqlcnn.ex;
 
-                // orderid must take billid before line 140 overwrites billid with "posid receipt".
+                // orderid must take billid before the line below overwrites billid with "posid receipt".
                 js["orderid"] = js.GetString("billid");
                 js["integral"] = js.GetDecimal("sum_price") * js.GetDecimal("ReturnGoods");
                 js["billid"] = SYS.posid + " " + Bill.receipt;
@@ -164,7 +164,7 @@ namespace Jalmevik.Forest.Maxpos
 
                 if (js.GetString("payment") == "提货卡")
                 {
-                    // paid is captured before sum_sell is zeroed. Line 154 depends on that order.
+                    // paid is captured before sum_sell is zeroed. The balance update below depends on that order.
                     js["paid"] = js.GetDecimal("sum_sell");
                     js["sum_sell"] = 0;
                     /*先扣款*/
@@ -182,7 +182,7 @@ namespace Jalmevik.Forest.Maxpos
                 }
                 else if (js.GetString("payment") == "积分")
                 {
-                    // This statement uses sum_price before line 160 replaces it with sum_sell ×
+                    // This statement uses sum_price before the line after it replaces it with sum_sell ×
                     // ReturnGoods.
                     ls_sql = string.Format("update vip_cards set integral_all=ifnull(integral_all,0) - ({1}) where card_id='{0}';",
                         uf_sql_escape(js["card_id"]), js.GetDecimal("sum_price") * js.GetDecimal("ReturnGoods"));
@@ -257,7 +257,7 @@ namespace Jalmevik.Forest.Maxpos
                 try
                 {
                     // In no-wait mode the thread waits 400 ms first. This gives the caller time to
-                    // run the local batch, and if that batch fails (line 348) ab_ServerExec is
+                    // run the local batch, and if that batch fails further down, ab_ServerExec is
                     // cleared and nothing is uploaded.
                     if (!ab_Wait)
                     {

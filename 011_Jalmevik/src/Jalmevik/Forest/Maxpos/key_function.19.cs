@@ -133,7 +133,7 @@ public partial class key_function
                         // A line scaled down to exactly 0.01 is zeroed, and its full amount counts
                         // toward over.
                         if (NewSum_Sell == 0.01M) NewSum_Sell = 0.00M;
-                        // sum_price keeps the pre-discount amount for each adjusted line; line 51
+                        // sum_price keeps the pre-discount amount for each adjusted line; the first update above
                         // already copied sum_sell into it for all lines.
                         strsql = string.Format(@"update salesitems set sum_sell = {2},sum_price={3} where id={0} and line_no={1};",
                                         sBill.id, lastrow, NewSum_Sell.ToString("0.00"), OldSum_Sell.ToString("0.00"));
