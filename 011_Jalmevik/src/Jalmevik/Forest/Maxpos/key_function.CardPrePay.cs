@@ -15,19 +15,19 @@ namespace Jalmevik.Forest.Maxpos
     {
         public async Task<int> uf_cardpre_pay(bool ab_confirm = true)
         {
-            key_function.ho ho = new key_function.ho();
-            ho.ces = this;
+            key_function.CardPayState state = new key_function.CardPayState();
+            state.owner = this;
             int li_rtn = 0;
             decimal ldc_due = 0.00m;
             decimal ldc_sql_money = default;
             decimal ldc_pay = 0.00m;
             decimal ldc_rate = default;
             string ls_sql = string.Empty;
-            ho.ls_result = string.Empty;
-            ho.ls_str = string.Empty;
+            state.ls_result = string.Empty;
+            state.ls_str = string.Empty;
             string ls_rate = string.Empty;
-            ho.dic = new xdic();
-            ho.sb = new StringBuilder();
+            state.dic = new xdic();
+            state.sb = new StringBuilder();
             List<xdic> sData = null;
 
             if (Bill.id <= 0L)
@@ -60,7 +60,7 @@ namespace Jalmevik.Forest.Maxpos
                 return 0;
             }
 
-            ho.dic = Bill.ExportJson(null);
+            state.dic = Bill.ExportJson(null);
             if (Bill.ReturnGoods != 1)
             {
                 // 退货: 返利金额取自输入
@@ -76,8 +76,8 @@ namespace Jalmevik.Forest.Maxpos
                     return 0;
                 }
 
-                ho.dic["card_pre"] = ldc_pay;
-                ho.dic["cur_pay"] = ldc_pay;
+                state.dic["card_pre"] = ldc_pay;
+                state.dic["cur_pay"] = ldc_pay;
                 zgcard = null;
             }
             else
@@ -99,7 +99,7 @@ namespace Jalmevik.Forest.Maxpos
                         else if (ls_rate.ToLower().StartsWith("select "))
                         {
                             ls_rate = ls_rate.Replace("#", "'");
-                            foreach (KeyValuePair<string, object> item in (Dictionary<string, object>)ho.dic)
+                            foreach (KeyValuePair<string, object> item in (Dictionary<string, object>)state.dic)
                             {
                                 if (ls_rate.IndexOf("{") < 0)
                                 {
@@ -115,7 +115,7 @@ namespace Jalmevik.Forest.Maxpos
                         else
                         {
                             ls_rate = ls_rate.Replace("#", "'");
-                            foreach (KeyValuePair<string, object> item in (Dictionary<string, object>)ho.dic)
+                            foreach (KeyValuePair<string, object> item in (Dictionary<string, object>)state.dic)
                             {
                                 if (item.Value != null)
                                 {
@@ -128,7 +128,7 @@ namespace Jalmevik.Forest.Maxpos
                         }
 
                         ldc_pay = ldc_sql_money;
-                        ho.dic["cur_pay"] = ldc_pay;
+                        state.dic["cur_pay"] = ldc_pay;
                         if (ldc_pay <= 0m)
                         {
                             uf_errornowait("当前不满足返利使用条件!");
@@ -163,22 +163,22 @@ namespace Jalmevik.Forest.Maxpos
                 return 1;
             }
 
-            key_function.hp hp = new key_function.hp();
-            hp.cet = ho;
-            ho.dic["PayType"] = "储值卡";
-            ho.dic["card_id"] = Bill.vip;
-            ho.dic["ReturnType"] = "json";
-            ho.dic["nature"] = "'00','01','02'";
-            ho.ls_str = xjson.to_string(ho.dic);
-            hp.signal = new AutoResetEvent(false);
+            key_function.CardMoneyRefresh refresh = new key_function.CardMoneyRefresh();
+            refresh.state = state;
+            state.dic["PayType"] = "储值卡";
+            state.dic["card_id"] = Bill.vip;
+            state.dic["ReturnType"] = "json";
+            state.dic["nature"] = "'00','01','02'";
+            state.ls_str = xjson.to_string(state.dic);
+            refresh.signal = new AutoResetEvent(false);
 
             // 创建线程
-            new Thread(new ThreadStart(hp.ceu)).Start();
+            new Thread(new ThreadStart(refresh.Run)).Start();
 
-            if (!hp.signal.WaitOne(3000))
+            if (!refresh.signal.WaitOne(3000))
             {
-                hp.signal?.Close();
-                hp.signal = null;
+                refresh.signal?.Close();
+                refresh.signal = null;
                 try
                 {
                     ls_sql = "select * from vip_cards where card_id=?";
@@ -189,27 +189,27 @@ namespace Jalmevik.Forest.Maxpos
                         return 0;
                     }
 
-                    ho.dic = sData.FirstOrDefault();
-                    if (ho.dic.GetString("state") != "正常")
+                    state.dic = sData.FirstOrDefault();
+                    if (state.dic.GetString("state") != "正常")
                     {
-                        uf_errorwait("该卡状态" + ho.dic.GetString("state") + ",禁止使用!");
+                        uf_errorwait("该卡状态" + state.dic.GetString("state") + ",禁止使用!");
                         return 0;
                     }
 
                     ls_sql = "select * from vip_bags where book_id=?";
-                    xdic[] bags = sqlca.GetSQLJSon(ls_sql, new object[] { ho.dic.GetString("book_id") })?.ToArray();
+                    xdic[] bags = sqlca.GetSQLJSon(ls_sql, new object[] { state.dic.GetString("book_id") })?.ToArray();
                     if (bags == null || bags.Length == 0)
                     {
                         uf_errornowait("读取卡信息失败!");
                         return 0;
                     }
 
-                    ho.dic["vip_bags"] = bags.Where(row => "00,01,02".Contains(row.GetString("nature")));
-                    ho.dic["vip_hyfl"] = bags.Where(row => row.GetString("nature") == "05").ToList();
-                    ho.dic["card_money"] = bags.Sum(row => "00,01,02".Contains(row.GetString("nature")) ? row.GetDecimal("card_money") : 0m);
-                    ho.dic["card_pre"] = bags.Sum(row => "05".Contains(row.GetString("nature")) ? row.GetDecimal("card_money") : 0m);
-                    ho.dic["card_all"] = ho.dic["card_money"];
-                    ho.dic["vali_money"] = ho.dic["card_money"];
+                    state.dic["vip_bags"] = bags.Where(row => "00,01,02".Contains(row.GetString("nature")));
+                    state.dic["vip_hyfl"] = bags.Where(row => row.GetString("nature") == "05").ToList();
+                    state.dic["card_money"] = bags.Sum(row => "00,01,02".Contains(row.GetString("nature")) ? row.GetDecimal("card_money") : 0m);
+                    state.dic["card_pre"] = bags.Sum(row => "05".Contains(row.GetString("nature")) ? row.GetDecimal("card_money") : 0m);
+                    state.dic["card_all"] = state.dic["card_money"];
+                    state.dic["vali_money"] = state.dic["card_money"];
                 }
                 catch (Exception ex)
                 {
@@ -219,8 +219,8 @@ namespace Jalmevik.Forest.Maxpos
             }
             else
             {
-                hp.signal.Close();
-                hp.signal = null;
+                refresh.signal.Close();
+                refresh.signal = null;
             }
 
             if (ldc_pay <= 0m)
@@ -229,49 +229,49 @@ namespace Jalmevik.Forest.Maxpos
                 return 0;
             }
 
-            if (ho.dic != null && ho.dic.GetDecimal("card_pre") <= 0m)
+            if (state.dic != null && state.dic.GetDecimal("card_pre") <= 0m)
             {
                 uf_errornowait("当前会员无可用返利!");
                 return 0;
             }
 
-            if (ho.dic == null)
+            if (state.dic == null)
             {
                 uf_errornowait("读取卡信息失败!");
                 return 0;
             }
-            ho.dic["cur_pay"] = ldc_pay;
-            if (ho.dic != null && ho.dic.GetDecimal("card_pre") > 0m && Bill.ReturnGoods == 1)
+            state.dic["cur_pay"] = ldc_pay;
+            if (state.dic != null && state.dic.GetDecimal("card_pre") > 0m && Bill.ReturnGoods == 1)
             {
-                ho.dic["CardFace"] = ho.dic["card_face"];
-                ho.dic["CardMoney"] = ho.dic["card_money"];
-                ho.dic["Pre"] = ho.dic["card_pre"];
-                if (ldc_pay > ho.dic.GetDecimal("card_pre"))
+                state.dic["CardFace"] = state.dic["card_face"];
+                state.dic["CardMoney"] = state.dic["card_money"];
+                state.dic["Pre"] = state.dic["card_pre"];
+                if (ldc_pay > state.dic.GetDecimal("card_pre"))
                 {
-                    ldc_pay = ho.dic.GetDecimal("card_pre");
+                    ldc_pay = state.dic.GetDecimal("card_pre");
                 }
 
                 ldc_pay = Math.Truncate(ldc_pay * 10.00m) * 0.1m;
-                ho.dic["MaxPay"] = ldc_pay;
-                ho.dic["cur_pay"] = ldc_pay;
-                ho.dic["ValiMoney"] = Math.Round(ldc_pay, 2);
-                ho.dic["Store"] = Math.Round(ldc_pay, 2);
-                ho.dic["returngoods"] = Bill.ReturnGoods;
+                state.dic["MaxPay"] = ldc_pay;
+                state.dic["cur_pay"] = ldc_pay;
+                state.dic["ValiMoney"] = Math.Round(ldc_pay, 2);
+                state.dic["Store"] = Math.Round(ldc_pay, 2);
+                state.dic["returngoods"] = Bill.ReturnGoods;
 
                 if (ab_confirm)
                 {
                     SSPOS.w_cashstore w_cashstore = new SSPOS.w_cashstore(Bill.ExportJson(null));
-                    ho.dic = await iw_parent.ShowDialog(w_cashstore, 0, 0, 0m);
+                    state.dic = await iw_parent.ShowDialog(w_cashstore, 0, 0, 0m);
                 }
 
                 object[] lo_hyfl = null;
-                if (ho.dic["vip_hyfl"] is object[])
+                if (state.dic["vip_hyfl"] is object[])
                 {
-                    lo_hyfl = ho.dic["vip_hyfl"] as object[];
+                    lo_hyfl = state.dic["vip_hyfl"] as object[];
                 }
-                else if (ho.dic["vip_hyfl"] is List<xdic>)
+                else if (state.dic["vip_hyfl"] is List<xdic>)
                 {
-                    lo_hyfl = (ho.dic["vip_hyfl"] as List<xdic>).ToArray();
+                    lo_hyfl = (state.dic["vip_hyfl"] as List<xdic>).ToArray();
                 }
                 else
                 {
@@ -281,14 +281,14 @@ namespace Jalmevik.Forest.Maxpos
                 IOrderedEnumerable<object> sorted = lo_hyfl
                     .OrderBy(row => (row as xdic).GetString("nature") == "05" ? 0 : 1)
                     .ThenBy(row => (row as xdic).GetString("nature"));
-                ho.dic["vip_bags"] = sorted.ToArray();
-                ho.dic["ReturnGoods"] = Bill.ReturnGoods;
+                state.dic["vip_bags"] = sorted.ToArray();
+                state.dic["ReturnGoods"] = Bill.ReturnGoods;
 
-                ldc_pay = ho.dic.GetDecimal("cur_pay");
+                ldc_pay = state.dic.GetDecimal("cur_pay");
                 if (ldc_pay > 0m)
                 {
-                    ho.dic["cur_pay"] = ldc_pay;
-                    li_rtn = uf_payment("提货卡", ho.dic, ldc_pay, iw_parent.SYS.Organ, "待结帐");
+                    state.dic["cur_pay"] = ldc_pay;
+                    li_rtn = uf_payment("提货卡", state.dic, ldc_pay, iw_parent.SYS.Organ, "待结帐");
                     if (li_rtn != 1)
                     {
                         return 0;

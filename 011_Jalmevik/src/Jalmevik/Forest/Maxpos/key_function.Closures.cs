@@ -671,11 +671,11 @@ namespace Jalmevik.Forest.Maxpos
         }
 
         [CompilerGenerated]
-        private sealed class ho
+        private sealed class CardPayState
         {
             public string ls_result;
 
-            public Jalmevik.Forest.Maxpos.key_function ces;
+            public Jalmevik.Forest.Maxpos.key_function owner;
 
             public string ls_str;
 
@@ -685,13 +685,13 @@ namespace Jalmevik.Forest.Maxpos
         }
 
         [CompilerGenerated]
-        private sealed class hp
+        private sealed class CardMoneyRefresh
         {
             public System.Threading.AutoResetEvent signal;
 
-            public Jalmevik.Forest.Maxpos.key_function.ho cet;
+            public Jalmevik.Forest.Maxpos.key_function.CardPayState state;
 
-            internal void ceu()
+            internal void Run()
             {
                 // Marking the thread as background means an in-flight server call will not keep
                 // the process alive on exit.
@@ -705,38 +705,38 @@ namespace Jalmevik.Forest.Maxpos
                 {
                     // With no card client there is nothing to refresh; the finally block still
                     // sets the signal.
-                    if (this.cet.ces.zgcard == null)
+                    if (this.state.owner.zgcard == null)
                         return;
-                    this.cet.ls_result = this.cet.ces.zgcard.GetCardMoney(this.cet.ls_str);
-                    this.cet.dic = xjson.to_object(this.cet.ls_result) as xdic;
+                    this.state.ls_result = this.state.owner.zgcard.GetCardMoney(this.state.ls_str);
+                    this.state.dic = xjson.to_object(this.state.ls_result) as xdic;
                     // The card row is written with "replace", so a refresh overwrites any existing
                     // local row with the same key instead of adding a second one.
-                    this.cet.ls_str = ForestJson.to_sql(this.cet.dic, "vip_cards", "replace", "book_id,card_id,card_face,customer_id,card_type,agent_type,vip_type,password,startdate,enddate,stopdate,operator,state,recdate,integral,integral_all,card_money,organ,remark,valitime,lrc", "", ";", 0);
-                    this.cet.sb.AppendLine(this.cet.ls_str);
-                    if (this.cet.dic.ContainsKey("vip_bags"))
+                    this.state.ls_str = ForestJson.to_sql(this.state.dic, "vip_cards", "replace", "book_id,card_id,card_face,customer_id,card_type,agent_type,vip_type,password,startdate,enddate,stopdate,operator,state,recdate,integral,integral_all,card_money,organ,remark,valitime,lrc", "", ";", 0);
+                    this.state.sb.AppendLine(this.state.ls_str);
+                    if (this.state.dic.ContainsKey("vip_bags"))
                     {
                         // Each wallet section has its own try, so a malformed vip_bags or vip_hyfl
                         // block is logged and skipped while the card row and the other section are
                         // still written.
                         try
                         {
-                            this.cet.ls_str = ForestJson.to_sql(this.cet.dic["vip_bags"], "vip_bags", "replace", "book_id,nature,nature_name,unit,state,card_money,acceptid,startdate,losedate,organ,crypt,remark,moditime", "nd", ";", 0);
-                            this.cet.sb.AppendLine(this.cet.ls_str);
+                            this.state.ls_str = ForestJson.to_sql(this.state.dic["vip_bags"], "vip_bags", "replace", "book_id,nature,nature_name,unit,state,card_money,acceptid,startdate,losedate,organ,crypt,remark,moditime", "nd", ";", 0);
+                            this.state.sb.AppendLine(this.state.ls_str);
                         }
                         catch (Exception ex)
                         {
                             xerr.save_exception(ex);
                         }
                     }
-                    if (this.cet.dic.ContainsKey("vip_hyfl"))
+                    if (this.state.dic.ContainsKey("vip_hyfl"))
                     {
                         try
                         {
                             // Entries under vip_hyfl go into the same vip_bags table with the same
                             // column list as vip_bags entries, so both kinds of wallet end up as
                             // rows of one table.
-                            this.cet.ls_str = ForestJson.to_sql(this.cet.dic["vip_hyfl"], "vip_bags", "replace", "book_id,nature,nature_name,unit,state,card_money,acceptid,startdate,losedate,organ,crypt,remark,moditime", "nd", ";", 0);
-                            this.cet.sb.AppendLine(this.cet.ls_str);
+                            this.state.ls_str = ForestJson.to_sql(this.state.dic["vip_hyfl"], "vip_bags", "replace", "book_id,nature,nature_name,unit,state,card_money,acceptid,startdate,losedate,organ,crypt,remark,moditime", "nd", ";", 0);
+                            this.state.sb.AppendLine(this.state.ls_str);
                         }
                         catch (Exception ex)
                         {
@@ -746,16 +746,16 @@ namespace Jalmevik.Forest.Maxpos
                     // Each to_sql result is appended with a line break, so a builder of ten
                     // characters or fewer holds no real statement; the local write is skipped in
                     // that case.
-                    if (this.cet.sb.Length <= 10)
+                    if (this.state.sb.Length <= 10)
                         return;
 
                     // A cloned connection is used because this runs on a background thread; the
                     // card row and wallet rows are applied in one transaction so the card and its
                     // wallets update together.
-                    using (SQLDbConnection sQLDbConnection = this.cet.ces.sqlca.Clone() as SQLDbConnection)
+                    using (SQLDbConnection sQLDbConnection = this.state.owner.sqlca.Clone() as SQLDbConnection)
                     {
                         sQLDbConnection.Open();
-                        sQLDbConnection.ExecuteTransaction(this.cet.sb.ToString());
+                        sQLDbConnection.ExecuteTransaction(this.state.sb.ToString());
                     }
 
                 }
@@ -765,8 +765,8 @@ namespace Jalmevik.Forest.Maxpos
                     // The dump file is named after the current receipt and holds the raw server
                     // reply (ls_result), so the payload that broke parsing can be inspected later.
                     // ls_result is still null if GetCardMoney itself threw.
-                    File.WriteAllText(Jalmevik.NoName.ApplicationPath + "\\Temp\\" + this.cet.ces.Bill.receipt + "_exception.txt", ex.Message + "\r\n\r\n" + ex.StackTrace + "\r\n\r\n" + this.cet.ls_result, Encoding.Default);
-                    this.cet.ces.uf_errornowait(ex.Message);
+                    File.WriteAllText(Jalmevik.NoName.ApplicationPath + "\\Temp\\" + this.state.owner.Bill.receipt + "_exception.txt", ex.Message + "\r\n\r\n" + ex.StackTrace + "\r\n\r\n" + this.state.ls_result, Encoding.Default);
+                    this.state.owner.uf_errornowait(ex.Message);
                 }
                 finally
                 {
