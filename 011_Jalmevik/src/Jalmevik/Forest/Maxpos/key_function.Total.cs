@@ -815,8 +815,8 @@ select 1 from salesitems where id={Bill.id} and code in ('26666666','28888888','
             }
             finally {
                 // The printer's coupon list is always cleared, so it cannot appear on the next
-                // receipt.
-                iw_parent.n_printer.sf = null;
+                // receipt; a till without a receipt printer has none to clear.
+                if (iw_parent?.n_printer != null) iw_parent.n_printer.sf = null;
             }
             //打印中奖信息
 
