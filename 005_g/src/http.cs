@@ -201,17 +201,8 @@ namespace g
         {
             using (var res = req.GetResponse() as HttpWebResponse)
             {
-                // Cast of ContentLength; a length of -1 (unknown) reads until end of stream.
-                int length = (int)res.ContentLength;
-                if (length < 0) return _to_array(res);
-                using (Stream stream = res.GetResponseStream())
-                {
-                    byte[] buffer = new byte[length];
-                    int offset = 0;
-                    int once;
-                    while (offset < length && (once = stream.Read(buffer, offset, length - offset)) > 0) offset += once;
-                    return buffer;
-                }
+                // The whole body, also when its length is unknown (-1).
+                return _to_array(res);
             }
         }
 
