@@ -80,6 +80,8 @@ public class DeviceTests(HqStandIn hq) : IClassFixture<HqStandIn>
             Till.Db.Execute($"update {HqStandIn.Database}.hq_pay_orders set trade_status='TRADE_SUCCESS' where billid='{billid}'");
             Assert.True(Till.Until(() => t.Value($"select suspend from sales_bak where id={id}") == "9", 15000));
             Assert.Equal("微支付 2.00", t.Value($"select concat(payment,' ',sum_sell) from salestender_bak where id={id}"));
+            // The till finishes the sale (receipt, uploads) after saving it, then clears the bill.
+            Assert.True(Till.Until(() => t.Bill.id == 0));
             // Back to the welcome page as a customer leaves, so no screen of this till runs on.
             Till.Tap(t.Shown<w_sspos_pay>().GetLogicalDescendants().OfType<Label>().First(l => l.Content as string == "取消付款"));
             main.cmbCancel_Tapped(null, null);
