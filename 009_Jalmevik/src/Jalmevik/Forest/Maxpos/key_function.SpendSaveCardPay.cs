@@ -46,8 +46,7 @@ namespace Jalmevik.Forest.Maxpos
             var lslno = new List<string>();
 
             // With no connection given, a clone of sqlca is opened and used for all queries below.
-            var clonecnn = sqlcnn == null ? this.sqlca.Clone() as SQLDbConnection : null;
-            using var clonescope = (object?)clonecnn as IDisposable;
+            using var clonecnn = sqlcnn == null ? this.sqlca.Clone() as SQLDbConnection : null;
             if (sqlcnn == null)
             {
                 sqlcnn = clonecnn;
