@@ -225,7 +225,7 @@ namespace Jalmevik.Forest.Maxpos
             if (Bill.id > 0)
             {
 #if DEBUG
-                this.uf_errornowait("1:" + cr.ExchangeTime().ToString());
+                this.uf_errornowait("1:" + LapTimer.ExchangeTime().ToString());
 #endif
                 ls_sql = $"select 1 from salesitems where id={Bill.id} and type in ('单品销售','退货','赠送') ";
                 if (sqlca.Exists(ls_sql))
@@ -241,7 +241,7 @@ namespace Jalmevik.Forest.Maxpos
                     ls_sql = ls_sql + $@"update sell_waste_day set type='删除' where receipt='{Bill.receipt}' and type<>'授权操作';
 						update sales set Suspend = 8 where id={Bill.id};update sales_bak set Suspend = 8 where id={Bill.id};";
 #if DEBUG
-                    this.uf_errornowait("A:" + cr.ExchangeTime().ToString());
+                    this.uf_errornowait("A:" + LapTimer.ExchangeTime().ToString());
 #endif
                     try
                     {
@@ -253,7 +253,7 @@ namespace Jalmevik.Forest.Maxpos
                         return 0;
                     }
 #if DEBUG
-                    this.uf_errornowait("B:" + cr.ExchangeTime().ToString());
+                    this.uf_errornowait("B:" + LapTimer.ExchangeTime().ToString());
 #endif
                 }
             }
@@ -423,7 +423,7 @@ replace into sales select * from sales_bak order by id desc limit 1;";
         /// <summary>
         /// Debug timing of ue_key_logout: milliseconds since the previous ExchangeTime call.
         /// </summary>
-        private static class cr
+        private static class LapTimer
         {
             private static long __last = DateTime.Now.Ticks;
             public static long ExchangeTime()
