@@ -149,7 +149,7 @@ public class n_device_scale_qh : n_device_scale_comm
                 read_letgth = _COMx.Read(readBuffer, _index, 1);
                 if (read_letgth != 1)
                 {
-                    dmt();
+                    ReadFailed();
                     return;
                 }
                 if (readBuffer[_index] != 0x3d)
@@ -162,7 +162,7 @@ public class n_device_scale_qh : n_device_scale_comm
             // Reads at most the rest of the frame. A partial frame returns here and resumes on the
             // next event.
             read_letgth = _COMx.Read(readBuffer, _index, Math.Min(_length - _index, _COMx.ReadBufferSize));
-            if (read_letgth == 0) { dmt(); return; }
+            if (read_letgth == 0) { ReadFailed(); return; }
             _index += read_letgth;
             if (_index != _length) return;
         }
@@ -191,7 +191,7 @@ public class n_device_scale_qh : n_device_scale_comm
     /// <summary>
     /// Any empty read marks the scale as failed, reports zero weight and closes the port.
     /// </summary>
-    private void dmt()
+    private void ReadFailed()
     {
         status = "电子称异常";
         OnWeightChanged(decimal.Zero);
