@@ -70,9 +70,7 @@ namespace TALLEBEX
 
             var tcs = new TaskCompletionSource<g.xdic>();
 
-            var RawData = (object)p.Content;
-
-            Grid parentGrid = RawData as Grid;
+            Grid parentGrid = p.Content as Grid;
 
             if (parentGrid is null) throw new InvalidOperationException();
 
