@@ -815,7 +815,7 @@ namespace Jalmevik.Forest.Maxpos
 			p["selldate"] = "2000-01-01";
 			p["posid"] = this.iw_parent.SYS.posid;
 			p["receipt"] = this.Bill.receipt;
-			this.uf_cardfq((IForestConnection)this.sqlca, p);
+			this.uf_cardfq(this.sqlca, p);
 			return 1;
 		}
 
@@ -827,7 +827,7 @@ namespace Jalmevik.Forest.Maxpos
 			p["posid"] = this.iw_parent.SYS.posid;
 			p["receipt"] = bs.receipt;
 			p["region"] = "增加用户选券接口";
-			List<g.xdic> ldtb_card = this.uf_cardfq((IForestConnection)this.sqlca, p);
+			List<g.xdic> ldtb_card = this.uf_cardfq(this.sqlca, p);
 			return ldtb_card;
 		}
 	}
