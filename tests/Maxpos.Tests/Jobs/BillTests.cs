@@ -100,4 +100,25 @@ public class BillTests
         Assert.Equal("10000002", t.Value($"select code from salesitems where id={t.Bill.id} and type='退货'"));
         Assert.Equal(-1, t.Bill.ReturnGoods);
     }
+
+    // A "debug" flag in the request of a self-service payment or of the total books no tender that was never paid.
+    [AvaloniaFact]
+    public void A_debug_flag_in_the_request_books_no_unpaid_tender()
+    {
+        using var t = Till.Login();
+        t.Scan("6901234500011");
+        var id = t.Bill.id;
+        var corpid = t.Fun.SYS.corpid;
+        t.Fun.SYS.corpid = "500937";
+        try
+        {
+            var dic = new g.xdic { ["receipt"] = id.ToString(), ["payment"] = "微信", ["cur_pay"] = "2.00", ["total"] = "2.00", ["debug"] = "true", ["postype"] = "正禾Android" };
+            try { t.Fun.uf_SServicePospay(Till.Db, null, dic); } catch { }
+            _ = t.Fun.uf_total(Till.Db, dic);
+            Till.Pump(500);
+        }
+        finally { t.Fun.SYS.corpid = corpid; }
+        Assert.Equal("0", t.Value($"select count(*) from salestender where id={id}"));
+        Assert.Equal("0", t.Value($"select count(*) from salestender_bak where id={id}"));
+    }
 }

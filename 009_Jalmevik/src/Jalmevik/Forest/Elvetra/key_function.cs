@@ -113,7 +113,7 @@ namespace Jalmevik.Forest.Elvetra
 
 			//付款
 			li_rc = uf_salestender_pay(null,null);
-			if(SYS.corpid=="500937" && ForestJson.GetItem(dic,"debug") == "true")
+			if(SYS.corpid=="500937" && SYS.EnableDebugMode)
 			{
 				string ls_rece=ForestJson.GetItemString(dic,"receipt");
 				if(!long.TryParse(ls_rece,System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out long ll_rece)) throw new Exception("小票号错误!");

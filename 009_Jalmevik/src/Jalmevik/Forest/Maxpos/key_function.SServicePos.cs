@@ -708,7 +708,7 @@ namespace Jalmevik.Forest.Maxpos
 					break;
 			}
 			
-			if(SYS.corpid == "500937" && ForestJson.GetItem(dic,"debug") == "true" && (dic["postype"]).ToString() == "正禾Android")
+			if(SYS.corpid == "500937" && SYS.EnableDebugMode && (dic["postype"]).ToString() == "正禾Android")
 			{
 				dic["trade_status"] = "TRADE_SUCCESS";
 					

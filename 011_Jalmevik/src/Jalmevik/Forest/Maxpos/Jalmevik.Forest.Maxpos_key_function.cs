@@ -763,7 +763,7 @@ namespace Jalmevik.Forest.Maxpos
 					break;
 			}
 		
-        if (!settled && SYS.corpid=="500937" && ForestJson.GetItem(dic,"debug")=="true" && dic["postype"].ToString()=="正禾Android"){
+        if (!settled && SYS.corpid=="500937" && SYS.EnableDebugMode && dic["postype"].ToString()=="正禾Android"){
 		    dic["trade_status"]="TRADE_SUCCESS";
 			sql=string.Format(
 				@"insert into salestender(id,line_no,selldate,payment,sum_sell,sum_price,cardType,cardid,card_face,card_money,organ,billid,status)

@@ -53,7 +53,7 @@ namespace Jalmevik.Forest.Maxpos
             // Any item whose quantities sum below zero across lines blocks checkout.
             if (sqlcnn.Exists(@"select 1 from salesitems where id={0} group by code having sum(amount)<0 ", Bill.id.ToString())) throw new Exception("商品数量错误!");
             li_rc = uf_salestender_pay(null, null, false, false, false, false);
-            if (SYS.corpid == "500937" && ForestJson.GetItem(dic, "debug") == "true")
+            if (SYS.corpid == "500937" && SYS.EnableDebugMode)
             {
                 ls_sql = string.Format(@"insert into salestender(id,line_no,selldate,payment,sum_sell,sum_price,cardType,cardid,card_face,card_money,organ,billid,status)
 					values(@id,{1},now(),'{2}',{3},{4},'{5}','{6}','{7}',{8},@organ,'{10}',{11});", ForestJson.GetItemString(dic, "receipt"), 1, "现金", Bill.pay_total, 0, "", "123456789test", "", Bill.pay_total, SYS.Organ, "123456789test", 0);
