@@ -178,4 +178,15 @@ public class HqTests(HqStandIn hq) : IClassFixture<HqStandIn>
             Assert.NotNull(shown(typeof(w_bill_detailmx)));
         });
     }
+
+    // A point row whose card the till does not hold goes to the server too before the upload deletes it.
+    [AvaloniaFact]
+    public void Upload_sends_the_points_of_a_card_the_till_does_not_hold()
+    {
+        using var t = Login();
+        Till.Db.Execute("delete from account_integral where kd='T18'; insert into account_integral(busdate,book_id,card_id,resume,sum_price,integral,state,kd) values(now(),'NOCARD','NOCARD','消费',10,10,1,'T18')");
+        t.Fun.uf_upload(null, null);
+        Assert.Equal("NOCARD", t.Value($"select card_id from {Server}.account_integral where kd='T18'"));
+        Assert.Equal("0", t.Value("select count(*) from account_integral where kd='T18'"));
+    }
 }

@@ -481,11 +481,11 @@ namespace Jalmevik.Forest.Elvetra
 						"\t\t\t\t\t\tACCOUNT_INTEGRAL.KD,\r\n" +
 						"\t\t\t\t\t\tvip_cards.integral_all,\r\n" +
 						"\t\t\t\t\t\tvip_customers.mobile\r\n" +
-					"\t\t\t\t\tfrom account_integral,vip_cards left join vip_customers on vip_cards.customer_id=vip_customers.id\r\n" +
-					"\t\t\t\t\twhere ACCOUNT_INTEGRAL.status=1\r\n" +
-						"\t\t\t\t\t\tand vip_cards.card_id=account_integral.card_id;";
-				// The join sends only point rows whose card exists in vip_cards, adding the card
-				// balance and the customer's mobile number.
+					"\t\t\t\t\tfrom account_integral left join vip_cards on vip_cards.card_id=account_integral.card_id\r\n" +
+						"\t\t\t\t\t\tleft join vip_customers on vip_cards.customer_id=vip_customers.id\r\n" +
+					"\t\t\t\t\twhere ACCOUNT_INTEGRAL.status=1;";
+				// The left joins send every point row the delete below removes, also those whose
+				// card is not in vip_cards; the card balance and mobile come only with a known card.
 				var ld_upload = sqlcnn.GetSQLJSon(sql);
 				sql = ForestJson.to_sql(ld_upload,"account_integral","replace",
 				"BUSDATE,BOOK_ID,CARD_ID,CARD_FACE,ORGAN,DEPART,ORDERID,BILLID,RESUME,SUM_PRICE,INTEGRAL,STATE,POSID,RECEID,RECEIPT,ORGAN_CODE,moditime,KD");

@@ -385,9 +385,9 @@ namespace Jalmevik.Forest.Maxpos
 						ACCOUNT_INTEGRAL.KD,
 						vip_cards.integral_all,
 						vip_customers.mobile
-					from account_integral,vip_cards left join vip_customers on vip_cards.customer_id=vip_customers.id
-					where ACCOUNT_INTEGRAL.status=1
-						and vip_cards.card_id=account_integral.card_id;";
+					from account_integral left join vip_cards on vip_cards.card_id=account_integral.card_id
+						left join vip_customers on vip_cards.customer_id=vip_customers.id
+					where ACCOUNT_INTEGRAL.status=1;";
                 List<xdic> dt = sqlcnn.GetSQLJSon(ls_sql);
                 ls_sql = ForestJson.to_sql(dt, "account_integral", "replace", "BUSDATE,BOOK_ID,CARD_ID,CARD_FACE,ORGAN,DEPART,ORDERID,BILLID,RESUME,SUM_PRICE,INTEGRAL,STATE,POSID,RECEID,RECEIPT,ORGAN_CODE,moditime,KD");
                 sb.AppendLine(ls_sql);
