@@ -189,4 +189,20 @@ public class HqTests(HqStandIn hq) : IClassFixture<HqStandIn>
         Assert.Equal("NOCARD", t.Value($"select card_id from {Server}.account_integral where kd='T18'"));
         Assert.Equal("0", t.Value("select count(*) from account_integral where kd='T18'"));
     }
+
+    // Two upload passes started together send a pending top-up bill once: the card is credited once.
+    [AvaloniaFact]
+    public void Two_supply_passes_credit_a_pending_top_up_once()
+    {
+        using var t = Login();
+        var before = decimal.Parse(t.Value($"select card_money from {Server}.vip_cards where card_id='8800000000000001'"));
+        Till.Db.Execute("delete from supply_fath where id='T21'; delete from supply_chi where id='T21';" +
+            "insert into supply_fath(id,busdate,operator,bill_type) values('T21',now(),'收银员','提货卡续款单');" +
+            "insert into supply_chi(id,card_id,card_face,money,money_pre,kd,tick) values('T21','8800000000000001','8800000000000001',10,0,'T21,1',0)");
+        t.Fun.uf_salesitems_supply(null, null, null);
+        t.Fun.uf_salesitems_supply(null, null, null);
+        Assert.True(Till.Until(() => t.Value("select ifnull(verifier,'') from supply_fath where id='T21'") != "", 15000));
+        Till.Pump(2000);
+        Assert.Equal((before + 10).ToString("0.00"), t.Value($"select card_money from {Server}.vip_cards where card_id='8800000000000001'"));
+    }
 }

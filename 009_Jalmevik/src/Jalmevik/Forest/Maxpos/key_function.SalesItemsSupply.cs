@@ -118,6 +118,8 @@ namespace Jalmevik.Forest.Maxpos
             return 1;
         }
 
+        private static readonly object supplyLock = new object();
+
         /// <summary>
         /// Stores a stored-value top-up and all its ledger entries in one local transaction, then
         /// starts a background upload. It returns 1 without waiting for the upload, so upload
@@ -204,6 +206,9 @@ namespace Jalmevik.Forest.Maxpos
             {
                 var intSkipNum = 0;
                 BaseConnection hcSync = null;
+                // One pass at a time, so no pass sends a bill another pass has sent but not yet
+                // marked verified.
+                lock (supplyLock)
                 try
                 {
                     // Cloned connections are used because this thread outlives the call and must

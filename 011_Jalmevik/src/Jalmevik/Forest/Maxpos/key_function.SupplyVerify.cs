@@ -22,6 +22,8 @@ namespace Jalmevik.Forest.Maxpos
             return value == null ? string.Empty : value.Replace("\\", "\\\\").Replace("'", "''");
         }
 
+        private static readonly object supplyLock = new object();
+
         /// <summary>
         /// 销售落单
         /// </summary>
@@ -123,6 +125,9 @@ namespace Jalmevik.Forest.Maxpos
             {
                 int pagesize = 0;
                 BaseConnection hc2 = null;
+                // One pass at a time, so no pass sends a bill another pass has sent but not yet
+                // marked verified.
+                lock (supplyLock)
                 try
                 {
                     // The thread clones the connections because the caller may close or reuse its
