@@ -101,6 +101,22 @@ public class BillTests
         Assert.Equal(-1, t.Bill.ReturnGoods);
     }
 
+    // 结帐 on a bill already paid in full totals it and stops there: no payment window, no alert.
+    [AvaloniaFact]
+    public void Checkout_of_a_bill_paid_in_full_totals_it_and_opens_no_payment()
+    {
+        using var t = Till.Login();
+        t.Scan("6901234500011");
+        var id = t.Bill.id;
+        t.Type("2");
+        t.Press(Key.F1);
+        t.Main.WindowButton_Clicked("结帐", null);
+        Assert.True(Till.Until(() => t.Value($"select suspend from sales_bak where id={id}") == "9"));
+        Till.Pump(1500);
+        Assert.Null(t.Shown<SSPOS.w_display_alert>());
+        Assert.Null(t.Shown<SSPOS.w_touch_pay>());
+    }
+
     // A "debug" flag in the request of a self-service payment or of the total books no tender that was never paid.
     [AvaloniaFact]
     public void A_debug_flag_in_the_request_books_no_unpaid_tender()

@@ -299,7 +299,7 @@ public class w_pos_main : w_basic_touch, MaxposInterface
                             await uf_errorwait(Fun.Errmsg);
                             return;
                         }
-
+                        return;
 
                     }
 
