@@ -94,4 +94,22 @@ public class DeviceTests(HqStandIn hq) : IClassFixture<HqStandIn>
             AppSettings.Fun = fun;
         }
     }
+
+    // A receipt with a QR code is printed as image chunks: its text still reaches the printer.
+    [Fact]
+    public void A_receipt_in_image_chunks_reaches_the_printer()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("MAXPOS_PRINT_DIR", dir);
+        try
+        {
+            var p = new Jalmevik.Forest.Maxpos.DeviceInterface.n_device_printer();
+            p.Open();
+            p.Print(p.uf_print_bmp("店名\r\n[二维码]合计 2.00", "二维码"), "LPT1");
+            var prn = Path.Combine(dir, "default.prn");
+            Assert.True(Till.Until(() => File.Exists(prn) && File.ReadAllBytes(prn).Length > 0, 3000));
+            Assert.Contains("合计 2.00", System.Text.Encoding.GetEncoding("gbk").GetString(File.ReadAllBytes(prn)));
+        }
+        finally { Environment.SetEnvironmentVariable("MAXPOS_PRINT_DIR", null); }
+    }
 }

@@ -2021,6 +2021,8 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
         {
             // A NUL, NULL or empty port means no printer, and nothing is sent.
             if (ls_port == "NUL" || ls_port == "NULL" || ls_port == string.Empty) return;
+            // Image chunk arrays from uf_print_bmp are joined back into one text for the printer.
+            if (obj1 is byte[][]) obj1 = string.Concat((obj1 as byte[][]).Select(b => Encoding.Default.GetString(b)));
             // Printing runs on a background task, so the call returns before the data reaches the
             // printer and errors are not seen by the caller.
             Task.Run(() =>
@@ -2033,7 +2035,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                 }
                 else
                 {
-                    // Non-string data, such as image chunk arrays, becomes null here.
+                    // Other non-string data becomes null here.
                     Print(obj1 as string);
                 }
             });
