@@ -48,4 +48,18 @@ public class TeroTests
         Assert.True(server.Wait(5000));
         listener.Stop();
     }
+
+    // A file the server does not have is reported as not downloaded, and no error page is saved in its place.
+    [Fact]
+    public void A_download_the_server_refuses_fails_and_writes_no_file()
+    {
+        var port = Maxpos.Tests.Jobs.HqStandIn.FreePort();
+        using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        server.Start();
+        var answer = server.GetContextAsync().ContinueWith(c => { c.Result.Response.StatusCode = 404; c.Result.Response.OutputStream.Write("not found"u8); c.Result.Response.Close(); });
+        var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin");
+        Assert.False(Jalmevik.FWS.fdown.DownloadFileAsync("127.0.0.1", port.ToString(), "t", "f", file, new()).Result);
+        Assert.False(File.Exists(file));
+        Assert.True(answer.Wait(5000));
+    }
 }
