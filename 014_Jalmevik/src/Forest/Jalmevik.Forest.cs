@@ -2151,11 +2151,11 @@ namespace Jalmevik.Forest
                 }
                 if (data is string)
                 {
-                    ls_response = data as string;
+                    parms = data as string;
                 }
                 else if (data is JsonDictionary)
                 {
-                    ls_response = JsonHelper.to_string(data);
+                    parms = JsonHelper.to_string(data);
                 }
                 else if (data is xdicstring)
                 {
