@@ -34,4 +34,15 @@ public class DictionaryJsonTests
         Assert.True(back.ContainsKey("none"));
         Assert.Throws<ArgumentOutOfRangeException>(() => new xdic("odd"));
     }
+
+    // The error log's Init handlers run: the class is already set up when one is added.
+    [Fact]
+    public void An_error_log_Init_handler_runs()
+    {
+        var ran = 0;
+        Action h = () => ran++;
+        xerr.Init += h;
+        xerr.Init -= h;
+        Assert.Equal(1, ran);
+    }
 }

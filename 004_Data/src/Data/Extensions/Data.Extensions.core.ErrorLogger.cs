@@ -20,14 +20,16 @@ namespace g
 		static readonly object _write_locker = new object();
 		public static int clean_day_th = 30;
 
-		public static event Action Init;
+		static Action _init;
+		public static event Action Init { add { _init += value; value?.Invoke(); } remove { _init -= value; } }
 
 		/// <summary>
-		/// Runs when the class is first used, so only handlers added before that moment are called.
+		/// Runs when the class is first used. Adding an Init handler is itself such a use, so no
+		/// handler is set yet here; each handler is instead run as it is added.
 		/// </summary>
 		static xerr()
 		{
-			Init?.Invoke();
+			_init?.Invoke();
 		}
 
 		public static event Action<string> Error;
