@@ -32,6 +32,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             byte[] ret_str = new byte[32];
             string isstatus = "";
             string weight = string.Empty;
+            decimal ldec_weight = decimal.Zero;
             try
             {
                 // Native reads are serialised on the shared device lock.
@@ -81,6 +82,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                             if (weight.IsNumber())
                             {
                                 NetWeight = decimal.Parse(weight);
+                                ldec_weight = NetWeight;
                                 WeigthInfo = isstatus;
 
                             }
@@ -105,8 +107,8 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                 g.xerr.save_exception(ex);
             }
             Console.WriteLine(isstatus);
-            // The method always returns zero; callers have to read NetWeight for the value.
-            return decimal.Zero;
+            // Returns the measured weight, or zero when no valid reading was taken; NetWeight holds it too.
+            return ldec_weight;
         }
     }
 }

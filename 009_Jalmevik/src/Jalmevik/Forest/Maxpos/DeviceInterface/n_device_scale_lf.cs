@@ -41,6 +41,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             byte[] ret_str = new byte[32];
             string isstatus = "";
             string weight = string.Empty;
+            decimal ldec_weight = decimal.Zero;
             try
             {
                 // Native reads are serialised on the shared device lock.
@@ -92,6 +93,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                                 // NetWeight is updated only when the seven weight characters are
                                 // numeric; otherwise the previous value is kept.
                                 NetWeight = decimal.Parse(weight);
+                                ldec_weight = NetWeight;
                                 WeigthInfo = isstatus;
 
                             }
@@ -119,8 +121,8 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                 g.xerr.save_exception(ex);
             }
             Console.WriteLine(isstatus);
-            // The method always returns zero; the weight is passed back through NetWeight.
-            return decimal.Zero;
+            // Returns the measured weight, or zero when no valid reading was taken; NetWeight holds it too.
+            return ldec_weight;
         }
     }
 }

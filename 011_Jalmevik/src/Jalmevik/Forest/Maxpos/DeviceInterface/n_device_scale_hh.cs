@@ -32,6 +32,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             byte[] buffer = new byte[32]; // string型充当了字符数组
             string lsTxt = "";
             string ls_weight;
+            decimal ldec_weight = decimal.Zero;
 
             try
             {
@@ -78,6 +79,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                             if (base_function.IsNumber(ls_weight))
                             {
                                 this.NetWeight = decimal.Parse(ls_weight);
+                                ldec_weight = this.NetWeight;
                                 this.WeigthInfo = lsTxt;
                             }
                             else
@@ -103,8 +105,8 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             }
 
             Console.WriteLine(lsTxt);
-            // This always returns zero. Callers read the result from NetWeight and status instead.
-            return decimal.Zero;
+            // Returns the measured weight, or zero when no valid reading was taken. The reading is also published through NetWeight and status.
+            return ldec_weight;
         }
     }
 }
