@@ -290,7 +290,7 @@ namespace Jalmevik.Forest.base_component
 
                 switch(Jalmevik.SessionInfo.sInfo.GetString("pType"))
                 {
-                    case "移动收银机": break;
+                    case "移动收银机": page = new SSPOS.w_hand_pay(bf, ls_barcode);break;
                     default: page = new SSPOS.w_touch_pay(bf, barcode: ls_barcode);break;
                 }
                 page.sFunc = InitQuery(bf, "cmbPay_Clicked");
