@@ -170,7 +170,8 @@ public partial class key_function
                     }
                     // The stacked-price updates are committed here, before the spend-and-save
                     // query runs, so that query reads the already reduced salesitems.sum_sell. If
-                    // a later step fails, these updates stay committed.
+                    // a later step fails, these updates stay committed and their saving is recorded
+                    // in rulecut and the bill totals by uf_commit_item_rule.
                     if (sb.Length > 10)
                         sqlca.ExecuteTransaction(sb.ToString());
                     #endregion
@@ -249,6 +250,7 @@ public partial class key_function
                                 if (Math.Abs(ldc_sum - rule.GetDecimal("sum_pre")) >= 0.05m)
                                 {
                                     this.uf_errorwait("商品满省执行失败1!");
+                                    uf_commit_item_rule(ldc_total);
                                     li_result = 0;
                                     return li_result;
                                 }
@@ -408,6 +410,7 @@ public partial class key_function
                     if (this.Bill.total - ldc_cut < 0)
                     {
                         this.uf_errorwait($"满省执行出现错误2！");
+                        uf_commit_item_rule(ldc_total);
                         li_result = 0;
                     }
                     else
@@ -427,6 +430,15 @@ public partial class key_function
             }
         }
         return li_result;
+    }
+
+    private void uf_commit_item_rule(decimal adc_rule)
+    {
+        if (adc_rule <= 0) return;
+        sqlca.ExecuteTransaction($"update sales set rulecut={adc_rule} where id={this.Bill.id};");
+        Bill.total = Bill.total - adc_rule;
+        Bill.pay_total = Bill.pay_total - adc_rule;
+        Bill.pay_sum = Bill.pay_sum - adc_rule;
     }
 
     public async Task<string> uf_getitem(string ls_info, bool ab_choose = true)
