@@ -88,7 +88,7 @@ namespace SSPOS
           sqlca.Port=SessionInfo.sInfo.GetString("Port")==string.Empty?"3306":SessionInfo.sInfo.GetString("Port");
           sqlca.Database="maxpos";
           sqlca.Logid="root";
-          sqlca.LogPass="<db-password>";
+          sqlca.LogPass=AppSettings.__default_db_pwd;
           sqlca.Open();
           AppSettings.sqlca=sqlca;
         }

@@ -86,7 +86,7 @@ public class LoginPage : ContentPage
                     sqlca.Port = SessionInfo.sInfo.GetString("Port") == string.Empty ? "3306" : SessionInfo.sInfo.GetString("Port");
                     sqlca.Database = "maxpos";
                     sqlca.Logid = "root";
-                    sqlca.LogPass = "YOUR_DB_PASSWORD";
+                    sqlca.LogPass = Jalmevik.AppSettings.__default_db_pwd;
                     sqlca.Open();
                 }
             }
