@@ -202,7 +202,7 @@ namespace Jalmevik
 
         public static void reportOrder(string mchid, string submchid, string out_trade_no)
         {
-            xdic req = newbasereqdic("updateWxpayfacePayResult");
+            xdic req = newbasereqdic("reportOrder");
             req["mch_id"] = mchid;
             req["sub_mch_id"] = submchid;
             req["out_trade_no"] = out_trade_no;
