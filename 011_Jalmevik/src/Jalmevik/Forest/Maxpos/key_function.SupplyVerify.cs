@@ -46,10 +46,11 @@ namespace Jalmevik.Forest.Maxpos
             if (vip_orders != null)
             {
                 // A null connection means the caller passed none, so a private clone of sqlca is
-                // opened for the local save.
+                // opened for the local save and closed when the save is done or fails.
+                using SQLDbConnection sqlclone = sqlcnn == null ? sqlca.Clone() as SQLDbConnection : null;
                 if (sqlcnn == null)
                 {
-                    sqlcnn = sqlca.Clone() as SQLDbConnection;
+                    sqlcnn = sqlclone;
                     sqlcnn.Open();
                 }
                 // Organ and operator name are stamped on the order before GetSupplyInfo reads it,
