@@ -368,14 +368,13 @@ namespace Jalmevik
         public static string encode_single_line_string(string text)
         {
             var sb = new System.Text.StringBuilder(text);
-            sb.Replace("\t", "\\t").Replace("\r", "\\r").Replace("\n", "\\n");
+            sb.Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\r", "\\r").Replace("\n", "\\n");
             return sb.ToString();
         }        
         public static string decode_single_line_string(string text)
         {
-            var sb = new System.Text.StringBuilder(text);
-            sb.Replace("\\n", "\n").Replace("\\r","\r").Replace("\\t","\t");
-            return sb.ToString();
+            // Read left to right, so an escaped backslash is not taken as the start of \n, \r or \t.
+            return g.xjson.decode_string(text);
         }        
     }
 

@@ -45,4 +45,24 @@ public class DictionaryJsonTests
         xerr.Init -= h;
         Assert.Equal(1, ran);
     }
+
+    // Times, ids and characters come back as text and numbers keep their value under a comma-decimal
+    // culture; an escaped line keeps a backslash that stands before n, r or t.
+    [Fact]
+    public void Other_values_and_escaped_lines_round_trip()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            var back = xjson.dictify(xjson.stringify(new xdic("price", 12.5m, "time", new TimeSpan(8, 30, 0), "id", Guid.Empty, "flag", 'Y')));
+            Assert.Equal(12.5m, back["price"]);
+            Assert.Equal("08:30:00", back["time"]);
+            Assert.Equal(Guid.Empty.ToString(), back["id"]);
+            Assert.Equal("Y", back["flag"]);
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        var text = "C:\\new\\temp\r\n第二行";
+        Assert.Equal(text, Jalmevik.SingleLineText.decode_single_line_string(Jalmevik.SingleLineText.encode_single_line_string(text)));
+    }
 }

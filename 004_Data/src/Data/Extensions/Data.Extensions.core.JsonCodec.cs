@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -45,11 +46,14 @@ namespace g
 			{
 				sb.Append('"').Append(obj).Append('"');
 			}
+			else if (obj is char || obj is Guid || obj is TimeSpan)
+			{
+				sb.Append('"').Append(encode_string(obj.ToString())).Append('"');
+			}
 			else if (obj is ValueType)
 			{
-				// Other value types are written by ToString as they are, so their text depends on
-				// the current culture.
-				sb.Append(obj);
+				// Numbers are written with the invariant culture, so the decimal point is always '.'.
+				sb.Append(Convert.ToString(obj, CultureInfo.InvariantCulture));
 			}
 			else if (obj == null || obj is DBNull)
 			{
@@ -188,7 +192,7 @@ namespace g
 			{
 				string token = _reader_token(reader, sbhelper);
 				decimal n;
-				if (decimal.TryParse(token, out n)) return n;
+				if (decimal.TryParse(token, NumberStyles.Number, CultureInfo.InvariantCulture, out n)) return n;
 			}
 
 			throw new ArgumentException();
