@@ -112,4 +112,44 @@ public class DeviceTests(HqStandIn hq) : IClassFixture<HqStandIn>
         }
         finally { Environment.SetEnvironmentVariable("MAXPOS_PRINT_DIR", null); }
     }
+
+    // Slips sent one after another, as segment printing sends a long receipt, reach the printer in that order.
+    [Fact]
+    public void Slips_sent_one_after_another_print_in_that_order()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("MAXPOS_PRINT_DIR", dir);
+        try
+        {
+            var p = new Jalmevik.Forest.Maxpos.DeviceInterface.n_device_printer();
+            p.Open();
+            var slips = Enumerable.Range(1, 40).Select(i => $"第{i:00}段\n").ToArray();
+            foreach (var slip in slips) p.Print(slip, "LPT1");
+            var prn = Path.Combine(dir, "default.prn");
+            var all = string.Concat(slips);
+            Assert.Equal(all, Till.Until(() => File.Exists(prn) && System.Text.Encoding.GetEncoding("gbk").GetString(File.ReadAllBytes(prn)) is var x && x.Length >= all.Length ? x : null, 3000));
+        }
+        finally { Environment.SetEnvironmentVariable("MAXPOS_PRINT_DIR", null); }
+    }
+
+    // A coupon slip with a card number and two pages prints each page once, with the card's barcode.
+    [AvaloniaFact]
+    public void A_coupon_slip_of_two_pages_prints_each_page_once()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("MAXPOS_PRINT_DIR", dir);
+        using var t = Till.Login();
+        try
+        {
+            var style = Path.Combine(dir, "券.txt");
+            File.WriteAllText(style, "顾客联 {card_num} {ShopName}\n</CUT>\n存根联 {card_num}\n", System.Text.Encoding.GetEncoding("gbk"));
+            var coupon = new g.xdic { ["card_num"] = "9900000000001" };
+            t.Main.n_printer.uf_print_cardfq(new g.xdic { ["Result"] = new List<g.xdic> { new() { ["list"] = new List<g.xdic> { coupon } } } }, style);
+            var prn = Path.Combine(dir, "default.prn");
+            var text = Till.Until(() => File.Exists(prn) && System.Text.Encoding.GetEncoding("gbk").GetString(File.ReadAllBytes(prn)) is var x && x.Contains("存根联") ? x : null, 3000);
+            Assert.Equal(1, text.Split("顾客联 9900000000001").Length - 1);
+            Assert.Equal(1, text.Split("存根联 9900000000001").Length - 1);
+        }
+        finally { Environment.SetEnvironmentVariable("MAXPOS_PRINT_DIR", null); }
+    }
 }

@@ -38,6 +38,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
         public string PrinterCutInfo = null;
         public object __DeviceLocker = null;
         public object __PrinterJob = new object();
+        private Task __PrintTask = Task.CompletedTask;
         public string PrinterType = string.Empty;
         public bool IsOpen = false;
 
@@ -1350,8 +1351,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                         {
                             if (page.Trim() == string.Empty) continue;
                             // When the coupon has a card number, a CODE128 barcode image is
-                            // regenerated for it. The image chunks are built from the whole slip
-                            // text, not from this page alone.
+                            // regenerated for it and printed with this page.
                             string cardNum = coupon.GetString("card_num");
                             if (cardNum != string.Empty)
                             {
@@ -1362,7 +1362,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                                 n_bmpobject bmp = new n_bmpobject();
                                 bmp.IncludeLabel = true;
                                 bmp.MakeBarcodeBmpFile(barcodeFile, cardNum, "CODE128", 400, 120);
-                                byte[][] data = uf_print_bmp(text, barcodeFile, "");
+                                byte[][] data = uf_print_bmp(page, barcodeFile, "");
                                 if (SYS.BankPrinter == "凭证打印机" && !SYS.ReceiptPrinterPort.StartsWith("NUL"))
                                 {
                                     uf_print_text(SYS.BankPrinter, SYS.ReceiptPrinterName, SYS.ReceiptPrinterPort, data);
@@ -1914,7 +1914,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                             n_bmpobject bmp = new n_bmpobject();
                             bmp.IncludeLabel = true;
                             bmp.MakeBarcodeBmpFile(barcodeFile, cardNum, "CODE128", 400, 120);
-                            byte[][] data = uf_print_bmp(text, barcodeFile, "");
+                            byte[][] data = uf_print_bmp(page, barcodeFile, "");
                             if (SYS.BankPrinter == "凭证打印机" && !SYS.ReceiptPrinterPort.StartsWith("NUL"))
                             {
                                 uf_print_text(SYS.BankPrinter, SYS.ReceiptPrinterName, SYS.ReceiptPrinterPort, data);
@@ -2024,8 +2024,9 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
             // Image chunk arrays from uf_print_bmp are joined back into one text for the printer.
             if (obj1 is byte[][]) obj1 = string.Concat((obj1 as byte[][]).Select(b => Encoding.Default.GetString(b)));
             // Printing runs on a background task, so the call returns before the data reaches the
-            // printer and errors are not seen by the caller.
-            Task.Run(() =>
+            // printer and errors are not seen by the caller. Each task starts when the one before
+            // it has ended, so chunks and slips reach the printer whole and in the order sent.
+            lock (__PrinterJob) __PrintTask = __PrintTask.ContinueWith(_ =>
             {
                 if (CutPaper && !string.IsNullOrEmpty(PrinterCutInfo))
                 {
@@ -2038,7 +2039,7 @@ namespace Jalmevik.Forest.Maxpos.DeviceInterface
                     // Other non-string data becomes null here.
                     Print(obj1 as string);
                 }
-            });
+            }, TaskScheduler.Default);
         }
 
         public virtual void sPrint(object obj1, string ls_port, bool CutPaper = false)
