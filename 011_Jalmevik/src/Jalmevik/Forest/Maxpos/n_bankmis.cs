@@ -594,12 +594,13 @@ namespace Jalmevik.Forest.Maxpos
                 {
                     ls_value = opList as string;
                 }
-                // From the list "code:name,…" the operation the caller names (else DefaultType) is
-                // taken; when neither names one, the list's first.
+                // From the list "code:name,…", or the rows "code<tab>name" formatted from opList,
+                // the operation the caller names (else DefaultType) is taken; when neither names
+                // one, the list's first.
                 string ls_want = as_OperationType != string.Empty ? as_OperationType : DefaultType;
-                foreach (string ls_op in ls_value.Split(','))
+                foreach (string ls_op in ls_value.Split(',', '\n'))
                 {
-                    string[] op = ls_op.Split(':');
+                    string[] op = ls_op.Split(':', '\t');
                     if (OperationType != string.Empty || op.Length != 2 || (ls_want != string.Empty && op[1] != ls_want)) continue;
                     OperationCode = op[0];
                     OperationType = op[1];
