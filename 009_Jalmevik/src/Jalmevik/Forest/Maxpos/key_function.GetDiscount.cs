@@ -266,7 +266,8 @@ namespace Jalmevik.Forest.Maxpos
                     }
                     __salesitems.Add(item);
                 }
-                foreach (var item in salesitems)
+                // salesitems stays null on a bill with no lines yet.
+                foreach (var item in salesitems ?? new List<g.xdic>())
                 {
                     if (__salesitems.Exists(row => row.GetInt32("line_no") == item.GetInt32("line_no")))
                     {
