@@ -95,61 +95,53 @@ public class DeviceTests(HqStandIn hq) : IClassFixture<HqStandIn>
         }
     }
 
-    // A receipt with a QR code is printed as image chunks: its text still reaches the printer.
-    [Fact]
-    public void A_receipt_in_image_chunks_reaches_the_printer()
+    // What the default printer received while print ran, once done holds for it (at most 3 s), or null;
+    // the printer writes to a folder of this call's own.
+    static string Printed(Action print, Func<string, bool> done)
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         Environment.SetEnvironmentVariable("MAXPOS_PRINT_DIR", dir);
         try
         {
-            var p = new Jalmevik.Forest.Maxpos.DeviceInterface.n_device_printer();
-            p.Open();
-            p.Print(p.uf_print_bmp("店名\r\n[二维码]合计 2.00", "二维码"), "LPT1");
+            print();
             var prn = Path.Combine(dir, "default.prn");
-            Assert.True(Till.Until(() => File.Exists(prn) && File.ReadAllBytes(prn).Length > 0, 3000));
-            Assert.Contains("合计 2.00", System.Text.Encoding.GetEncoding("gbk").GetString(File.ReadAllBytes(prn)));
+            return Till.Until(() => File.Exists(prn) && System.Text.Encoding.GetEncoding("gbk").GetString(File.ReadAllBytes(prn)) is var x && done(x) ? x : null, 3000);
         }
         finally { Environment.SetEnvironmentVariable("MAXPOS_PRINT_DIR", null); }
+    }
+
+    // A receipt with a QR code is printed as image chunks: its text still reaches the printer.
+    [Fact]
+    public void A_receipt_in_image_chunks_reaches_the_printer()
+    {
+        var p = new Jalmevik.Forest.Maxpos.DeviceInterface.n_device_printer();
+        p.Open();
+        var text = Printed(() => p.Print(p.uf_print_bmp("店名\r\n[二维码]合计 2.00", "二维码"), "LPT1"), x => x.Length > 0);
+        Assert.NotNull(text);
+        Assert.Contains("合计 2.00", text);
     }
 
     // Slips sent one after another, as segment printing sends a long receipt, reach the printer in that order.
     [Fact]
     public void Slips_sent_one_after_another_print_in_that_order()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        Environment.SetEnvironmentVariable("MAXPOS_PRINT_DIR", dir);
-        try
-        {
-            var p = new Jalmevik.Forest.Maxpos.DeviceInterface.n_device_printer();
-            p.Open();
-            var slips = Enumerable.Range(1, 40).Select(i => $"第{i:00}段\n").ToArray();
-            foreach (var slip in slips) p.Print(slip, "LPT1");
-            var prn = Path.Combine(dir, "default.prn");
-            var all = string.Concat(slips);
-            Assert.Equal(all, Till.Until(() => File.Exists(prn) && System.Text.Encoding.GetEncoding("gbk").GetString(File.ReadAllBytes(prn)) is var x && x.Length >= all.Length ? x : null, 3000));
-        }
-        finally { Environment.SetEnvironmentVariable("MAXPOS_PRINT_DIR", null); }
+        var p = new Jalmevik.Forest.Maxpos.DeviceInterface.n_device_printer();
+        p.Open();
+        var slips = Enumerable.Range(1, 40).Select(i => $"第{i:00}段\n").ToArray();
+        var all = string.Concat(slips);
+        Assert.Equal(all, Printed(() => { foreach (var slip in slips) p.Print(slip, "LPT1"); }, x => x.Length >= all.Length));
     }
 
     // A coupon slip with a card number and two pages prints each page once, with the card's barcode.
     [AvaloniaFact]
     public void A_coupon_slip_of_two_pages_prints_each_page_once()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        Environment.SetEnvironmentVariable("MAXPOS_PRINT_DIR", dir);
         using var t = Till.Login();
-        try
-        {
-            var style = Path.Combine(dir, "券.txt");
-            File.WriteAllText(style, "顾客联 {card_num} {ShopName}\n</CUT>\n存根联 {card_num}\n", System.Text.Encoding.GetEncoding("gbk"));
-            var coupon = new g.xdic { ["card_num"] = "9900000000001" };
-            t.Main.n_printer.uf_print_cardfq(new g.xdic { ["Result"] = new List<g.xdic> { new() { ["list"] = new List<g.xdic> { coupon } } } }, style);
-            var prn = Path.Combine(dir, "default.prn");
-            var text = Till.Until(() => File.Exists(prn) && System.Text.Encoding.GetEncoding("gbk").GetString(File.ReadAllBytes(prn)) is var x && x.Contains("存根联") ? x : null, 3000);
-            Assert.Equal(1, text.Split("顾客联 9900000000001").Length - 1);
-            Assert.Equal(1, text.Split("存根联 9900000000001").Length - 1);
-        }
-        finally { Environment.SetEnvironmentVariable("MAXPOS_PRINT_DIR", null); }
+        var style = Path.Combine(Directory.CreateTempSubdirectory().FullName, "券.txt");
+        File.WriteAllText(style, "顾客联 {card_num} {ShopName}\n</CUT>\n存根联 {card_num}\n", System.Text.Encoding.GetEncoding("gbk"));
+        var coupon = new g.xdic { ["card_num"] = "9900000000001" };
+        var text = Printed(() => t.Main.n_printer.uf_print_cardfq(new g.xdic { ["Result"] = new List<g.xdic> { new() { ["list"] = new List<g.xdic> { coupon } } } }, style), x => x.Contains("存根联"));
+        Assert.Equal(1, text.Split("顾客联 9900000000001").Length - 1);
+        Assert.Equal(1, text.Split("存根联 9900000000001").Length - 1);
     }
 }
